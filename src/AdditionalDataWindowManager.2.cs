@@ -52,7 +52,7 @@ namespace Torvozo.CashDeskApplication
                 }
                 if (_attributesValues == null)
                 {
-                    _attributesValues = new BindingList<Object>();
+                    _attributesValues = new BindingList<object>();
                 }
                 // The transaction attribute list is always replaced, so it reflects the types the
                 // service returns for the current login, shift and transaction.

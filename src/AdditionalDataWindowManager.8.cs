@@ -297,7 +297,7 @@ namespace Torvozo.CashDeskApplication
                                         validation = PaymentOperationServiceManager.MyInstance.ApplyPaymentOperationRoundingRules(_context.Login, _context.Shift, _context.Transaction, _paymentOperation, amountInMainCurrency);
                                     }
 
-                                    HelperClass.ShowValidationViewMessage(this, validation);
+                                    Torvozo.Application.HelperClass.ShowValidationViewMessage(this, validation);
 
                                     if (validation == null || validation.Value)
                                     {
@@ -323,7 +323,7 @@ namespace Torvozo.CashDeskApplication
                                                 validation = PaymentAdditionalDataServiceManager.MyInstance.SetPaymentAmountVariation(_context.Login, _context.Shift, _context.Transaction, _paymentOperation, attributeView);
                                             }
 
-                                            HelperClass.ShowValidationViewMessage(this, validation);
+                                            Torvozo.Application.HelperClass.ShowValidationViewMessage(this, validation);
 
                                             if (validation == null || validation.Value)
                                             {
@@ -629,7 +629,7 @@ namespace Torvozo.CashDeskApplication
                     ValidationView validation = ProductOperationServiceManager.MyInstance.SetProductUnitPrices(_context.Login, _context.Shift, _context.Transaction,
                         extendedProductOperationsArray);
 
-                    HelperClass.ShowValidationViewMessage(this, validation);
+                    Torvozo.Application.HelperClass.ShowValidationViewMessage(this, validation);
 
                     if (validation == null || validation.Value)
                     {
@@ -870,7 +870,7 @@ namespace Torvozo.CashDeskApplication
                 }
             }
 
-            HelperClass.ShowValidationViewMessage(this, validation);
+            Torvozo.Application.HelperClass.ShowValidationViewMessage(this, validation);
 
             if (validation == null || validation.Value)
             {

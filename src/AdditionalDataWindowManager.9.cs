@@ -75,7 +75,7 @@ namespace Torvozo.CashDeskApplication
               // current one. Its result is only displayed, because validationView stays null in
               // this branch.
               resetValidationView = ProductAdditionalDataServiceManager.MyInstance.ResetSaleAttribute(_context.Login, _context.Shift, _context.Transaction, attributeProducts, newAttribute);
-              HelperClass.ShowValidationViewMessage(this, resetValidationView);
+              Torvozo.Application.HelperClass.ShowValidationViewMessage(this, resetValidationView);
               break;
             }
           case CurrentControlContext.AdditionalManualCancellation:

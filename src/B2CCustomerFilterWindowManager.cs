@@ -39,7 +39,7 @@ namespace Torvozo.CashDeskApplication
 
 		private const string _cB2CCustomerId = "B2CCustomer";
 	
-		private Torvozo.CashDeskServices.Context _context;
+		private Context _context;
 		private Torvozo.CashDeskServices.FilterView _filter;
 		#region Attributes
 		

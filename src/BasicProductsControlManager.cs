@@ -22,7 +22,7 @@ namespace Torvozo.CashDeskApplication
 	/// contribution before adding its new one, so any code that changes a quantity or price must do
 	/// the same or the totals drift.
 	/// </summary>
-	internal abstract class BasicProductsControlManager : AdditionalProductsControlManager
+	internal abstract class BasicProductsControlManager : Torvozo.CashDeskPresentationLayer.AdditionalProductsControlManager
 	{
 		#region ENUMERATIONS
 

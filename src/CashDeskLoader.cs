@@ -7,6 +7,7 @@ using System.Threading;
 using System.Windows.Forms;
 using Torvozo.CashDeskPresentationLayer;
 using Torvozo.CashDeskServices;
+using LoginView = Torvozo.CashDeskServices.LoginView;
 using Torvozo.Helpers;
 using Torvozo.Internationalization;
 using Torvozo.PresentationLayer;
@@ -342,10 +343,10 @@ namespace Torvozo.CashDeskApplication
                                 // The splash is set to the end value before Application.Run;
                                 // Form_VisibleChanged stops it once the form becomes visible.
                                 SplasherStart(ProgressEnum.XXEnd_1300);
-                                Application.Run(form);
+                                System.Windows.Forms.Application.Run(form);
                                 // Handles pending messages after the message loop ends, before the
                                 // form is disposed and the next pass or shutdown begins.
-                                Application.DoEvents();
+                                System.Windows.Forms.Application.DoEvents();
                                 form.VisibleChanged -= new EventHandler(Form_VisibleChanged);
                             }
                         }
@@ -359,8 +360,8 @@ namespace Torvozo.CashDeskApplication
                                 form.CreateControl();
                                 form.VisibleChanged += new EventHandler(Form_VisibleChanged);
                                 SplasherStart(ProgressEnum.XXEnd_1300);
-                                Application.Run(form);
-                                Application.DoEvents();
+                                System.Windows.Forms.Application.Run(form);
+                                System.Windows.Forms.Application.DoEvents();
                                 form.VisibleChanged -= new EventHandler(Form_VisibleChanged);
                             }
                             ApplicationMustRestart = manager.ApplicationMustRestart;
@@ -458,8 +459,8 @@ namespace Torvozo.CashDeskApplication
                         {
                             form.CreateControl();
                             form.VisibleChanged += new EventHandler(Form_VisibleChanged);
-                            Application.Run(form);
-                            Application.DoEvents();
+                            System.Windows.Forms.Application.Run(form);
+                            System.Windows.Forms.Application.DoEvents();
                             form.VisibleChanged -= new EventHandler(Form_VisibleChanged);
 
                             if (manager.DialogResult == DialogResult.Cancel)
@@ -597,8 +598,8 @@ namespace Torvozo.CashDeskApplication
                                             form.CreateControl();
                                             form.VisibleChanged += new EventHandler(Form_VisibleChanged);
                                             shift = null;
-                                            Application.Run(form);
-                                            Application.DoEvents();
+                                            System.Windows.Forms.Application.Run(form);
+                                            System.Windows.Forms.Application.DoEvents();
                                             form.VisibleChanged -= new EventHandler(Form_VisibleChanged);
                                         }
 
@@ -630,8 +631,8 @@ namespace Torvozo.CashDeskApplication
                                                 form.CreateControl();
                                                 shift = null;
                                                 Splasher.MyInstance.Stop();
-                                                Application.Run(form);
-                                                Application.DoEvents();
+                                                System.Windows.Forms.Application.Run(form);
+                                                System.Windows.Forms.Application.DoEvents();
 
                                                 // None counts as cancel, so closing the pad without
                                                 // a choice exits the application.

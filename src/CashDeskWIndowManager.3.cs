@@ -291,7 +291,7 @@ namespace Torvozo.CashDeskApplication
 						// pad.
 						return _currentContext.Login.LoginMode == LoginModeEnum.Associated;
 					case ActionPadActionEnum.SetMediumNone:
-						return ((_ticketMediumTypeMode == TicketMediumTypeMode.None) || (_ticketMediumTypeMode == TicketMediumTypeMode.KeycardAndBlocked));
+						return ((_ticketMediumTypeMode == TicketMediumTypeMode.Keycard) || (_ticketMediumTypeMode == TicketMediumTypeMode.KeycardAndBlocked));
 					case ActionPadActionEnum.SetMediumBarcode:
 						return ((_ticketMediumTypeMode == TicketMediumTypeMode.Barcode) || (_ticketMediumTypeMode == TicketMediumTypeMode.BarcodeAndBlocked));
 					case ActionPadActionEnum.SetMediumSwatch:

@@ -152,7 +152,7 @@ namespace Torvozo.CashDeskApplication
               // The service's view is replaced with a localized message that explains why the
               // payment stops.
               tmpvw1 = new ValidationView(false, FindMessage(LocalizationEnum.B2BCustomerIsMandatory));
-              HelperClass.ShowValidationViewMessage(this, tmpvw1);
+              Torvozo.Application.HelperClass.ShowValidationViewMessage(this, tmpvw1);
               this.Cursor = oldCursor;
               return false;
             }
@@ -162,7 +162,7 @@ namespace Torvozo.CashDeskApplication
           if (b2bCustomer != null) // Control
           {
             ValidationView tmpvw = B2BCustomerServiceManager.MyInstance.ValidateB2BCustomer(_currentContext.Login, _currentContext.Shift, _currentContext.Transaction, _currentContext.ProductOperation, b2bCustomer);
-            HelperClass.ShowValidationViewMessage(this, tmpvw);
+            Torvozo.Application.HelperClass.ShowValidationViewMessage(this, tmpvw);
             if (tmpvw != null && tmpvw.Value == false)
             {
               this.Cursor = oldCursor;
@@ -183,7 +183,7 @@ namespace Torvozo.CashDeskApplication
         // Issuing
         ValidationView tmpvw2 = TransactionServiceManager.MyInstance.BeginPersistence(_currentContext.Login, _currentContext.Shift, _currentContext.Transaction);
         // A null view means success, here and in every check below.
-        HelperClass.ShowValidationViewMessage(this, tmpvw2);
+        Torvozo.Application.HelperClass.ShowValidationViewMessage(this, tmpvw2);
         // BeginPersistence must come before UpdateShiftFromOrderPayment, and EndPersistence must
         // always follow it, because EndPersistence commits or rolls back according to the flag
         // passed in.
@@ -202,7 +202,7 @@ namespace Torvozo.CashDeskApplication
                             + LocalizedText.Colon
                             + " "
                             + ((orderPaymentShortView != null) ? orderPaymentShortView.ShortName : string.Empty);
-          HelperClass.ShowValidationViewMessage(this, tmpvw, customText);
+          Torvozo.Application.HelperClass.ShowValidationViewMessage(this, tmpvw, customText);
           // The first operand is already true here. It is kept so the flag reads as a running
           // conjunction.
           persistenceOk = persistenceOk && (tmpvw == null || tmpvw.Value);
@@ -211,7 +211,7 @@ namespace Torvozo.CashDeskApplication
         // EndPersistence runs whether or not the earlier steps succeeded. A false argument tells
         // it the work must not be kept.
         tmpvw2 = TransactionServiceManager.MyInstance.EndPersistence(persistenceOk);
-        HelperClass.ShowValidationViewMessage(this, tmpvw2);
+        Torvozo.Application.HelperClass.ShowValidationViewMessage(this, tmpvw2);
         persistenceOk = persistenceOk && (tmpvw2 == null || tmpvw2.Value);
 
         // B2BCustomerInfo is raised on both the success and the failure path, because the B2B
@@ -255,7 +255,7 @@ namespace Torvozo.CashDeskApplication
 
         // Tickets are issued for the whole context. The flag set afterwards makes the screen wait
         // for issuing to finish before starting a new transaction.
-        this.IssuingManager.StartTransactionTicketsIssuing(_currentContext, false);
+        IssuingManager.StartTransactionTicketsIssuing(_currentContext, false);
         _waitIssuingDoneNewTransaction = true;
       }
 
@@ -361,7 +361,7 @@ namespace Torvozo.CashDeskApplication
                      ValidationView vw = B2BCustomerServiceManager.MyInstance.ValidateB2BCustomer(_currentContext.Login, _currentContext.Shift, _currentContext.Transaction, _currentContext.ProductOperation, b2b);
                      if (vw != null && vw.Value == false)
                      {
-                         HelperClass.ShowValidationViewMessage(this, vw);
+                         Torvozo.Application.HelperClass.ShowValidationViewMessage(this, vw);
                          return;
                      }
                  }
@@ -377,7 +377,7 @@ namespace Torvozo.CashDeskApplication
                                                                                                       _currentContext.ProductOperation,
                                                                                                       b2cCustomer);
                     
-             HelperClass.ShowValidationViewMessage(this, validationView);                                                   
+             Torvozo.Application.HelperClass.ShowValidationViewMessage(this, validationView);                                                   
              // A null validation view counts as acceptance, as elsewhere in this file.
              if (validationView == null || validationView.Value)
              {
@@ -458,7 +458,7 @@ namespace Torvozo.CashDeskApplication
       ValidationView tmpvw = B2CCustomerServiceManager.MyInstance.SetPreferredFamily(_currentContext.Login,
                                                                                      _b2cCustomer,
                                                                                      (preferredFamilyView != null) ? preferredFamilyView.Id : null);
-      HelperClass.ShowValidationViewMessage(this, tmpvw);
+      Torvozo.Application.HelperClass.ShowValidationViewMessage(this, tmpvw);
 
       if (_b2cCustomer != null)
       {

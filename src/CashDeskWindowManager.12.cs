@@ -13,6 +13,7 @@ using Torvozo.Internationalization;
 using Torvozo.Helpers;
 using Torvozo.Services;
 using Torvozo.CashDeskServices;
+using LoginView = Torvozo.Services.LoginView;
 using Torvozo.CashDeskPresentationLayer;
 using Torvozo.CRMApplication;
 using Torvozo.Application;
@@ -63,7 +64,7 @@ namespace Torvozo.CashDeskApplication
 						message = FindMessage(LocalizationEnum.InvalidDataCarrier);
 					}
 
-					HelperClass.ShowValidationViewMessage(this,
+					Torvozo.Application.HelperClass.ShowValidationViewMessage(this,
 						new ValidationView(false, message));
 				}
 
@@ -105,7 +106,7 @@ namespace Torvozo.CashDeskApplication
 				ValidationView warningValidationView =
 					new ValidationView(true,
 						FindMessage(LocalizationEnum.NoB2CCustomerFound));
-				HelperClass.ShowValidationViewMessage(this, warningValidationView);
+				Torvozo.Application.HelperClass.ShowValidationViewMessage(this, warningValidationView);
 			}
 
 			Cursor = actualCursor;
@@ -151,7 +152,7 @@ namespace Torvozo.CashDeskApplication
 						message = FindMessage(LocalizationEnum.InvalidDataCarrier);
 					}
 
-					HelperClass.ShowValidationViewMessage(this,
+					Torvozo.Application.HelperClass.ShowValidationViewMessage(this,
 						new ValidationView(false, message));
 				}
 
@@ -210,7 +211,7 @@ namespace Torvozo.CashDeskApplication
 					{
 						ValidationView validation = CRMApplicationHelper.ValidateCardForB2CCustomer(
 							loginForServices, dataCarrier.Id, b2cCustomerId);
-						HelperClass.ShowValidationViewMessage(this, validation);
+						Torvozo.Application.HelperClass.ShowValidationViewMessage(this, validation);
 
 						// A null validation counts as success, the same rule used by every check
 						// below.
@@ -234,14 +235,14 @@ namespace Torvozo.CashDeskApplication
 				ValidationView warningValidationView =
 					new ValidationView(true,
 						FindMessage(LocalizationEnum.NoB2CCustomerFound));
-				HelperClass.ShowValidationViewMessage(this, warningValidationView);
+				Torvozo.Application.HelperClass.ShowValidationViewMessage(this, warningValidationView);
 			}
 
 			// Begin a Transaction "persistence" operation.
 			ValidationView validationView =
 				TransactionServiceManager.MyInstance.BeginPersistence(_currentContext.Login,
 					_currentContext.Shift, _currentContext.Transaction);
-			HelperClass.ShowValidationViewMessage(this, validationView);
+			Torvozo.Application.HelperClass.ShowValidationViewMessage(this, validationView);
 
 			if (validationView == null || validationView.Value)
 			{
@@ -250,7 +251,7 @@ namespace Torvozo.CashDeskApplication
 					DataCarrierServiceManager.MyInstance.UpdateTransactionFromDataCarrier(
 						_currentContext.Login, _currentContext.Shift,
 						_currentContext.Transaction, _currentContext.ProductOperation, dataCarrier);
-				HelperClass.ShowValidationViewMessage(this, validationView);
+				Torvozo.Application.HelperClass.ShowValidationViewMessage(this, validationView);
 
 				// Update the TransactionImage property on the CashDeskWindowManager object.
 				OnPropertyChanged(new PropertyChangedEventArgs("TransactionImage"));
@@ -275,7 +276,7 @@ namespace Torvozo.CashDeskApplication
 					DataCarrierServiceManager.MyInstance.UpdateProductOperationFromDataCarrier(
 						_currentContext.Login, _currentContext.Shift,
 						_currentContext.Transaction, _currentContext.ProductOperation, dataCarrier);
-				HelperClass.ShowValidationViewMessage(this, validationView);
+				Torvozo.Application.HelperClass.ShowValidationViewMessage(this, validationView);
 
 				// If the current ProductOperation is affected by the selected DataCarrier,
 				// then translate its DataCarrier identifier.
@@ -293,7 +294,7 @@ namespace Torvozo.CashDeskApplication
 			validationView =
 				TransactionServiceManager.MyInstance.EndPersistence(validationView == null
 					|| validationView.Value);
-			HelperClass.ShowValidationViewMessage(this, validationView);
+			Torvozo.Application.HelperClass.ShowValidationViewMessage(this, validationView);
 
 			// Redraws only when the card now drives the transaction or the product operation.
 			if (_currentContext.Transaction.DataCarrierId == dataCarrier.Id ||
@@ -319,7 +320,7 @@ namespace Torvozo.CashDeskApplication
 					ValidationView warningValidationView =
 						new ValidationView(true,
 							FindMessage(LocalizationEnum.NoProductOperationsFound));
-					HelperClass.ShowValidationViewMessage(this, warningValidationView);
+					Torvozo.Application.HelperClass.ShowValidationViewMessage(this, warningValidationView);
 				}
 			}
 
@@ -362,7 +363,7 @@ namespace Torvozo.CashDeskApplication
 
 				// Eject the current DataCarrier EVERY time.
 				ValidationView validationView = DataCarrierServiceManager.MyInstance.EjectDataCarrier();
-				HelperClass.ShowValidationViewMessage(this, validationView);
+				Torvozo.Application.HelperClass.ShowValidationViewMessage(this, validationView);
 
 				if (validationView != null && !validationView.Value)
 				{
@@ -506,7 +507,7 @@ namespace Torvozo.CashDeskApplication
 						_currentContext.Login, _currentContext.Shift,
 						_currentContext.Transaction, _currentContext.ProductOperation,
 						AttributeEditionModeEnum.ValidityPeriod);
-				HelperClass.ShowValidationViewMessage(this, validationView);
+				Torvozo.Application.HelperClass.ShowValidationViewMessage(this, validationView);
 
 				if (validationView != null && !validationView.Value)
 				{
@@ -524,7 +525,7 @@ namespace Torvozo.CashDeskApplication
 						_currentContext.Login, _currentContext.Shift,
 						_currentContext.Transaction, _currentContext.ProductOperation,
 						AttributeEditionModeEnum.ValidityPeriod);
-				HelperClass.ShowValidationViewMessage(this, validationView);
+				Torvozo.Application.HelperClass.ShowValidationViewMessage(this, validationView);
 			}
 		}
 
@@ -555,7 +556,7 @@ namespace Torvozo.CashDeskApplication
 			if (listOfMedia.List.Length > 1)
 			{
 				using (IListDataControlManager listDataControlManager =
-					HelperClass.GetListAttributeTypeViewControlManager(listOfMedia))
+					Torvozo.Application.HelperClass.GetListAttributeTypeViewControlManager(listOfMedia))
 				{
 					using (ControlListData controlListData = new ControlListData(listDataControlManager))
 					{
@@ -614,7 +615,7 @@ namespace Torvozo.CashDeskApplication
 			if (validationView != null &&
 				!string.IsNullOrEmpty(validationView.Message))
 			{
-				HelperClass.ShowValidationViewMessage(this, validationView);
+				Torvozo.Application.HelperClass.ShowValidationViewMessage(this, validationView);
 			}
 		}
 
@@ -640,7 +641,7 @@ namespace Torvozo.CashDeskApplication
 			if (listOfMedia.List.Length > 1)
 			{
 				using (IListDataControlManager listDataControlManager =
-					HelperClass.GetListAttributeTypeViewControlManager(listOfMedia))
+					Torvozo.Application.HelperClass.GetListAttributeTypeViewControlManager(listOfMedia))
 				{
 					using (ControlListData controlListData = new ControlListData(listDataControlManager))
 					{
@@ -727,11 +728,11 @@ namespace Torvozo.CashDeskApplication
 					{
 						case RecycleDataCarrierValidationValueEnum.Needed:
 							_validateRecycleDataCarrierAnswer =
-								HelperClass.ShowQuestionMessageBox(this,
+								Torvozo.Application.HelperClass.ShowQuestionMessageBox(this,
 									_validateRecycleDataCarrierResult.Message, string.Empty);
 							break;
 						case RecycleDataCarrierValidationValueEnum.Forbidden:
-							HelperClass.ShowWarningMessageBox(this,
+							Torvozo.Application.HelperClass.ShowWarningMessageBox(this,
 								_validateRecycleDataCarrierResult.Message, string.Empty);
 							DataCarrierServiceManager.MyInstance.EjectDataCarrier();
 							// Clearing the card makes the outer loop end after a forbidden card.
@@ -742,11 +743,11 @@ namespace Torvozo.CashDeskApplication
 				else if (_recycleDataCarrierResult != null &&
 					_ejectRecycledDataCarrierResult == null)
 				{
-					HelperClass.ShowValidationViewMessage(this, _recycleDataCarrierResult);
+					Torvozo.Application.HelperClass.ShowValidationViewMessage(this, _recycleDataCarrierResult);
 				}
 				else if (_ejectRecycledDataCarrierResult != null)
 				{
-					HelperClass.ShowValidationViewMessage(this, _ejectRecycledDataCarrierResult);
+					Torvozo.Application.HelperClass.ShowValidationViewMessage(this, _ejectRecycledDataCarrierResult);
 				}
 			} while (_toRecycleDataCarrier != null);
 
@@ -754,7 +755,7 @@ namespace Torvozo.CashDeskApplication
 			string message = FindMessage(LocalizationEnum.RecycledDataCarriers) +
 				LocalizedText.Colon + ' ';
 			message += _recycledDataCarriersNumber.ToString() + '/' + _totalDataCarriersNumber.ToString() + '.';
-			HelperClass.ShowInformationMessageBox(this, message, String.Empty);
+			Torvozo.Application.HelperClass.ShowInformationMessageBox(this, message, String.Empty);
 		}
 
 		/// <summary>

@@ -23,6 +23,7 @@ using Torvozo.Application;
 using Torvozo.CashDeskApplication.Properties;
 using Torvozo.CashDeskPresentationLayer;
 using Torvozo.CashDeskServices;
+using LoginView = Torvozo.CashDeskServices.LoginView;
 using Torvozo.CRMApplication;
 using Torvozo.Helpers;
 using Torvozo.Internationalization;
@@ -94,7 +95,7 @@ namespace Torvozo.CashDeskApplication
             // through it.
             TransactionView EndTransactionHelper = _currentContext.Transaction;
             ValidationView validationView = TransactionServiceManager.MyInstance.CloseTransaction(_currentContext.Login, _currentContext.Shift, _currentContext.Transaction);
-            HelperClass.ShowValidationViewMessage(this, validationView);
+            Torvozo.Application.HelperClass.ShowValidationViewMessage(this, validationView);
 
             // A null validation counts as success here, unlike the guards below that treat null as
             // acceptance; only an explicit false triggers the cancel path. The failed sale is kept
@@ -169,7 +170,7 @@ namespace Torvozo.CashDeskApplication
                             // Each report in PrintedWithoutDataCarrier mode is printed for the
                             // whole batch; reports in other modes are skipped here.
                             ValidationView printValidationView = TransactionServiceManager.MyInstance.PrintInvoiceReports(_currentContext.Login, _currentContext.Shift, _transactionBatch.ToArray(), null, transactionInvoiceReport);
-                            HelperClass.ShowValidationViewMessage(this, printValidationView);
+                            Torvozo.Application.HelperClass.ShowValidationViewMessage(this, printValidationView);
                         }
                     }
                 }
@@ -248,7 +249,7 @@ namespace Torvozo.CashDeskApplication
                 {
                     B2BCustomerView customerView = B2BCustomerServiceManager.MyInstance.GetB2BCustomer(_currentContext.Login, EndTransactionHelper.B2BCustomerId);
                     validationView = B2BCustomerServiceManager.MyInstance.ValidateB2BCustomer(_currentContext.Login, _currentContext.Shift, _currentContext.Transaction, _currentContext.ProductOperation, customerView);
-                    HelperClass.ShowValidationViewMessage(this, validationView);
+                    Torvozo.Application.HelperClass.ShowValidationViewMessage(this, validationView);
                     if (validationView == null || validationView.Value)
                     {
                         SetCurrent(customerView, _currentContext, true);
@@ -260,11 +261,11 @@ namespace Torvozo.CashDeskApplication
                             foreach (AttributeView attributeView in attributeViews)
                             {
                                 validationView = B2BCustomerAdditionalDataServiceManager.MyInstance.ValidateB2BCustomerAttribute(_currentContext.Login, _currentContext.Shift, _currentContext.Transaction, _currentContext.ProductOperation, customerView, attributeView);
-                                HelperClass.ShowValidationViewMessage(this, validationView);
+                                Torvozo.Application.HelperClass.ShowValidationViewMessage(this, validationView);
                                 if (validationView == null || validationView.Value)
                                 {
                                     validationView = B2BCustomerAdditionalDataServiceManager.MyInstance.AddB2BCustomerAttribute(_currentContext.Login, _currentContext.Shift, _currentContext.Transaction, _currentContext.ProductOperation, customerView, attributeView);
-                                    HelperClass.ShowValidationViewMessage(this, validationView);
+                                    Torvozo.Application.HelperClass.ShowValidationViewMessage(this, validationView);
                                 }
                             }
                         }
@@ -282,11 +283,11 @@ namespace Torvozo.CashDeskApplication
                     foreach (AttributeView attributeView in transactionAttributes)
                     {
                         validationView = TransactionAdditionalDataServiceManager.MyInstance.ValidateTransactionAttribute(_currentContext.Login, _currentContext.Shift, _currentContext.Transaction, attributeView);
-                        HelperClass.ShowValidationViewMessage(this, validationView);
+                        Torvozo.Application.HelperClass.ShowValidationViewMessage(this, validationView);
                         if (validationView == null || validationView.Value)
                         {
                             validationView = TransactionAdditionalDataServiceManager.MyInstance.AddTransactionAttribute(_currentContext.Login, _currentContext.Shift, _currentContext.Transaction, attributeView);
-                            HelperClass.ShowValidationViewMessage(this, validationView);
+                            Torvozo.Application.HelperClass.ShowValidationViewMessage(this, validationView);
                         }
                     }
                 }
@@ -712,7 +713,7 @@ namespace Torvozo.CashDeskApplication
             // The station is locked only if the blocking right is granted; a null validation
             // counts as granted.
             ValidationView validationView = LoginServiceManager.MyInstance.SetLoginRight(_currentContext.Login, LoginFunctionEnum.Blocking, true);
-            HelperClass.ShowValidationViewMessage(this, validationView);
+            Torvozo.Application.HelperClass.ShowValidationViewMessage(this, validationView);
             if (validationView == null || validationView.Value)
             {
                 IsLocked = true;
@@ -724,7 +725,7 @@ namespace Torvozo.CashDeskApplication
                 {
                     OneToOneRelationStruct unlockRelation = new OneToOneRelationStruct("cmdUnlock",
                                                                                        FindMessage(LocalizationEnum.UnlockApplicationButtonLabel));
-                    HelperClass.ShowInformationMessageBox(this,
+                    Torvozo.Application.HelperClass.ShowInformationMessageBox(this,
                                                        FindMessage(LocalizationEnum.LockedApplicationMessage),
                                                        String.Empty,
                                                        new List<OneToOneRelationStruct>(new OneToOneRelationStruct[] { unlockRelation }),
@@ -752,7 +753,7 @@ namespace Torvozo.CashDeskApplication
                                 }
                                 else if (validationView != null)
                                 {
-                                    HelperClass.ShowWarningMessageBox(this, validationView.Message, String.Empty);
+                                    Torvozo.Application.HelperClass.ShowWarningMessageBox(this, validationView.Message, String.Empty);
                                 }
                             }
                             else
@@ -766,7 +767,7 @@ namespace Torvozo.CashDeskApplication
                 IsLocked = false;
 
                 validationView = LoginServiceManager.MyInstance.SetLoginRight(_currentContext.Login, LoginFunctionEnum.Blocking, false);
-                HelperClass.ShowValidationViewMessage(this, validationView);
+                Torvozo.Application.HelperClass.ShowValidationViewMessage(this, validationView);
 
             }
             this.Cursor = cursor;

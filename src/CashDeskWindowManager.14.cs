@@ -55,7 +55,7 @@ namespace Torvozo.CashDeskApplication
 											// Adress-Itemauswahl durchführen
 											if (string.IsNullOrEmpty(transaction.OrderId) == true)
 											{
-												using (IListDataControlManager ldcm = HelperClass.GetListAttributeTypeViewControlManager(list))
+												using (IListDataControlManager ldcm = Torvozo.Application.HelperClass.GetListAttributeTypeViewControlManager(list))
 												{
 													using (ControlListData ld = new ControlListData(ldcm))
 													{
@@ -197,7 +197,7 @@ namespace Torvozo.CashDeskApplication
 									if (invoiceReport.ProductionMode == InvoiceProductionModeEnum.InStadium || invoiceReport.ProductionMode == InvoiceProductionModeEnum.InPeripheral)
 									{
 										ValidationView validationView = TransactionServiceManager.MyInstance.PrintInvoiceReport(_currentContext.Login, _currentContext.Shift, transaction, attributes, invoiceReport);
-										HelperClass.ShowValidationViewMessage(this, validationView);
+										Torvozo.Application.HelperClass.ShowValidationViewMessage(this, validationView);
 									}
 									else
 									{
@@ -432,7 +432,7 @@ namespace Torvozo.CashDeskApplication
 
 			this.Cursor = Cursors.Default;
 
-			HelperClass.ShowValidationViewMessage(this, validationView);
+			Torvozo.Application.HelperClass.ShowValidationViewMessage(this, validationView);
 			if (validationView == null || validationView.Value == true)
 			{
 				if (messageBoxEventArgs != null)

@@ -246,7 +246,7 @@ namespace Torvozo.CashDeskApplication
             SettingsLevelEnum? result = null;
             // Both the list control manager and the control are disposed on leaving the block. The
             // selected value therefore has to be read inside it.
-            using (IListDataControlManager listDataControlManager = HelperClass.GetListAttributeTypeViewControlManager(listAttributeTypeView))
+            using (IListDataControlManager listDataControlManager = Torvozo.Application.HelperClass.GetListAttributeTypeViewControlManager(listAttributeTypeView))
             {
                 using (ControlListData settingsControlListData = new ControlListData(listDataControlManager))
                 {

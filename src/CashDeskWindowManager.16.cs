@@ -11,6 +11,7 @@ using Microsoft.Win32;
 using Torvozo.Application;
 using Torvozo.CashDeskApplication.Menus;
 using Torvozo.CashDeskServices;
+using LoginView = Torvozo.CashDeskServices.LoginView;
 using Torvozo.CashDeskServices.Payments;
 using Torvozo.CashDeskServices.RefreshTransactions;
 using Torvozo.CashDeskServices.ReplenishmentLimitsProvider;
@@ -47,69 +48,6 @@ namespace Torvozo.CashDeskApplication
 
         #endregion
 
-        #region Private Enumerations
-
-        /// <summary>
-        /// Members without explicit values number from 0, so a field of this type that is never
-        /// assigned holds the first member (all, none, none).
-        /// </summary>
-        enum DateMode { all, date, dateWithoutYear }
-        enum TimeMode { none, hhmm, hhmmss }
-        enum DepositMode { none, all, deposit, usage }
-        /// <summary>
-        /// Values are set explicitly and are not in sequence. DTRFC68GT (6) equals DTRFC68G (2)
-        /// plus DTRFC68T (4), while DTCAM5K (9) and DTLEG5K (10) also share the bit of DTTMP5K (8).
-        /// The type is not marked [Flags], so compare members for equality rather than testing
-        /// bits.
-        /// </summary>
-        enum TicketMediumTypeMode
-        {
-            /// <summary>
-            /// NotSet =0
-            /// </summary>
-            NotSet = 0,
-            /// <summary>
-            /// DTRFC68 =1
-            /// </summary>
-            DTRFC68 = 1,
-            /// <summary>
-            /// DTRFC68G =2
-            /// </summary>
-            DTRFC68G = 2,
-            /// <summary>
-            /// DTRFC68T =4
-            /// </summary>
-            DTRFC68T = 4,
-            /// <summary>
-            /// DTRFC68GT =6
-            /// </summary>
-            DTRFC68GT = 6,
-            /// <summary>
-            /// DTTMP5K =8
-            /// </summary>
-            DTTMP5K = 8,
-            /// <summary>
-            /// DTCAM5K =9
-            /// </summary>
-            DTCAM5K = 9,
-            /// <summary>
-            /// DTLEG5K =10
-            /// </summary>
-            DTLEG5K = 10
-        }
-        
-        /// <summary>
-        /// None is member 0 and is therefore the value of an unassigned field of this type.
-        /// </summary>
-        enum FrontalFeedingMode 
-        { 
-            None, 
-            All, 
-            UpTheFront 
-        }
-        
-
-        #endregion
         #region private variables
 
 
@@ -119,7 +57,7 @@ namespace Torvozo.CashDeskApplication
         private DepositMode _depositMode;
         
         /// <summary>
-        /// Until assigned this holds 0, which is NotSet.
+        /// Until assigned this holds 0, which is Keycard.
         /// </summary>
         private TicketMediumTypeMode _ticketMediumTypeMode;
 

@@ -17,6 +17,7 @@ using GCashDeskService;
 using Torvozo.CashDeskPresentationLayer;
 using Torvozo.CashDeskPresentationLayer.Resources;
 using Torvozo.CashDeskServices;
+using LoginView = Torvozo.Services.LoginView;
 using Torvozo.CRMApplication;
 using Torvozo.CRMApplication.Resources;
 using Torvozo.Helpers;
@@ -228,7 +229,7 @@ namespace Torvozo.CashDeskApplication
                         updateActionPad = false;
                         // validate manual letter configuration
                         validationView = CRMApplicationHelper.ValidateManualLetterConfiguration();
-                        HelperClass.ShowValidationViewMessage(this, validationView);
+                        Torvozo.Application.HelperClass.ShowValidationViewMessage(this, validationView);
                         ShowObjectPadWindow(actionInfo);
                         break;
 
@@ -290,7 +291,7 @@ namespace Torvozo.CashDeskApplication
                                         // set famiy preference
                                         validationView = B2CCustomerServiceManager.MyInstance.SetPreferredFamily(_currentContext.Login, selectedB2CCustomer, dataManager.SelectedFamilyId);
                                         // show valiadtion
-                                        HelperClass.ShowValidationViewMessage(this, validationView);
+                                        Torvozo.Application.HelperClass.ShowValidationViewMessage(this, validationView);
 
                                         // The customer is read again after SetPreferredFamily, so
                                         // the view passed on carries the new preferred family.
@@ -346,7 +347,7 @@ namespace Torvozo.CashDeskApplication
                             if (!isOrderSelected)
                             {
                                 validationView = CRMApplicationHelper.StopOrderCapture(loginView, _capturingOrder.Id);
-                                HelperClass.ShowValidationViewMessage(this, validationView);
+                                Torvozo.Application.HelperClass.ShowValidationViewMessage(this, validationView);
                             }
                         }
                         // show list of available orders to sell
@@ -362,7 +363,7 @@ namespace Torvozo.CashDeskApplication
                                 // are orders or order payments to close. An empty list shows no
                                 // configuration message.
                                 validationView = CRMApplicationHelper.ValidateAutomaticLetterConfiguration();
-                                HelperClass.ShowValidationViewMessage(this, validationView);
+                                Torvozo.Application.HelperClass.ShowValidationViewMessage(this, validationView);
                             }
 
                             // now that list is populated check constraints
@@ -763,20 +764,20 @@ namespace Torvozo.CashDeskApplication
                                 {
                                     // do the issuing and shift update in one transaction
                                     validationView = TransactionServiceManager.MyInstance.BeginPersistence(_currentContext.Login, _currentContext.Shift, _currentContext.Transaction);
-                                    HelperClass.ShowValidationViewMessage(this, validationView);
+                                    Torvozo.Application.HelperClass.ShowValidationViewMessage(this, validationView);
                                     bool result = (validationView == null) || validationView.Value;
 
                                     // do the issuing
                                     if (result)
                                     {
                                         validationView = TransactionServiceManager.MyInstance.UpdateShiftFromOrderVoucher(_currentContext.Login, _currentContext.Shift, _currentContext.Transaction);
-                                        HelperClass.ShowValidationViewMessage(this, validationView);
+                                        Torvozo.Application.HelperClass.ShowValidationViewMessage(this, validationView);
                                         result = (result && ((validationView == null) || validationView.Value));
                                     }
 
                                     // end transaction
                                     validationView = TransactionServiceManager.MyInstance.EndPersistence(result);
-                                    HelperClass.ShowValidationViewMessage(this, validationView);
+                                    Torvozo.Application.HelperClass.ShowValidationViewMessage(this, validationView);
 
                                     // result
                                     updateActionPad = (result && ((validationView == null) || validationView.Value));
@@ -788,7 +789,7 @@ namespace Torvozo.CashDeskApplication
                                 {
                                     // get authorization
                                     validationView = TransactionServiceManager.MyInstance.GetTransactionRight(_currentContext.Login, _currentContext.Shift, _currentContext.Transaction, TransactionFunctionEnum.OrderVoucher);
-                                    HelperClass.ShowValidationViewMessage(this, validationView);
+                                    Torvozo.Application.HelperClass.ShowValidationViewMessage(this, validationView);
                                     // Without an order voucher, payment may start only if the
                                     // order voucher right is granted. A null result counts as
                                     // granted.
@@ -818,7 +819,7 @@ namespace Torvozo.CashDeskApplication
                             {
                                 // release order
                                 validationView = CRMApplicationHelper.StopOrderCapture(loginView, orderId);
-                                HelperClass.ShowValidationViewMessage(this, validationView);
+                                Torvozo.Application.HelperClass.ShowValidationViewMessage(this, validationView);
 
                                 if ((validationView == null) || validationView.Value)
                                 {
@@ -1026,7 +1027,7 @@ namespace Torvozo.CashDeskApplication
                             // no report available
                             if ((_invoiceReports == null) || (_invoiceReports.Length == 0))
                             {
-                                HelperClass.ShowInformationMessageBox(this, FindMessage(LocalizationEnum.NoAvailableReport), string.Empty);
+                                Torvozo.Application.HelperClass.ShowInformationMessageBox(this, FindMessage(LocalizationEnum.NoAvailableReport), string.Empty);
                             }
                             // The on-demand flag is set even when no report was available.
                             _invoiceOnDemand = true;
@@ -1045,7 +1046,7 @@ namespace Torvozo.CashDeskApplication
                             // no report available
                             if ((_invoiceReports == null) || (_invoiceReports.Length == 0))
                             {
-                                HelperClass.ShowInformationMessageBox(this, FindMessage(LocalizationEnum.NoAvailableReport), string.Empty);
+                                Torvozo.Application.HelperClass.ShowInformationMessageBox(this, FindMessage(LocalizationEnum.NoAvailableReport), string.Empty);
                             }
                             _invoiceOnDemand = true;
 
@@ -1087,7 +1088,7 @@ namespace Torvozo.CashDeskApplication
                         updateActionPad = false;
 
                         validationView = CashDrawerServiceManager.MyInstance.OpenCashDrawer(_currentContext.Login, _currentContext.Shift, _currentContext.Transaction);
-                        HelperClass.ShowValidationViewMessage(this, validationView);
+                        Torvozo.Application.HelperClass.ShowValidationViewMessage(this, validationView);
                         break;
 
 
@@ -1205,7 +1206,7 @@ namespace Torvozo.CashDeskApplication
                         // After the reconnect attempt the server state is read again so the
                         // display matches the new connection.
                         ValidationView reconnectValidation = OnLineServiceManager.MyInstance.ReconnectServerOffLine(_currentContext.Login);
-                        HelperClass.ShowValidationViewMessage(this, reconnectValidation);
+                        Torvozo.Application.HelperClass.ShowValidationViewMessage(this, reconnectValidation);
                         GetServersStatus(true);
                         break;
 

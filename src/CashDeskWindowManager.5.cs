@@ -8,6 +8,7 @@ namespace Torvozo.CashDeskApplication
 
     using Torvozo.CashDeskPresentationLayer;
     using Torvozo.CashDeskServices;
+    using LoginView = Torvozo.CashDeskServices.LoginView;
     using Torvozo.Helpers;
     using Torvozo.Internationalization;
     using Torvozo.PresentationLayer;

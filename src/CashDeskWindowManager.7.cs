@@ -89,7 +89,7 @@ namespace Torvozo.CashDeskApplication
                         if (validationView.Value)
                             validationView = FiscalDeviceConfigurationServiceManager.MyInstance.SetFiscalDeviceConfiguration(view);
 
-                        HelperClass.ShowValidationViewMessage(this, validationView);
+                        Torvozo.Application.HelperClass.ShowValidationViewMessage(this, validationView);
                     }
                 }
             }
@@ -149,7 +149,7 @@ namespace Torvozo.CashDeskApplication
                         if (validationView.Value)
                             validationView = CustomerDisplayConfigurationServiceManager.MyInstance.SetCustomerDisplayConfiguration(view);
 
-                        HelperClass.ShowValidationViewMessage(this, validationView);
+                        Torvozo.Application.HelperClass.ShowValidationViewMessage(this, validationView);
                     }
                 }
             }
@@ -207,7 +207,7 @@ namespace Torvozo.CashDeskApplication
                         // save the configuration
                         ValidationView validationView = PaymentTerminalConfigurationServiceManager.MyInstance.SetPaymentTerminalConfiguration(view);
 
-                        HelperClass.ShowValidationViewMessage(this, validationView);
+                        Torvozo.Application.HelperClass.ShowValidationViewMessage(this, validationView);
                     }
                 }
             }
@@ -266,7 +266,7 @@ namespace Torvozo.CashDeskApplication
                         // save the configuration
                         ValidationView validationView = ReceiptConfigurationServiceManager.MyInstance.SetReceiptConfiguration(view);
 
-                        HelperClass.ShowValidationViewMessage(this, validationView);
+                        Torvozo.Application.HelperClass.ShowValidationViewMessage(this, validationView);
 
                         // refresh the end transaction invoices if edited
                         _invoiceReports = TransactionServiceManager.MyInstance.GetInvoiceReportsForEndTransaction(_currentContext.Login, _currentContext.Shift, _currentContext.Transaction);
@@ -332,7 +332,7 @@ namespace Torvozo.CashDeskApplication
                         // save the configuration
                         ValidationView validationView = EMailServiceManager.MyInstance.SetEMailConfiguration(view);
 
-                        HelperClass.ShowValidationViewMessage(this, validationView);
+                        Torvozo.Application.HelperClass.ShowValidationViewMessage(this, validationView);
                     }
                 }
             }
@@ -367,7 +367,7 @@ namespace Torvozo.CashDeskApplication
                         // save the configuration
                         ValidationView validationView = PreferencesServiceManager.MyInstance.SetPreferences(view);
 
-                        HelperClass.ShowValidationViewMessage(this, validationView);
+                        Torvozo.Application.HelperClass.ShowValidationViewMessage(this, validationView);
                     }
                 }
             }
@@ -427,7 +427,7 @@ namespace Torvozo.CashDeskApplication
                             moneyMovementView
                             );
 
-                        HelperClass.ShowValidationViewMessage(this, validationView);
+                        Torvozo.Application.HelperClass.ShowValidationViewMessage(this, validationView);
                     }
                 }
             }

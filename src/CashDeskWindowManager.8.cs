@@ -330,7 +330,7 @@ namespace Torvozo.CashDeskApplication
                     {
                         ValidationView validation = B2BCustomerServiceManager.MyInstance.ValidateB2BCustomer
                             (_currentContext.Login, _currentContext.Shift, _currentContext.Transaction, _currentContext.ProductOperation, b2bCustomer);
-                        HelperClass.ShowValidationViewMessage(this, validation);
+                        Torvozo.Application.HelperClass.ShowValidationViewMessage(this, validation);
                         // A null validation counts as accepted; only an explicit false rejects the
                         // pick. On rejection, a different customer that was current before is
                         // kept. If the rejected customer is the current one, or nothing was
@@ -362,7 +362,7 @@ namespace Torvozo.CashDeskApplication
                     {
                         ValidationView validation = B2CCustomerServiceManager.MyInstance.ValidateB2CCustomer
                             (_currentContext.Login, _currentContext.Shift, _currentContext.Transaction, _currentContext.ProductOperation, b2cCustomer);
-                        HelperClass.ShowValidationViewMessage(this, validation);
+                        Torvozo.Application.HelperClass.ShowValidationViewMessage(this, validation);
                         if (validation != null && validation.Value == false)
                         {
                             if (_b2cCustomer != null && b2cCustomer.Id != _b2cCustomer.Id)
@@ -382,13 +382,13 @@ namespace Torvozo.CashDeskApplication
                         DataCarrierView dataCarrierView = new DataCarrierView(_capturedCardId, string.Empty);
                         ValidationView validation = TransactionServiceManager.MyInstance.BeginPersistence
                                 (_currentContext.Login, _currentContext.Shift, _currentContext.Transaction);
-                        HelperClass.ShowValidationViewMessage(this, validation);
+                        Torvozo.Application.HelperClass.ShowValidationViewMessage(this, validation);
                         if (validation == null || validation.Value == true)
                         {
                             validation = DataCarrierServiceManager.MyInstance.UpdateTransactionFromDataCarrier
                                 (_currentContext.Login, _currentContext.Shift, _currentContext.Transaction,
                                     _currentContext.ProductOperation, dataCarrierView);
-                            HelperClass.ShowValidationViewMessage(this, validation);
+                            Torvozo.Application.HelperClass.ShowValidationViewMessage(this, validation);
                             // TransactionImage is raised after the transaction update whether or
                             // not it succeeded. Listeners must not assume the image changed.
                             OnPropertyChanged(new PropertyChangedEventArgs("TransactionImage"));
@@ -411,7 +411,7 @@ namespace Torvozo.CashDeskApplication
                             validation = DataCarrierServiceManager.MyInstance.UpdateProductOperationFromDataCarrier
                                 (_currentContext.Login, _currentContext.Shift, _currentContext.Transaction,
                                     _currentContext.ProductOperation, dataCarrierView);
-                            HelperClass.ShowValidationViewMessage(this, validation);
+                            Torvozo.Application.HelperClass.ShowValidationViewMessage(this, validation);
                             if (!string.IsNullOrEmpty(_currentContext.ProductOperation.DataCarrierId) &&
                                 _currentContext.ProductOperation.DataCarrierId == dataCarrierView.Id)
                             {
@@ -426,7 +426,7 @@ namespace Torvozo.CashDeskApplication
                         // BeginPersistence leaves the validation false, which also skips both
                         // update steps.
                         validation = TransactionServiceManager.MyInstance.EndPersistence(validation == null || validation.Value == true);
-                        HelperClass.ShowValidationViewMessage(this, validation);
+                        Torvozo.Application.HelperClass.ShowValidationViewMessage(this, validation);
                     }
                     // Ende: Bearbeite Kartendaten
                     SetCurrent(b2cCustomer);
@@ -442,7 +442,7 @@ namespace Torvozo.CashDeskApplication
                     {
                         ValidationView validation = ProductOperationServiceManager.MyInstance.ValidateCatalog
                             (_currentContext.Login, _currentContext.Shift, _currentContext.Transaction, _currentContext.ProductOperation, catalog);
-                        HelperClass.ShowValidationViewMessage(this, validation);
+                        Torvozo.Application.HelperClass.ShowValidationViewMessage(this, validation);
                         if (validation != null && validation.Value == false)
                         {
                             if (_catalog != null && catalog.Id != _catalog.Id)
@@ -468,7 +468,7 @@ namespace Torvozo.CashDeskApplication
                     {
                         ValidationView validation = ProductOperationServiceManager.MyInstance.ValidatePriceCategory
                             (_currentContext.Login, _currentContext.Shift, _currentContext.Transaction, _currentContext.ProductOperation, priceCategory);
-                        HelperClass.ShowValidationViewMessage(this, validation);
+                        Torvozo.Application.HelperClass.ShowValidationViewMessage(this, validation);
                         if (validation != null && validation.Value == false)
                         {
                             if (_priceCategory != null && priceCategory.Id != _priceCategory.Id)
@@ -497,7 +497,7 @@ namespace Torvozo.CashDeskApplication
                     {
                         ValidationView validation = ProductOperationServiceManager.MyInstance.ValidateProductCategory
                             (_currentContext.Login, _currentContext.Shift, _currentContext.Transaction, _currentContext.ProductOperation, productCategory);
-                        HelperClass.ShowValidationViewMessage(this, validation);
+                        Torvozo.Application.HelperClass.ShowValidationViewMessage(this, validation);
                         if (validation != null && validation.Value == false)
                         {
                             if (_productCategory != null && productCategory.Id != _productCategory.Id)
@@ -548,7 +548,7 @@ namespace Torvozo.CashDeskApplication
                     {
                         ValidationView validation = ProductOperationServiceManager.MyInstance.ValidateValidityCategory
                             (_currentContext.Login, _currentContext.Shift, _currentContext.Transaction, _currentContext.ProductOperation, validityCategory);
-                        HelperClass.ShowValidationViewMessage(this, validation);
+                        Torvozo.Application.HelperClass.ShowValidationViewMessage(this, validation);
                         if (validation != null && validation.Value == false)
                         {
                             if (_validityCategory != null && validityCategory.Id != _validityCategory.Id)
@@ -585,7 +585,7 @@ namespace Torvozo.CashDeskApplication
                     {
                         ValidationView validation = ProductOperationServiceManager.MyInstance.ValidateConsumerCategory
                             (_currentContext.Login, _currentContext.Shift, _currentContext.Transaction, _currentContext.ProductOperation, consumerCategory);
-                        HelperClass.ShowValidationViewMessage(this, validation);
+                        Torvozo.Application.HelperClass.ShowValidationViewMessage(this, validation);
                         if (validation != null && validation.Value == false)
                         {
                             if (_consumerCategory != null && consumerCategory.Id != _consumerCategory.Id)
@@ -611,7 +611,7 @@ namespace Torvozo.CashDeskApplication
                     {
                         ValidationView validation = ProductOperationServiceManager.MyInstance.ValidateProduct
                             (_currentContext.Login, _currentContext.Shift, _currentContext.Transaction, _currentContext.ProductOperation, product);
-                        HelperClass.ShowValidationViewMessage(this, validation);
+                        Torvozo.Application.HelperClass.ShowValidationViewMessage(this, validation);
                         if (validation != null && validation.Value == false)
                         {
                             if (_product != null && product.Id != _product.Id)

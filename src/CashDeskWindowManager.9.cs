@@ -388,7 +388,7 @@ namespace Torvozo.CashDeskApplication
 								// message is shown. The Execute action runs whether or not this
 								// call succeeds.
 								ValidationView validationView = B2CCustomerServiceManager.MyInstance.SetPreferredFamily(_currentContext.Login, null, selectedFamilyId);
-								HelperClass.ShowValidationViewMessage(this, validationView);
+								Torvozo.Application.HelperClass.ShowValidationViewMessage(this, validationView);
 							}
 							break;
 						}
@@ -598,7 +598,7 @@ namespace Torvozo.CashDeskApplication
 						if (forcingB2BCustomer != null && forcingB2BCustomer.Value)
 						{
 							forcingB2BCustomer = new ValidationView(false, FindMessage(CashDeskWindowManager.LocalizationEnum.B2BCustomerIsMandatory));
-							HelperClass.ShowValidationViewMessage(this, forcingB2BCustomer);
+							Torvozo.Application.HelperClass.ShowValidationViewMessage(this, forcingB2BCustomer);
 							this.Cursor = oldCursor;
 							return false;
 						}
@@ -611,7 +611,7 @@ namespace Torvozo.CashDeskApplication
 							_currentContext.Transaction, 
 							_currentContext.ProductOperation, 
 							b2bCustomer);
-						HelperClass.ShowValidationViewMessage(this, validB2BCustomer);
+						Torvozo.Application.HelperClass.ShowValidationViewMessage(this, validB2BCustomer);
 						if (validB2BCustomer != null && !validB2BCustomer.Value)
 						{
 							this.Cursor = oldCursor;
@@ -636,7 +636,7 @@ namespace Torvozo.CashDeskApplication
 						_currentContext.Transaction.OrderId = order.Id;
 					}
 					ValidationView persistencyTransaction = TransactionServiceManager.MyInstance.BeginPersistence(_currentContext.Login, _currentContext.Shift, _currentContext.Transaction);
-					HelperClass.ShowValidationViewMessage(this, persistencyTransaction);
+					Torvozo.Application.HelperClass.ShowValidationViewMessage(this, persistencyTransaction);
 					persistencySuccessful = persistencyTransaction == null || persistencyTransaction.Value;
 
 					if (persistencySuccessful)
@@ -645,7 +645,7 @@ namespace Torvozo.CashDeskApplication
 						string customInformation = 
 							this.FindMessage(CashDeskWindowManager.LocalizationEnum.OrderEndLabel) + Torvozo.Internationalization.LocalizedText.Colon + " " + 
 							((orderView == null) ? string.Empty : orderView.ShortName);
-						HelperClass.ShowValidationViewMessage(this, persistency, customInformation);
+						Torvozo.Application.HelperClass.ShowValidationViewMessage(this, persistency, customInformation);
 						persistencySuccessful = persistencySuccessful && (persistency == null || persistency.Value);
 					}
 
@@ -653,7 +653,7 @@ namespace Torvozo.CashDeskApplication
 					// success flag so it can roll back instead of commit. A null ValidationView
 					// counts as success throughout.
 					persistencyTransaction = TransactionServiceManager.MyInstance.EndPersistence(persistencySuccessful);
-					HelperClass.ShowValidationViewMessage(this, persistencyTransaction);
+					Torvozo.Application.HelperClass.ShowValidationViewMessage(this, persistencyTransaction);
 					persistencySuccessful = persistencySuccessful && (persistencyTransaction == null || persistencyTransaction.Value);
 
 					OnPropertyChanged(new PropertyChangedEventArgs("B2BCustomerInfo"));
@@ -782,7 +782,7 @@ namespace Torvozo.CashDeskApplication
 					}
 				}
 				ValidationView persistenceTransaction = TransactionServiceManager.MyInstance.BeginPersistence(_currentContext.Login, _currentContext.Shift, _currentContext.Transaction);
-				HelperClass.ShowValidationViewMessage(this, persistenceTransaction);
+				Torvozo.Application.HelperClass.ShowValidationViewMessage(this, persistenceTransaction);
 				bool persistenceSuccessful = persistenceTransaction == null || persistenceTransaction.Value;
 				if (persistenceSuccessful)
 				{
@@ -793,11 +793,11 @@ namespace Torvozo.CashDeskApplication
 					string customInformation = 
 						this.FindMessage(CashDeskWindowManager.LocalizationEnum.OrderEndLabel) + Torvozo.Internationalization.LocalizedText.Colon + " " + 
 						((orderView3 == null) ? string.Empty : orderView3.ShortName);
-					HelperClass.ShowValidationViewMessage(this, persistence, customInformation);
+					Torvozo.Application.HelperClass.ShowValidationViewMessage(this, persistence, customInformation);
 					persistenceSuccessful = persistenceSuccessful && (persistence == null || persistence.Value);
 				}
 				persistenceTransaction = TransactionServiceManager.MyInstance.EndPersistence(persistenceSuccessful);
-				HelperClass.ShowValidationViewMessage(this, persistenceTransaction);
+				Torvozo.Application.HelperClass.ShowValidationViewMessage(this, persistenceTransaction);
 				persistenceSuccessful = persistenceSuccessful && (persistenceTransaction == null || persistenceTransaction.Value);
 				// On failure the order stays linked to the transaction, so ending can be tried
 				// again.

@@ -255,19 +255,19 @@ namespace Torvozo .CashDeskApplication
 
 				if (_currentContext.ProductOperation != null)
 				{
-					// In SelectedDate mode the start resets to today on every refresh, and the
-					// time resets to now when the time mode is SelectedTime as well. In other date
-					// modes, SelectedTime resets the time to midnight.
-					if (_dateMode == DateMode.SelectedDate)
+					// In Today mode the start resets to today on every refresh, and the
+					// time resets to now when the time mode is Now as well. In other date
+					// modes, Now resets the time to midnight.
+					if (_dateMode == DateMode.Today)
 					{
 						_lastSelectedValidityStartDate = DateTime.Today;
 
-						if (_timeMode == TimeMode.SelectedTime)
+						if (_timeMode == TimeMode.Now)
 						{
 							_lastSelectedValidityStartTime = DateTime.Now.TimeOfDay;
 						}
 					}
-					else if (_timeMode == TimeMode.SelectedTime)
+					else if (_timeMode == TimeMode.Now)
 					{
 						_lastSelectedValidityStartTime = TimeSpan.Zero;
 					}
@@ -275,9 +275,9 @@ namespace Torvozo .CashDeskApplication
 					_currentContext.ProductOperation.ValidityStartDate = _lastSelectedValidityStartDate.Date;
 					data3rdLineColor = Colors.Anthracite;
 					// The stored time is used only when both modes are selected or the validity
-					// category is time based. A non-time-based category in SelectedDate mode takes
+					// category is time based. A non-time-based category in Today mode takes
 					// the current moment. Otherwise the start is the bare date.
-					if (_dateMode == DateMode.SelectedDate && _timeMode == TimeMode.SelectedTime)
+					if (_dateMode == DateMode.Today && _timeMode == TimeMode.Now)
 					{
 						_currentContext.ProductOperation.ValidityStartDate = _lastSelectedValidityStartDate.Date.Add(_lastSelectedValidityStartTime);
 						data3rdLineColor = base.CurrentOperationData3rdLine.Color;
@@ -292,7 +292,7 @@ namespace Torvozo .CashDeskApplication
 								_currentContext.ProductOperation.ValidityStartDate = _lastSelectedValidityStartDate.Date.Add(_lastSelectedValidityStartTime);
 								data3rdLineColor = Colors.Anthracite;
 							}
-							else if (_dateMode == DateMode.SelectedDate)
+							else if (_dateMode == DateMode.Today)
 							{
 								_currentContext.ProductOperation.ValidityStartDate = DateTime.Now;
 								data3rdLineColor = base.CurrentOperationData3rdLine.Color;

@@ -5,6 +5,7 @@ using System.Windows.Forms;
 using Torvozo.Application;
 using Torvozo.CashDeskPresentationLayer;
 using Torvozo.CashDeskServices;
+using LoginView = Torvozo.CashDeskServices.LoginView;
 using Torvozo.CRMApplication;
 using Torvozo.Helpers;
 using Torvozo.Internationalization;
@@ -29,11 +30,11 @@ namespace Torvozo.CashDeskApplication
             // restart.
             if (!IssuingManager.IsIssuingDone())
             {
-                HelperClass.ShowValidationViewMessage(this, new ValidationView(false, FindMessage(LocalizationEnum.IssuingMustBeDone)));
+                Torvozo.Application.HelperClass.ShowValidationViewMessage(this, new ValidationView(false, FindMessage(LocalizationEnum.IssuingMustBeDone)));
                 return false;
             }
             ValidationView validationView = LogoutServiceManager.MyInstance.ValidateLogout(_currentContext.Login, _currentContext.Shift, _currentContext.Transaction);
-            HelperClass.ShowValidationViewMessage(this, validationView);
+            Torvozo.Application.HelperClass.ShowValidationViewMessage(this, validationView);
             // A null validation result counts as success here, so only an explicit false blocks
             // the exit.
             if (validationView != null && !validationView.Value)
@@ -71,7 +72,7 @@ namespace Torvozo.CashDeskApplication
                     
                     // Cancel is the default button, so dismissing the box falls through to the
                     // final return false.
-                    buttonClickedExit = HelperClass.ShowQuestionMessageBox(this, FindMessage(LocalizationEnum.ShiftExitMessageQuestion), String.Empty, availableActionList, buttonCancel);
+                    buttonClickedExit = Torvozo.Application.HelperClass.ShowQuestionMessageBox(this, FindMessage(LocalizationEnum.ShiftExitMessageQuestion), String.Empty, availableActionList, buttonCancel);
                 }
             }
             if (buttonClickedExit.RelatedObject == buttonSaveExit.RelatedObject)
@@ -116,18 +117,18 @@ namespace Torvozo.CashDeskApplication
                  && AccountingDate < DateTime.MaxValue)
                     InfoHeaderText += (!string.IsNullOrEmpty(InfoHeaderText) ? " - " : string.Empty) + FindMessage(LocalizationEnum.ShiftClosingHeaderAccountingDate) + LocalizedText.Colon + " " + AccountingDate.ToShortDateString();
                 // The no button is the default, so dismissing the box keeps the shift open.
-                buttonClicked = HelperClass.ShowQuestionMessageBox(this, FindMessage(LocalizationEnum.ShiftClosingMessageQuestion), InfoHeaderText, CloseShiftActionList, NokButton);
+                buttonClicked = Torvozo.Application.HelperClass.ShowQuestionMessageBox(this, FindMessage(LocalizationEnum.ShiftClosingMessageQuestion), InfoHeaderText, CloseShiftActionList, NokButton);
 
                 if (buttonClicked.RelatedObject == NokButton.RelatedObject)
                     return false;
                 // Store accounting date
                 validationView = ShiftServiceManager.MyInstance.SetShiftAccountingDate(_currentContext.Login, _currentContext.Shift, AccountingDate);
-                HelperClass.ShowValidationViewMessage(this, validationView);
+                Torvozo.Application.HelperClass.ShowValidationViewMessage(this, validationView);
                 if (validationView != null && !validationView.Value)
                     return false;
                 // Close Shift
                 validationView = ShiftServiceManager.MyInstance.CloseShift(_currentContext.Login, _currentContext.Shift);
-                HelperClass.ShowValidationViewMessage(this, validationView);
+                Torvozo.Application.HelperClass.ShowValidationViewMessage(this, validationView);
                 if (validationView != null && !validationView.Value)
                     return false;
                 // The follow-up timer handler is detached only after a successful close.
@@ -362,10 +363,10 @@ namespace Torvozo.CashDeskApplication
             Cursor = Cursors.WaitCursor;
 
             EMailConfigurationView eMailConfigurationView = EMailServiceManager.MyInstance.GetEMailConfiguration();
-            ValidationView v = HelperClass.ValidateEMailConfiguration(eMailConfigurationView);
+            ValidationView v = Torvozo.Application.HelperClass.ValidateEMailConfiguration(eMailConfigurationView);
             if (v!=null && !v.Value)
             {
-                HelperClass.ShowValidationViewMessage(this, v);
+                Torvozo.Application.HelperClass.ShowValidationViewMessage(this, v);
             }
             else
             {
@@ -440,7 +441,7 @@ namespace Torvozo.CashDeskApplication
             this.Cursor = Cursors.WaitCursor;
 
             MultilineStringAttributeTypeView multilineStringDataView = IssuingServiceManager.MyInstance.GetIssuingVariableText();
-            using (IMultilineStringDataControlManager MultilineStringDataControlManager = HelperClass.GetMultilineStringAttributeTypeViewControlManager(multilineStringDataView))
+            using (IMultilineStringDataControlManager MultilineStringDataControlManager = Torvozo.Application.HelperClass.GetMultilineStringAttributeTypeViewControlManager(multilineStringDataView))
             {
                 using (ControlMultilineStringData multilineStringDataControl = new ControlMultilineStringData(MultilineStringDataControlManager))
                 {
@@ -472,7 +473,7 @@ namespace Torvozo.CashDeskApplication
                         multilineStringDataView.DefaultValue = MultilineStringDataControlManager.Value;
                     ValidationView v = IssuingServiceManager.MyInstance.SetIssuingVariableText(multilineStringDataView);
 
-                    HelperClass.ShowValidationViewMessage(this, v);
+                    Torvozo.Application.HelperClass.ShowValidationViewMessage(this, v);
 
                     this.Cursor = OldCursor;
                 }
@@ -533,16 +534,16 @@ namespace Torvozo.CashDeskApplication
                 // unfinished transaction.
                 if (!CanExitApplicationNow())
                 {
-                    HelperClass.ShowWarningMessageBox(this, FindMessage(LocalizationEnum.CannotUpdateApplicationNowTransactionMustBeFinished), String.Empty);
+                    Torvozo.Application.HelperClass.ShowWarningMessageBox(this, FindMessage(LocalizationEnum.CannotUpdateApplicationNowTransactionMustBeFinished), String.Empty);
                     return;
                 }
 
-                StandardMessageBoxButtons buttonClicked = HelperClass.ShowQuestionMessageBox(this, FindMessage(LocalizationEnum.SoftwareUpdateAvailable), String.Empty);
+                StandardMessageBoxButtons buttonClicked = Torvozo.Application.HelperClass.ShowQuestionMessageBox(this, FindMessage(LocalizationEnum.SoftwareUpdateAvailable), String.Empty);
 
                 if (buttonClicked == StandardMessageBoxButtons.YesButton)
                 {
                     validationView = ApplicationServiceManager.MyInstance.UpdateApplicationSoftware();
-                    HelperClass.ShowValidationViewMessage(this, validationView);
+                    Torvozo.Application.HelperClass.ShowValidationViewMessage(this, validationView);
                     if (validationView.Value)
                     {
                         // The restart flag makes FinishProcess skip the exit question and exit
@@ -554,10 +555,10 @@ namespace Torvozo.CashDeskApplication
             }
             else
             {
-                HelperClass.ShowInformationMessageBox(this, FindMessage(LocalizationEnum.NoSoftwareUpdateAvailable), String.Empty);
+                Torvozo.Application.HelperClass.ShowInformationMessageBox(this, FindMessage(LocalizationEnum.NoSoftwareUpdateAvailable), String.Empty);
                 // The service is also told when no update is taken.
                 validationView = ApplicationServiceManager.MyInstance.DoNotUpdateApplicationSoftware();
-                HelperClass.ShowValidationViewMessage(this, validationView);
+                Torvozo.Application.HelperClass.ShowValidationViewMessage(this, validationView);
             }
         }
 
@@ -593,13 +594,13 @@ namespace Torvozo.CashDeskApplication
                 if (LoginWindow.DialogResult == DialogResult.OK)
                 {
                     ValidationView validationView = LoginServiceManager.MyInstance.IsRestartNeededAfterSetAutologon();
-                    HelperClass.ShowValidationViewMessage(this, validationView);
+                    Torvozo.Application.HelperClass.ShowValidationViewMessage(this, validationView);
                     if (validationView != null && validationView.Value)
                     {
                         OneToOneRelationStruct ButtonClose = new OneToOneRelationStruct("CloseNow", FindMessage(LocalizationEnum.CloseNow));
                         OneToOneRelationStruct ButtonStay = new OneToOneRelationStruct("StayInApplication", FindMessage(LocalizationEnum.StayInApplication));
                         // Close now is the default button.
-                        OneToOneRelationStruct ButtonClicked = HelperClass.ShowQuestionMessageBox(this, FindMessage(LocalizationEnum.RestartIsNeeded), String.Empty, new List<OneToOneRelationStruct>(new OneToOneRelationStruct[] { ButtonClose, ButtonStay }), ButtonClose);
+                        OneToOneRelationStruct ButtonClicked = Torvozo.Application.HelperClass.ShowQuestionMessageBox(this, FindMessage(LocalizationEnum.RestartIsNeeded), String.Empty, new List<OneToOneRelationStruct>(new OneToOneRelationStruct[] { ButtonClose, ButtonStay }), ButtonClose);
 
                         if (ButtonClicked.RelatedObject == ButtonClose.RelatedObject)
                         {
@@ -663,17 +664,17 @@ namespace Torvozo.CashDeskApplication
                         if (MyCashDeskLoadingValidationView != null
                          && !String.IsNullOrEmpty(MyCashDeskLoadingValidationView.Message))
                         {
-                            HelperClass.ShowInformationMessageBox(this, MyCashDeskLoadingValidationView.Message, String.Empty);
+                            Torvozo.Application.HelperClass.ShowInformationMessageBox(this, MyCashDeskLoadingValidationView.Message, String.Empty);
                         }
                         //Test if Restart is needed
                         validationView = IssuingServiceManager.MyInstance.IsRestartNeededAfterSetIssuingConfiguration();
-                        HelperClass.ShowValidationViewMessage(this, validationView);
+                        Torvozo.Application.HelperClass.ShowValidationViewMessage(this, validationView);
 
                         if (validationView != null && validationView.Value)
                         {
                             OneToOneRelationStruct ButtonClose = new OneToOneRelationStruct("CloseNow", FindMessage(LocalizationEnum.CloseNow));
                             OneToOneRelationStruct ButtonStay = new OneToOneRelationStruct("StayInApplication", FindMessage(LocalizationEnum.StayInApplication));
-                            OneToOneRelationStruct ButtonClicked = HelperClass.ShowQuestionMessageBox(this, FindMessage(LocalizationEnum.RestartIsNeeded), String.Empty, new List<OneToOneRelationStruct>(new OneToOneRelationStruct[] { ButtonClose, ButtonStay }), ButtonClose);
+                            OneToOneRelationStruct ButtonClicked = Torvozo.Application.HelperClass.ShowQuestionMessageBox(this, FindMessage(LocalizationEnum.RestartIsNeeded), String.Empty, new List<OneToOneRelationStruct>(new OneToOneRelationStruct[] { ButtonClose, ButtonStay }), ButtonClose);
 
                             if (ButtonClicked.RelatedObject == ButtonClose.RelatedObject)
                             {
@@ -725,7 +726,7 @@ namespace Torvozo.CashDeskApplication
                     // Only the trace level is taken from the window before saving.
                     myTraceConfigurationView.TraceLevel = TraceConfigurationWindow.TraceLevel;
                     ValidationView v = TraceServiceManager.MyInstance.SetTraceConfiguration(myTraceConfigurationView);
-                    HelperClass.ShowValidationViewMessage(this, v);
+                    Torvozo.Application.HelperClass.ShowValidationViewMessage(this, v);
                 }
             }
 

@@ -6,6 +6,7 @@ using System.Threading;
 using System.Windows.Forms;
 using Torvozo.CashDeskPresentationLayer;
 using Torvozo.CashDeskServices;
+using LoginView = Torvozo.CashDeskServices.LoginView;
 using Torvozo.Application;
 using Torvozo.Internationalization;
 using Torvozo.Services;
@@ -124,7 +125,7 @@ namespace Torvozo.CashDeskApplication
         public override void OnCleanThermoHead()
         {
             ValidationView validationView = IssuingServiceManager.MyInstance.CleanThermoHead();
-            HelperClass.ShowValidationViewMessage(this, validationView);
+            Torvozo.Application.HelperClass.ShowValidationViewMessage(this, validationView);
         }
 
         /// <summary>
@@ -133,7 +134,7 @@ namespace Torvozo.CashDeskApplication
         public override void OnTestThermoHead()
         {
             ValidationView validationView = IssuingServiceManager.MyInstance.TestThermoHead();
-            HelperClass.ShowValidationViewMessage(this, validationView);
+            Torvozo.Application.HelperClass.ShowValidationViewMessage(this, validationView);
         }
 
         /// <summary>
@@ -249,7 +250,7 @@ namespace Torvozo.CashDeskApplication
                         // read below.
                         this.OnWaitingFormRequired(new WaitingFormEventArgs(abortableTask, progress, 0, true, false));
 
-                        HelperClass.ShowValidationViewMessage(this, firmwareUpdateThreadHelper.ValidationView);
+                        Torvozo.Application.HelperClass.ShowValidationViewMessage(this, firmwareUpdateThreadHelper.ValidationView);
                     }
                 }
             }

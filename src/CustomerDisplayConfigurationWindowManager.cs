@@ -5,6 +5,7 @@ using System.Reflection;
 using System.Windows.Forms;
 using Torvozo.CashDeskPresentationLayer;
 using Torvozo.CashDeskServices;
+using Torvozo.Internationalization;
 using Torvozo.PresentationLayer;
 using Torvozo.Application;
 using Torvozo.Services;
@@ -203,7 +204,7 @@ namespace Torvozo.CashDeskApplication
 
                 if (!string.IsNullOrEmpty(customerDisplayConfigurationValidationView.Message))
                 {
-                    StandardMessageBoxEventArgs standardMessageBoxEventArgs = HelperClass.GetStandardMessageBoxEventArgs(customerDisplayConfigurationValidationView.Message, string.Empty);
+                    StandardMessageBoxEventArgs standardMessageBoxEventArgs = Torvozo.Application.HelperClass.GetStandardMessageBoxEventArgs(customerDisplayConfigurationValidationView.Message, string.Empty);
                     standardMessageBoxEventArgs.Parameters.StandardMessageBoxIcon = StandardMessageBoxIcon.Exclamation;
                     standardMessageBoxEventArgs.Parameters.StandardMessageBoxButtons = StandardMessageBoxButtons.Ok;
                     // The default cursor is shown while the message box is open, then the wait

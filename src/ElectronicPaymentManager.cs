@@ -98,7 +98,7 @@ namespace Torvozo.CashDeskApplication
             string failedQuestion = FindMessage(LocalizationEnum.PaymentFailed) + '\n' +
               FindMessage(LocalizationEnum.AskRemovePayment);
           
-            var userAnswer = HelperClass.ShowQuestionMessageBox(
+            var userAnswer = Torvozo.Application.HelperClass.ShowQuestionMessageBox(
               paymentWindowManager, failedQuestion, caption);
 
             // Yes keeps the payment, so the method returns without removing it.
@@ -126,7 +126,7 @@ namespace Torvozo.CashDeskApplication
 
         if (paymentResult.Status == ElectronicPaymentStatusEnum.Fail)
         {
-          HelperClass.ShowWarningMessageBox(paymentWindowManager, 
+          Torvozo.Application.HelperClass.ShowWarningMessageBox(paymentWindowManager, 
             FindMessage(LocalizationEnum.PaymentFailed), paymentResult.Message);
           break;
         }
@@ -136,7 +136,7 @@ namespace Torvozo.CashDeskApplication
           string failedQuestion = FindMessage(LocalizationEnum.PaymentFailed) + '\n' +
             FindMessage(LocalizationEnum.AskRemovePayment);
 
-          var userAnswer = HelperClass.ShowQuestionMessageBox(
+          var userAnswer = Torvozo.Application.HelperClass.ShowQuestionMessageBox(
             paymentWindowManager, failedQuestion, paymentResult.Message);
 
           if (userAnswer != StandardMessageBoxButtons.Yes)
@@ -151,7 +151,7 @@ namespace Torvozo.CashDeskApplication
         // retries, any other answer removes this payment.
         if (paymentResult.Status == ElectronicPaymentStatusEnum.Busy)
         {
-          var userAnswer = HelperClass.ShowQuestionMessageBox(
+          var userAnswer = Torvozo.Application.HelperClass.ShowQuestionMessageBox(
             paymentWindowManager, FindMessage(LocalizationEnum.PreviousPaymentPending), caption);
 
           // Note that No, not Yes, is the answer that retries here.
@@ -176,7 +176,7 @@ namespace Torvozo.CashDeskApplication
       var validationView = TransactionServiceManager.MyInstance.BeginPersistence(
         context.Login, context.Shift, context.Transaction);
 
-      HelperClass.ShowValidationViewMessage(paymentWindowManager, validationView);
+      Torvozo.Application.HelperClass.ShowValidationViewMessage(paymentWindowManager, validationView);
 
       if (validationView != null && validationView.Value == false)
       {
@@ -186,13 +186,13 @@ namespace Torvozo.CashDeskApplication
       validationView = TransactionServiceManager.MyInstance.RemovePaymentOperation(
         context.Login, context.Shift, context.Transaction, paymentOperation);
 
-      HelperClass.ShowValidationViewMessage(paymentWindowManager, validationView);
+      Torvozo.Application.HelperClass.ShowValidationViewMessage(paymentWindowManager, validationView);
 
       // Commits only when the removal reported no validation failure.
       validationView = TransactionServiceManager.MyInstance.EndPersistence(
         (validationView == null || validationView.Value));
 
-      HelperClass.ShowValidationViewMessage(paymentWindowManager, validationView);
+      Torvozo.Application.HelperClass.ShowValidationViewMessage(paymentWindowManager, validationView);
 
       // False tells the caller the payment was removed from the sale.
       return false;

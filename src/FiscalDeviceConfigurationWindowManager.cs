@@ -8,6 +8,7 @@ namespace Torvozo.CashDeskApplication
 
   using Torvozo.CashDeskPresentationLayer;
   using Torvozo.CashDeskServices;
+  using LoginView = Torvozo.CashDeskServices.LoginView;
   using Torvozo.Internationalization;
   using Torvozo.PresentationLayer;
   using TorvoZo.Windows.Forms;
@@ -169,7 +170,7 @@ namespace Torvozo.CashDeskApplication
         if (!String.IsNullOrEmpty(validation.Message))
         {
           // Modal message box
-          StandardMessageBoxEventArgs eventArgs = HelperClass.GetStandardMessageBoxEventArgs(validation.Message, String.Empty);
+          StandardMessageBoxEventArgs eventArgs = Torvozo.Application.HelperClass.GetStandardMessageBoxEventArgs(validation.Message, String.Empty);
           eventArgs.Parameters.StandardMessageBoxIcon = System.Windows.Forms.StandardMessageBoxIcon.Error;
           eventArgs.Parameters.StandardMessageBoxButtons = System.Windows.Forms.StandardMessageBoxButtons.OK;
           // The default cursor is set for the modal box and the saved cursor restored after it
@@ -229,7 +230,7 @@ namespace Torvozo.CashDeskApplication
       if (!resultView.Value)
       {
         // The initialization failed
-        HelperClass.ShowValidationViewMessage(this, resultView);
+        Torvozo.Application.HelperClass.ShowValidationViewMessage(this, resultView);
         return;
       }
 
@@ -237,7 +238,7 @@ namespace Torvozo.CashDeskApplication
         FiscalDeviceConfigurationServiceManager.MyInstance.ShowServiceDialog(windowsHandle);
 
       // Inform the user about problems
-      HelperClass.ShowValidationViewMessage(this, resultView);
+      Torvozo.Application.HelperClass.ShowValidationViewMessage(this, resultView);
 
       // Initialize the fiscal device with the stored values again if they differ from the entered ones
       if (config.CommunicationChannel != _fiscalDeviceConfiguration.CommunicationChannel ||

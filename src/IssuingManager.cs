@@ -9,6 +9,7 @@ using Torvozo.Services;
 using Torvozo.Internationalization;
 using Torvozo.Application;
 using Torvozo.CashDeskServices;
+using LoginView = Torvozo.CashDeskServices.LoginView;
 using Torvozo.CashDeskPresentationLayer;
 using Torvozo.PresentationLayer;
 using System.Windows.Forms;
@@ -63,14 +64,14 @@ namespace Torvozo.CashDeskApplication
         }
 
         private static bool _isIssuingEnabled = true;
-        private static Object _whoDisabledFollowUp = null;
+        private static object _whoDisabledFollowUp = null;
 
         public static bool IsIssuingEnabled
         {
             get { return _isIssuingEnabled; }
         }
 
-        public static void EnableIssuingFollowUp(bool enable, Object objectDoingAction) 
+        public static void EnableIssuingFollowUp(bool enable, object objectDoingAction) 
         {
             if (enable)
             {
@@ -341,8 +342,8 @@ namespace Torvozo.CashDeskApplication
                                                                  ,_iconCodingUnitCancel
                                                                  ,FindMessage(LocalizationEnum.CancelIssuingDefinition)
                                                                  ,FindMessage(LocalizationEnum.CancelIssuingPrompt)
-                                                                 ,Torvozo.CashDeskPresentationLayer.StandardInputPromptOptions.None
-                                                                 ,Torvozo.CashDeskPresentationLayer.StandardInputPromptInputValidation.IgnoreWhitespace
+                                                                 ,0
+                                                                 ,0
                                                                  );
                 if (input == null)
                     input = "";
@@ -617,8 +618,8 @@ namespace Torvozo.CashDeskApplication
                                                                         ,_iconCodingUnitStop
                                                                         ,FindMessage(LocalizationEnum.StopIssuingDefinition)
                                                                         ,FindMessage(LocalizationEnum.StopIssuingPrompt)
-                                                                        ,Torvozo.CashDeskPresentationLayer.StandardInputPromptOptions.None
-                                                                        ,Torvozo.CashDeskPresentationLayer.StandardInputPromptInputValidation.IgnoreWhitespace);
+                                                                        ,0
+                                                                        ,0);
 
             EnableIssuingFollowUp(true, null);
 

@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Torvozo.CashDeskApplication.Localization;
 using Torvozo.CashDeskServices;
+using LoginView = Torvozo.CashDeskServices.LoginView;
 using Torvozo.CashDeskPresentationLayer;
 using Torvozo.ConfiguratorApplication;
 using Torvozo.CRMApplication;

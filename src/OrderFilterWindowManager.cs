@@ -38,7 +38,7 @@ namespace Torvozo.CashDeskApplication
 
 		private const string _cOrderId = "Order";
 	
-		private Torvozo.CashDeskServices.Context _context;
+		private Context _context;
 		private Torvozo.CashDeskServices.FilterView _filter;
 		#region Attributes
 		

@@ -24,7 +24,7 @@ namespace Torvozo.CashDeskApplication
 			private const string _cValueId = "PaymentAttributeValue";		
 		#endregion
 	
-		private Torvozo.CashDeskServices.Context _context;
+		private Context _context;
 		private Torvozo.CashDeskServices.FilterView _filter;
 		#region Attributes
 

@@ -31,7 +31,7 @@ namespace Torvozo.CashDeskApplication
 		private const string _cPermissionNumberId = "PermissionNumber";
 		private const string _cStartValidityDateId = "StartValidityDate";
 
-		private Torvozo.CashDeskServices.Context _context = null;
+		private Context _context = null;
 		private Torvozo.CashDeskServices.FilterView _filter = null;
 
 		private System.Drawing.Icon _defaultIcon = ResourceAccessorNew.MyInstance.GetIcon("TorvoZo.Resources.Objects.Filter");

@@ -126,7 +126,7 @@ namespace Torvozo.CashDeskApplication
         #endregion
 
         #region Private methods
-        private void ReportsPad_ButtonClicked(Object sender, EventArgs e)
+        private void ReportsPad_ButtonClicked(object sender, EventArgs e)
         {
             if (sender is ActionButton)
             {

@@ -511,7 +511,7 @@ namespace Torvozo.CashDeskApplication {
                // The default cursor is restored while the validation message is shown, so a
                // message box never appears under a wait cursor.
                Cursor = Cursors.Default;
-               HelperClass.ShowValidationViewMessage(this, validationView);
+               Torvozo.Application.HelperClass.ShowValidationViewMessage(this, validationView);
                Cursor = Cursors.WaitCursor;
                // Deletion relies on _selectedTransaction being the sale that owns this operation,
                // as set by UpdateSelectedOperation.
@@ -548,7 +548,7 @@ namespace Torvozo.CashDeskApplication {
             ValidationView validationView = ShiftServiceManager.MyInstance.ValidateCancelTransaction(_currentContext.Login, _currentContext.Shift, _currentContext.Transaction, transaction);
 
             Cursor = Cursors.Default;
-            HelperClass.ShowValidationViewMessage(this, validationView);
+            Torvozo.Application.HelperClass.ShowValidationViewMessage(this, validationView);
             Cursor = Cursors.WaitCursor;
 
             // A null validation means nothing to object to, so only an explicit false value stops
@@ -744,7 +744,7 @@ namespace Torvozo.CashDeskApplication {
                      if (_selectedTransaction != null)
                      {
                         ValidationView validationView = B2BCustomerServiceManager.MyInstance.GetTransactionPriceCategoryModificationRight(_currentContext.Login, _currentContext.Shift, _selectedTransaction);
-                        HelperClass.ShowValidationViewMessage(this, validationView);
+                        Torvozo.Application.HelperClass.ShowValidationViewMessage(this, validationView);
 
                         if (validationView == null || validationView.Value)
                         {
@@ -769,7 +769,7 @@ namespace Torvozo.CashDeskApplication {
                                     Torvozo.CashDeskServices.B2BCustomerServiceManager.MyInstance.ValidateTransactionB2BCustomerModification(
                                        _currentContext.Login, _currentContext.Shift, _selectedTransaction, b2bCustomer, priceCategory, voucherId);
 
-                                 HelperClass.ShowValidationViewMessage(this, validationView);
+                                 Torvozo.Application.HelperClass.ShowValidationViewMessage(this, validationView);
 
                                  // A rejected modification ends the action before persistence
                                  // starts, so issuing follow-up stays enabled.
@@ -786,13 +786,13 @@ namespace Torvozo.CashDeskApplication {
                                  Torvozo.CashDeskServices.TransactionView transaction = null;
 
                                  validation = TransactionServiceManager.MyInstance.BeginPersistence(_currentContext.Login, _currentContext.Shift, _currentContext.Transaction);
-                                 HelperClass.ShowValidationViewMessage(this, validation);
+                                 Torvozo.Application.HelperClass.ShowValidationViewMessage(this, validation);
 
                                  if (validation == null || validation.Value)
                                     transaction = Torvozo.CashDeskServices.B2BCustomerServiceManager.MyInstance.ModifyTransactionB2BCustomer(_currentContext.Login, _currentContext.Shift, _selectedTransaction, b2bCustomer, priceCategory, voucherId);
 
                                  validation = TransactionServiceManager.MyInstance.EndPersistence(transaction != null);
-                                 HelperClass.ShowValidationViewMessage(this, validation);
+                                 Torvozo.Application.HelperClass.ShowValidationViewMessage(this, validation);
 
                                  IssuingManager.EnableIssuingFollowUp(true, this);
 
@@ -833,7 +833,7 @@ namespace Torvozo.CashDeskApplication {
                            if (validation == null || validation.Value)
                            {
                               editionValidation = ProductAdditionalDataServiceManager.MyInstance.StartProductAttributesEdition(_currentContext.Login, _currentContext.Shift, _selectedTransaction, operation, AttributeEditionModeEnum.Manual);
-                              HelperClass.ShowValidationViewMessage(this, editionValidation);
+                              Torvozo.Application.HelperClass.ShowValidationViewMessage(this, editionValidation);
 
                               if (editionValidation == null || editionValidation.Value)
                               {
@@ -855,7 +855,7 @@ namespace Torvozo.CashDeskApplication {
                         manager = new AdditionalDataWindowManager(context);
                      }
 
-                     HelperClass.ShowValidationViewMessage(this, validation);
+                     Torvozo.Application.HelperClass.ShowValidationViewMessage(this, validation);
                      if (validation == null || validation.Value)
                      {
                         if ((manager != null) && (manager.ShowTheWindow()))
@@ -872,7 +872,7 @@ namespace Torvozo.CashDeskApplication {
                            else if (_selectedTransaction != null)
                               missingId = FindMessage(LocalizationEnum.NoTransactionAttribute);
 
-                           HelperClass.ShowInformationMessageBox(this, missingId, String.Empty);
+                           Torvozo.Application.HelperClass.ShowInformationMessageBox(this, missingId, String.Empty);
                         }
 
                         // Only sale-level data changes the grid, so only an OK on the sale window
@@ -890,7 +890,7 @@ namespace Torvozo.CashDeskApplication {
                         if (operation != null)
                         {
                            editionValidation = ProductAdditionalDataServiceManager.MyInstance.StopProductAttributesEdition(_currentContext.Login, _currentContext.Shift, _selectedTransaction, operation, AttributeEditionModeEnum.Manual);
-                           HelperClass.ShowValidationViewMessage(this, editionValidation);
+                           Torvozo.Application.HelperClass.ShowValidationViewMessage(this, editionValidation);
                         }
                      }
 
@@ -990,7 +990,7 @@ namespace Torvozo.CashDeskApplication {
                      }
                      else
                      {
-                        using (IListDataControlManager dataControlManager = HelperClass.GetListAttributeTypeViewControlManager(b2cCustomer))
+                        using (IListDataControlManager dataControlManager = Torvozo.Application.HelperClass.GetListAttributeTypeViewControlManager(b2cCustomer))
                         using (ControlListData controlData = new ControlListData(dataControlManager))
                         using (InvoiceAddresseeWindowManager manager = new InvoiceAddresseeWindowManager(_currentContext.Login, _currentContext.Shift, _currentContext.Transaction, invoiceReport, string.Empty, false))
                         {
@@ -1049,12 +1049,12 @@ namespace Torvozo.CashDeskApplication {
                   // not even on screen.
                   if (PrinterSettings.InstalledPrinters.Count == 0)
                   {
-                     HelperClass.ShowInformationMessageBox(this, FindMessage(LocalizationEnum.ErrorPrinter), string.Empty);
+                     Torvozo.Application.HelperClass.ShowInformationMessageBox(this, FindMessage(LocalizationEnum.ErrorPrinter), string.Empty);
                   }
                   else if (invoiceReport != null && invoiceReport.ProductionMode == InvoiceProductionModeEnum.Print)
                   {
                      ValidationView validation = TransactionServiceManager.MyInstance.PrintInvoiceReport(_currentContext.Login, _currentContext.Shift, _selectedTransaction, attributes, invoiceReport);
-                     HelperClass.ShowValidationViewMessage(this, validation);
+                     Torvozo.Application.HelperClass.ShowValidationViewMessage(this, validation);
                   }
                   else
                   {

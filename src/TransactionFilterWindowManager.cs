@@ -18,7 +18,7 @@ namespace Torvozo.CashDeskApplication
 		private const string _cIndifferentTransactionAmountId = "IndifferentTransactionAmount";
 		private const string _cAmountId = "TransactionAmount";
 
-		private Torvozo.CashDeskServices.Context _context = null;
+		private Context _context = null;
 		private Torvozo.CashDeskServices.FilterView _filter = null;
 
 		private Torvozo.CashDeskServices.CurrencyView _mainCurrency;

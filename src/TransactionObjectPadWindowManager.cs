@@ -163,7 +163,7 @@ namespace Torvozo.CashDeskApplication
 		/// Resets the cached short view first, so a failed or empty lookup leaves no stale cache
 		/// for GetPropertySheetControl.
 		/// </summary>
-		public override IStorableObject GetObject(Object id)
+		public override IStorableObject GetObject(object id)
 		{
 			Transaction transaction = null;
 			_lastLoadedShortView = null;
@@ -189,7 +189,7 @@ namespace Torvozo.CashDeskApplication
 		    return transaction;
 		}
 
-		public override PropertySheetControl GetPropertySheetControl(Object id, out Size propertySheetSize)
+		public override PropertySheetControl GetPropertySheetControl(object id, out Size propertySheetSize)
 		{
 			// The out size is assigned before the early return, so callers always get the standard
 			// size.
