@@ -49,17 +49,17 @@ namespace Torvozo.CashDeskApplication
         // added between here and there leaves them undisposed.
         swm.TitleIcon = ResourceAccessorNew.MyInstance.GetIcon("TorvoZo.Resources.Objects.Order");
         swm.DefinitionImage = ResourceAccessorNew.MyInstance.GetBitmap("TorvoZo.Resources.Objects.Order", 32, 32);
-        swm.DefinitionText = this.FindMessage(LocalizationEnum.GlossaryDefinitionForMailOrPrint);
-        swm.TitleText = this.FindMessage(LocalizationEnum.SingularTextForMailOrPrint);
+        swm.DefinitionText = FindMessage(LocalizationEnum.GlossaryDefinitionForMailOrPrint);
+        swm.TitleText = FindMessage(LocalizationEnum.SingularTextForMailOrPrint);
         // The big secondary size is used so both localized choices fit in the list without
         // clipping.
         swm.Size = Torvozo.PresentationLayer.PresentationLayerHelper.cSecondaryWindowBigSize;
 
         // Mail, Print
-        ListItemView mail = new ListItemView("Mail", this.FindMessage(LocalizationEnum.SendByMail));
+        ListItemView mail = new ListItemView("Mail", FindMessage(LocalizationEnum.SendByMail));
         // The first constructor argument is the item id that the result is compared against, so
         // "Mail" must stay distinct from "PrintOnly".
-        ListItemView print = new ListItemView("PrintOnly", this.FindMessage(LocalizationEnum.PrintOnly));
+        ListItemView print = new ListItemView("PrintOnly", FindMessage(LocalizationEnum.PrintOnly));
 
         // Order here is display order, with mail listed first.
         ListItemView[] listAttributeTypeListItems = new ListItemView[] { mail, print };

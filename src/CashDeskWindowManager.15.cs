@@ -148,6 +148,7 @@ namespace Torvozo.CashDeskApplication
         enum PreferredDataEnum
         {
             All = 0x00,
+            None = All,
             Quantity = 0x01,
             Date = 0x02,
             B2CCustomer = 0x04,

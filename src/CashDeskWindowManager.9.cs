@@ -643,7 +643,7 @@ namespace Torvozo.CashDeskApplication
 					{
 						ValidationView persistency = OrderServiceManager.MyInstance.UpdateShiftFromOrder(_currentContext.Login, _currentContext.Shift, _currentContext.Transaction, order);
 						string customInformation = 
-							this.FindMessage(CashDeskWindowManager.LocalizationEnum.OrderEndLabel) + Torvozo.Internationalization.LocalizedText.Colon + " " + 
+							FindMessage(CashDeskWindowManager.LocalizationEnum.OrderEndLabel) + Torvozo.Internationalization.LocalizedText.Colon + " " + 
 							((orderView == null) ? string.Empty : orderView.ShortName);
 						Torvozo.Application.HelperClass.ShowValidationViewMessage(this, persistency, customInformation);
 						persistencySuccessful = persistencySuccessful && (persistency == null || persistency.Value);
@@ -791,7 +791,7 @@ namespace Torvozo.CashDeskApplication
 					// as it has just been saved.
 					ShortView orderView3 = OrderServiceManager.MyInstance.GetOrderShortView(_currentContext.Login, _currentContext.Transaction.OrderId);
 					string customInformation = 
-						this.FindMessage(CashDeskWindowManager.LocalizationEnum.OrderEndLabel) + Torvozo.Internationalization.LocalizedText.Colon + " " + 
+						FindMessage(CashDeskWindowManager.LocalizationEnum.OrderEndLabel) + Torvozo.Internationalization.LocalizedText.Colon + " " + 
 						((orderView3 == null) ? string.Empty : orderView3.ShortName);
 					Torvozo.Application.HelperClass.ShowValidationViewMessage(this, persistence, customInformation);
 					persistenceSuccessful = persistenceSuccessful && (persistence == null || persistence.Value);

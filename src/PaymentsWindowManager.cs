@@ -343,7 +343,7 @@ namespace Torvozo.CashDeskApplication
 
                         ValidationView applicationRight = ApplicationServiceManager.MyInstance.GetApplicationRight(ApplicationFunctionEnum.eTickets);
                         HelperClass.ComputesActionPad(_currentContext != null && _currentContext.Login != null ? _currentContext.Login.GetServicesLogin() : null,
-                            applicationRight != null && applicationRight.Value ? HelperClass.ActionPadTypeToComputeEnum.ActionPadView : HelperClass.ActionPadTypeToComputeEnum.ActionPad, 
+                            applicationRight != null && applicationRight.Value ? HelperClass.ActionPadTypeToComputeEnum.MediumSizeActionPad : HelperClass.ActionPadTypeToComputeEnum.BigSizeActionPad, 
                             paymentTypes, ActionPadActionEnum.SetPaymentType, PaymentsPad, false
                         );
 
@@ -1171,7 +1171,7 @@ namespace Torvozo.CashDeskApplication
 
             ValidationView applicationRight = ApplicationServiceManager.MyInstance.GetApplicationRight(ApplicationFunctionEnum.eTickets);
             HelperClass.ComputesActionPad(_currentContext != null && _currentContext.Login != null ? _currentContext.Login.GetServicesLogin() : null,
-                applicationRight != null && applicationRight.Value ? HelperClass.ActionPadTypeToComputeEnum.ActionPadView : HelperClass.ActionPadTypeToComputeEnum.ActionPad, 
+                applicationRight != null && applicationRight.Value ? HelperClass.ActionPadTypeToComputeEnum.MediumSizeActionPad : HelperClass.ActionPadTypeToComputeEnum.BigSizeActionPad, 
                 paymentTypes, action, PaymentsPad, true
             );
         }

@@ -1,3 +1,5 @@
+using System.Drawing;
+
 namespace Torvozo.CashDeskApplication.Properties
 {
     /// <summary>
@@ -5,6 +7,14 @@ namespace Torvozo.CashDeskApplication.Properties
     /// </summary>
     internal static class Resources
     {
+        /// <summary>
+        /// The coding device maintenance icon (placeholder art).
+        /// </summary>
+        internal static Icon CoderMaintenance
+        {
+            get { return TorvoZo.Resources.ResourceAccessorNew.MyInstance.GetIcon("CoderMaintenance"); }
+        }
+
         /// <summary>
         /// The about box page; AboutBoxManager fills in the placeholders.
         /// </summary>

@@ -806,24 +806,20 @@ namespace Torvozo.CashDeskServices
 
         #region Line actions, tickets and reports
 
+        /// <summary>The transaction sheet's actions on a line: cancel it, or cancel several of its valid tickets.</summary>
         public TransactionActionView[] GetProductOperationActions(LoginView login, ShiftView shift, TransactionView transaction, ProductOperationView productOperation)
         {
             List<TransactionActionView> actions = new List<TransactionActionView>();
-            if (productOperation == null)
+            XElement line = productOperation == null ? null : SalesStore.Item("ProductOperations", productOperation.Id);
+            if (line == null || SalesStore.Bool(line, "Cancelled") || SalesStore.Str(line, "Type") != "Sale")
             {
                 return actions.ToArray();
             }
-            XElement line = SalesStore.Item("ProductOperations", productOperation.Id);
-            bool cancelled = SalesStore.Bool(line, "Cancelled");
-            if (!cancelled && productOperation.Type == ProductOperationTypeEnum.Sale)
+            actions.Add(new TransactionActionView("CancellationId", "Cancel the line"));
+            if (IssuingServiceManager.TicketsOf(productOperation.Id).Count(t => SalesStore.Str(t, "Status") == "Valid") > 1)
             {
-                actions.Add(new TransactionActionView("CancelProductOperation", "Cancel this line"));
-                if (productOperation.PreferredIssuingMediaType != IssuingMediaTypeEnum.NoMedium && productOperation.PreferredIssuingMediaType != IssuingMediaTypeEnum.Undefined)
-                {
-                    actions.Add(new TransactionActionView("IssueDuplicate", "Issue a duplicate"));
-                }
+                actions.Add(new TransactionActionView("TicketsMassiveCancellationId", "Cancel tickets"));
             }
-            actions.Add(new TransactionActionView("PrintReport", "Print the line"));
             return actions.ToArray();
         }
 
@@ -858,7 +854,7 @@ namespace Torvozo.CashDeskServices
             XElement ticketElement = DataStore.Items("Tickets").First(t => SalesStore.Str(t, "Id") == known.Id);
             XElement line = SalesStore.Item("ProductOperations", known.ProductOperationId);
             ProductOperationView counter = TransactionServiceManager.ToProductOperation(line);
-            counter.Id = DataStore.NextId("ProductOperations").ToString(CultureInfo.InvariantCulture);
+            counter.Id = SalesStore.NextOperationId();
             counter.TransactionId = transaction.Id;
             counter.Type = ProductOperationTypeEnum.Cancellation;
             counter.Quantity = Math.Max(1, SalesStore.Int(ticketElement, "Units", 1));

@@ -21,6 +21,12 @@ namespace Torvozo.CashDeskServices
             return int.TryParse(id, NumberStyles.Integer, CultureInfo.InvariantCulture, out number) ? DataStore.Find(section, number) : null;
         }
 
+        /// <summary>The next id of a product or payment operation: both share one numbering, so an id names one of them only.</summary>
+        public static string NextOperationId()
+        {
+            return Math.Max(DataStore.NextId("ProductOperations"), DataStore.NextId("PaymentOperations")).ToString(CultureInfo.InvariantCulture);
+        }
+
         public static string Str(XElement e, string name)
         {
             XAttribute attribute = e == null ? null : e.Attribute(name);

@@ -277,10 +277,11 @@ namespace Torvozo.CashDeskServices
 
         #region Creation, reads and rights
 
-        /// <summary>A new open transaction of the shift (an open one without lines and payments is reused).</summary>
+        /// <summary>A new open transaction of a shift that is not closed (an open one without lines and payments is reused).</summary>
         public TransactionView CreateTransaction(LoginView login, ShiftView shift)
         {
-            if (shift == null || string.IsNullOrEmpty(shift.Id))
+            XElement shiftElement = shift == null ? null : SalesStore.Item("Shifts", shift.Id);
+            if (shiftElement == null || SalesStore.Str(shiftElement, "Status") == "Closed")
             {
                 return null;
             }
@@ -374,22 +375,13 @@ namespace Torvozo.CashDeskServices
             return BackOfficeData.Right(login, "Transaction" + transactionFunction);
         }
 
+        /// <summary>The transaction sheet's action on a closed sale: its invoice.</summary>
         public TransactionActionView[] GetTransactionActions(LoginView login, ShiftView shift, TransactionView transaction)
         {
-            List<TransactionActionView> actions = new List<TransactionActionView>();
             XElement element = Find(transaction);
-            if (element == null)
-            {
-                return actions.ToArray();
-            }
-            actions.Add(new TransactionActionView("PrintReport", "Print the transaction"));
-            if (SalesStore.Str(element, "Status") == "Closed")
-            {
-                actions.Add(new TransactionActionView("IssueInvoiceWithStandardFormat", "Invoice"));
-                actions.Add(new TransactionActionView("IssueInvoiceWithReducedFormat", "Short invoice"));
-                actions.Add(new TransactionActionView("CancelTransaction", "Cancel the transaction"));
-            }
-            return actions.ToArray();
+            return element != null && SalesStore.Str(element, "Status") == "Closed" && Lines(transaction.Id).Any()
+                ? new[] { new TransactionActionView("Invoice", "Invoice") }
+                : new TransactionActionView[0];
         }
 
         public Image GetTransactionLogo(LoginView login, ShiftView shift, TransactionView transaction)
@@ -489,7 +481,7 @@ namespace Torvozo.CashDeskServices
             if (line == null || SalesStore.Str(line, "TransactionId") != transaction.Id)
             {
                 line = new XElement("ProductOperation");
-                productOperation.Id = DataStore.NextId("ProductOperations").ToString(CultureInfo.InvariantCulture);
+                productOperation.Id = SalesStore.NextOperationId();
                 SalesStore.Set(line, "Id", productOperation.Id);
                 DataStore.Section("ProductOperations").Add(line);
             }
@@ -646,7 +638,7 @@ namespace Torvozo.CashDeskServices
             foreach (XElement line in originals.Where(l => !SalesStore.Bool(l, "Cancelled")))
             {
                 ProductOperationView counter = ToProductOperation(line);
-                counter.Id = DataStore.NextId("ProductOperations").ToString(CultureInfo.InvariantCulture);
+                counter.Id = SalesStore.NextOperationId();
                 counter.TransactionId = transaction.Id;
                 counter.Type = ProductOperationTypeEnum.Cancellation;
                 counter.Amount = -Math.Abs(counter.Amount);
@@ -722,7 +714,7 @@ namespace Torvozo.CashDeskServices
             XElement payment = SalesStore.Item("PaymentOperations", paymentOperation.Id);
             if (payment == null || SalesStore.Str(payment, "TransactionId") != transaction.Id)
             {
-                paymentOperation.Id = DataStore.NextId("PaymentOperations").ToString(CultureInfo.InvariantCulture);
+                paymentOperation.Id = SalesStore.NextOperationId();
                 payment = new XElement("PaymentOperation", new XAttribute("Id", paymentOperation.Id));
                 DataStore.Section("PaymentOperations").Add(payment);
             }

@@ -1,0 +1,12 @@
+namespace Torvozo.CashDeskPresentationLayer
+{
+    public enum LoginValidityEnum
+    {
+        Validated,
+        LoginModeInvalid,
+        SaleProfileInvalid,
+        SaleProfilePasswordInvalid,
+        UserInvalid,
+        ValidationProblem
+    }
+}

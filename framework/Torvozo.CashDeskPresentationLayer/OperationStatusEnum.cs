@@ -1,0 +1,12 @@
+namespace Torvozo.CashDeskPresentationLayer
+{
+    /// <summary>
+    /// Issuing state of a sale line.
+    /// </summary>
+    public enum OperationStatusEnum
+    {
+        AllIssued,
+        AlreadyAllIssued,
+        SomeIssued
+    }
+}

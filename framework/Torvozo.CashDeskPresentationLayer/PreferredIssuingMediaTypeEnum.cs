@@ -1,0 +1,10 @@
+namespace Torvozo.CashDeskPresentationLayer
+{
+    public enum PreferredIssuingMediaTypeEnum
+    {
+        Undefined,
+        Ticket,
+        MobileSupport,
+        Voucher
+    }
+}

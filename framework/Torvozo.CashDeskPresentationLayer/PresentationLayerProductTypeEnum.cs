@@ -1,0 +1,10 @@
+namespace Torvozo.CashDeskPresentationLayer
+{
+    public enum PresentationLayerProductTypeEnum
+    {
+        Undefined,
+        TicketingProduct,
+        CRMProduct,
+        VIPProduct
+    }
+}
