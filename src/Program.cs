@@ -10,6 +10,8 @@ namespace Torvozo.CashDeskApplication
         [STAThread]
         private static void Main()
         {
+            // The main window's search button opens the cash desk's own global search.
+            Torvozo.CashDeskPresentationLayer.GlobalSearchWindowManager.Factory = () => new GlobalSearchWindowManager();
             CashDeskLoader loader = CashDeskLoader.MyInstance;
             loader.RunApplication();
             while (loader.ApplicationMustRestart)

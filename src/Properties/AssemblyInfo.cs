@@ -6,3 +6,4 @@ using System.Reflection;
 [assembly: AssemblyCopyright("Copyright © Torvozo")]
 [assembly: AssemblyVersion("1.0.0.0")]
 [assembly: AssemblyFileVersion("1.0.0.0")]
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("CashDesk.Tests")]

@@ -164,6 +164,14 @@ namespace Torvozo.CashDeskServices
                 case "B2CCustomerFilter":
                     string customerId = CustomerData.IdOf(value("B2CCustomer"));
                     return string.IsNullOrEmpty(customerId) || B2CCustomerIds(transaction).Contains(customerId);
+                case "B2BCustomerFilter":
+                    string b2bCustomerId = CustomerData.IdOf(value("B2BCustomer"));
+                    return string.IsNullOrEmpty(b2bCustomerId) || CustomerData.Attr(transaction, "B2BCustomerId") == b2bCustomerId;
+                case "AttributeFilter":
+                    string typeId = CustomerData.IdOf(value("TransactionAttribute"));
+                    string typeValue = CustomerData.IdOf(value("TransactionAttributeValue"));
+                    return string.IsNullOrEmpty(typeId) || transaction.Elements("Attribute").Any(a => CustomerData.Attr(a, "TypeId") == typeId
+                        && (string.IsNullOrEmpty(typeValue) || CustomerData.Attr(a, "Value") == typeValue));
                 case "OrderFilter":
                     string orderId = CustomerData.IdOf(value("Order"));
                     return string.IsNullOrEmpty(orderId) || Orders(transaction).Any(o => OrderServiceManager.ViewId(o) == orderId);
@@ -301,6 +309,18 @@ namespace Torvozo.CashDeskServices
                 case "ShiftB2CCustomers":
                     return transactions.SelectMany(B2CCustomerIds).Distinct().Select(c => CustomerData.Find("B2CCustomers", c)).Where(c => c != null)
                         .Select(c => new ListItemView(CustomerData.Attr(c, "Id"), B2CCustomerServiceManager.Name(c)));
+                case "ShiftB2BCustomers":
+                    return transactions.Select(t => CustomerData.Attr(t, "B2BCustomerId")).Distinct().Select(c => CustomerData.Find("B2BCustomers", c)).Where(c => c != null)
+                        .Select(c => new ListItemView(CustomerData.Attr(c, "Id"), CustomerData.Attr(c, "Name")));
+                case "TransactionAttributes":
+                    return transactions.SelectMany(t => t.Elements("Attribute")).Select(a => CustomerData.Attr(a, "TypeId")).Distinct()
+                        .Select(a => new ListItemView(a, AttributeTypeName(a)));
+                case "TransactionAttributeValues":
+                    string transactionAttributeId;
+                    values.TryGetValue("TransactionAttribute", out transactionAttributeId);
+                    return string.IsNullOrEmpty(transactionAttributeId) ? Enumerable.Empty<ListItemView>()
+                        : transactions.SelectMany(t => t.Elements("Attribute")).Where(a => CustomerData.Attr(a, "TypeId") == transactionAttributeId)
+                            .Select(a => CustomerData.Attr(a, "Value")).Where(v => !string.IsNullOrEmpty(v)).Distinct().Select(v => new ListItemView(v, v));
                 case "ShiftOrders":
                     return transactions.SelectMany(Orders).Distinct()
                         .Select(o => new ListItemView(OrderServiceManager.ViewId(o), CustomerData.Attr(o, "Name")));

@@ -1,0 +1,119 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Windows.Forms;
+
+namespace CashDesk.Tests
+{
+    /// <summary>
+    /// A fresh working copy of the server stand-in's data (made from the seed on first use), its
+    /// own device log, print folder and trace file, for one test.
+    /// </summary>
+    public sealed class TestData : IDisposable
+    {
+        public TestData()
+        {
+            Folder = Path.Combine(Path.GetTempPath(), "cashdesk-tests", Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Folder);
+            Environment.SetEnvironmentVariable("CASHDESK_DATA", Path.Combine(Folder, "data.xml"));
+            Environment.SetEnvironmentVariable("CASHDESK_DEVICE_LOG", Path.Combine(Folder, "devices.log"));
+            Environment.SetEnvironmentVariable("CASHDESK_PRINT_DIR", Folder);
+            Environment.SetEnvironmentVariable("CASHDESK_TRACE_FILE", Path.Combine(Folder, "trace.log"));
+        }
+
+        public string Folder { get; private set; }
+
+        public string DeviceLog
+        {
+            get
+            {
+                string path = Path.Combine(Folder, "devices.log");
+                return File.Exists(path) ? File.ReadAllText(path) : string.Empty;
+            }
+        }
+
+        public void Dispose()
+        {
+            try
+            {
+                Directory.Delete(Folder, true);
+            }
+            catch (IOException)
+            {
+            }
+        }
+    }
+
+    /// <summary>
+    /// Acts on the program's windows as a user would, while the program runs its own message loops.
+    /// </summary>
+    public static class Ui
+    {
+        /// <summary>
+        /// Calls act once for every visible open form; act returns true when it has handled it.
+        /// </summary>
+        public static Timer Answer(Func<Form, bool> act)
+        {
+            HashSet<Form> handled = new HashSet<Form>();
+            Timer timer = new Timer { Interval = 300 };
+            timer.Tick += delegate
+            {
+                foreach (Form form in System.Windows.Forms.Application.OpenForms.Cast<Form>().ToList())
+                {
+                    if (form.Visible && !handled.Contains(form))
+                    {
+                        Form current = form;
+                        handled.Add(current);
+                        // Acted on after this tick, so that a window the action opens is
+                        // answered by the next ticks.
+                        current.BeginInvoke((MethodInvoker)delegate
+                        {
+                            if (!act(current))
+                            {
+                                handled.Remove(current);
+                            }
+                        });
+                    }
+                }
+            };
+            timer.Start();
+            return timer;
+        }
+
+        /// <summary>
+        /// Clicks the visible button of a window that shows this text; false when it has none.
+        /// </summary>
+        public static bool Click(Control window, string text)
+        {
+            Button button = All(window).OfType<Button>().FirstOrDefault(b => b.Visible && b.Text == text);
+            if (button == null)
+            {
+                return false;
+            }
+            button.PerformClick();
+            return true;
+        }
+
+        /// <summary>
+        /// The visible text boxes of a control, from top to bottom.
+        /// </summary>
+        public static List<TextBox> TextBoxes(Control control)
+        {
+            return All(control).OfType<TextBox>().Where(t => t.Visible)
+                .OrderBy(t => t.PointToScreen(System.Drawing.Point.Empty).Y).ToList();
+        }
+
+        public static IEnumerable<Control> All(Control control)
+        {
+            foreach (Control child in control.Controls)
+            {
+                yield return child;
+                foreach (Control grandChild in All(child))
+                {
+                    yield return grandChild;
+                }
+            }
+        }
+    }
+}
