@@ -325,10 +325,10 @@ namespace Torvozo.CashDeskApplication
 
                 if (!String.IsNullOrEmpty(this._userName))
                 {
-                    if (!String.IsNullOrEmpty(this._connection2ndLine.Text))
+                    if (!String.IsNullOrEmpty(base.Connection2ndLine.Text))
                     {
                         this._connection2ndLine.Text = string.Format(LocalizedText.StringConcatenationHyphen,
-                            this._connection2ndLine.Text, this._userName);
+                            base.Connection2ndLine.Text, this._userName);
                     }
                     else
                     {

@@ -183,8 +183,7 @@ namespace Torvozo.CashDeskPresentationLayer
             _serversTimer.Tick += delegate { RefreshServers(_manager.GetServersStatus()); };
 
             _manager.PropertyChanged += Manager_PropertyChanged;
-            // The connection lines are read once (and again only when announced): the application
-            // builds the second line by appending to its previous text on every read.
+            // The connection lines are read once (and again only when announced).
             Show(_connection1stLine, _manager.Connection1stLine);
             Show(_connection2ndLine, _manager.Connection2ndLine);
             RefreshAll();

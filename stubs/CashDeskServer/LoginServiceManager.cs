@@ -33,7 +33,7 @@ namespace Torvozo.CashDeskServices
         StandAlone,
         WithPrivilege,
         WithoutTransaction,
-        Cashier = Sale,
+        Cashier,
         Backoffice = BackOffice
     }
 

@@ -88,7 +88,7 @@ namespace Torvozo.CashDeskServices
             {
                 return 0m;
             }
-            return TransactionServiceManager.Lines(transaction.Id).Sum(l => SalesStore.Dec(l, "Amount")) + Tips(transaction.Id)
+            return TransactionServiceManager.Lines(transaction.Id).Sum(l => ProductOperationServiceManager.SignedAmount(l)) + Tips(transaction.Id)
                 - TransactionServiceManager.Payments(transaction.Id).Sum(p => SalesStore.Dec(p, "AmountInMainCurrency") + SalesStore.Dec(p, "AmountDifferenceInMainCurrency"));
         }
 

@@ -263,7 +263,7 @@ namespace Torvozo.CashDeskServices
         /// <summary>Attributes asked for a kind of operation, e.g. the reason of a cancellation or refund.</summary>
         public AttributeTypeView[] GetProductOperationTypeAttributeTypes(LoginView login, ShiftView shift, TransactionView transaction, ProductOperationView productOperation)
         {
-            string scope = productOperation == null ? null : productOperation.Type.ToString();
+            string scope = productOperation == null ? null : SalesStore.Text(productOperation.Type);
             return SalesStore.AttributeTypes("OperationType").Where(t => SalesStore.ListHolds(t, "OperationTypes", scope)).Select(SalesStore.AttributeType).ToArray();
         }
 

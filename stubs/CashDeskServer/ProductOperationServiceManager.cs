@@ -15,17 +15,20 @@ namespace Torvozo.CashDeskServices
     public enum ProductOperationTypeEnum
     {
         Sale,
-        Return,
         Refund,
         Cancellation,
         Payment,
-        Invoice,
         Duplicate,
         OtherCardService,
         Sales = Sale,
         REFUND = Refund,
         SaleCancellation = Cancellation,
-        Credit = Return
+        // the sale/return switch sets Return (CashDeskWindowManager.5.cs) where the next line gets Refund (.11.cs)
+        Return = Refund,
+        Credit = Return,
+        // HelperClass shows an Invoice line as a sale (positive amount, Sales row) where
+        // BasicProductsControlManager names the same kind Sales.
+        Invoice = Sale
     }
 
     /// <summary>Operation kinds as the report data stores them (the callers cast them to byte).</summary>
@@ -774,9 +777,16 @@ namespace Torvozo.CashDeskServices
         {
             int quantity = productOperation.Quantity == int.MinValue ? 0 : productOperation.Quantity;
             decimal amount = quantity * productOperation.UnitPrice;
-            bool negative = productOperation.Type == ProductOperationTypeEnum.Refund || productOperation.Type == ProductOperationTypeEnum.Cancellation
-                || productOperation.Type == ProductOperationTypeEnum.Return;
-            return negative ? -Math.Abs(amount) : amount;
+            // A refund keeps a positive amount: the cash desk subtracts it by its type (HelperClass, CashDeskWindowManager.11.cs).
+            return productOperation.Type == ProductOperationTypeEnum.Cancellation ? -Math.Abs(amount) : amount;
+        }
+
+        /// <summary>A stored line's amount as it counts in the sale's total (refunds subtract).</summary>
+        internal static decimal SignedAmount(XElement line)
+        {
+            ProductOperationTypeEnum type;
+            decimal amount = SalesStore.Dec(line, "Amount");
+            return Enum.TryParse(SalesStore.Str(line, "Type"), out type) && type == ProductOperationTypeEnum.Refund ? -Math.Abs(amount) : amount;
         }
 
         internal static string MainCurrencyId()

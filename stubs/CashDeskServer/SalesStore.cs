@@ -76,6 +76,16 @@ namespace Torvozo.CashDeskServices
             {
                 return ((BaseView)value).Id;
             }
+            if (value is Enum)
+            {
+                // The first declared name: an alias of the same value (Sale/Invoice) must not be stored instead.
+                System.Reflection.FieldInfo field = value.GetType().GetFields(System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Static)
+                    .FirstOrDefault(f => f.GetValue(null).Equals(value));
+                if (field != null)
+                {
+                    return field.Name;
+                }
+            }
             IFormattable formattable = value as IFormattable;
             return formattable != null ? formattable.ToString(null, CultureInfo.InvariantCulture) : value.ToString();
         }

@@ -242,14 +242,14 @@ namespace Torvozo.CashDeskServices
         {
             return transaction == null ? 0m : Lines(transaction.Id)
                 .Where(l => SalesStore.Str(SalesStore.Item("Products", SalesStore.Str(l, "ProductId")), "Percent") == null)
-                .Sum(l => SalesStore.Dec(l, "Amount"));
+                .Sum(l => ProductOperationServiceManager.SignedAmount(l));
         }
 
         /// <summary>Recomputes the transaction's amount from its lines and writes it to the store and the view.</summary>
         private static void UpdateTotals(XElement transaction, TransactionView view)
         {
             string id = SalesStore.Str(transaction, "Id");
-            decimal amount = Lines(id).Sum(l => SalesStore.Dec(l, "Amount"));
+            decimal amount = Lines(id).Sum(l => ProductOperationServiceManager.SignedAmount(l));
             decimal paid = Payments(id).Sum(p => SalesStore.Dec(p, "AmountInMainCurrency"));
             SalesStore.Set(transaction, "Amount", amount);
             SalesStore.Set(transaction, "Paid", paid);
