@@ -203,6 +203,7 @@ namespace Torvozo.CashDeskApplication
                     // --> configurator functions (see category #12)
                     case ActionPadActionEnum.Letter:
                     case ActionPadActionEnum.OrderList:
+                    case ActionPadActionEnum.ExecuteWindowPopupTransactions:
                     case ActionPadActionEnum.Configurator:
                     case ActionPadActionEnum.CashDeskView:
                     case ActionPadActionEnum.PrinterView:

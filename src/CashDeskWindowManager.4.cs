@@ -73,6 +73,8 @@ namespace Torvozo.CashDeskApplication {
                         // so check which convention a branch uses before copying its pattern.
                         return ((productRight == null) || productRight.Value);
 
+                    case Torvozo.Services.ActionPadActionEnum.ExecuteWindowPopupTransactions:
+                        return true;
                     case Torvozo.Services.ActionPadActionEnum.ManageCustomer:
                         return (CRMApplicationHelper.IsB2CCustomerObjectPadAllowed(_currentContext.Login.GetServicesLogin()));
                     case Torvozo.Services.ActionPadActionEnum.ManageCustomerLinks:

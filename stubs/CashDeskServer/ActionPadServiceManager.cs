@@ -70,7 +70,6 @@ namespace Torvozo.Services
         AboutBox,
         Abstract,
         Accept,
-        Action,
         AddCurrentPayment,
         AddFlow,
         AddGroup,
@@ -490,7 +489,9 @@ namespace Torvozo.Services
         StorefrontSelectKeycard = OpenDataCarrierObjectPad,
         DataCarrierRecycle = ChangeCustomerCardNumber,
         RercodingInSeriesRecycle = ChangeItemLabel,
-        PrintVariableTextOnTicket = EditCustomerCardNumber
+        PrintVariableTextOnTicket = EditCustomerCardNumber,
+        // the carrier window's computed buttons carry ObjectPad (HelperClass.ComputesActionPad); its handler reads Action
+        Action = ObjectPad
     }
 
     /// <summary>A stored pad: its layout document (XmlMedium String: the document itself; File: its path).</summary>

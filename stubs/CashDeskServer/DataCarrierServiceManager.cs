@@ -242,6 +242,13 @@ namespace Torvozo.CashDeskServices
             SalesStore.Changed();
         }
 
+        /// <summary>The start day of the sale line of an ordered permission (GetProductOperationsFromDataCarrier).</summary>
+        private static DateTime OrderedStart(XElement permission)
+        {
+            DateTime start = (IssuingData.Date(permission, "ValidFrom") ?? DateTime.Today).Date;
+            return start < DateTime.Today ? DateTime.Today : start;
+        }
+
         /// <summary>Writes a permission for a sale line onto the carrier and records the ticket; returns the ticket.</summary>
         internal static XElement Encode(XElement carrier, XElement issuing, ProductOperationView productOperation, XElement original, int units)
         {
@@ -255,8 +262,10 @@ namespace Torvozo.CashDeskServices
             }
             XElement oldPermission = original == null ? null : Permissions(FindCarrier(IssuingData.Get(original, "DataCarrierNumber")))
                 .FirstOrDefault(p => IssuingData.Get(p, "Number") == IssuingData.Get(original, "PermissionNumber"));
+            // An ordered permission is fulfilled by its own line (same product and start day), not by a reload of that product.
             XElement permission = original == null ? application.Elements("Permission").FirstOrDefault(p => IssuingData.Get(p, "State") == "Ordered"
-                && IssuingData.Get(p, "ProductId") == productOperation.ProductId) : null;
+                && IssuingData.Get(p, "ProductId") == productOperation.ProductId
+                && productOperation.ValidityStartDate.Date == OrderedStart(p)) : null;
             if (permission == null)
             {
                 permission = oldPermission != null ? new XElement(oldPermission) : new XElement("Permission");
@@ -331,7 +340,7 @@ namespace Torvozo.CashDeskServices
             ReadDataCarrierExView result = new ReadDataCarrierExView(null);
             if (string.IsNullOrEmpty(number))
             {
-                result.ErrorMessage = scanner ? "No data carrier was scanned." : "No data carrier lies on the reader.";
+                // Nothing read is no error: the caller says so or lets the cashier type the carrier's number.
                 return result;
             }
             XElement carrier = FindCarrier(number);

@@ -332,6 +332,14 @@ namespace Torvozo.CashDeskServices
             if (user != null)
             {
                 login.UserId = BackOfficeData.Attr(user, "Id");
+                // A role that may not sell but administers or only reads reports logs in in that mode.
+                foreach (LoginModeEnum own in new[] { LoginModeEnum.Administration, LoginModeEnum.ReportsOnly })
+                {
+                    if (login.LoginMode == LoginModeEnum.Sale && !ModeIn(BackOfficeData.RoleOf(user), "Modes", LoginModeEnum.Sale) && ModeIn(BackOfficeData.RoleOf(user), "Modes", own))
+                    {
+                        login.LoginMode = own;
+                    }
+                }
             }
             if (string.IsNullOrEmpty(login.CompanyId))
             {

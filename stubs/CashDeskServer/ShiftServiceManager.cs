@@ -55,22 +55,32 @@ namespace Torvozo.CashDeskServices
             get { return _instance; }
         }
 
-        /// <summary>Whether this cash desk has a shift that is not closed.</summary>
+        /// <summary>Whether this cash desk has a shift that is not closed (for administration and reports logins: any shift to choose from).</summary>
         public bool IsExistingCurrentShift(LoginView login)
         {
-            return CurrentShiftElement() != null;
+            return ChoosesShift(login) ? GetShifts(login).Length > 0 : CurrentShiftElement() != null;
+        }
+
+        /// <summary>Administration and reports logins don't work in the current shift: they choose a shift, closed ones too.</summary>
+        private static bool ChoosesShift(LoginView login)
+        {
+            return login != null && (login.LoginMode == LoginModeEnum.Administration || login.LoginMode == LoginModeEnum.ReportsOnly);
         }
 
         /// <summary>The current shift may be taken on by its own user, or by a user with the right TakeOverShift.</summary>
         public ValidationView ValidateCurrentShift(LoginView login)
         {
             XElement shift = CurrentShiftElement();
+            if (ChoosesShift(login))
+            {
+                return new ValidationView(true);
+            }
             if (shift == null)
             {
                 return new ValidationView(false, "This cash desk has no current shift.");
             }
             string owner = BackOfficeData.Attr(shift, "UserId");
-            if (login != null && owner != login.UserId && !BackOfficeData.HasRight(login, "TakeOverShift"))
+            if (login != null && !ChoosesShift(login) && owner != login.UserId && !BackOfficeData.HasRight(login, "TakeOverShift"))
             {
                 XElement user = BackOfficeData.User(owner);
                 return new ValidationView(false, "The current shift belongs to " + (BackOfficeData.Attr(user, "Name") ?? owner)
@@ -81,7 +91,7 @@ namespace Torvozo.CashDeskServices
 
         public ShiftView GetCurrentShift(LoginView login)
         {
-            return ToView(CurrentShiftElement());
+            return ChoosesShift(login) ? null : ToView(CurrentShiftElement());
         }
 
         public ShiftView GetShift(LoginView login, string id)
@@ -126,6 +136,10 @@ namespace Torvozo.CashDeskServices
                 return new ValidationView(false, "The shift is not known.");
             }
             ShiftStatusEnum status = Status(shift);
+            if (ChoosesShift(login))
+            {
+                return new ValidationView(true);
+            }
             if (status == ShiftStatusEnum.Closed)
             {
                 return new ValidationView(false, "The shift is closed.");
