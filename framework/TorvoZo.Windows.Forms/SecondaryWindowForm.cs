@@ -74,7 +74,9 @@ namespace TorvoZo.Windows.Forms
             ok.Name = "OkButton";
             ok.Text = "OK";
             ok.Size = buttonSize;
-            ok.Click += delegate { _host.Close(DialogResult.OK); };
+            // Taking the focus first makes the field being typed in commit its text (views write on Leave),
+            // also when OK comes from the Enter key.
+            ok.Click += delegate { ok.Focus(); _host.Close(DialogResult.OK); };
             buttons.Controls.Add(ok);
             Controls.Add(buttons);
 

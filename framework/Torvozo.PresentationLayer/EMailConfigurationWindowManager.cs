@@ -30,6 +30,8 @@ namespace Torvozo.PresentationLayer
         private string _password = string.Empty;
         private bool _useSSLEncryption;
         private string _feedbackEMailAddress = string.Empty;
+        // False while the window shows another control (the settings-level list): nothing to check then.
+        private bool _viewCreated;
 
         public EMailConfigurationWindowManager()
         {
@@ -119,7 +121,7 @@ namespace Torvozo.PresentationLayer
         /// </summary>
         public override bool FinishProcess()
         {
-            if (DialogResult != DialogResult.OK)
+            if (!_viewCreated || DialogResult != DialogResult.OK)
             {
                 return true;
             }
@@ -133,6 +135,7 @@ namespace Torvozo.PresentationLayer
 
         public override Control CreateView()
         {
+            _viewCreated = true;
             return new EMailConfigurationView(this);
         }
 

@@ -725,7 +725,7 @@ namespace Torvozo.CashDeskServices
             switch (action == null ? null : action.Id)
             {
                 case "AssignCustomer":
-                    types.Add(ListType("B2CCustomer", "Customer", DataStore.Items("B2CCustomers").Select(c => new ListItemView(IssuingData.Get(c, "Id"), IssuingData.Name(c))),
+                    types.Add(ListType("B2CCustomer", "Customer", DataStore.Items("B2CCustomers").Select(c => new ListItemView(IssuingData.Get(c, "Id"), B2CCustomerServiceManager.Name(c))),
                         IssuingData.Get(carrier, "B2CCustomerId")));
                     break;
                 case "Block":

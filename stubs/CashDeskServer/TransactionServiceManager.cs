@@ -28,7 +28,8 @@ namespace Torvozo.CashDeskServices
     {
         ByOperation,
         ByTransaction,
-        DeleteFromTransactionInProgress
+        // CashDeskWindowManager.cs enables Delete for ByOperation where .6.cs removes the line for this name
+        DeleteFromTransactionInProgress = ByOperation
     }
 
     public enum ProductCancellationModeEnum

@@ -1,0 +1,455 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Windows.Forms;
+using System.Xml.Linq;
+using Torvozo.CashDeskApplication;
+using Torvozo.CashDeskPresentationLayer;
+using TorvoZo.Windows.Forms;
+using Xunit;
+
+namespace CashDesk.Tests
+{
+    public class DataCarrierTests
+    {
+        // Logs in, presses the main pad's button and lets answer act on every window that opens
+        // (true: handled); returns the texts of the message boxes seen.
+        private static List<string> Run(string button, Func<Form, bool> answer)
+        {
+            List<string> messages = new List<string>();
+            bool pressed = false;
+            int closing = 0;
+            // as in a fresh start of the program: no operation of an earlier run counts as issued
+            IssuingManager.BeforeNewTransaction();
+            using (Timer timer = Ui.Answer(form =>
+            {
+                if (!form.Enabled || form.GetType().Name.Contains("Splash"))
+                {
+                    return false;
+                }
+                if (form is FormLogin)
+                {
+                    var boxes = Ui.TextBoxes(form);
+                    boxes[0].Text = "4321";
+                    boxes[1].Text = "supervisor";
+                    boxes[2].Text = "9876";
+                    ((Button)form.AcceptButton).PerformClick();
+                    return true;
+                }
+                if (form is FormCashDesk)
+                {
+                    if (!pressed)
+                    {
+                        pressed = Press(form, button);
+                        return false;
+                    }
+                    if (System.Windows.Forms.Application.OpenForms.Cast<Form>().Count(f => f.Visible) > 1)
+                    {
+                        return false;
+                    }
+                    _saleLines = Ui.All(form).OfType<DataGridView>().SelectMany(g => g.Rows.Cast<DataGridViewRow>())
+                        .Select(r => string.Join(",", r.Cells.Cast<DataGridViewCell>().Select(c => "" + c.Value))).ToList();
+                    // A sale still being issued or left open keeps the window: it is tried again, then dropped.
+                    form.Close();
+                    if (form.Visible && ++closing < 15)
+                    {
+                        return false;
+                    }
+                    if (form.Visible)
+                    {
+                        form.Dispose();
+                    }
+                    return true;
+                }
+                if (form is StandardMessageBox || form.GetType().Name == "ChoiceMessageBox")
+                {
+                    string text = string.Join(" ", Ui.All(form).OfType<Label>().Select(l => l.Text).Where(t => t.Length > 0));
+                    if (text.Contains("Shift exit") || text.Contains("Restart is needed") || text.Contains("Issuing must be done"))
+                    {
+                        return Press(form, "Exit") || Press(form, "Stay in application") || Press(form, "OK");
+                    }
+                    messages.Add(text);
+                }
+                return answer(form) || Press(form, "OK");
+            }))
+            {
+                CashDeskLoader.MyInstance.RunApplication();
+            }
+            return messages;
+        }
+
+        private static List<string> _saleLines;
+
+        [Fact]
+        public void ReadingTheCarrierOnTheReaderPutsItsOrderedPermissionIntoTheSaleAndEncodesIt()
+        {
+            using (TestData data = new TestData())
+            {
+                Run("Read carrier", form => false);
+
+                Assert.Contains(_saleLines, l => l.Contains("Day pass, Adult, 12/20/2026"));
+                Assert.Contains("read carrier 01-0000-1001", data.DeviceLog);
+                Assert.Contains("encode 01-0000-1001: Day pass, 12/20/2026 - 12/20/2026 #1003", data.DeviceLog);
+            }
+        }
+
+        [Fact]
+        public void ReadingWithAnEmptyReaderIsRefusedAndLeavesTheSaleEmpty()
+        {
+            using (TestData data = new TestData())
+            {
+                CashDeskStandIns.CodingDevice.PlaceCarrier(null);
+                List<string> messages = Run("Read carrier", form => false);
+
+                Assert.Contains("Invalid data carrier", messages);
+                Assert.Empty(_saleLines);
+                Assert.Contains("read: no carrier on the reader", data.DeviceLog);
+            }
+        }
+
+        [Fact]
+        public void CarrierWindowShowsTheCarrierWithApplicationsAndPermissionsAndEjectsItAfterwards()
+        {
+            using (TestData data = new TestData())
+            {
+                List<string> tree = null;
+                Run("Carrier", form =>
+                {
+                    if (!Titled(form, "Data carrier view") || TreeTexts(form).Count == 0)
+                    {
+                        return false;
+                    }
+                    tree = TreeTexts(form);
+                    return Press(form, "OK");
+                });
+
+                Assert.Equal(new[] { "Keycard 01-0000-1001", "Access" }, tree.Take(2));
+                Assert.Contains("Day pass, 12/20/2026 - 12/31/2027 (ordered)", tree);
+                Assert.Contains("Afternoon pass, 01/01/2026 - 01/02/2026 (expired)", tree);
+                Assert.Contains("eject carrier 01-0000-1001", data.DeviceLog);
+            }
+        }
+
+        [Fact]
+        public void EjectInTheCarrierWindowGivesTheCarrierBackAndAsksForTheNextOne()
+        {
+            using (TestData data = new TestData())
+            {
+                bool nextAsked = false;
+                Run("Carrier", form =>
+                {
+                    if (Titled(form, "Data carrier view") && TreeTexts(form).Count > 0)
+                    {
+                        Press(form, "Eject");
+                        return Press(form, "OK");
+                    }
+                    if (Titled(form, "Data carrier ID"))
+                    {
+                        nextAsked = true;
+                        return Press(form, "Cancel");
+                    }
+                    return false;
+                });
+
+                Assert.True(nextAsked);
+                Assert.Contains("eject carrier 01-0000-1001", data.DeviceLog);
+                Assert.Null(Data(data).Element("CodingDevice").Attribute("ReaderCarrier"));
+            }
+        }
+
+        [Fact]
+        public void AssigningTheCarrierToAnotherCustomerEncodesAndStoresIt()
+        {
+            using (TestData data = new TestData())
+            {
+                List<string> customers = null;
+                Run("Carrier", form =>
+                {
+                    if (Titled(form, "Data carrier view") && TreeTexts(form).Count > 0)
+                    {
+                        TreeView tree = Ui.All(form).OfType<TreeView>().First();
+                        tree.SelectedNode = tree.Nodes[0];
+                        System.Windows.Forms.Application.DoEvents();
+                        Press(form, "Assign to a customer");
+                        return Press(form, "OK");
+                    }
+                    ListBox list = Ui.All(form).OfType<ListBox>().FirstOrDefault();
+                    if (Titled(form, "Data carrier view") && list != null && customers == null)
+                    {
+                        customers = list.Items.Cast<object>().Select(i => i.ToString()).ToList();
+                        list.SelectedIndex = customers.IndexOf("Peter Muster");
+                        return Press(form, "OK");
+                    }
+                    return Press(form, "Yes");
+                });
+
+                Assert.Contains("Maria Muster", customers);
+                Assert.Equal("2", (string)Carrier(data, "01-0000-1001").Attribute("B2CCustomerId"));
+                Assert.Contains("encode 01-0000-1001: customer 2", data.DeviceLog);
+            }
+        }
+
+        [Fact]
+        public void BlockingTheApplicationInTheCarrierWindowStoresTheBlockingMessage()
+        {
+            using (TestData data = new TestData())
+            {
+                bool blocked = false;
+                string pad = null;
+                Run("Carrier", form =>
+                {
+                    if (Titled(form, "Data carrier view") && TreeTexts(form).Count > 0)
+                    {
+                        TreeView tree = Ui.All(form).OfType<TreeView>().First();
+                        tree.SelectedNode = Nodes(tree.Nodes).First(n => n.Text == "Access");
+                        System.Windows.Forms.Application.DoEvents();
+                        blocked = Press(form, "Block");
+                        pad = string.Join(",", Ui.All(form).OfType<ActionButton>().Select(b => b.Text + (b.Enabled ? "" : "(off)") + (b.Visible ? "" : "(hidden)")));
+                        return Press(form, "OK");
+                    }
+                    if (form is SecondaryWindowForm && Ui.TextBoxes(form).Count > 0)
+                    {
+                        Ui.TextBoxes(form).Last().Text = "Reported lost at the desk";
+                        return Press(form, "OK");
+                    }
+                    return Press(form, "Yes");
+                });
+
+                XElement application = Carrier(data, "01-0000-1001").Element("Application");
+                Assert.True(blocked, pad);
+                Assert.Equal("true", ((string)application.Attribute("Blocked") ?? "").ToLowerInvariant());
+                Assert.Equal("Reported lost at the desk", (string)application.Attribute("BlockingMessage"));
+            }
+        }
+
+        [Fact]
+        public void ReloadingAPermissionInTheCarrierWindowEncodesANewPermissionAndKeepsTheOrderedOne()
+        {
+            using (TestData data = new TestData())
+            {
+                Run("Carrier", form =>
+                {
+                    if (!Titled(form, "Data carrier view") || TreeTexts(form).Count == 0)
+                    {
+                        return false;
+                    }
+                    TreeView tree = Ui.All(form).OfType<TreeView>().First();
+                    tree.SelectedNode = Nodes(tree.Nodes).First(n => n.Text == "Day pass, 01/01/2026 - 12/31/2027");
+                    System.Windows.Forms.Application.DoEvents();
+                    Press(form, "Reload");
+                    return Press(form, "OK");
+                });
+
+                List<XElement> permissions = Carrier(data, "01-0000-1001").Descendants("Permission").ToList();
+                Assert.Contains(_saleLines, l => l.Contains("Day pass, Adult, 01/01/2028"));
+                Assert.Equal("Ordered", (string)permissions.Single(p => (string)p.Attribute("Number") == "1003").Attribute("State"));
+                Assert.Contains(permissions, p => (string)p.Attribute("State") == "Valid" && ((string)p.Attribute("ValidFrom")).StartsWith("2028-01-01"));
+            }
+        }
+
+        [Fact]
+        public void WithAnEmptyReaderTheTypedIdIsAskedAndAWrongIdIsRefusedUntilAKnownOneIsTyped()
+        {
+            using (TestData data = new TestData())
+            {
+                CashDeskStandIns.CodingDevice.PlaceCarrier(null);
+                List<string> typed = new List<string> { "01-0000-9999", "01-0000-1002" };
+                List<string> tree = null;
+                List<string> messages = Run("Carrier", form =>
+                {
+                    if (Titled(form, "Data carrier view") && TreeTexts(form).Count > 0)
+                    {
+                        tree = TreeTexts(form);
+                        return Press(form, "OK");
+                    }
+                    if (Titled(form, "Data carrier ID") && typed.Count > 0)
+                    {
+                        Ui.TextBoxes(form)[0].Text = typed[0];
+                        typed.RemoveAt(0);
+                        return Press(form, "OK");
+                    }
+                    return false;
+                });
+
+                Assert.Contains("No data carrier has the number 01-0000-9999.", messages);
+                Assert.Equal("01-0000-1002", tree[0]);
+            }
+        }
+
+        [Fact]
+        public void RecyclingOneByOneAsksForACarrierWithValidPermissionsAndErasesIt()
+        {
+            using (TestData data = new TestData())
+            {
+                List<string> messages = Run("Recycle", form => Press(form, "Yes"));
+
+                Assert.Equal("The data carrier 01-0000-1001 still holds valid permissions. Recycle it anyway?", messages[0]);
+                Assert.Contains("Recycled data carriers: 1/1.", messages);
+                Assert.Equal("Stock", (string)Carrier(data, "01-0000-1001").Attribute("State"));
+                Assert.Contains("encode 01-0000-1001: erase (recycled into the stock)", data.DeviceLog);
+            }
+        }
+
+        [Fact]
+        public void RecyclingTheReturnBoxInSeriesLeavesTheCarriersWithValidPermissions()
+        {
+            using (TestData data = new TestData())
+            {
+                List<string> messages = Run("Recycle in series", form =>
+                {
+                    if (!Titled(form, "Medium types for recycling"))
+                    {
+                        return false;
+                    }
+                    Ui.All(form).OfType<ListBox>().First().SelectedIndex = 1;
+                    return Press(form, "OK");
+                });
+
+                Assert.Contains("1 of 2 data carriers were recycled.", messages);
+                Assert.Equal("Stock", (string)Carrier(data, "01-0000-1003").Attribute("State"));
+                Assert.Equal("Returned", (string)Carrier(data, "01-0000-1004").Attribute("State"));
+            }
+        }
+
+        [Fact]
+        public void CoderMaintenanceShowsTheDeviceAndCleansAndTestsTheThermoHead()
+        {
+            using (TestData data = new TestData())
+            {
+                string shown = null;
+                Run("Coding unit", form =>
+                {
+                    if (!Titled(form, "Coder maintenance"))
+                    {
+                        return false;
+                    }
+                    shown = string.Join(" ", Ui.All(form).OfType<Label>().Select(l => l.Text));
+                    Press(form, "Clean the thermo head");
+                    Press(form, "Test the thermo head");
+                    return Press(form, "OK");
+                });
+
+                Assert.Contains("CU-2041-0007", shown);
+                Assert.Contains("3.2.1", shown);
+                string log = data.DeviceLog;
+                Assert.True(log.IndexOf("clean thermo head") < log.IndexOf("test thermo head: clean"), log);
+            }
+        }
+
+        [Fact]
+        public void FirmwareUpdateFlashesTheChosenFileAndTheCoderReportsTheNewVersion()
+        {
+            using (TestData data = new TestData())
+            {
+                File.WriteAllText(Path.Combine(data.Folder, "CU400-3.3.0.fw"), "firmware 3.3.0");
+                List<string> messages = Run("Coding unit", form =>
+                {
+                    if (Titled(form, "Coder maintenance"))
+                    {
+                        Press(form, "Update the firmware...");
+                        return Press(form, "OK");
+                    }
+                    return Press(form, "Open") || Press(form, "Yes");
+                });
+
+                Assert.Contains("The firmware of the coding unit is now version 3.3.0.", messages);
+                Assert.Contains("firmware update from " + Path.Combine(data.Folder, "CU400-3.3.0.fw") + " to version 3.3.0", data.DeviceLog);
+                Assert.Equal("3.3.0", (string)Data(data).Element("CodingDevice").Attribute("FirmwareVersion"));
+            }
+        }
+
+        [Fact]
+        public void ChangedIssuingConfigurationIsStored()
+        {
+            using (TestData data = new TestData())
+            {
+                Run("Issuing", form =>
+                {
+                    if (!Titled(form, "Issuing configuration"))
+                    {
+                        return false;
+                    }
+                    ComboBox port = Ui.All(form).OfType<ComboBox>().First(c => c.Text == "USB");
+                    port.SelectedIndex = port.Items.Cast<object>().ToList().FindIndex(i => i.ToString() == "COM1");
+                    return Press(form, "OK");
+                });
+
+                XElement configuration = Data(data).Element("IssuingConfigurations").Elements().Last();
+                Assert.Equal("COM1", (string)configuration.Attribute("PrinterPortId"));
+            }
+        }
+
+        [Fact]
+        public void VariableTicketTextIsStored()
+        {
+            using (TestData data = new TestData())
+            {
+                Run("Ticket text", form =>
+                {
+                    if (!Titled(form, "Variable text"))
+                    {
+                        return false;
+                    }
+                    Ui.TextBoxes(form)[0].Text = "Snow chains required";
+                    return Press(form, "OK");
+                });
+
+                Assert.Contains("Snow chains required", Data(data).Descendants().Where(e => e.Name.LocalName.Contains("VariableText")).Select(e => (string)e.Attribute("Text")));
+            }
+        }
+
+        private static bool Press(Control window, string text)
+        {
+            Button button = Ui.All(window).OfType<Button>().FirstOrDefault(b => b.Visible && b.Enabled && b.Text.Replace("&", "") == text);
+            if (button != null)
+            {
+                button.PerformClick();
+            }
+            return button != null;
+        }
+
+        private static bool Titled(Form form, string title)
+        {
+            return form is SecondaryWindowForm && form.Text == title;
+        }
+
+        private static List<string> TreeTexts(Form form)
+        {
+            return Ui.All(form).OfType<TreeView>().SelectMany(t => Nodes(t.Nodes)).Select(n => n.Text).ToList();
+        }
+
+        private static IEnumerable<TreeNode> Nodes(TreeNodeCollection nodes)
+        {
+            foreach (TreeNode node in nodes)
+            {
+                yield return node;
+                foreach (TreeNode child in Nodes(node.Nodes))
+                {
+                    yield return child;
+                }
+            }
+        }
+
+        private static XElement Data(TestData data)
+        {
+            return XDocument.Load(Path.Combine(data.Folder, "data.xml")).Root;
+        }
+
+        private static XElement Carrier(TestData data, string number)
+        {
+            return Data(data).Element("DataCarriers").Elements().Single(c => (string)c.Attribute("Number") == number);
+        }
+
+        private static bool ChooseFirst(Form form, string title)
+        {
+            if (!Titled(form, title))
+            {
+                return false;
+            }
+            ListBox list = Ui.All(form).OfType<ListBox>().First();
+            list.SelectedIndex = 0;
+            return Press(form, "OK");
+        }
+    }
+}

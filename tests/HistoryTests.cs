@@ -1,0 +1,311 @@
+using System;
+using System.Data;
+using System.Globalization;
+using System.Linq;
+using System.Windows.Forms;
+using System.Xml.Linq;
+using CashDeskStandIns;
+using Torvozo.CashDeskApplication;
+using Torvozo.CashDeskPresentationLayer;
+using Torvozo.CashDeskServices;
+using TorvoZo.Windows.Forms;
+using Xunit;
+using LoginView = Torvozo.CashDeskServices.LoginView;
+using ShiftHistoryWindowManager = Torvozo.CashDeskApplication.ShiftHistoryWindowManager;
+
+namespace CashDesk.Tests
+{
+    public class HistoryTests
+    {
+        /// <summary>The seed cashier's login as the login window completes it.</summary>
+        internal static LoginView Login(string user = "1", string password = "1234", LoginModeEnum mode = LoginModeEnum.Sale)
+        {
+            LoginView login = new LoginView { SaleProfileId = "1", SaleProfilePassword = "4321", UserId = user, UserPassword = password, LoginMode = mode };
+            return LoginServiceManager.MyInstance.UpdateLoginFromAttributes(login);
+        }
+
+        internal static ShiftView OpenShift(LoginView login)
+        {
+            ShiftView shift = ShiftServiceManager.MyInstance.CreateShift(login);
+            Assert.True(ShiftServiceManager.MyInstance.OpenShift(login, shift).Value);
+            return shift;
+        }
+
+        /// <summary>A finished sale: quantity x product in the public price category, paid with one payment type.</summary>
+        internal static TransactionView Sale(LoginView login, ShiftView shift, string productId, int quantity, string paymentTypeId, decimal paid)
+        {
+            TransactionServiceManager service = TransactionServiceManager.MyInstance;
+            TransactionView transaction = service.CreateTransaction(login, shift);
+            ProductOperationView line = new ProductOperationView { ProductId = productId, Quantity = quantity, PriceCategoryId = "1", ConsumerCategoryId = "1", ValidityStartDate = DateTime.Today };
+            Assert.True(service.AddProductOperation(login, shift, transaction, line).Value);
+            Assert.True(service.AddPaymentOperation(login, shift, transaction, new PaymentOperationView { PaymentTypeId = paymentTypeId, Amount = paid }).Value);
+            Assert.True(service.CloseTransaction(login, shift, transaction).Value);
+            return service.GetTransaction(login, transaction.Id);
+        }
+
+        [Fact]
+        public void ShiftHistoryShowsTheFinishedSalesOfTheShift()
+        {
+            using (new TestData())
+            {
+                LoginView login = Login();
+                ShiftView shift = OpenShift(login);
+                Sale(login, shift, "1", 2, "1", 124m);
+                Sale(login, shift, "2", 1, "1", 45m);
+                using (ShiftHistoryWindowManager manager = new ShiftHistoryWindowManager(new Context(login, shift, null, null)))
+                {
+                    string[] texts = manager.ObjectTable.Rows.Cast<DataRow>().Select(r => r["Text"] + "|" + r["Amount"]).ToArray();
+                    Assert.Contains(texts, t => t.StartsWith("Day pass") && t.EndsWith("|124.00"));
+                    Assert.Contains(texts, t => t.StartsWith("Afternoon pass"));
+                    Assert.EndsWith(" 2", manager.ControlHeader);
+                }
+            }
+        }
+
+        /// <summary>Shows a manager's window modally, as its host form does, while act answers the open windows.</summary>
+        internal static void Show(IWindowManager manager, Func<Form, bool> act)
+        {
+            using (Ui.Answer(act))
+            {
+                SecondaryWindowForm.ShowModal(null, new SecondaryWindowEventArgs(manager));
+            }
+        }
+
+        internal static DataGridView Grid(Form form)
+        {
+            return Ui.All(form).OfType<DataGridView>().First();
+        }
+
+        /// <summary>Selects the first visible row whose Text starts with text, as a click on it does.</summary>
+        internal static void Select(DataGridView grid, string text)
+        {
+            DataGridViewRow row = grid.Rows.Cast<DataGridViewRow>().First(r => Convert.ToString(((DataRowView)r.DataBoundItem)["Text"]).StartsWith(text));
+            grid.CurrentCell = row.Cells.Cast<DataGridViewCell>().First(c => c.Visible);
+        }
+
+        [Fact]
+        public void SaleFilterNarrowsTheHistoryToTheChosenSaleNumber()
+        {
+            using (new TestData())
+            {
+                LoginView login = Login();
+                ShiftView shift = OpenShift(login);
+                Sale(login, shift, "1", 2, "1", 124m);
+                Sale(login, shift, "2", 1, "1", 45m);
+                using (ShiftHistoryWindowManager manager = new ShiftHistoryWindowManager(new Context(login, shift, null, null)))
+                {
+                    string filterWindow = null;
+                    string[] shown = null;
+                    Show(manager, form =>
+                    {
+                        if (form.Text == "Shift history")
+                        {
+                            ComboBox filters = Ui.All(form).OfType<ComboBox>().First();
+                            filters.SelectedItem = manager.Filters.First(f => f.Id == "TransactionFilter");
+                            Ui.Click(form, "Filter...");
+                            shown = Grid(form).Rows.Cast<DataGridViewRow>().Select(r => Convert.ToString(((DataRowView)r.DataBoundItem)["Text"])).ToArray();
+                            return Ui.Click(form, "OK");
+                        }
+                        filterWindow = form.Text;
+                        Ui.All(form).OfType<NumericUpDown>().First().Value = 2;
+                        return Ui.Click(form, "OK");
+                    });
+
+                    Assert.Equal("Sale filter", filterWindow);
+                    Assert.Equal(2, shown.Length);
+                    Assert.All(shown, t => Assert.True(t.StartsWith("Afternoon pass") || t == "Cash"));
+                    Assert.EndsWith("1 Transaction", manager.ControlHeader);
+                    manager.ResetFilter();
+                    Assert.Equal(4, manager.ObjectTable.Rows.Count);
+                }
+            }
+        }
+
+        [Fact]
+        public void DetailsOfASaleLineShowItsReport()
+        {
+            using (new TestData())
+            {
+                LoginView login = Login();
+                ShiftView shift = OpenShift(login);
+                Sale(login, shift, "1", 2, "1", 124m);
+                using (ShiftHistoryWindowManager manager = new ShiftHistoryWindowManager(new Context(login, shift, null, null)))
+                {
+                    string report = null;
+                    Show(manager, form =>
+                    {
+                        if (form.Text == "Shift history")
+                        {
+                            Select(Grid(form), "Day pass");
+                            Ui.Click(form, "Details");
+                            return Ui.Click(form, "OK");
+                        }
+                        report = string.Join("\n", Ui.All(form).OfType<TextBox>().Select(t => t.Text));
+                        return Ui.Click(form, "OK");
+                    });
+
+                    Assert.Contains("2 x Day pass", report);
+                    Assert.Contains("Amount 124.00 CHF", report);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Runs the program: logs in, opens the shift history from the main window's pad and hands every other window
+        /// to act; once the history is closed, desk sees the main window, and the program ends.
+        /// </summary>
+        internal static void RunDesk(string user, string password, Func<Form, bool> act, Action<FormCashDesk> desk)
+        {
+            using (Ui.Answer(form =>
+            {
+                if (form is FormLogin)
+                {
+                    var boxes = Ui.TextBoxes(form);
+                    boxes[0].Text = "4321";
+                    boxes[1].Text = user;
+                    boxes[2].Text = password;
+                    ((Button)form.AcceptButton).PerformClick();
+                    return true;
+                }
+                if (form is FormCashDesk)
+                {
+                    Ui.Click(form, "Shift history");
+                    desk((FormCashDesk)form);
+                    System.Windows.Forms.Application.Exit();
+                    return true;
+                }
+                return act(form);
+            }))
+            {
+                CashDeskLoader.MyInstance.RunApplication();
+            }
+        }
+
+        [Fact]
+        public void CancellingAWholeSaleMovesItsCounterLinesIntoTheCurrentSale()
+        {
+            using (new TestData())
+            {
+                LoginView login = Login("2", "9876");
+                ShiftView shift = OpenShift(login);
+                TransactionView sale = Sale(login, shift, "1", 2, "1", 124m);
+                string question = null;
+                bool lockedDuring = false;
+                RunDesk("supervisor", "9876", form =>
+                {
+                    if (form.Text == "Shift history")
+                    {
+                        Select(Grid(form), "Day pass");
+                        Ui.Click(form, "Cancel sale");
+                        lockedDuring = Ui.All(form).OfType<Button>().Where(b => b.Text == "Details" || b.Text == "Cancel sale").All(b => !b.Enabled);
+                        return Ui.Click(form, "OK");
+                    }
+                    if (form is StandardMessageBox)
+                    {
+                        question = string.Join(" ", Ui.All(form).OfType<Label>().Select(l => l.Text));
+                        return Ui.Click(form, "&Yes");
+                    }
+                    return Ui.Click(form, "OK");
+                }, desk => { });
+
+                Assert.Contains("cancelling transaction with payments", question);
+                Assert.True(lockedDuring);
+                XElement cancelled = DataStore.Find("Transactions", int.Parse(sale.Id));
+                XElement current = DataStore.Find("Transactions", (int)cancelled.Attribute("CancelledByTransactionId"));
+                Assert.Equal("Open", (string)current.Attribute("Status"));
+                Assert.Equal(-124m, decimal.Parse((string)current.Attribute("Amount"), CultureInfo.InvariantCulture));
+            }
+        }
+
+        [Fact]
+        public void CancellingASaleLineRefundsItInTheCurrentSale()
+        {
+            using (new TestData())
+            {
+                LoginView login = Login("2", "9876");
+                ShiftView shift = OpenShift(login);
+                TransactionView sale = Sale(login, shift, "1", 2, "1", 124m);
+                Sale(login, shift, "2", 1, "1", 45m);
+                RunDesk("supervisor", "9876", form =>
+                {
+                    if (form.Text == "Shift history")
+                    {
+                        Select(Grid(form), "Day pass");
+                        Ui.Click(form, "Cancel line");
+                    }
+                    return Ui.Click(form, "OK");
+                }, desk => { });
+
+                XElement current = DataStore.Items("Transactions").Single(t => (string)t.Attribute("Status") == "Open");
+                XElement counter = DataStore.Items("ProductOperations").Single(l => (string)l.Attribute("TransactionId") == (string)current.Attribute("Id"));
+                Assert.Equal("1", (string)counter.Attribute("ProductId"));
+                Assert.Equal(-124m, decimal.Parse((string)counter.Attribute("Amount"), CultureInfo.InvariantCulture));
+                Assert.Equal("Closed", (string)DataStore.Find("Transactions", int.Parse(sale.Id)).Attribute("Status"));
+            }
+        }
+
+        [Fact]
+        public void SaveExitClosesTheShift()
+        {
+            using (new TestData())
+            {
+                string success = null;
+                using (Ui.Answer(form =>
+                {
+                    if (form is FormLogin)
+                    {
+                        var boxes = Ui.TextBoxes(form);
+                        boxes[0].Text = "4321";
+                        boxes[1].Text = "cashier";
+                        boxes[2].Text = "1234";
+                        ((Button)form.AcceptButton).PerformClick();
+                        return true;
+                    }
+                    if (form is FormCashDesk)
+                    {
+                        form.Close();
+                        return true;
+                    }
+                    if (form is StandardMessageBox)
+                    {
+                        success = string.Join(" ", Ui.All(form).OfType<Label>().Select(l => l.Text));
+                    }
+                    return Ui.Click(form, "Save exit") || Ui.Click(form, "Shift closing button yes") || Ui.Click(form, "OK");
+                }))
+                {
+                    CashDeskLoader.MyInstance.RunApplication();
+                }
+
+                ShiftView shift = ShiftServiceManager.MyInstance.GetShifts(null).Single();
+                Assert.Equal(ShiftStatusEnum.Closed, shift.Status);
+                Assert.NotNull(success);
+            }
+        }
+
+        [Fact]
+        public void ACashierWithoutTheCancelRightCannotCancelFromTheHistory()
+        {
+            using (new TestData())
+            {
+                LoginView login = Login();
+                ShiftView shift = OpenShift(login);
+                Sale(login, shift, "1", 2, "1", 124m);
+                bool? cancelEnabled = null;
+                bool? detailsEnabled = null;
+                RunDesk("cashier", "1234", form =>
+                {
+                    if (form.Text == "Shift history")
+                    {
+                        Select(Grid(form), "Day pass");
+                        cancelEnabled = Ui.All(form).OfType<Button>().Where(b => b.Text == "Cancel sale" || b.Text == "Cancel line").Any(b => b.Enabled);
+                        detailsEnabled = Ui.All(form).OfType<Button>().Single(b => b.Text == "Details").Enabled;
+                    }
+                    return Ui.Click(form, "OK");
+                }, desk => { });
+
+                Assert.False(cancelEnabled);
+                Assert.True(detailsEnabled);
+            }
+        }
+    }
+}

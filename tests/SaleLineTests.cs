@@ -1,0 +1,280 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Windows.Forms;
+using Torvozo.CashDeskApplication;
+using Torvozo.CashDeskPresentationLayer;
+using Torvozo.CashDeskServices;
+using Xunit;
+using AppManager = Torvozo.CashDeskApplication.CashDeskWindowManager;
+
+namespace CashDesk.Tests
+{
+    /// <summary>The sale line of the main window: product and quantity, validity start, adding, editing,
+    /// deleting and showing a line, sale or return, the day change and the pad's gate.</summary>
+    public class SaleLineTests
+    {
+        /// <summary>Logs the cashier in, runs act once on the main window, then leaves (clearing the form
+        /// when the open sale keeps it). Other windows: answer, else OK / Exit.</summary>
+        private static void Desk(Action<FormCashDesk> act, Func<Form, bool> answer = null)
+        {
+            bool done = false;
+            using (Timer timer = Ui.Answer(form =>
+            {
+                if (form is FormLogin)
+                {
+                    List<TextBox> boxes = Ui.TextBoxes(form);
+                    boxes[0].Text = "4321";
+                    boxes[1].Text = "cashier";
+                    boxes[2].Text = "1234";
+                    ((Button)form.AcceptButton).PerformClick();
+                    return true;
+                }
+                if (form is FormCashDesk)
+                {
+                    if (!done)
+                    {
+                        done = true;
+                        act((FormCashDesk)form);
+                    }
+                    form.Close();
+                    if (form.Visible)
+                    {
+                        form.Dispose();
+                    }
+                    return true;
+                }
+                return (answer != null && answer(form)) || Ui.Click(form, "OK") || Ui.Click(form, "Exit");
+            }))
+            {
+                CashDeskLoader.MyInstance.RunApplication();
+            }
+            Assert.True(done);
+        }
+
+        private static List<string> Rows(Form form)
+        {
+            return Ui.All(form).OfType<DataGridView>().First().Rows.Cast<DataGridViewRow>()
+                .Select(r => string.Join(" | ", r.Cells.Cast<DataGridViewCell>().Select(c => Convert.ToString(c.Value)).ToArray())).ToList();
+        }
+
+        /// <summary>The current line and the sale's total as shown (labels, top to bottom).</summary>
+        private static string Shown(Form form)
+        {
+            return string.Join(" / ", Ui.All(form).OfType<Label>().Where(l => l.Visible && !string.IsNullOrEmpty(l.Text))
+                .OrderBy(l => l.PointToScreen(System.Drawing.Point.Empty).Y).Select(l => l.Text).ToArray());
+        }
+
+        private static Button PadButton(Form form, string text)
+        {
+            return Ui.All(form).OfType<Button>().First(b => b.Visible && b.Text == text);
+        }
+
+        private static void Select(FormCashDesk form, int row)
+        {
+            AppManager manager = (AppManager)form.Manager;
+            manager.SelectedOperation = manager.Operations[row];
+        }
+
+        private static string Day(int days)
+        {
+            return DateTime.Today.AddDays(days).ToShortDateString();
+        }
+
+        [Fact]
+        public void AddingTheCurrentLineRunsTheWizardAndListsTheLineWithItsExtras()
+        {
+            using (new TestData())
+            {
+                List<string> rows = null;
+                string shown = null;
+                Desk(form =>
+                {
+                    Ui.Click(form, "Add");
+                    rows = Rows(form);
+                    shown = Shown(form);
+                });
+                Assert.Equal(3, rows.Count);
+                Assert.Contains("Day pass, Adult", rows[0]);
+                Assert.EndsWith("| 62.00 CHF | 62.00 CHF", rows[0]);
+                Assert.StartsWith("1 | Keycard deposit", rows[1]);
+                Assert.Contains("73.00 CHF", shown);
+                Assert.DoesNotContain("-", string.Join(" ", rows).Replace(" - ", " "));
+            }
+        }
+
+        [Fact]
+        public void TypedQuantityGoesIntoTheLineAndItsAmount()
+        {
+            using (new TestData())
+            {
+                List<string> rows = null;
+                Desk(form =>
+                {
+                    form.Manager.ProcessKeyPress(new KeyPressEventArgs('3'));
+                    Ui.Click(form, "Add");
+                    rows = Rows(form);
+                });
+                Assert.Contains("Day pass", rows[0]);
+                Assert.EndsWith("| 62.00 CHF | 186.00 CHF", rows[0]);
+            }
+        }
+
+        [Fact]
+        public void QuantityAtTheThresholdIsAddedOnlyWhenConfirmed()
+        {
+            using (new TestData())
+            {
+                int asked = 0;
+                List<string> rows = null;
+                Desk(form =>
+                {
+                    form.Manager.ProcessKeyPress(new KeyPressEventArgs('1'));
+                    form.Manager.ProcessKeyPress(new KeyPressEventArgs('2'));
+                    Ui.Click(form, "Add");
+                    rows = Rows(form);
+                }, form =>
+                {
+                    if (Ui.Click(form, "&No"))
+                    {
+                        asked++;
+                        return true;
+                    }
+                    return false;
+                });
+                Assert.Equal(1, asked);
+                Assert.Empty(rows);
+            }
+        }
+
+        [Fact]
+        public void DeletingALineTakesItAndItsExtrasOffTheSale()
+        {
+            using (new TestData())
+            {
+                List<string> rows = null;
+                string shown = null;
+                Desk(form =>
+                {
+                    Ui.Click(form, "Add");
+                    Select(form, 0);
+                    Ui.Click(form, "Delete");
+                    rows = Rows(form);
+                    shown = Shown(form);
+                });
+                Assert.Empty(rows);
+                Assert.DoesNotContain("73.00 CHF", shown);
+            }
+        }
+
+        [Fact]
+        public void EditingALineTakesItBackIntoTheCurrentLine()
+        {
+            using (new TestData())
+            {
+                List<string> rows = null;
+                string shown = null;
+                Desk(form =>
+                {
+                    form.Manager.ProcessKeyPress(new KeyPressEventArgs('2'));
+                    Ui.Click(form, "Add");
+                    Select(form, 0);
+                    Ui.Click(form, "Edit");
+                    rows = Rows(form);
+                    shown = Shown(form);
+                });
+                Assert.Empty(rows);
+                Assert.Contains("124.00 CHF", shown);
+            }
+        }
+
+        [Fact]
+        public void TomorrowButtonMovesTheValidityOfTheLineToTomorrow()
+        {
+            using (new TestData())
+            {
+                string shown = null;
+                Desk(form =>
+                {
+                    PadButton(form, "Tomorrow").PerformClick();
+                    shown = Shown(form);
+                });
+                Assert.Contains(Day(1) + " - " + Day(1), shown);
+            }
+        }
+
+        [Fact]
+        public void StartDatePickerSetsTheValidityStartOfTheLine()
+        {
+            using (new TestData())
+            {
+                string shown = null;
+                Desk(form =>
+                {
+                    PadButton(form, "Start date").PerformClick();
+                    shown = Shown(form);
+                }, form =>
+                {
+                    DateTimePicker picker = Ui.All(form).OfType<DateTimePicker>().FirstOrDefault();
+                    if (picker == null)
+                    {
+                        return false;
+                    }
+                    picker.Value = DateTime.Today.AddDays(3);
+                    return Ui.Click(form, "OK");
+                });
+                Assert.Contains(Day(3) + " - " + Day(3), shown);
+            }
+        }
+
+        [Fact]
+        public void DayChangeRecomputesTheValidityOfTheCurrentLine()
+        {
+            using (new TestData())
+            {
+                string shown = null;
+                Desk(form =>
+                {
+                    form.Manager.DoDayChange();
+                    shown = Shown(form);
+                });
+                Assert.Contains(Day(0) + " - " + Day(0), shown);
+            }
+        }
+
+        [Fact]
+        public void UserNameIsShownOnceHoweverOftenTheConnectionLineIsRead()
+        {
+            using (new TestData())
+            {
+                string first = null, second = null;
+                Desk(form =>
+                {
+                    first = form.Manager.Connection2ndLine.Text;
+                    second = form.Manager.Connection2ndLine.Text;
+                });
+                Assert.Equal("Chris Cashier", first);
+                Assert.Equal(first, second);
+            }
+        }
+
+        [Fact]
+        public void PadGateLetsTheStopIssuingButtonThroughOnlyWhileIssuingRuns()
+        {
+            // DoAction's StopIssuing is the gate's ClearCurrentSale: enabled only while issuing is not done.
+            Assert.Equal(Torvozo.Services.ActionPadActionEnum.ClearCurrentSale, Torvozo.Services.ActionPadActionEnum.StopIssuing);
+            using (new TestData())
+            {
+                bool? enabled = null;
+                Desk(form =>
+                {
+                    System.Reflection.MethodInfo gate = typeof(AppManager).GetMethod("GetActionInfoEnabledValue",
+                        System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+                    Torvozo.Services.ActionInfoView info = new Torvozo.Services.ActionInfoView { Action = Torvozo.Services.ActionPadActionEnum.StopIssuing };
+                    enabled = (bool)gate.Invoke(form.Manager, new object[] { info });
+                });
+                Assert.False(enabled);
+            }
+        }
+    }
+}
