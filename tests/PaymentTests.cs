@@ -1,0 +1,217 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Windows.Forms;
+using System.Xml.Linq;
+using Torvozo.CashDeskApplication;
+using Torvozo.CashDeskPresentationLayer;
+using TorvoZo.Windows.Forms;
+using Xunit;
+
+namespace CashDesk.Tests
+{
+    /// <summary>
+    /// Settling a sale: the cashier adds the current line (a day pass on a keycard, 73.00 CHF with its
+    /// deposit and locker), presses Pay and works in the payments window; the store's data file and the
+    /// device log show what came of it.
+    /// </summary>
+    public class PaymentTests
+    {
+        private readonly List<string> _messages = new List<string>();
+
+        // Logs in, adds the current line, presses Pay (pays times) and hands the payments window to payments
+        // and the additional-data steps of a payment to wizard (default: OK); message boxes are noted and confirmed.
+        private void Sale(Func<Form, bool> payments, Func<Form, bool> wizard = null, int pays = 1)
+        {
+            int step = 0;
+            using (Timer timer = Ui.Answer(form =>
+            {
+                if (form is FormLogin)
+                {
+                    var boxes = Ui.TextBoxes(form);
+                    boxes[0].Text = "4321";
+                    boxes[1].Text = "cashier";
+                    boxes[2].Text = "1234";
+                    ((Button)form.AcceptButton).PerformClick();
+                    return true;
+                }
+                if (form is FormCashDesk)
+                {
+                    // Add, Pay, then some ticks for the issuing follow-up before closing.
+                    step++;
+                    if (step <= 1 + pays)
+                    {
+                        Ui.Click(form, step == 1 ? "Add" : "Pay");
+                    }
+                    else if (step > 15)
+                    {
+                        form.Close();
+                        return true;
+                    }
+                    return false;
+                }
+                if (form.Text == "Payments")
+                {
+                    return payments(form);
+                }
+                if (form is StandardMessageBox)
+                {
+                    _messages.Add(form.Text + " " + string.Join(" ", Ui.All(form).OfType<Label>().Select(l => l.Text)));
+                    return Ui.Click(form, "OK");
+                }
+                if (form.Text.StartsWith("Attribute") && wizard != null && step > 1)
+                {
+                    return wizard(form);
+                }
+                if (form.Text.StartsWith("Attribute"))
+                {
+                    return Ui.Click(form, "OK");
+                }
+                return Ui.Click(form, "Exit");
+            }))
+            {
+                CashDeskLoader.MyInstance.RunApplication();
+            }
+        }
+
+        private static string ToPay(Form payments)
+        {
+            List<Label> labels = Ui.All(payments).OfType<Label>().ToList();
+            return labels[labels.FindIndex(l => l.Text == "To pay") + 1].Text;
+        }
+
+        private static XElement Data(TestData data)
+        {
+            return XDocument.Load(Path.Combine(data.Folder, "data.xml")).Root;
+        }
+
+        private static XElement FirstSale(TestData data)
+        {
+            return Data(data).Element("Transactions").Elements().First();
+        }
+
+        // Clicks the pad's buttons in turn, one per visit, then OK once nothing is left to pay.
+        private static Func<Form, bool> Clicks(params string[] buttons)
+        {
+            int visit = 0;
+            return form =>
+            {
+                if (visit < buttons.Length)
+                {
+                    Ui.Click(form, buttons[visit++]);
+                    return false;
+                }
+                return ToPay(form) == "0.00 CHF" && Ui.Click(form, "OK");
+            };
+        }
+
+        [Fact]
+        public void CashPaymentOpensTheDrawerClosesTheSaleAndIssuesItsKeycard()
+        {
+            using (TestData data = new TestData())
+            {
+                Sale(Clicks("Add payment"));
+
+                XElement sale = FirstSale(data);
+                Assert.Equal("Closed", (string)sale.Attribute("Status"));
+                Assert.Equal("73.00", (string)sale.Attribute("Paid"));
+                XElement payment = Data(data).Element("PaymentOperations").Elements().Single();
+                Assert.Equal("1", (string)payment.Attribute("PaymentTypeId"));
+                Assert.Contains("CashDrawer: open (transaction 1)", data.DeviceLog);
+                Assert.Contains("CodingDevice: encode 01-0000-2001: Day pass", data.DeviceLog);
+                Assert.Equal("1", (string)Data(data).Element("Tickets").Elements().Single().Attribute("TransactionId"));
+            }
+        }
+
+        [Fact]
+        public void CardPaymentIsTakenOnTheTerminal()
+        {
+            using (TestData data = new TestData())
+            {
+                Sale(Clicks("Credit card", "Add payment"), form =>
+                {
+                    if (!Ui.All(form).OfType<Button>().Any(b => b.Text == "Finish" && b.Enabled))
+                    {
+                        Ui.Click(form, "Next >");
+                        return false;
+                    }
+                    // The last step asks for the card's last digits.
+                    Ui.TextBoxes(form)[0].Text = "4242";
+                    Ui.Click(form, "Finish");
+                    return false;
+                });
+
+                Assert.Equal("Closed", (string)FirstSale(data).Attribute("Status"));
+                XElement payment = Data(data).Element("PaymentOperations").Elements().Single();
+                Assert.Equal("2", (string)payment.Attribute("PaymentTypeId"));
+                Assert.Contains("PaymentTerminal: start " + (string)payment.Attribute("TerminalReference") + " amount=73.00", data.DeviceLog);
+                Assert.Contains("PaymentTerminal: check " + (string)payment.Attribute("TerminalReference") + " Success", data.DeviceLog);
+                Assert.DoesNotContain("CashDrawer", data.DeviceLog);
+                Assert.Equal("4242", (string)payment.Element("Attribute").Attribute("Value"));
+                Assert.Contains("CodingDevice: encode 01-0000-2001: Day pass", data.DeviceLog);
+            }
+        }
+
+        [Fact]
+        public void CardPaymentAboveTheTerminalLimitIsRefusedAndTakenOffTheSale()
+        {
+            using (TestData data = new TestData())
+            {
+                CashDeskStandIns.DataStore.Root.Element("PaymentTerminal").SetAttributeValue("Limit", "50.00");
+                CashDeskStandIns.DataStore.Save();
+                List<string> toPay = new List<string>();
+                Func<Form, bool> pad = Clicks("Credit card", "Add payment", "Cash", "Add payment");
+                Sale(form =>
+                {
+                    toPay.Add(ToPay(form));
+                    return pad(form);
+                });
+
+                Assert.Contains(_messages, m => m.Contains("The terminal refused the amount."));
+                // After the refusal the whole amount is still to pay; the cashier takes cash instead.
+                Assert.Equal("73.00 CHF", toPay[2]);
+                Assert.Matches("PaymentTerminal: answer T\\S+ Fail", data.DeviceLog);
+                Assert.Equal("1", (string)Data(data).Element("PaymentOperations").Elements().Single().Attribute("PaymentTypeId"));
+                Assert.Equal("Closed", (string)FirstSale(data).Attribute("Status"));
+            }
+        }
+
+        [Fact]
+        public void DeletedPaymentIsOwedAgainAndCancelLeavesTheSaleOpen()
+        {
+            using (TestData data = new TestData())
+            {
+                List<string> toPay = new List<string>();
+                int visit = 0;
+                Sale(form =>
+                {
+                    toPay.Add(ToPay(form));
+                    switch (visit++)
+                    {
+                        case 0:
+                            Ui.Click(form, "Add payment");
+                            return false;
+                        case 1:
+                            Ui.All(form).OfType<ListBox>().Single().SelectedIndex = 0;
+                            Ui.Click(form, "Delete");
+                            return false;
+                        case 2:
+                            return Ui.Click(form, "Cancel");
+                        case 3:
+                            // Paying again after the cancel.
+                            Ui.Click(form, "Add payment");
+                            return false;
+                        default:
+                            return Ui.Click(form, "OK");
+                    }
+                }, pays: 2);
+
+                Assert.Equal(new[] { "73.00 CHF", "0.00 CHF", "73.00 CHF", "73.00 CHF", "0.00 CHF" }, toPay);
+                Assert.Single(Data(data).Element("PaymentOperations").Elements());
+                Assert.Equal(2, data.DeviceLog.Split('\n').Count(l => l.Contains("CashDrawer: open")));
+                Assert.Equal("Closed", (string)FirstSale(data).Attribute("Status"));
+            }
+        }
+    }
+}
