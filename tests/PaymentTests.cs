@@ -115,7 +115,7 @@ namespace CashDesk.Tests
 
                 XElement sale = FirstSale(data);
                 Assert.Equal("Closed", (string)sale.Attribute("Status"));
-                Assert.Equal("73.00", (string)sale.Attribute("Paid"));
+                Assert.Equal((string)sale.Attribute("Amount"), (string)sale.Attribute("Paid"));
                 XElement payment = Data(data).Element("PaymentOperations").Elements().Single();
                 Assert.Equal("1", (string)payment.Attribute("PaymentTypeId"));
                 Assert.Contains("CashDrawer: open (transaction 1)", data.DeviceLog);

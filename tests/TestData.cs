@@ -56,12 +56,18 @@ namespace CashDesk.Tests
         public static Timer Answer(Func<Form, bool> act)
         {
             HashSet<Form> handled = new HashSet<Form>();
+            Dictionary<Form, int> visibleTicks = new Dictionary<Form, int>();
             Timer timer = new Timer { Interval = 300 };
             timer.Tick += delegate
             {
                 foreach (Form form in System.Windows.Forms.Application.OpenForms.Cast<Form>().ToList())
                 {
-                    if (form.Visible && !handled.Contains(form))
+                    int ticks;
+                    visibleTicks.TryGetValue(form, out ticks);
+                    visibleTicks[form] = form.Visible ? ticks + 1 : 0;
+                    // A window is answered once it has been shown for a while, as a user would,
+                    // so that what it loads after showing is there.
+                    if (visibleTicks[form] > 2 && !handled.Contains(form))
                     {
                         Form current = form;
                         handled.Add(current);
