@@ -44,6 +44,18 @@ namespace TorvoZo.Windows.Forms
         public event StandardMessageBoxEventHandler StandardMessageBoxRequired;
         public event EventHandler CloseWindowRequired;
 
+        /// <summary>
+        /// Sets a property's field and raises PropertyChanged when the value changes.
+        /// </summary>
+        protected void Set<T>(ref T field, T value, string name)
+        {
+            if (!System.Collections.Generic.EqualityComparer<T>.Default.Equals(field, value))
+            {
+                field = value;
+                OnPropertyChanged(new PropertyChangedEventArgs(name));
+            }
+        }
+
         public virtual string TitleText
         {
             get { return _titleText; }

@@ -31,14 +31,6 @@ namespace Torvozo.CashDeskPresentationLayer
             Size = new System.Drawing.Size(460, 300);
         }
 
-        private void Set<T>(ref T field, T value, string name)
-        {
-            if (!EqualityComparer<T>.Default.Equals(field, value))
-            {
-                field = value;
-                OnPropertyChanged(new PropertyChangedEventArgs(name));
-            }
-        }
 
         public DateTime StartDate
         {

@@ -25,14 +25,6 @@ namespace Torvozo.CashDeskPresentationLayer
             Size = new System.Drawing.Size(460, 260);
         }
 
-        private void Set<T>(ref T field, T value, string name)
-        {
-            if (!EqualityComparer<T>.Default.Equals(field, value))
-            {
-                field = value;
-                OnPropertyChanged(new PropertyChangedEventArgs(name));
-            }
-        }
 
         /// <summary>The channels that may be chosen (RelatedObject: the channel's id).</summary>
         public OneToOneRelationStruct[] AvailableCommunicationChannels

@@ -45,14 +45,6 @@ namespace Torvozo.CashDeskPresentationLayer
             Size = new Size(640, 600);
         }
 
-        private void Set<T>(ref T field, T value, string name)
-        {
-            if (!EqualityComparer<T>.Default.Equals(field, value))
-            {
-                field = value;
-                OnPropertyChanged(new PropertyChangedEventArgs(name));
-            }
-        }
 
         public bool UseLocalPrinter
         {

@@ -29,14 +29,6 @@ namespace Torvozo.CashDeskPresentationLayer
             DialogResult = DialogResult.Cancel;
         }
 
-        private void Set<T>(ref T field, T value, string name)
-        {
-            if (!EqualityComparer<T>.Default.Equals(field, value))
-            {
-                field = value;
-                OnPropertyChanged(new PropertyChangedEventArgs(name));
-            }
-        }
 
         public int CheckOnLineStatusInMinutes
         {
