@@ -185,9 +185,10 @@ namespace Torvozo.CashDeskServices
 
         private static readonly Dictionary<string, string[]> _preferred = new Dictionary<string, string[]>();
 
+        /// <summary>A login's session in the data file it was opened on: ids start again in another file.</summary>
         private static string Key(LoginView login)
         {
-            return login == null ? string.Empty : (login.Id ?? string.Empty) + "/" + (login.UserId ?? string.Empty);
+            return login == null ? string.Empty : DataStore.FilePath + "/" + (login.Id ?? string.Empty) + "/" + (login.UserId ?? string.Empty);
         }
 
         /// <summary>[0] the preferred B2C customer id, [1] the preferred family id of the login's session.</summary>
