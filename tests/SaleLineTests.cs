@@ -168,6 +168,40 @@ namespace CashDesk.Tests
         }
 
         [Fact]
+        public void DetailsInTheSalesPadShowTheOpenSaleOnceWithItsLines()
+        {
+            using (new TestData())
+            {
+                int listed = -1;
+                string report = null;
+                Desk(form =>
+                {
+                    Ui.Click(form, "Add");
+                    Ui.Click(form, "Sales");
+                }, form =>
+                {
+                    ListView list = Ui.All(form).OfType<ListView>().FirstOrDefault();
+                    if (list != null && listed < 0)
+                    {
+                        listed = list.Items.Count;
+                        list.Items[0].Selected = true;
+                        Ui.Click(form, "Details");
+                        return Ui.Click(form, "Cancel");
+                    }
+                    string text = string.Join("\n", Ui.All(form).OfType<TextBox>().Select(t => t.Text).ToArray());
+                    if (!text.Contains("Transaction 1"))
+                    {
+                        return false;
+                    }
+                    report = text;
+                    return Ui.Click(form, "OK");
+                });
+                Assert.Equal(1, listed);
+                Assert.Contains("1 x Day pass", report);
+            }
+        }
+
+        [Fact]
         public void EditingALineTakesItBackIntoTheCurrentLine()
         {
             using (new TestData())

@@ -90,7 +90,7 @@ namespace Torvozo.Application
                 if (_allObjects == null)
                 {
                     bool cancelledByUser;
-                    ApplyFilter(null, null, out cancelledByUser);
+                    ApplyFilter(new ColumnFilter[0], null, out cancelledByUser);
                 }
                 return _objects;
             }
@@ -455,7 +455,7 @@ namespace Torvozo.Application
                 _count.Refresh();
                 bool cancelledByUser;
                 string text = _filter.Text.Trim();
-                ColumnFilter[] filters = text.Length == 0 ? null : new ColumnFilter[] { new ColumnFilter(cStringRepresentationColumn, text) };
+                ColumnFilter[] filters = text.Length == 0 ? new ColumnFilter[0] : new ColumnFilter[] { new ColumnFilter(cStringRepresentationColumn, text) };
                 _manager.ApplyFilter(filters, null, out cancelledByUser);
             }
 
@@ -482,9 +482,10 @@ namespace Torvozo.Application
                 _refreshing = true;
                 try
                 {
+                    // Read first: loading the objects shows them once already.
+                    ShortView[] objects = _manager.Objects;
                     _list.BeginUpdate();
                     _list.Items.Clear();
-                    ShortView[] objects = _manager.Objects;
                     object[] selectedIds = _manager.SelectedIds;
                     foreach (ShortView shortView in objects)
                     {

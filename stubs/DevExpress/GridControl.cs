@@ -680,6 +680,7 @@ namespace DevExpress.XtraGrid.Views.Grid
                     tableColumn.Tag = column;
                     tableColumn.SortMode = DataGridViewColumnSortMode.NotSortable;
                     tableColumn.AutoSizeMode = column.OptionsColumn.FixedWidth ? DataGridViewAutoSizeColumnMode.None : DataGridViewAutoSizeColumnMode.Fill;
+                    tableColumn.MinimumWidth = 2;
                     tableColumn.Width = Math.Max(2, column.Width);
                     _table.Columns.Add(tableColumn);
                 }
