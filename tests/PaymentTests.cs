@@ -20,6 +20,9 @@ namespace CashDesk.Tests
     {
         private readonly List<string> _messages = new List<string>();
 
+        // What the main window shows when the cashier leaves (texts of its visible labels).
+        private string _shownAtEnd;
+
         // Logs in, adds the current line, presses Pay (pays times) and hands the payments window to payments
         // and the additional-data steps of a payment to wizard (default: OK); message boxes are noted and confirmed.
         private void Sale(Func<Form, bool> payments, Func<Form, bool> wizard = null, int pays = 1)
@@ -46,6 +49,7 @@ namespace CashDesk.Tests
                     }
                     else if (step > 15)
                     {
+                        _shownAtEnd = string.Join("\n", Ui.All(form).OfType<Label>().Where(l => l.Visible).Select(l => l.Text).ToArray());
                         form.Close();
                         return true;
                     }
@@ -121,6 +125,7 @@ namespace CashDesk.Tests
                 Assert.Contains("CashDrawer: open (transaction 1)", data.DeviceLog);
                 Assert.Contains("CodingDevice: encode 01-0000-2001: Day pass", data.DeviceLog);
                 Assert.Equal("1", (string)Data(data).Element("Tickets").Elements().Single().Attribute("TransactionId"));
+                Assert.Contains("Transaction 1-1 (Closed): 73.00 CHF --", _shownAtEnd);
             }
         }
 

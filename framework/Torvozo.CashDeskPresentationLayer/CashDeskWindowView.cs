@@ -187,6 +187,7 @@ namespace Torvozo.CashDeskPresentationLayer
             Show(_connection1stLine, _manager.Connection1stLine);
             Show(_connection2ndLine, _manager.Connection2ndLine);
             RefreshAll();
+            RefreshEndTransactionLabel();
             RefreshServers(_manager.ServersStatus);
         }
 
@@ -312,6 +313,19 @@ namespace Torvozo.CashDeskPresentationLayer
             else
             {
                 RefreshAll();
+                // The end of a sale is told with its amounts, while the ended sale is still the current one.
+                if (e.PropertyName == "TransactionAmountValue")
+                {
+                    RefreshEndTransactionLabel();
+                }
+            }
+        }
+
+        private void RefreshEndTransactionLabel()
+        {
+            if (_manager.ShowTransactionEnd)
+            {
+                Show(_endTransactionLabel, _manager.EndTransactionLabel);
             }
         }
 
@@ -346,10 +360,6 @@ namespace Torvozo.CashDeskPresentationLayer
 
             Show(_b2bCustomerInfo, _manager.B2BCustomerInfo);
             _endTransactionLabel.Visible = _manager.ShowTransactionEnd;
-            if (_manager.ShowTransactionEnd)
-            {
-                Show(_endTransactionLabel, _manager.EndTransactionLabel);
-            }
             Show(_transactionAmountValue, _manager.TransactionAmountValue);
             Show(_currentOperationQuantity, _manager.CurrentOperationQuantity);
             Show(_currentOperationData[0], _manager.CurrentOperationData1stLine);
