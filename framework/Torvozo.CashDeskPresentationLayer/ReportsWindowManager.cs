@@ -77,7 +77,9 @@ namespace Torvozo.CashDeskPresentationLayer
                 _manager = manager;
                 _export = NewButton("Export", delegate { Export(); });
                 SplitContainer split = new SplitContainer();
-                split.SplitterDistance = 200;
+                // Sized before the distance is set, so that the pad and the report keep half each when docked.
+                split.Size = new System.Drawing.Size(800, 400);
+                split.SplitterDistance = 400;
                 split.Panel1.Controls.Add(_padPanel);
                 split.Panel2.Controls.Add(_viewer);
                 _padPanel.Dock = DockStyle.Fill;
