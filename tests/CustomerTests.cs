@@ -42,7 +42,12 @@ namespace CashDesk.Tests
                     }
                     shown.AddRange(Ui.All(form).Where(c => c.Visible && c is Label).Select(c => c.Text));
                     shown.AddRange(Ui.All(form).Where(c => c.Visible && c.Enabled && c is ButtonBase).Select(c => "[" + c.Text + "]"));
+                    // An open sale keeps the window: then it is cleared away.
                     form.Close();
+                    if (form.Visible)
+                    {
+                        form.Dispose();
+                    }
                     return true;
                 }
                 ListView view = Ui.All(form).OfType<ListView>().FirstOrDefault();
@@ -111,6 +116,17 @@ namespace CashDesk.Tests
             using (new TestData())
             {
                 Assert.Contains("Jean Dupont", Session("cashier", new[] { "Fast customer" }, "Jean Dupont"));
+            }
+        }
+
+        [Fact]
+        public void OrderChosenInThePadBringsItsLinesIntoTheSale()
+        {
+            using (new TestData())
+            {
+                List<string> shown = Session("cashier", new[] { "Orders" }, "Muster week");
+                Assert.Contains("Muster week", shown);
+                Assert.Contains("217.00 CHF", shown);
             }
         }
 
