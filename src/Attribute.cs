@@ -22,6 +22,7 @@ namespace Torvozo.CashDeskApplication
         private readonly AdditionalDataWindowManager _windowManager;
         private object _value;
         private Control _control;
+        private LabelledInput _labelled;
 
         #endregion
 
@@ -80,7 +81,7 @@ namespace Torvozo.CashDeskApplication
 
         public Control Control
         {
-            get { return _control; }
+            get { return (Control)_labelled ?? _control; }
         }
 
         public bool ExistDefaultValue
@@ -174,6 +175,10 @@ namespace Torvozo.CashDeskApplication
             }
             _control.Dock = DockStyle.Fill;
             _control.Font = new Font(FontFamily.GenericSansSerif, 12f);
+            if (!(_control is CheckBox) && !string.IsNullOrEmpty(type.StringRepresentation))
+            {
+                _labelled = new LabelledInput(type.StringRepresentation, _control);
+            }
             ShowValue();
         }
 
@@ -222,6 +227,11 @@ namespace Torvozo.CashDeskApplication
         /// </summary>
         public void FinishProcess()
         {
+            if (_labelled != null)
+            {
+                _labelled.Dispose();
+                _labelled = null;
+            }
             if (_control != null)
             {
                 _control.Dispose();
@@ -301,5 +311,32 @@ namespace Torvozo.CashDeskApplication
         }
 
         #endregion
+
+        /// <summary>
+        /// The input with the attribute's name above it; typing and clicks in the input count as its own.
+        /// </summary>
+        private sealed class LabelledInput : UserControl
+        {
+            private readonly Control _input;
+
+            public LabelledInput(string name, Control input)
+            {
+                _input = input;
+                Label label = new Label();
+                label.Text = name;
+                label.Dock = DockStyle.Top;
+                label.Height = 24;
+                Controls.Add(input);
+                Controls.Add(label);
+                input.KeyPress += delegate(object sender, KeyPressEventArgs e) { OnKeyPress(e); };
+                input.Click += delegate { OnClick(EventArgs.Empty); };
+            }
+
+            protected override void OnGotFocus(EventArgs e)
+            {
+                base.OnGotFocus(e);
+                _input.Focus();
+            }
+        }
     }
 }
