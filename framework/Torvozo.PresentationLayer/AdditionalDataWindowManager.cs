@@ -55,7 +55,6 @@ namespace Torvozo.PresentationLayer
     {
         private bool _applyToAll;
         private bool _processEnded;
-        private bool _refuseNextClose;
 
         public AdditionalDataWindowManager()
         {
@@ -112,7 +111,7 @@ namespace Torvozo.PresentationLayer
 
         /// <summary>
         /// Finishes from the window (Finish, Finish all, Accept on the last step): closes with OK
-        /// when the capture is saved, stays open otherwise.
+        /// when the capture is saved or its save has failed, stays open when a step is not valid.
         /// </summary>
         public void Finish(bool withSkip)
         {
@@ -127,10 +126,12 @@ namespace Torvozo.PresentationLayer
                 DialogResult = DialogResult.OK;
                 OnCloseWindowRequired(EventArgs.Empty);
             }
-            else
+            else if (DialogResult == DialogResult.OK)
             {
-                // A failed save may have set OK already; the close this asks for is refused.
-                _refuseNextClose = DialogResult == DialogResult.OK;
+                // A save that failed after setting OK has ended the process (its steps are
+                // released): the window closes, as every path past that point does.
+                _processEnded = true;
+                OnCloseWindowRequired(EventArgs.Empty);
             }
         }
 
@@ -156,11 +157,6 @@ namespace Torvozo.PresentationLayer
             if (_processEnded)
             {
                 return true;
-            }
-            if (_refuseNextClose)
-            {
-                _refuseNextClose = false;
-                return false;
             }
             if (DialogResult == DialogResult.OK)
             {
