@@ -104,6 +104,44 @@ namespace CashDesk.Tests
         }
 
         [Fact]
+        public void ReturnLineWithItsReasonsAnsweredGoesIntoTheSaleNegative()
+        {
+            using (new TestData())
+            {
+                List<string> rows = null;
+                string shown = null;
+                Desk(form =>
+                {
+                    Ui.All(form).OfType<CheckBox>().First(c => c.Text.StartsWith("Sale")).Checked = false;
+                    Ui.Click(form, "Add");
+                    rows = Rows(form);
+                    shown = Shown(form);
+                }, form =>
+                {
+                    // The wizard, step by step: the first choice of every list that has none yet.
+                    Button next = Ui.All(form).OfType<Button>().FirstOrDefault(b => b.Text == "Next >");
+                    for (int step = 0; next != null && step < 20; step++)
+                    {
+                        ListBox list = Ui.All(form).OfType<ListBox>().FirstOrDefault(l => l.Visible);
+                        if (list != null && list.SelectedIndex < 0 && list.Items.Count > 0)
+                        {
+                            list.SelectedIndex = 0;
+                        }
+                        if (!next.Enabled)
+                        {
+                            return Ui.Click(form, "Finish");
+                        }
+                        next.PerformClick();
+                    }
+                    return false;
+                });
+                Assert.Equal(3, rows.Count);
+                Assert.EndsWith("| 62.00 CHF | -62.00 CHF", rows[0]);
+                Assert.Contains("-73.00 CHF", shown);
+            }
+        }
+
+        [Fact]
         public void TypedQuantityGoesIntoTheLineAndItsAmount()
         {
             using (new TestData())

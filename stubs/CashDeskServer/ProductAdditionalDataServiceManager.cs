@@ -243,8 +243,19 @@ namespace Torvozo.CashDeskServices
             return problem == null ? ValidationView.Ok() : ValidationView.Fail(problem);
         }
 
+        /// <summary>Checks an answer of the product's wizard: one of its attributes, the reason its kind of operation
+        /// asks for, or its medium.</summary>
         public ValidationView ValidateProductAttribute(LoginView login, ShiftView shift, TransactionView transaction, ProductOperationView productOperation, int index, AttributeView attribute)
         {
+            AttributeTypeView asked = attribute == null ? null
+                : GetProductOperationTypeAttributeTypes(login, shift, transaction, productOperation)
+                    .Concat(new AttributeTypeView[] { GetProductMedia(login, shift, transaction, productOperation) })
+                    .FirstOrDefault(t => t != null && t.Id == attribute.AttributeTypeId);
+            if (asked != null)
+            {
+                string problem = SalesStore.CheckValue(asked, attribute.Value);
+                return problem == null ? ValidationView.Ok() : ValidationView.Fail(problem);
+            }
             return ValidateAttribute("Product", productOperation, attribute);
         }
 
