@@ -35,11 +35,7 @@ namespace CashDesk.Tests
                 }
                 if (form is FormLogin)
                 {
-                    List<TextBox> boxes = Ui.TextBoxes(form);
-                    boxes[0].Text = "4321";
-                    boxes[1].Text = user;
-                    boxes[2].Text = password;
-                    ((Button)form.AcceptButton).PerformClick();
+                    Ui.LogIn(form, user, password);
                     return true;
                 }
                 if (form is FormCashDesk)

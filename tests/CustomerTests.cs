@@ -26,11 +26,7 @@ namespace CashDesk.Tests
             {
                 if (form is FormLogin)
                 {
-                    var boxes = Ui.TextBoxes(form);
-                    boxes[0].Text = "4321";
-                    boxes[1].Text = user;
-                    boxes[2].Text = user == "cashier" ? "1234" : "9876";
-                    ((Button)form.AcceptButton).PerformClick();
+                    Ui.LogIn(form, user, user == "cashier" ? "1234" : "9876");
                     return true;
                 }
                 if (form is FormCashDesk)

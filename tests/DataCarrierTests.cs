@@ -30,11 +30,7 @@ namespace CashDesk.Tests
                 }
                 if (form is FormLogin)
                 {
-                    var boxes = Ui.TextBoxes(form);
-                    boxes[0].Text = "4321";
-                    boxes[1].Text = "supervisor";
-                    boxes[2].Text = "9876";
-                    ((Button)form.AcceptButton).PerformClick();
+                    Ui.LogIn(form, "supervisor", "9876");
                     return true;
                 }
                 if (form is FormCashDesk)

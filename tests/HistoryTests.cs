@@ -160,11 +160,7 @@ namespace CashDesk.Tests
             {
                 if (form is FormLogin)
                 {
-                    var boxes = Ui.TextBoxes(form);
-                    boxes[0].Text = "4321";
-                    boxes[1].Text = user;
-                    boxes[2].Text = password;
-                    ((Button)form.AcceptButton).PerformClick();
+                    Ui.LogIn(form, user, password);
                     return true;
                 }
                 if (form is FormCashDesk)
@@ -254,11 +250,7 @@ namespace CashDesk.Tests
                 {
                     if (form is FormLogin)
                     {
-                        var boxes = Ui.TextBoxes(form);
-                        boxes[0].Text = "4321";
-                        boxes[1].Text = "cashier";
-                        boxes[2].Text = "1234";
-                        ((Button)form.AcceptButton).PerformClick();
+                        Ui.LogIn(form, "cashier", "1234");
                         return true;
                     }
                     if (form is FormCashDesk)

@@ -22,11 +22,7 @@ namespace CashDesk.Tests
                 {
                     if (window is FormLogin && message == null)
                     {
-                        var boxes = Ui.TextBoxes(window);
-                        boxes[0].Text = "4321";
-                        boxes[1].Text = "cashier";
-                        boxes[2].Text = "wrong";
-                        ((Button)window.AcceptButton).PerformClick();
+                        Ui.LogIn(window, "cashier", "wrong");
                         stillOpenAfterRefusal = window.Visible;
                         window.Close();
                         return true;

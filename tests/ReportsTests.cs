@@ -26,11 +26,7 @@ namespace CashDesk.Tests
 
         private static bool LogIn(Form form, string user, string password)
         {
-            var boxes = Ui.TextBoxes(form);
-            boxes[0].Text = "4321";
-            boxes[1].Text = user;
-            boxes[2].Text = password;
-            ((Button)form.AcceptButton).PerformClick();
+            Ui.LogIn(form, user, password);
             return true;
         }
 

@@ -23,11 +23,7 @@ namespace CashDesk.Tests
             {
                 if (form is FormLogin)
                 {
-                    List<TextBox> boxes = Ui.TextBoxes(form);
-                    boxes[0].Text = "4321";
-                    boxes[1].Text = "cashier";
-                    boxes[2].Text = "1234";
-                    ((Button)form.AcceptButton).PerformClick();
+                    Ui.LogIn(form, "cashier", "1234");
                     return true;
                 }
                 if (form is FormCashDesk)

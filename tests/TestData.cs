@@ -88,6 +88,18 @@ namespace CashDesk.Tests
         }
 
         /// <summary>
+        /// Fills the login window (the seed's sale profile password, user and password) and confirms it.
+        /// </summary>
+        public static void LogIn(Form login, string user, string password)
+        {
+            List<TextBox> boxes = TextBoxes(login);
+            boxes[0].Text = "4321";
+            boxes[1].Text = user;
+            boxes[2].Text = password;
+            ((Button)login.AcceptButton).PerformClick();
+        }
+
+        /// <summary>
         /// Clicks the visible button of a window that shows this text; false when it has none.
         /// </summary>
         public static bool Click(Control window, string text)
