@@ -2,7 +2,8 @@
 // sections B2CCustomers (<B2CCustomer Id FirstName LastName EMail B2BCustomerId FamilyId Blocked/>) and
 // Families (<Family Id Name><Member B2CCustomerId Role="Parent|Child"/></Family>); the mail text sent to a
 // customer is the Body of section B2CMail ({0} = the customer's name). The preferred family and customer
-// live in the login's session.
+// live in the login's session. Letters (<Letter Id Name Subject Body/>, {0} = the customer's name) are mailed
+// to a customer, or to the customers of a mailing list (<MailingList Id Name LetterId B2CCustomerIds/>).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -224,6 +225,36 @@ namespace Torvozo.CashDeskServices
             }
             string body = CustomerData.Attr(DataStore.Section("B2CMail"), "Body") ?? "{0}";
             return new EMailView { AddressTo = address, Email = address, Body = string.Format(body.Replace("\\n", Environment.NewLine), Name(customer)) };
+        }
+
+        public ShortView[] GetLetters(LoginView login)
+        {
+            return DataStore.Items("Letters").Select(e => new ShortView(CustomerData.Attr(e, "Id"), CustomerData.Attr(e, "Name"), CustomerData.Attr(e, "Subject"))).ToArray();
+        }
+
+        public ShortView[] GetMailingLists(LoginView login)
+        {
+            return DataStore.Items("MailingLists").Select(e => new ShortView(CustomerData.Attr(e, "Id"), CustomerData.Attr(e, "Name"), CustomerData.Attr(e, "Name"))).ToArray();
+        }
+
+        /// <summary>The letter as a mail to the customer (null when he has no address or the letter is unknown).</summary>
+        public EMailView GetLetterMail(LoginView login, string letterId, string b2cCustomerId)
+        {
+            XElement letter = CustomerData.Find("Letters", letterId);
+            EMailView mail = letter == null ? null : GetB2CMail(login, b2cCustomerId);
+            if (mail != null)
+            {
+                mail.Subject = CustomerData.Attr(letter, "Subject");
+                mail.Body = string.Format((CustomerData.Attr(letter, "Body") ?? "{0}").Replace("\\n", Environment.NewLine), Name(CustomerData.Find("B2CCustomers", b2cCustomerId)));
+            }
+            return mail;
+        }
+
+        /// <summary>The mailing list's letter as a mail to each of its customers who has an address.</summary>
+        public EMailView[] GetMailingListMails(LoginView login, string mailingListId)
+        {
+            XElement list = CustomerData.Find("MailingLists", mailingListId);
+            return CustomerData.Ids(list, "B2CCustomerIds").Select(id => GetLetterMail(login, CustomerData.Attr(list, "LetterId"), id)).Where(m => m != null).ToArray();
         }
     }
 }
