@@ -450,7 +450,9 @@ namespace Torvozo.CashDeskApplication
 				case ActionPadActionEnum.ORDER_CONFIRM:
 					return typeof(OrderView).Name;
 				default:
-					return string.Empty;
+					// the desk's fixed objects: one key per kind, for its list, pad and object pad
+					FixedObjectServiceManager fixedObjects = FixedObjectServiceManager.Of(actionInfoView.Action);
+					return fixedObjects != null ? fixedObjects.Kind : string.Empty;
 			}
 		}
 

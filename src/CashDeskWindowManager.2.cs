@@ -323,6 +323,12 @@ namespace Torvozo.CashDeskApplication
 
 
                     // this group of actions select an object from the selection dialog list
+                    case ActionPadActionEnum.ExecuteB2BCustomer:
+                    case ActionPadActionEnum.CashDeskSelection:
+                    case ActionPadActionEnum.StaffTypeSelection:
+                    case ActionPadActionEnum.ReprintReasonSelection:
+                    case ActionPadActionEnum.IndividualPriceReasonSelection:
+                    case ActionPadActionEnum.ReducedJourneyReasonSelection:
                     case ActionPadActionEnum.PrinterSelection:
                     case ActionPadActionEnum.TicketVendorSelection:
                     case ActionPadActionEnum.TerminalSelection:

@@ -519,12 +519,14 @@ namespace Torvozo.CashDeskApplication
                 string validateObjectMethodName = null;
                 object[] validateObjectMethodAdditionalParameters = null;
                 // Fix and non-Fix variants of an action share the same lookup. An action without a
-                // case here leaves serviceManager null, and GetObjectsFromIds then fails on the
-                // null service manager, unless the ids are null or empty.
+                // case here and of no fixed object kind leaves serviceManager null, and
+                // GetObjectsFromIds then fails on the null service manager, unless the ids are null
+                // or empty.
                 switch (actionInfo.Action)
                 {
                     case ActionPadActionEnum.SetB2BCustomer:
                     case ActionPadActionEnum.SetB2BCustomerFix:
+                    case ActionPadActionEnum.SelectExistingB2BCustomers:
                         serviceManager = B2BCustomerServiceManager.MyInstance;
                         serviceMethodName = "GetB2BCustomer";
                         validateObjectMethodName = "ValidateB2BCustomer";
@@ -631,11 +633,10 @@ namespace Torvozo.CashDeskApplication
 
                             return validityCategoriesFiltered.ToArray();
                         }
-                    // SetTicket and SetTicketFix have no case in this switch, unlike the branch
-                    // without reference ids below. With reference ids they fall through with a
-                    // null service manager.
                     case ActionPadActionEnum.SetProduct:
                     case ActionPadActionEnum.SetProductFix:
+                    case ActionPadActionEnum.SetTicket:
+                    case ActionPadActionEnum.SetTicketFix:
                     case ActionPadActionEnum.SetPass:
                     case ActionPadActionEnum.SetPassFix:
                     case ActionPadActionEnum.SetProgramme:
@@ -647,6 +648,14 @@ namespace Torvozo.CashDeskApplication
                         validateObjectMethodName = "ValidateProduct";
                         validateObjectMethodAdditionalParameters = new object[] { _currentContext.Login, _currentContext.Shift, _currentContext.Transaction, _currentContext.ProductOperation };
                         break;
+                    // the desk's fixed objects (cash desks, printers, ..., reasons): the service of
+                    // the kind the action names
+                    default:
+                        serviceManager = FixedObjectServiceManager.Of(actionInfo.Action);
+                        serviceMethodName = "GetObject";
+                        validateObjectMethodName = "ValidateObject";
+                        validateObjectMethodAdditionalParameters = new object[] { _currentContext.Login, _currentContext.Shift, _currentContext.Transaction, _currentContext.ProductOperation };
+                        break;
                 }
 
                 return GetObjectsFromIds(actionInfo.ReferenceIds, serviceManager, serviceMethodName, validateObjectMethodName, validateObjectMethodAdditionalParameters);
@@ -656,6 +665,7 @@ namespace Torvozo.CashDeskApplication
             {
                 case ActionPadActionEnum.SetB2BCustomer:
                 case ActionPadActionEnum.SetB2BCustomerFix:
+                case ActionPadActionEnum.SelectExistingB2BCustomers:
                     return B2BCustomerServiceManager.MyInstance.GetB2BCustomers(_currentContext.Login, _currentContext.Shift, _currentContext.Transaction, _currentContext.ProductOperation);
                 case ActionPadActionEnum.SetB2CCustomer:
                 case ActionPadActionEnum.SetB2CCustomerFix:
@@ -721,6 +731,11 @@ namespace Torvozo.CashDeskApplication
                             break;
                     }
                     return ProductOperationServiceManager.MyInstance.GetProductsFromCategories(_currentContext.Login, _currentContext.Shift, _currentContext.Transaction, _currentContext.ProductOperation, productType);
+                // the desk's fixed objects (cash desks, printers, ..., reasons): all of the kind the
+                // action names
+                default:
+                    FixedObjectServiceManager fixedObjects = FixedObjectServiceManager.Of(actionInfo.Action);
+                    return fixedObjects != null ? fixedObjects.GetObjects(_currentContext.Login) : null;
             }
 
             return null;

@@ -66,6 +66,21 @@ namespace Torvozo.CashDeskApplication
                     windowManager = new ConfiguratorApplication.ProductListWindowManager
                     (_currentContext.Login.GetServicesLogin(), HelperClass.ConvertArray<ProductView>.FromArray(objects));
                     break;
+                case ActionPadActionEnum.CashDeskList:
+                case ActionPadActionEnum.PrinterList:
+                case ActionPadActionEnum.TicketVendorList:
+                case ActionPadActionEnum.TerminalList:
+                case ActionPadActionEnum.UserList:
+                case ActionPadActionEnum.ZoneList:
+                case ActionPadActionEnum.FareClassList:
+                case ActionPadActionEnum.BackdatingReasonList:
+                case ActionPadActionEnum.ReprintReasonList:
+                case ActionPadActionEnum.IndividualPriceReasonList:
+                case ActionPadActionEnum.ReducedJourneyReasonList:
+                    ListWindowManager fixedObjectList = new ListWindowManager(objects);
+                    fixedObjectList.TitleText = FixedObjectServiceManager.Of(actionInfo.Action).Name;
+                    windowManager = fixedObjectList;
+                    break;
             }
             if (windowManager != null)
             {
@@ -94,7 +109,9 @@ namespace Torvozo.CashDeskApplication
                             ((windowManager.Objects[i] as ValidityCategoryView) != null &&
                             ((ValidityCategoryView)windowManager.Objects[i]).Id == lastSelectedId) ||
                             ((windowManager.Objects[i] as ProductView) != null &&
-                            ((ProductView)windowManager.Objects[i]).Id == lastSelectedId)))
+                            ((ProductView)windowManager.Objects[i]).Id == lastSelectedId) ||
+                            ((windowManager.Objects[i] as ShortView) != null &&
+                            ((ShortView)windowManager.Objects[i]).Id == lastSelectedId)))
                         {
                             selectedObject = windowManager.Objects[i];
                             break;
@@ -160,6 +177,11 @@ namespace Torvozo.CashDeskApplication
                         case ActionPadActionEnum.ProductConfigurationsList:
                             SetCurrent((ProductView)windowManager.SelectedObject);
                             SetLastSelectedId(actionInfo, _currentContext.ProductOperation.ProductId);
+                            break;
+                        // The desk's fixed objects have no place in the sale: the pick is kept as
+                        // the last selected one of its kind.
+                        default:
+                            SetLastSelectedId(actionInfo, ((BaseView)windowManager.SelectedObject).Id);
                             break;
                     }
                 }
@@ -287,12 +309,21 @@ namespace Torvozo.CashDeskApplication
                     // reference ids entirely instead of filtering them.
                     actionInfo.ReferenceIds = null;
                     break;
+                // the desk's fixed objects (cash desks, printers, ..., reasons): the pad selects
+                // with the selection of the kind
+                default:
+                    if (FixedObjectServiceManager.Of(actionInfo.Action) != null)
+                    {
+                        nextAction = FixedObjectServiceManager.Of(actionInfo.Action).SelectAction;
+                    }
+                    break;
             }
 
             // Actions that matched no case leave nextAction at Default, and then no pad is
             // computed.
             if (nextAction != ActionPadActionEnum.Default)
             {
+                actionInfo.Action = nextAction;
                 BaseView[] objects = GetObjectsArray(actionInfo);
                 // A null login is passed when there is no context or login, rather than failing
                 // here.
@@ -628,6 +659,23 @@ namespace Torvozo.CashDeskApplication
                     // as it stands.
                     SetCurrent(product);
                     SetLastSelectedId(actionInfo, product != null && !string.IsNullOrEmpty(product.Id) ? product.Id : string.Empty);
+                    break;
+                case ActionPadActionEnum.CashDeskSelection:
+                case ActionPadActionEnum.PrinterSelection:
+                case ActionPadActionEnum.TicketVendorSelection:
+                case ActionPadActionEnum.TerminalSelection:
+                case ActionPadActionEnum.UserSelection:
+                case ActionPadActionEnum.ZoneSelection:
+                case ActionPadActionEnum.FareClassSelection:
+                case ActionPadActionEnum.StaffTypeSelection:
+                case ActionPadActionEnum.BackdatingReasonSelection:
+                case ActionPadActionEnum.ReprintReasonSelection:
+                case ActionPadActionEnum.IndividualPriceReasonSelection:
+                case ActionPadActionEnum.ReducedJourneyReasonSelection:
+                    // The desk's fixed objects have no place in the sale: the pick, once its
+                    // service takes it, is kept as the last selected one of its kind.
+                    BaseView[] fixedObjects = GetObjectsArray(actionInfo);
+                    SetLastSelectedId(actionInfo, fixedObjects != null && fixedObjects[0] != null ? fixedObjects[0].Id : string.Empty);
                     break;
             }
             // Reached by every select action, including ones that matched no case.

@@ -45,6 +45,7 @@ namespace Torvozo.CashDeskApplication
 				// kept. If none are returned, the id list stays null and is passed to the window
 				// as null.
 				case ActionPadActionEnum.ForceB2BCustomer:
+				case ActionPadActionEnum.SearchB2BCustomer:
 				{
 					// Attempt to find all the B2BCustomers available to the current user 
 					string[] b2BCustomerIds = null;
@@ -82,6 +83,7 @@ namespace Torvozo.CashDeskApplication
 					break;
 				}
 				case ActionPadActionEnum.ForceB2CCustomer:
+				case ActionPadActionEnum.SearchB2CCustomer:
 				{
 					objectPadWindowManager = new Torvozo.CRMApplication.B2CCustomerObjectPadWindowManager(_currentContext.Login.GetServicesLogin(), true);
 					break;
@@ -322,6 +324,34 @@ namespace Torvozo.CashDeskApplication
 					objectPadWindowManager = new TransactionObjectPadWindowManager(_currentContext, this);
 					break;
 				}
+				case ActionPadActionEnum.Letter:
+				case ActionPadActionEnum.ManualLetter:
+				{
+					objectPadWindowManager = new Torvozo.CRMApplication.LetterObjectPadWindowManager(_currentContext.Login.GetServicesLogin(), _currentContext.ProductOperation.B2CCustomerId);
+					break;
+				}
+				case ActionPadActionEnum.MailingList:
+				{
+					objectPadWindowManager = new Torvozo.CRMApplication.MailingListObjectPadWindowManager(_currentContext.Login.GetServicesLogin());
+					break;
+				}
+				case ActionPadActionEnum.CashDeskView:
+				case ActionPadActionEnum.PrinterView:
+				case ActionPadActionEnum.TicketVendorView:
+				case ActionPadActionEnum.TerminalView:
+				case ActionPadActionEnum.UserView:
+				case ActionPadActionEnum.ZoneView:
+				case ActionPadActionEnum.FareClassView:
+				case ActionPadActionEnum.BackdatingReasonView:
+				case ActionPadActionEnum.ReprintReasonView:
+				case ActionPadActionEnum.IndividualPriceReasonView:
+				case ActionPadActionEnum.ReducedJourneyReasonView:
+				{
+					ObjectPadWindowManager fixedObjectPad = new ObjectPadWindowManager(_currentContext.Login.GetServicesLogin(), FixedObjectServiceManager.Of(action), null);
+					fixedObjectPad.TitleText = FixedObjectServiceManager.Of(action).Name;
+					objectPadWindowManager = fixedObjectPad;
+					break;
+				}
 			}
 
 			bool referenceIdsSet = false;
@@ -345,11 +375,13 @@ namespace Torvozo.CashDeskApplication
 					switch (action)
 					{
 						case ActionPadActionEnum.ForceB2BCustomer:
+						case ActionPadActionEnum.SearchB2BCustomer:
 						{
 							doActionInfo.Action = ActionPadActionEnum.ExecuteB2BCustomer;
 							break;
 						}
 						case ActionPadActionEnum.ForceB2CCustomer:
+						case ActionPadActionEnum.SearchB2CCustomer:
 						case ActionPadActionEnum.FamilyMembers:
 						{
 							doActionInfo.Action = ActionPadActionEnum.ExecuteB2CCustomer;
@@ -485,6 +517,15 @@ namespace Torvozo.CashDeskApplication
 								this._showTransactionEnd = false;
 								UpdateOperationsToShowWithTransactionData();
 								UpdateActionPad();
+							}
+							break;
+						}
+						// the desk's fixed objects: the pick is selected as the kind's selection does
+						default:
+						{
+							if (FixedObjectServiceManager.Of(action) != null)
+							{
+								doActionInfo.Action = FixedObjectServiceManager.Of(action).SelectAction;
 							}
 							break;
 						}

@@ -187,6 +187,36 @@ namespace Torvozo.CRMApplication
         }
 
         /// <summary>
+        /// Mails the letters through the configured server and says to whom they went; false (the window
+        /// stays open) when there is nobody to write to or the server refuses.
+        /// </summary>
+        public static bool MailLetters(WindowManager windowManager, Torvozo.Services.EMailView[] letters)
+        {
+            ValidationView result = new ValidationView(false, Texts.NoAddressToWriteTo);
+            if (letters.Length > 0)
+            {
+                try
+                {
+                    foreach (Torvozo.Services.EMailView letter in letters)
+                    {
+                        EMailServiceManager.MyInstance.SendEMail(EMailServiceManager.MyInstance.GetEMailConfiguration(), letter);
+                    }
+                    result = new ValidationView(true, string.Format(Texts.LetterMailed, string.Join(", ", Array.ConvertAll(letters, l => l.AddressTo))));
+                }
+                catch (Exception exception)
+                {
+                    result = new ValidationView(false, exception.Message);
+                }
+            }
+            AppHelperClass.ShowValidationViewMessage(windowManager, result);
+            if (!result.Value)
+            {
+                windowManager.DialogResult = DialogResult.None;
+            }
+            return result.Value;
+        }
+
+        /// <summary>
         /// Shows the letters' e-mail configuration and saves it on OK.
         /// </summary>
         public static void ShowLetterConfiguration(IWindowManager windowManager)

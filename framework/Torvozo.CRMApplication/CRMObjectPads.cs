@@ -257,6 +257,62 @@ namespace Torvozo.CRMApplication
     }
 
     /// <summary>
+    /// The letters; OK mails the one chosen to the private customer given (the sale's).
+    /// </summary>
+    public class LetterObjectPadWindowManager : ObjectPadWindowManager
+    {
+        private readonly string _b2cCustomerId;
+
+        public LetterObjectPadWindowManager(ServicesLoginView login, string b2cCustomerId)
+            : base(login)
+        {
+            _b2cCustomerId = b2cCustomerId;
+            TitleText = Texts.Letters;
+        }
+
+        protected override ShortView[] LoadObjects()
+        {
+            return B2CCustomerServiceManager.MyInstance.GetLetters(ToCashDeskLogin(Login));
+        }
+
+        public override bool FinishProcess()
+        {
+            if (DialogResult != DialogResult.OK || !base.FinishProcess())
+            {
+                return DialogResult != DialogResult.OK;
+            }
+            EMailView mail = B2CCustomerServiceManager.MyInstance.GetLetterMail(ToCashDeskLogin(Login), (string)SelectedIds[0], _b2cCustomerId);
+            return CRMApplicationHelper.MailLetters(this, mail != null ? new EMailView[] { mail } : new EMailView[0]);
+        }
+    }
+
+    /// <summary>
+    /// The mailing lists; OK mails the letter of the one chosen to each of its private customers.
+    /// </summary>
+    public class MailingListObjectPadWindowManager : ObjectPadWindowManager
+    {
+        public MailingListObjectPadWindowManager(ServicesLoginView login)
+            : base(login)
+        {
+            TitleText = Texts.MailingLists;
+        }
+
+        protected override ShortView[] LoadObjects()
+        {
+            return B2CCustomerServiceManager.MyInstance.GetMailingLists(ToCashDeskLogin(Login));
+        }
+
+        public override bool FinishProcess()
+        {
+            if (DialogResult != DialogResult.OK || !base.FinishProcess())
+            {
+                return DialogResult != DialogResult.OK;
+            }
+            return CRMApplicationHelper.MailLetters(this, B2CCustomerServiceManager.MyInstance.GetMailingListMails(ToCashDeskLogin(Login), (string)SelectedIds[0]));
+        }
+    }
+
+    /// <summary>
     /// The private customers offered by a pad action.
     /// </summary>
     public class B2CCustomerListWindowManager : ListWindowManager

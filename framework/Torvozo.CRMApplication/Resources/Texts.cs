@@ -18,5 +18,9 @@ namespace Torvozo.CRMApplication.Resources
         public const string LetterSent = "The letter for the order {0} was sent to {1}.";
         public const string LetterConfiguration = "Letter configuration";
         public const string LetterConfigurationSaved = "The letter configuration is saved.";
+        public const string Letters = "Letters";
+        public const string MailingLists = "Mailing lists";
+        public const string LetterMailed = "The letter was sent to {0}.";
+        public const string NoAddressToWriteTo = "There is no private customer with an e-mail address to write to.";
     }
 }
