@@ -79,6 +79,9 @@ namespace Torvozo.CashDeskApplication
                     || (actionInfo.Action == ActionPadActionEnum.UserAction)
                     || (actionInfo.Action == ActionPadActionEnum.NumberPad)
                     || (actionInfo.Action == ActionPadActionEnum.ReservedAction)
+                    //// --> panel switches, done by the pad's generic handling
+                    || (actionInfo.Action == ActionPadActionEnum.SwitchActionPad)
+                    || (actionInfo.Action == ActionPadActionEnum.BackToMainActionPad)
                     )
                 {
                     // These actions are handled by other code paths. They return false before the

@@ -409,6 +409,7 @@ namespace Torvozo.CashDeskApplication {
                         }
                     case Torvozo.Services.ActionPadActionEnum.EditCustomerCardNumber:
                     case Torvozo.Services.ActionPadActionEnum.EditItemLabel:
+                    case Torvozo.Services.ActionPadActionEnum.ConfiguratorPreferences:
                         return ((!currentTransactionExist) && Torvozo.ConfiguratorApplication.ConfiguratorApplicationHelper.IsDisplayPreferenceObjectPadAllowed(_currentContext.Login.GetServicesLogin()));
                     case Torvozo.Services.ActionPadActionEnum.ShowShell:
                         if (_currentContext.Login.LoginMode == LoginModeEnum.Load1)
@@ -418,6 +419,14 @@ namespace Torvozo.CashDeskApplication {
                         Torvozo.Services.ValidationView commandInterpreterRight = CashDeskServices.LoginServiceManager.MyInstance.GetLoginRight(_currentContext.Login, LoginFunctionEnum.ShowShell);
                         return ((commandInterpreterRight == null) || commandInterpreterRight.Value);
                     case Torvozo.Services.ActionPadActionEnum.Execute:
+                    case Torvozo.Services.ActionPadActionEnum.B2CCustomerList:
+                    case Torvozo.Services.ActionPadActionEnum.PrinterSelection:
+                    case Torvozo.Services.ActionPadActionEnum.TicketVendorSelection:
+                    case Torvozo.Services.ActionPadActionEnum.TerminalSelection:
+                    case Torvozo.Services.ActionPadActionEnum.UserSelection:
+                    case Torvozo.Services.ActionPadActionEnum.ZoneSelection:
+                    case Torvozo.Services.ActionPadActionEnum.FareClassSelection:
+                    case Torvozo.Services.ActionPadActionEnum.BackdatingReasonSelection:
                         return ((actionInfo.ReferenceIds != null) && (actionInfo.ReferenceIds.Length > 0) && !string.IsNullOrEmpty(actionInfo.ReferenceIds[0]));
                     case Torvozo.Services.ActionPadActionEnum.PrintReport:
                         if ((actionInfo.ReferenceIds != null) && (actionInfo.ReferenceIds.Length > 0) && !string.IsNullOrEmpty(actionInfo.ReferenceIds[0]))
@@ -460,10 +469,13 @@ namespace Torvozo.CashDeskApplication {
                     case Torvozo.Services.ActionPadActionEnum.ChangeItemLabel:
                     case Torvozo.Services.ActionPadActionEnum.ChangeCustomerCardNumber:
                     case Torvozo.Services.ActionPadActionEnum.OpenMediaAssignmentObjectPad:
+                    case Torvozo.Services.ActionPadActionEnum.OrderCapturingStart:
                         // These order tools need no open sale, a login mode other than Load1, an
                         // idle or finished display and the order object pad permission.
                         return (!currentTransactionExist && (_currentContext.Login.LoginMode != LoginModeEnum.Load1) && (_showTransactionEnd || (_operationsToDisplay == null) || (_operationsToDisplay.Count == 0)) && Torvozo.CRMApplication.CRMApplicationHelper.IsOrderObjectPadAllowed(_currentContext.Login.GetServicesLogin()));
                     case Torvozo.Services.ActionPadActionEnum.OpenDataCarrierObjectPad:
+                    case Torvozo.Services.ActionPadActionEnum.StorefrontSelectCash:
+                    case Torvozo.Services.ActionPadActionEnum.StorefrontSelectBarcode:
                         if (currentTransactionExist || (_currentContext.Login.LoginMode == LoginModeEnum.Load1))
                         {
                             return (false);
@@ -544,6 +556,24 @@ namespace Torvozo.CashDeskApplication {
                     case Torvozo.Services.ActionPadActionEnum.MoveFavoritePanel:
                         // Moving is only possible once a favorite custom panel exists.
                         return (_actionPadFavoriteCustomPanel != null);
+                    case Torvozo.Services.ActionPadActionEnum.ReprintOfTicket:
+                    case Torvozo.Services.ActionPadActionEnum.RecreateOfTicket:
+                    case Torvozo.Services.ActionPadActionEnum.OperationIssuingStop:
+                        // These share the payment's issuing handler and so its rule.
+                        return ((_currentContext.Login.LoginMode != LoginModeEnum.Load1) && !currentTransactionExist && IssuingManager.IsIssuingDone());
+                    case Torvozo.Services.ActionPadActionEnum.ProductOperationDuplicate:
+                        // The handler duplicates the selected operation, never in latest edition mode.
+                        return ((_currentContext.Login.LoginMode != LoginModeEnum.LastEditionMode) && (SelectedOperation != null));
+                    case Torvozo.Services.ActionPadActionEnum.FreeOfChargeReceipt:
+                        // The receipt is made for the last transaction only.
+                        return (_lastTransaction != null);
+                    case Torvozo.Services.ActionPadActionEnum.CashDrawerOpening:
+                    case Torvozo.Services.ActionPadActionEnum.OpenMoneyInputWindow:
+                    case Torvozo.Services.ActionPadActionEnum.OpenMoneyOutputWindow:
+                        // The drawer and the money movements need the cash drawer Open right. A
+                        // null right counts as granted.
+                        Torvozo.Services.ValidationView cashDrawerRight = CashDeskServices.CashDrawerServiceManager.MyInstance.GetCashDrawerRight(_currentContext.Login, _currentContext.Shift, _currentContext.Transaction, CashDrawerFunctionEnum.Open);
+                        return ((cashDrawerRight == null) || cashDrawerRight.Value);
                     // disabled sub action pads
                     case Torvozo.Services.ActionPadActionEnum.SelectProductOption:
                     case Torvozo.Services.ActionPadActionEnum.SelectProductMain:
@@ -568,6 +598,57 @@ namespace Torvozo.CashDeskApplication {
                     case Torvozo.Services.ActionPadActionEnum.ImportPreferences:
                     case Torvozo.Services.ActionPadActionEnum.UndoCancellation:
                     case Torvozo.Services.ActionPadActionEnum.SelectLangauge:
+                    case Torvozo.Services.ActionPadActionEnum.SwitchActionPad:
+                    case Torvozo.Services.ActionPadActionEnum.BackToMainActionPad:
+                    case Torvozo.Services.ActionPadActionEnum.CashDeskList:
+                    case Torvozo.Services.ActionPadActionEnum.PrinterList:
+                    case Torvozo.Services.ActionPadActionEnum.TicketVendorList:
+                    case Torvozo.Services.ActionPadActionEnum.TerminalList:
+                    case Torvozo.Services.ActionPadActionEnum.UserList:
+                    case Torvozo.Services.ActionPadActionEnum.ZoneList:
+                    case Torvozo.Services.ActionPadActionEnum.FareClassList:
+                    case Torvozo.Services.ActionPadActionEnum.BackdatingReasonList:
+                    case Torvozo.Services.ActionPadActionEnum.ReprintReasonList:
+                    case Torvozo.Services.ActionPadActionEnum.IndividualPriceReasonList:
+                    case Torvozo.Services.ActionPadActionEnum.ReducedJourneyReasonList:
+                    case Torvozo.Services.ActionPadActionEnum.CashDesk:
+                    case Torvozo.Services.ActionPadActionEnum.Printer:
+                    case Torvozo.Services.ActionPadActionEnum.TicketVendor:
+                    case Torvozo.Services.ActionPadActionEnum.Terminal:
+                    case Torvozo.Services.ActionPadActionEnum.Zone:
+                    case Torvozo.Services.ActionPadActionEnum.FareClass:
+                    case Torvozo.Services.ActionPadActionEnum.StaffType:
+                    case Torvozo.Services.ActionPadActionEnum.BackdatingReason:
+                    case Torvozo.Services.ActionPadActionEnum.ReprintReason:
+                    case Torvozo.Services.ActionPadActionEnum.IndividualPriceReason:
+                    case Torvozo.Services.ActionPadActionEnum.ReducedJourneyReason:
+                    case Torvozo.Services.ActionPadActionEnum.B2BCustomerPreference:
+                    case Torvozo.Services.ActionPadActionEnum.Letter:
+                    case Torvozo.Services.ActionPadActionEnum.CashDeskView:
+                    case Torvozo.Services.ActionPadActionEnum.PrinterView:
+                    case Torvozo.Services.ActionPadActionEnum.TicketVendorView:
+                    case Torvozo.Services.ActionPadActionEnum.TerminalView:
+                    case Torvozo.Services.ActionPadActionEnum.UserView:
+                    case Torvozo.Services.ActionPadActionEnum.ZoneView:
+                    case Torvozo.Services.ActionPadActionEnum.FareClassView:
+                    case Torvozo.Services.ActionPadActionEnum.MailingList:
+                    case Torvozo.Services.ActionPadActionEnum.SearchB2CCustomer:
+                    case Torvozo.Services.ActionPadActionEnum.SearchB2BCustomer:
+                    case Torvozo.Services.ActionPadActionEnum.BackdatingReasonView:
+                    case Torvozo.Services.ActionPadActionEnum.ReprintReasonView:
+                    case Torvozo.Services.ActionPadActionEnum.IndividualPriceReasonView:
+                    case Torvozo.Services.ActionPadActionEnum.ReducedJourneyReasonView:
+                    case Torvozo.Services.ActionPadActionEnum.ManualLetter:
+                    case Torvozo.Services.ActionPadActionEnum.GoSetDeposit:
+                    case Torvozo.Services.ActionPadActionEnum.GoSetMediaTypeKeycard:
+                    case Torvozo.Services.ActionPadActionEnum.GoSetMediaTypeBarcode:
+                    case Torvozo.Services.ActionPadActionEnum.GoSetMediaTypeSwatchPass:
+                    case Torvozo.Services.ActionPadActionEnum.GoSetFrontalFeeding:
+                    case Torvozo.Services.ActionPadActionEnum.LatestEditionModeSupervisorOn:
+                    case Torvozo.Services.ActionPadActionEnum.AboutBox:
+                    case Torvozo.Services.ActionPadActionEnum.Trace:
+                    case Torvozo.Services.ActionPadActionEnum.EMail:
+                    case Torvozo.Services.ActionPadActionEnum.ResetOffLineServer:
                         return (true);
                     case Torvozo.Services.ActionPadActionEnum.UpdateLangauge:
                         return (true);
