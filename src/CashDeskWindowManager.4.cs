@@ -427,6 +427,12 @@ namespace Torvozo.CashDeskApplication {
                     case Torvozo.Services.ActionPadActionEnum.ZoneSelection:
                     case Torvozo.Services.ActionPadActionEnum.FareClassSelection:
                     case Torvozo.Services.ActionPadActionEnum.BackdatingReasonSelection:
+                    case Torvozo.Services.ActionPadActionEnum.ExecuteB2BCustomer:
+                    case Torvozo.Services.ActionPadActionEnum.CashDeskSelection:
+                    case Torvozo.Services.ActionPadActionEnum.StaffTypeSelection:
+                    case Torvozo.Services.ActionPadActionEnum.ReprintReasonSelection:
+                    case Torvozo.Services.ActionPadActionEnum.IndividualPriceReasonSelection:
+                    case Torvozo.Services.ActionPadActionEnum.ReducedJourneyReasonSelection:
                         return ((actionInfo.ReferenceIds != null) && (actionInfo.ReferenceIds.Length > 0) && !string.IsNullOrEmpty(actionInfo.ReferenceIds[0]));
                     case Torvozo.Services.ActionPadActionEnum.PrintReport:
                         if ((actionInfo.ReferenceIds != null) && (actionInfo.ReferenceIds.Length > 0) && !string.IsNullOrEmpty(actionInfo.ReferenceIds[0]))
