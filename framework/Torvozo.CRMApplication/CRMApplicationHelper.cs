@@ -109,6 +109,9 @@ namespace Torvozo.CRMApplication
 
         #region Letters
 
+        /// <summary>The orders of the production under way whose letter was mailed after they were produced.</summary>
+        private static readonly System.Collections.Generic.HashSet<string> _lettersMailed = new System.Collections.Generic.HashSet<string>();
+
         /// <summary>
         /// Letters are mailed on demand: the e-mail configuration must allow sending.
         /// </summary>
@@ -136,11 +139,17 @@ namespace Torvozo.CRMApplication
                 AppHelperClass.ShowValidationViewMessage(windowManager, validation);
                 return;
             }
-            AppHelperClass.ShowValidationViewMessage(windowManager, SendLetter(AppHelperClass.ToCashDeskLogin(login), orderId));
+            ValidationView sent = SendLetter(AppHelperClass.ToCashDeskLogin(login), orderId);
+            if (sent.Value)
+            {
+                _lettersMailed.Add(orderId);
+            }
+            AppHelperClass.ShowValidationViewMessage(windowManager, sent);
         }
 
         /// <summary>
-        /// Mails the letters of the orders produced (each once), then reports what failed.
+        /// Mails the letters of the orders produced that were not mailed after their production (each once),
+        /// then reports what failed.
         /// </summary>
         public static void ProduceLettersAtOrdersProductionEnd(IWindowManager windowManager, ServicesLoginView login, string[] orderIds)
         {
@@ -155,7 +164,10 @@ namespace Torvozo.CRMApplication
                 return;
             }
             CashDeskLoginView cashDeskLogin = AppHelperClass.ToCashDeskLogin(login);
-            foreach (string orderId in new System.Collections.Generic.HashSet<string>(orderIds))
+            System.Collections.Generic.HashSet<string> toMail = new System.Collections.Generic.HashSet<string>(orderIds);
+            toMail.ExceptWith(_lettersMailed);
+            _lettersMailed.Clear();
+            foreach (string orderId in toMail)
             {
                 ValidationView sent = SendLetter(cashDeskLogin, orderId);
                 if (sent != null && !sent.Value)

@@ -125,7 +125,9 @@ namespace Torvozo.CashDeskServices
 
         /// <summary>
         /// Puts the order's lines into the sale. When the sale captures this order (its OrderId), the order is being
-        /// edited; otherwise the sale closes it. A closed order, or a quote to be sold, is refused.
+        /// edited; otherwise the sale closes it, and the lines are settled on the order's account (as lines bought on
+        /// an order voucher are), so that the sale closes without a payment. A closed order, or a quote to be sold,
+        /// is refused.
         /// </summary>
         public ValidationView UpdateShiftFromOrder(LoginView login, ShiftView shift, TransactionView transaction, OrderView order)
         {
@@ -143,6 +145,7 @@ namespace Torvozo.CashDeskServices
             {
                 return new ValidationView(false, "A quote cannot be sold; capture it as an order first.");
             }
+            decimal settled = 0m;
             foreach (XElement line in element.Elements("Line"))
             {
                 ProductOperationView productOperation = new ProductOperationView();
@@ -162,6 +165,7 @@ namespace Torvozo.CashDeskServices
                 {
                     return validation;
                 }
+                settled += productOperation.Amount;
             }
             element.SetAttributeValue("Status", capture ? "Captured" : "Closed");
             element.SetAttributeValue("TransactionId", transaction.Id);
@@ -169,6 +173,10 @@ namespace Torvozo.CashDeskServices
             if (capture && sale != null)
             {
                 sale.SetAttributeValue("OrderId", order.Id);
+            }
+            else if (sale != null)
+            {
+                SalesStore.Set(sale, "OrderVoucherAmount", SalesStore.Dec(sale, "OrderVoucherAmount") + settled);
             }
             SalesStore.Changed();
             return new ValidationView(true);
