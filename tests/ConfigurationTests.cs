@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
-using System.Reflection;
 using System.Text;
 using System.Threading;
 using System.Windows.Forms;
@@ -61,12 +60,13 @@ namespace CashDesk.Tests
             return messages;
         }
 
-        /// <summary>Runs a pad action the way HelperClass.DoActionGeneric does (for jobs the seed pad has no enabled button for).</summary>
-        public static void Do(FormCashDesk form, ActionPadActionEnum action)
+        /// <summary>Presses the buttons one after the other, as a user does (a panel switch, then a job).</summary>
+        public static void Press(FormCashDesk form, params string[] buttons)
         {
-            object manager = form.Manager;
-            manager.GetType().GetMethod("DoAction", BindingFlags.NonPublic | BindingFlags.Instance, null,
-                new[] { typeof(ActionInfoView), typeof(bool) }, null).Invoke(manager, new object[] { new ActionInfoView { Action = action }, false });
+            foreach (string button in buttons)
+            {
+                Press(form, button);
+            }
         }
 
         public static void Press(FormCashDesk form, string button)
@@ -251,7 +251,7 @@ namespace CashDesk.Tests
                 configuration.SMTPPortNumber = smtp.Port;
                 Assert.True(EMailServiceManager.MyInstance.SetEMailConfiguration(configuration).Value);
 
-                SupervisorDesk.Run(form => SupervisorDesk.Do(form, ActionPadActionEnum.EMail), Edit("E-mail", form =>
+                SupervisorDesk.Run(form => SupervisorDesk.Press(form, "More jobs", "Mail support"), Edit("E-mail", form =>
                     Ui.TextBoxes(form).Last().Text = "The receipt printer jams."));
 
                 Assert.Contains("RCPT TO:<support@localhost>", smtp.Received);
@@ -340,13 +340,28 @@ namespace CashDesk.Tests
         }
 
         [Fact]
-        public void ReconnectReportsTheServersOnLine()
+        public void ReconnectFindsAnOffLineServerOnLineOnceItAnswers()
         {
             using (new TestData())
             {
-                List<string> messages = SupervisorDesk.Run(form => SupervisorDesk.Do(form, ActionPadActionEnum.ResetOffLineServer));
+                int port = FreePort();
+                CashDeskStandIns.DataStore.Root.Element("Servers").Add(new XElement("Server",
+                    new XAttribute("Id", "2"), new XAttribute("Name", "Ticket server"), new XAttribute("Host", "127.0.0.1"), new XAttribute("Port", port)));
+                CashDeskStandIns.DataStore.Save();
+                List<string> offLine = SupervisorDesk.Run(form => SupervisorDesk.Press(form, "Reconnect"));
+                TcpListener server = new TcpListener(IPAddress.Loopback, port);
+                server.Start();
+                try
+                {
+                    List<string> onLine = SupervisorDesk.Run(form => SupervisorDesk.Press(form, "Reconnect"));
 
-                Assert.Contains(messages, m => m.Contains("All servers are on-line."));
+                    Assert.Contains(offLine, m => m.Contains("The server Ticket server does not answer."));
+                    Assert.Contains(onLine, m => m.Contains("All servers are on-line."));
+                }
+                finally
+                {
+                    server.Stop();
+                }
             }
         }
 
@@ -356,7 +371,7 @@ namespace CashDesk.Tests
             using (new TestData())
             {
                 string about = null;
-                SupervisorDesk.Run(form => SupervisorDesk.Do(form, ActionPadActionEnum.AboutBox), form =>
+                SupervisorDesk.Run(form => SupervisorDesk.Press(form, "About"), form =>
                 {
                     about = about ?? SupervisorDesk.Texts(form);
                     return Ui.Click(form, "OK");
@@ -449,7 +464,7 @@ namespace CashDesk.Tests
                 string trace = Path.Combine(data.Folder, "trace.log");
                 File.WriteAllText(trace, "printer timeout at 10:12\n");
                 string shown = null;
-                SupervisorDesk.Run(form => SupervisorDesk.Do(form, ActionPadActionEnum.Trace), Edit("Trace", form =>
+                SupervisorDesk.Run(form => SupervisorDesk.Press(form, "Trace"), Edit("Trace", form =>
                 {
                     shown = SupervisorDesk.Texts(form);
                     Ui.Click(form, "Clear the trace");
@@ -457,6 +472,24 @@ namespace CashDesk.Tests
 
                 Assert.Contains("printer timeout at 10:12", shown);
                 Assert.DoesNotContain("printer timeout", File.Exists(trace) ? File.ReadAllText(trace) : string.Empty);
+            }
+        }
+
+        [Fact]
+        public void TraceIsSentByMailToTheFeedbackAddress()
+        {
+            using (TestData data = new TestData())
+            using (SmtpListener smtp = new SmtpListener())
+            {
+                File.WriteAllText(Path.Combine(data.Folder, "trace.log"), "printer timeout at 10:12\n");
+                EMailConfigurationView configuration = EMailServiceManager.MyInstance.GetEMailConfiguration();
+                configuration.SMTPServerAddress = "127.0.0.1";
+                configuration.SMTPPortNumber = smtp.Port;
+                Assert.True(EMailServiceManager.MyInstance.SetEMailConfiguration(configuration).Value);
+
+                SupervisorDesk.Run(form => SupervisorDesk.Press(form, "Trace"), Edit("Trace", form => Ui.Click(form, "Send the trace by mail")));
+
+                Assert.Contains("RCPT TO:<support@localhost>", smtp.Received);
             }
         }
 
@@ -468,21 +501,49 @@ namespace CashDesk.Tests
         }
 
         [Fact]
-        public void SupervisorTakesOverTheCashiersDesk()
+        public void SupervisorTakesOverTheCashiersDeskAndHandsItBack()
         {
             using (new TestData())
             {
-                string title = null;
+                string connected = null;
+                string disconnected = null;
                 SupervisorDesk.Run(form =>
                 {
-                    SupervisorDesk.Do(form, ActionPadActionEnum.LatestEditionModeSupervisorOn);
-                    title = SupervisorDesk.Texts(form);
+                    SupervisorDesk.Press(form, "More jobs", "Supervisor");
+                    connected = SupervisorDesk.Texts(form);
+                    SupervisorDesk.Press(form, "More jobs", "Supervisor");
+                    disconnected = SupervisorDesk.Texts(form);
                 }, Edit("Usage supervisor login", form =>
                 {
                     SupervisorLogin(form);
                 }), "cashier", "1234");
 
-                Assert.Contains("Sam Supervisor", title);
+                Assert.Contains("Sam Supervisor", connected);
+                Assert.Contains("Chris Cashier", disconnected);
+                Assert.DoesNotContain("Sam Supervisor", disconnected);
+            }
+        }
+
+        [Fact]
+        public void LaunchStartsTheProgramItsButtonNames()
+        {
+            using (TestData data = new TestData())
+            {
+                string script = Path.Combine(data.Folder, "launched.sh");
+                string mark = Path.Combine(data.Folder, "launched");
+                File.WriteAllText(script, "#!/bin/sh\ntouch '" + mark + "'\n");
+                System.Diagnostics.Process.Start("chmod", "+x " + script).WaitForExit();
+                XElement tag = CashDeskStandIns.DataStore.Root.Descendants().Single(e => e.Name.LocalName == "Tag" && ((string)e.Attribute("Key")).StartsWith("actionid;startapplicationwithpath;"));
+                tag.SetAttributeValue("Value", script);
+                CashDeskStandIns.DataStore.Save();
+
+                SupervisorDesk.Run(form => SupervisorDesk.Press(form, "More jobs", "Launch"));
+
+                for (int i = 0; i < 50 && !File.Exists(mark); i++)
+                {
+                    Thread.Sleep(100);
+                }
+                Assert.True(File.Exists(mark));
             }
         }
     }

@@ -15,9 +15,9 @@ namespace CashDesk.Tests
     public class MoneyTests
     {
         /// <summary>Runs a money job at the desk, entering amount and comment in its window.</summary>
-        private static List<string> Move(ActionPadActionEnum action, string title, string amount)
+        private static List<string> Move(string button, string title, string amount)
         {
-            return SupervisorDesk.Run(form => SupervisorDesk.Do(form, action), form =>
+            return SupervisorDesk.Run(form => SupervisorDesk.Press(form, button), form =>
             {
                 if (!(form is SecondaryWindowForm) || form.Text != title)
                 {
@@ -51,7 +51,7 @@ namespace CashDesk.Tests
         {
             using (TestData data = new TestData())
             {
-                Move(ActionPadActionEnum.OpenMoneyInputWindow, "In payment movement", "50");
+                Move("Money in", "In payment movement", "50");
 
                 XElement movement = Movements(data).Single();
                 Assert.Equal("In", Type(movement));
@@ -64,8 +64,8 @@ namespace CashDesk.Tests
         {
             using (TestData data = new TestData())
             {
-                Move(ActionPadActionEnum.OpenMoneyInputWindow, "In payment movement", "80");
-                Move(ActionPadActionEnum.OpenMoneyOutputWindow, "Out payment movement", "30");
+                Move("Money in", "In payment movement", "80");
+                Move("Money out", "Out payment movement", "30");
 
                 XElement movement = Movements(data).Last();
                 Assert.Equal("Out", Type(movement));
@@ -78,10 +78,42 @@ namespace CashDesk.Tests
         {
             using (TestData data = new TestData())
             {
-                List<string> messages = Move(ActionPadActionEnum.OpenMoneyOutputWindow, "Out payment movement", "100000");
+                List<string> messages = Move("Money out", "Out payment movement", "100000");
 
                 Assert.Contains(messages, m => m.Contains("The drawer holds only"));
                 Assert.Empty(Movements(data));
+            }
+        }
+
+        [Fact]
+        public void MoneyInWithoutAnAmountIsRefusedUntilOneIsEntered()
+        {
+            using (TestData data = new TestData())
+            {
+                List<string> messages = SupervisorDesk.Run(form => SupervisorDesk.Press(form, "Money in"), form =>
+                {
+                    if (!(form is SecondaryWindowForm) || form.Text != "In payment movement")
+                    {
+                        return false;
+                    }
+                    Ui.Click(form, "OK");
+                    Ui.TextBoxes(form)[0].Text = "50";
+                    return Ui.Click(form, "OK");
+                });
+
+                Assert.Contains(messages, m => m.Contains("Please enter an amount other than zero."));
+                Assert.Equal(50m, Amount(Movements(data).Single()));
+            }
+        }
+
+        [Fact]
+        public void CashDrawerButtonOpensTheDrawer()
+        {
+            using (TestData data = new TestData())
+            {
+                SupervisorDesk.Run(form => SupervisorDesk.Press(form, "Cash drawer"));
+
+                Assert.Contains("CashDrawer: open", data.DeviceLog);
             }
         }
     }

@@ -251,6 +251,9 @@ namespace Torvozo.CashDeskPresentationLayer
             AddRow(label, row);
             if (fill)
             {
+                // The filling row takes the height left by the others, so the table doesn't scroll.
+                control.Dock = DockStyle.Fill;
+                _table.AutoScroll = false;
                 _table.RowStyles[_table.RowStyles.Count - 1] = new RowStyle(SizeType.Percent, 100f);
             }
             return control;

@@ -14,7 +14,7 @@ namespace Torvozo.CashDeskPresentationLayer
     /// </summary>
     public class TraceWindowManager : SecondaryWindowManager
     {
-        private static readonly Regex _cTag = new Regex("<[^>]*>");
+        private static readonly Regex _cTag = new Regex("<title>[^<]*</title>|<[^>]*>");
 
         public TraceWindowManager()
         {

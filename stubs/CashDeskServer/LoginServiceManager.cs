@@ -25,7 +25,6 @@ namespace Torvozo.CashDeskServices
         BackOffice,
         CashCollector,
         LastEditionMode,
-        LastEditionModeSupervisor,
         Live,
         Load1,
         RemoteAutomatic,
@@ -34,7 +33,9 @@ namespace Torvozo.CashDeskServices
         WithPrivilege,
         WithoutTransaction,
         Cashier,
-        Backoffice = BackOffice
+        Backoffice = BackOffice,
+        // the supervisor's login taken over at the desk (ConnectAsSupervisor asks for Supervisor, DoAction's toggle reads this name)
+        LastEditionModeSupervisor = Supervisor
     }
 
     public enum LoginFunctionEnum
@@ -540,7 +541,7 @@ namespace Torvozo.CashDeskServices
         /// <summary>The mode's first name (ToString may give the other name of a mode with two).</summary>
         internal static string ModeName(LoginModeEnum mode)
         {
-            return mode == LoginModeEnum.Sale ? "Sale" : mode == LoginModeEnum.BackOffice ? "BackOffice" : mode.ToString();
+            return mode == LoginModeEnum.Sale ? "Sale" : mode == LoginModeEnum.BackOffice ? "BackOffice" : mode == LoginModeEnum.Supervisor ? "Supervisor" : mode.ToString();
         }
 
         private static CompanyView ToCompany(XElement e)
