@@ -367,16 +367,25 @@ namespace CashDesk.Tests
         }
 
         [Fact]
-        public void SaveExitClosesTheShift()
+        public void SaveExitClosesTheShiftWithTheAccountingDateChosen()
         {
-            using (new TestData())
+            using (TestData data = new TestData())
             {
+                DateTime yesterday = DateTime.Today.AddDays(-1);
+                string shown = null;
                 List<string> messages = SupervisorDesk.Run(form => { }, form =>
-                    Ui.Click(form, "Save exit") || Ui.Click(form, "Shift closing button yes"));
+                    Ui.Click(form, "Save exit") || Ui.Click(form, "Shift closing button yes") || Edit("Accounting date", window =>
+                    {
+                        DateTimePicker date = Ui.All(window).OfType<DateTimePicker>().Single();
+                        date.Value = yesterday;
+                        shown = date.Text;
+                    })(form));
 
                 Assert.Contains(messages, m => m.Contains("Shift exit message?"));
-                Assert.Equal(Torvozo.CashDeskServices.ShiftStatusEnum.Closed,
-                    Torvozo.CashDeskServices.ShiftServiceManager.MyInstance.GetShifts(null).Single().Status);
+                Assert.Equal(yesterday.ToString("D"), shown);
+                XElement shift = XDocument.Load(Path.Combine(data.Folder, "data.xml")).Descendants("Shift").Single();
+                Assert.Equal("Closed", (string)shift.Attribute("Status"));
+                Assert.Equal(yesterday, (DateTime)shift.Attribute("AccountingDate"));
             }
         }
 

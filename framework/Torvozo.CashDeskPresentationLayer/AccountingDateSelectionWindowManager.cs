@@ -57,7 +57,7 @@ namespace Torvozo.CashDeskPresentationLayer
         public override Control CreateView()
         {
             PropertyRowsView view = new PropertyRowsView(this);
-            ((DateTimePicker)view.Add("Accounting date", "SelectedDateTime")).CustomFormat = "D";
+            ((DateTimePicker)view.Add("Accounting date", "SelectedDateTime")).Format = DateTimePickerFormat.Long;
             return view;
         }
     }
