@@ -516,7 +516,20 @@ namespace Torvozo.CashDeskApplication
             Cursor = Cursors.WaitCursor;
 
             String HelpFilePath = ApplicationServiceManager.MyInstance.GetHelpFilePath(_currentContext.Login.GetServicesLogin());
-            LaunchApplicationWithPath(HelpFilePath);
+            // Without the Windows shell, the desktop's opener (xdg-open) opens the help file.
+            if (Environment.OSVersion.Platform == PlatformID.Unix)
+            {
+                try
+                {
+                    System.Diagnostics.Process.Start("xdg-open", "\"" + HelpFilePath + "\"").Dispose();
+                }
+                catch (Exception exc)
+                {
+                    Torvozo.Helpers.TraceHelper.WriteException(exc);
+                }
+            }
+            else
+                LaunchApplicationWithPath(HelpFilePath);
 
             Cursor = OldCursor;
         }

@@ -389,6 +389,42 @@ namespace CashDesk.Tests
             }
         }
 
+        /// <summary>Presses Help with the shipped help file beside the data file, as the seed says, and path as PATH.</summary>
+        private static void PressHelp(TestData data, string path)
+        {
+            File.Copy(Path.Combine(Path.GetDirectoryName(CashDeskStandIns.DataStore.SeedPath), "CashDeskHelp.html"), Path.Combine(data.Folder, "CashDeskHelp.html"));
+            string previous = Environment.GetEnvironmentVariable("PATH");
+            Environment.SetEnvironmentVariable("PATH", path);
+            try
+            {
+                SupervisorDesk.Run(form => SupervisorDesk.Press(form, "Help"));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("PATH", previous);
+            }
+        }
+
+        [Fact]
+        public void HelpOpensTheShippedHelpFileThroughXdgOpen()
+        {
+            using (TestData data = new TestData())
+            {
+                string opener = Path.Combine(data.Folder, "xdg-open");
+                string opened = Path.Combine(data.Folder, "opened");
+                File.WriteAllText(opener, "#!/bin/sh\necho \"$@\" > " + opened + "\n");
+                System.Diagnostics.Process.Start("chmod", "+x " + opener).WaitForExit();
+
+                PressHelp(data, data.Folder + ":" + Environment.GetEnvironmentVariable("PATH"));
+
+                for (int i = 0; i < 50 && !File.Exists(opened); i++)
+                {
+                    Thread.Sleep(100);
+                }
+                Assert.Equal(Path.Combine(data.Folder, "CashDeskHelp.html"), File.ReadAllText(opened).Trim());
+            }
+        }
+
         [Fact]
         public void SettingsLevelChoiceSavesTheEMailConfigurationForThisCashDesk()
         {
