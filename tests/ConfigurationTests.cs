@@ -426,6 +426,34 @@ namespace CashDesk.Tests
         }
 
         [Fact]
+        public void TraceLevelDecidesWhatTheTraceFileGets()
+        {
+            Dictionary<string, string> traces = new Dictionary<string, string>();
+            foreach (string level in new[] { "Off", "Error", "Verbose" })
+            {
+                using (TestData data = new TestData())
+                {
+                    CashDeskStandIns.DataStore.Root.Element("TraceConfigurations").Element("Configuration").SetAttributeValue("TraceLevel", level);
+                    CashDeskStandIns.DataStore.Save();
+                    // The trace goes to this test's CASHDESK_TRACE_FILE.
+                    Torvozo.Helpers.TraceHelper.TraceFilePath = null;
+                    string trace = Path.Combine(data.Folder, "trace.log");
+
+                    // Help without an opener on the PATH: the failure to start it is traced.
+                    PressHelp(data, data.Folder);
+
+                    traces[level] = File.Exists(trace) ? File.ReadAllText(trace) : string.Empty;
+                }
+            }
+
+            Assert.Equal(string.Empty, traces["Off"]);
+            Assert.Contains("\tError\tSystem.ComponentModel.Win32Exception", traces["Error"]);
+            Assert.DoesNotContain("\tEnter\t", traces["Error"]);
+            Assert.Contains("\tEnter\tTorvozo.CashDeskApplication.CashDeskWindowManager.DoAction (", traces["Verbose"]);
+            Assert.Contains("\tError\t", traces["Verbose"]);
+        }
+
+        [Fact]
         public void SettingsLevelChoiceSavesTheEMailConfigurationForThisCashDesk()
         {
             using (TestData data = new TestData())

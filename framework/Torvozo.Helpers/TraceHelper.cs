@@ -3,25 +3,40 @@ using System.IO;
 using System.Reflection;
 using System.Text;
 using System.Threading;
+using Torvozo.CashDeskServices;
 
 namespace Torvozo.Helpers
 {
     /// <summary>
-    /// The application trace: method entries and exits (when UseMethodCallTracking is on) and
-    /// exceptions, one line each, appended to a text file. The file is CASHDESK_TRACE_FILE when set,
-    /// otherwise CashDesk/Trace.log in the temporary folder; CASHDESK_TRACE_CALLS=1 turns the method
-    /// call tracking on.
+    /// The application trace: method entries and exits and exceptions, one line each, appended to a
+    /// text file. The file is CASHDESK_TRACE_FILE when set, otherwise CashDesk/Trace.log in the temporary
+    /// folder. The stored trace level decides what is written: Off nothing, Error (up to Information)
+    /// the exceptions, Verbose also the method calls (UseMethodCallTracking).
     /// </summary>
     public static class TraceHelper
     {
         private static readonly object _lock = new object();
-        private static bool _useMethodCallTracking = Environment.GetEnvironmentVariable("CASHDESK_TRACE_CALLS") == "1";
         private static string _traceFilePath;
 
         public static bool UseMethodCallTracking
         {
-            get { return _useMethodCallTracking; }
-            set { _useMethodCallTracking = value; }
+            get { return Level >= TraceLevelEnum.Verbose; }
+        }
+
+        /// <summary>The level of the trace configuration (Error while it can't be read).</summary>
+        private static TraceLevelEnum Level
+        {
+            get
+            {
+                try
+                {
+                    return TraceServiceManager.MyInstance.GetTraceConfiguration().TraceLevel;
+                }
+                catch (Exception)
+                {
+                    return TraceLevelEnum.Error;
+                }
+            }
         }
 
         public static string TraceFilePath
@@ -83,6 +98,10 @@ namespace Torvozo.Helpers
 
         private static void Write(string kind, string text)
         {
+            if (Level < (kind == "Error" ? TraceLevelEnum.Error : TraceLevelEnum.Verbose))
+            {
+                return;
+            }
             string line = string.Format("{0:yyyy-MM-dd HH:mm:ss.fff}\t{1}\t{2}\t{3}{4}",
                 DateTime.Now, Thread.CurrentThread.ManagedThreadId, kind, text, Environment.NewLine);
             lock (_lock)
