@@ -382,17 +382,90 @@ namespace CashDesk.Tests
         }
 
         [Fact]
-        public void SaveExitClosesTheShift()
+        public void SaveExitClosesTheShiftWithTheAccountingDateChosen()
         {
-            using (new TestData())
+            using (TestData data = new TestData())
             {
+                DateTime yesterday = DateTime.Today.AddDays(-1);
+                string shown = null;
                 List<string> messages = SupervisorDesk.Run(form => { }, form =>
-                    Ui.Click(form, "Save exit") || Ui.Click(form, "Shift closing button yes"));
+                    Ui.Click(form, "Save exit") || Ui.Click(form, "Shift closing button yes") || Edit("Accounting date", window =>
+                    {
+                        DateTimePicker date = Ui.All(window).OfType<DateTimePicker>().Single();
+                        date.Value = yesterday;
+                        shown = date.Text;
+                    })(form));
 
                 Assert.Contains(messages, m => m.Contains("Shift exit message?"));
-                Assert.Equal(Torvozo.CashDeskServices.ShiftStatusEnum.Closed,
-                    Torvozo.CashDeskServices.ShiftServiceManager.MyInstance.GetShifts(null).Single().Status);
+                Assert.Equal(yesterday.ToString("D"), shown);
+                XElement shift = XDocument.Load(Path.Combine(data.Folder, "data.xml")).Descendants("Shift").Single();
+                Assert.Equal("Closed", (string)shift.Attribute("Status"));
+                Assert.Equal(yesterday, (DateTime)shift.Attribute("AccountingDate"));
             }
+        }
+
+        /// <summary>Presses Help with the shipped help file beside the data file, as the seed says, and path as PATH.</summary>
+        private static void PressHelp(TestData data, string path)
+        {
+            File.Copy(Path.Combine(Path.GetDirectoryName(CashDeskStandIns.DataStore.SeedPath), "CashDeskHelp.html"), Path.Combine(data.Folder, "CashDeskHelp.html"));
+            string previous = Environment.GetEnvironmentVariable("PATH");
+            Environment.SetEnvironmentVariable("PATH", path);
+            try
+            {
+                SupervisorDesk.Run(form => SupervisorDesk.Press(form, "Help"));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("PATH", previous);
+            }
+        }
+
+        [Fact]
+        public void HelpOpensTheShippedHelpFileThroughXdgOpen()
+        {
+            using (TestData data = new TestData())
+            {
+                string opener = Path.Combine(data.Folder, "xdg-open");
+                string opened = Path.Combine(data.Folder, "opened");
+                File.WriteAllText(opener, "#!/bin/sh\necho \"$@\" > " + opened + "\n");
+                System.Diagnostics.Process.Start("chmod", "+x " + opener).WaitForExit();
+
+                PressHelp(data, data.Folder + ":" + Environment.GetEnvironmentVariable("PATH"));
+
+                for (int i = 0; i < 50 && !File.Exists(opened); i++)
+                {
+                    Thread.Sleep(100);
+                }
+                Assert.Equal(Path.Combine(data.Folder, "CashDeskHelp.html"), File.ReadAllText(opened).Trim());
+            }
+        }
+
+        [Fact]
+        public void TraceLevelDecidesWhatTheTraceFileGets()
+        {
+            Dictionary<string, string> traces = new Dictionary<string, string>();
+            foreach (string level in new[] { "Off", "Error", "Verbose" })
+            {
+                using (TestData data = new TestData())
+                {
+                    CashDeskStandIns.DataStore.Root.Element("TraceConfigurations").Element("Configuration").SetAttributeValue("TraceLevel", level);
+                    CashDeskStandIns.DataStore.Save();
+                    // The trace goes to this test's CASHDESK_TRACE_FILE.
+                    Torvozo.Helpers.TraceHelper.TraceFilePath = null;
+                    string trace = Path.Combine(data.Folder, "trace.log");
+
+                    // Help without an opener on the PATH: the failure to start it is traced.
+                    PressHelp(data, data.Folder);
+
+                    traces[level] = File.Exists(trace) ? File.ReadAllText(trace) : string.Empty;
+                }
+            }
+
+            Assert.Equal(string.Empty, traces["Off"]);
+            Assert.Contains("\tError\tSystem.ComponentModel.Win32Exception", traces["Error"]);
+            Assert.DoesNotContain("\tEnter\t", traces["Error"]);
+            Assert.Contains("\tEnter\tTorvozo.CashDeskApplication.CashDeskWindowManager.DoAction (", traces["Verbose"]);
+            Assert.Contains("\tError\t", traces["Verbose"]);
         }
 
         [Fact]
