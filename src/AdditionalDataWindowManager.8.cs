@@ -693,7 +693,9 @@ namespace Torvozo.CashDeskApplication
             }
             else
             {
-                if (_currentAttribute != null && _currentAttribute.ValueIsValid())
+                // A value that fails its own rules goes to the service too, which refuses it with the reason
+                // (for example a number out of its range), so the step is not left with it.
+                if (_currentAttribute != null)
                 {
                     #region PARA QUE SE PUEDA RESPONDER A TODOS A LA MISMA PREGUNTA...
 

@@ -330,6 +330,11 @@ namespace Torvozo.CashDeskApplication
                 Controls.Add(label);
                 input.KeyPress += delegate(object sender, KeyPressEventArgs e) { OnKeyPress(e); };
                 input.Click += delegate { OnClick(EventArgs.Empty); };
+                // A choice in a list counts as a click once it is the answer (Mono clicks before it selects).
+                if (input is ListBox)
+                {
+                    ((ListBox)input).SelectedIndexChanged += delegate { OnClick(EventArgs.Empty); };
+                }
             }
 
             protected override void OnGotFocus(EventArgs e)

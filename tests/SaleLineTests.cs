@@ -326,6 +326,242 @@ namespace CashDesk.Tests
             }
         }
 
+        /// <summary>The wizard's answer: step runs on each step shown (true: it has finished the window), else Next.</summary>
+        private static Func<Form, bool> Wizard(Func<Form, bool> step)
+        {
+            return form =>
+            {
+                Button next = Ui.All(form).OfType<Button>().FirstOrDefault(b => b.Text == "Next >");
+                for (int i = 0; next != null && i < 20 && !form.IsDisposed && form.Visible; i++)
+                {
+                    if (step(form))
+                    {
+                        return true;
+                    }
+                    if (!next.Enabled)
+                    {
+                        return Ui.Click(form, "Finish all") || Ui.Click(form, "Finish");
+                    }
+                    next.PerformClick();
+                }
+                return next != null;
+            };
+        }
+
+        private static string Title(Form form)
+        {
+            return string.Join(" ", Ui.All(form).OfType<Label>().Select(l => l.Text).ToArray());
+        }
+
+        private static void Answer(Form form, string text)
+        {
+            Ui.TextBoxes(form).First().Text = text;
+        }
+
+        [Fact]
+        public void ChoosingTicketAsMediumInTheWizardTakesTheKeycardDepositOffTheLine()
+        {
+            using (new TestData())
+            {
+                List<string> rows = null;
+                Desk(form =>
+                {
+                    Ui.Click(form, "Add");
+                    rows = Rows(form);
+                }, Wizard(form =>
+                {
+                    ListBox media = Ui.All(form).OfType<ListBox>().FirstOrDefault(l => l.Visible && l.Items.Cast<object>().Any(i => i.ToString() == "Ticket"));
+                    if (media == null)
+                    {
+                        return false;
+                    }
+                    media.SelectedIndex = media.Items.Cast<object>().ToList().FindIndex(i => i.ToString() == "Ticket");
+                    return Ui.Click(form, "Finish all");
+                }));
+                Assert.Contains("Day pass", rows[0]);
+                Assert.DoesNotContain(rows, r => r.Contains("Keycard deposit"));
+            }
+        }
+
+        [Fact]
+        public void TransactionDataTypedForTheFirstLineIsKeptWhenTheNextLineIsAdded()
+        {
+            using (TestData data = new TestData())
+            {
+                int wizards = 0;
+                Desk(form =>
+                {
+                    Ui.Click(form, "Add");
+                    Ui.Click(form, "Add");
+                }, Wizard(form =>
+                {
+                    string title = Title(form);
+                    if (wizards == 0 && title.Contains("Customer reference"))
+                    {
+                        Answer(form, "REF-A1");
+                    }
+                    else if (wizards == 0 && title.Contains("Number of persons"))
+                    {
+                        Answer(form, "4");
+                        wizards++;
+                        return Ui.Click(form, "Finish all");
+                    }
+                    else if (wizards == 1)
+                    {
+                        wizards++;
+                        return Ui.Click(form, "Finish all");
+                    }
+                    return false;
+                }));
+                string file = System.IO.File.ReadAllText(System.IO.Path.Combine(data.Folder, "data.xml"));
+                Assert.Equal(2, wizards);
+                Assert.Contains("<Attribute TypeId=\"6\" Index=\"0\" Value=\"REF-A1\" />", file);
+                Assert.Contains("<Attribute TypeId=\"7\" Index=\"0\" Value=\"4\" />", file);
+            }
+        }
+
+        [Fact]
+        public void NumberOfPersonsOutOfRangeIsRefusedAtNextAndTheLineIsAddedOnceMended()
+        {
+            using (new TestData())
+            {
+                string refused = null;
+                bool stayed = false;
+                List<string> rows = null;
+                Desk(form =>
+                {
+                    Ui.Click(form, "Add");
+                    rows = Rows(form);
+                }, form =>
+                {
+                    if (form is TorvoZo.Windows.Forms.StandardMessageBox)
+                    {
+                        refused = refused ?? Title(form);
+                        return Ui.Click(form, "OK");
+                    }
+                    return Wizard(wizard =>
+                    {
+                        if (!Title(wizard).Contains("Number of persons"))
+                        {
+                            return false;
+                        }
+                        Answer(wizard, "99");
+                        Ui.Click(wizard, "Next >");
+                        stayed = Title(wizard).Contains("Number of persons");
+                        if (stayed)
+                        {
+                            Answer(wizard, "4");
+                        }
+                        return Ui.Click(wizard, "Finish all");
+                    })(form);
+                });
+                Assert.True(stayed);
+                Assert.Contains("between 1.00 and 50.00", refused);
+                Assert.Equal(3, rows.Count);
+                Assert.Contains("Day pass", rows[0]);
+            }
+        }
+
+        [Fact]
+        public void DeleteAfterALineWasEditedAndAddedAgainRemovesOnlyTheHighlightedLine()
+        {
+            using (new TestData())
+            {
+                List<string> rows = null;
+                bool agree = false;
+                Desk(form =>
+                {
+                    Ui.Click(form, "Add");
+                    PadButton(form, "Tomorrow").PerformClick();
+                    Ui.Click(form, "Add");
+                    Select(form, 3);
+                    Ui.Click(form, "Edit");
+                    Ui.Click(form, "Add");
+                    DataGridView grid = Ui.All(form).OfType<DataGridView>().First();
+                    Operation highlighted = grid.SelectedRows.Count > 0 ? (Operation)grid.SelectedRows[0].Tag : null;
+                    agree = highlighted == form.Manager.SelectedOperation;
+                    Select(form, 0);
+                    Ui.Click(form, "Delete");
+                    rows = Rows(form);
+                });
+                Assert.True(agree);
+                Assert.Equal(3, rows.Count);
+                Assert.Contains(Day(1), rows[0]);
+            }
+        }
+
+        [Fact]
+        public void ReturnLineCanBeEditedAndDeleted()
+        {
+            using (new TestData())
+            {
+                bool editable = false;
+                List<string> rows = null;
+                Desk(form =>
+                {
+                    Ui.All(form).OfType<CheckBox>().First(c => c.Text.StartsWith("Sale")).Checked = false;
+                    Ui.Click(form, "Add");
+                    Select(form, 0);
+                    editable = Ui.All(form).OfType<Button>().First(b => b.Text == "Edit").Enabled;
+                    Ui.Click(form, "Delete");
+                    rows = Rows(form);
+                }, Wizard(form =>
+                {
+                    ListBox list = Ui.All(form).OfType<ListBox>().FirstOrDefault(l => l.Visible);
+                    if (list != null && list.SelectedIndex < 0 && list.Items.Count > 0)
+                    {
+                        list.SelectedIndex = 0;
+                    }
+                    return false;
+                }));
+                Assert.True(editable);
+                Assert.Empty(rows);
+            }
+        }
+
+        [Fact]
+        public void WizardShowsItsWholeButtonStripWithApplyToAllClearOfTheWindowsOk()
+        {
+            using (new TestData())
+            {
+                List<string> hidden = null;
+                Desk(form => Ui.Click(form, "Add"), form =>
+                {
+                    Button ok = Ui.All(form).OfType<Button>().FirstOrDefault(b => b.Name == "OkButton");
+                    CheckBox applyToAll = Ui.All(form).OfType<CheckBox>().FirstOrDefault();
+                    if (ok == null || applyToAll == null)
+                    {
+                        return false;
+                    }
+                    System.Drawing.Rectangle okArea = ok.RectangleToScreen(ok.ClientRectangle);
+                    hidden = applyToAll.Parent.Controls.Cast<Control>().Where(c =>
+                    {
+                        System.Drawing.Rectangle area = c.RectangleToScreen(c.ClientRectangle);
+                        return !c.Parent.RectangleToScreen(c.Parent.ClientRectangle).Contains(area) || area.IntersectsWith(okArea);
+                    }).Select(c => c.Text).ToList();
+                    return Ui.Click(form, "Finish all");
+                });
+                Assert.Empty(hidden);
+            }
+        }
+
+        [Fact]
+        public void DigitsTypedAfterTheWizardHasClosedSetTheNextLinesQuantity()
+        {
+            using (new TestData())
+            {
+                List<string> rows = null;
+                Desk(form =>
+                {
+                    Ui.Click(form, "Add");
+                    form.Manager.ProcessKeyPress(new KeyPressEventArgs('2'));
+                    Ui.Click(form, "Add");
+                    rows = Rows(form);
+                });
+                Assert.EndsWith("| 62.00 CHF | 124.00 CHF", rows[3]);
+            }
+        }
+
         [Fact]
         public void PadGateLetsTheStopIssuingButtonThroughOnlyWhileIssuingRuns()
         {

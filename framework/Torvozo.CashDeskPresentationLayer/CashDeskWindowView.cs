@@ -388,6 +388,9 @@ namespace Torvozo.CashDeskPresentationLayer
         private void FillOperations()
         {
             _fillingList = true;
+            // The selection is kept only for a line still listed (a line taken out by Edit is gone), and the grid
+            // highlights only it: what the grid shows is what Delete and Edit act on.
+            DataGridViewRow selected = null;
             try
             {
                 _operations.Rows.Clear();
@@ -410,16 +413,18 @@ namespace Torvozo.CashDeskPresentationLayer
                         {
                             row.DefaultCellStyle.ForeColor = Color.DimGray;
                         }
-                        if (operation == _manager.SelectedOperation)
+                        if (_manager.SelectedOperation != null && operation.Identifier == _manager.SelectedOperation.Identifier)
                         {
-                            row.Selected = true;
+                            selected = row;
                         }
                     }
                 }
-                if (_manager.SelectedOperation == null)
+                ClearGridSelection();
+                if (selected != null)
                 {
-                    ClearGridSelection();
+                    selected.Selected = true;
                 }
+                _manager.SelectedOperation = selected != null ? (Operation)selected.Tag : null;
             }
             finally
             {

@@ -198,7 +198,9 @@ namespace Torvozo.PresentationLayer
                 _manager = manager;
                 _controlPanel.Dock = DockStyle.Fill;
                 _buttons.Dock = DockStyle.Bottom;
-                _buttons.Height = 36;
+                // The strip grows to show every button and the "apply to all" box, also when they wrap.
+                _buttons.AutoSize = true;
+                _buttons.AutoSizeMode = AutoSizeMode.GrowAndShrink;
                 _applyToAll.Text = Properties.Resources.ApplyToAll;
                 _applyToAll.AutoSize = true;
                 _applyToAll.CheckedChanged += delegate

@@ -15,9 +15,19 @@ namespace Torvozo.CashDeskServices
             get { return _myInstance; }
         }
 
+        /// <summary>The types, each with the value the transaction holds already as its default (so a later line keeps it).</summary>
         public AttributeTypeView[] GetTransactionAttributeTypes(LoginView login, ShiftView shift, TransactionView transaction)
         {
-            return SalesStore.AttributeTypes("Transaction").Select(SalesStore.AttributeType).ToArray();
+            AttributeView[] values = GetTransactionAttributes(login, shift, transaction);
+            return SalesStore.AttributeTypes("Transaction").Select(SalesStore.AttributeType).Select(type =>
+            {
+                AttributeView held = values.FirstOrDefault(v => v.AttributeTypeId == type.Id && !string.IsNullOrEmpty(v.Value as string));
+                if (held != null)
+                {
+                    type.DefaultValue = held.Value;
+                }
+                return type;
+            }).ToArray();
         }
 
         public AttributeView[] GetTransactionAttributes(LoginView login, ShiftView shift, TransactionView transaction)

@@ -543,11 +543,14 @@ namespace Torvozo.CashDeskServices
             return ValidationView.Ok();
         }
 
-        /// <summary>Lines of the open transaction are simply removed; lines of a closed one are cancelled by a counter line.</summary>
+        /// <summary>Lines of the open transaction are simply removed; lines of a closed one are cancelled by a counter line.
+        /// Sale and return lines can be; counter lines and other kinds can't.</summary>
         public ProductOperationDeletionModeEnum? GetProductOperationDeletionMode(LoginView login, ShiftView shift, TransactionView transaction, ProductOperationView productOperation)
         {
             XElement line = productOperation == null ? null : SalesStore.Item("ProductOperations", productOperation.Id);
-            if (line == null || SalesStore.Bool(line, "Cancelled") || SalesStore.Str(line, "Type") != "Sale")
+            ProductOperationTypeEnum type;
+            if (line == null || SalesStore.Bool(line, "Cancelled") || !Enum.TryParse(SalesStore.Str(line, "Type"), out type)
+                || (type != ProductOperationTypeEnum.Sale && type != ProductOperationTypeEnum.Refund))
             {
                 return null;
             }
