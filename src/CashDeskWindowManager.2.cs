@@ -323,6 +323,13 @@ namespace Torvozo.CashDeskApplication
 
 
                     // this group of actions select an object from the selection dialog list
+                    // --> the sale line's catalog, categories and product (SelectObject)
+                    case ActionPadActionEnum.SelectCatalog:
+                    case ActionPadActionEnum.SelectPriceCategory:
+                    case ActionPadActionEnum.SelectProductCategory:
+                    case ActionPadActionEnum.SelectValidityCategory:
+                    case ActionPadActionEnum.SelectConsumerCategory:
+                    case ActionPadActionEnum.SelectProduct:
                     case ActionPadActionEnum.PrinterSelection:
                     case ActionPadActionEnum.TicketVendorSelection:
                     case ActionPadActionEnum.TerminalSelection:

@@ -345,7 +345,6 @@ namespace Torvozo.Services
         SelectProductOtherCategories,
         SelectProductRightMode,
         SelectProductVoucher,
-        SelectProducts,
         SelectSingleTicket,
         SelectSingleTicketSet,
         SelectValidityCategory,
@@ -491,7 +490,9 @@ namespace Torvozo.Services
         RercodingInSeriesRecycle = ChangeItemLabel,
         PrintVariableTextOnTicket = EditCustomerCardNumber,
         // the carrier window's computed buttons carry ObjectPad (HelperClass.ComputesActionPad); its handler reads Action
-        Action = ObjectPad
+        Action = ObjectPad,
+        // The sale line's product: the gate's label = the select handler's (SelectObject) and its computed pads' label.
+        SelectProducts = SelectProduct
     }
 
     /// <summary>A stored pad: its layout document (XmlMedium String: the document itself; File: its path).</summary>
