@@ -610,6 +610,7 @@ namespace Torvozo.CashDeskApplication
                             // A package's main product is scaled like the mandatory products, and
                             // Amount is recomputed from the scaled quantity. For example, Quantity
                             // 2 × per-main 3 = 6, and 6 × 4.00 = 24.00.
+                            int mainQuantity = mainProductOperation.Quantity;
                             mainProductOperation.Quantity = mainProductOperation.Quantity * mainProductOperation.QuantityPerMainProduct;
                             mainProductOperation.UnitPrice = mainProductOperation.UnitPrice;
                             mainProductOperation.Amount = mainProductOperation.Quantity * mainProductOperation.UnitPrice;
@@ -645,14 +646,14 @@ namespace Torvozo.CashDeskApplication
 
                             additionalMediaProductOperationList.Add(mainProductOperation);
 
-                            // Package contents are scaled by the already scaled package quantity.
-                            // For example, package 6 × content Quantity 1 × per-main 2 = 12 units.
-                            // The package must therefore be scaled before its contents.
+                            // Package contents are scaled by the package's quantity before its scaling: their
+                            // Quantity already counts the package's per-main (the products control sets it so).
+                            // For example, package 2 × content Quantity 3 × per-main 1 = 6 units.
                             if (_selectedPossiblePackageProducts[mainProductOperation] != null && _selectedPossiblePackageProducts[mainProductOperation].Count > 0)
                             {
                                 foreach (ProductOperationView productOperation in _selectedPossiblePackageProducts[mainProductOperation])
                                 {
-                                    productOperation.Quantity = mainProductOperation.Quantity * productOperation.Quantity * productOperation.QuantityPerMainProduct;
+                                    productOperation.Quantity = mainQuantity * productOperation.Quantity * productOperation.QuantityPerMainProduct;
                                     productOperation.UnitPrice = productOperation.UnitPrice;
                                     productOperation.Amount = productOperation.Quantity * productOperation.UnitPrice;
 

@@ -780,11 +780,12 @@ namespace Torvozo.CashDeskApplication
                                 if (ApplyToAll && _currentControlContext == CurrentControlContext.Attributes && (validation == null || validation.Value))
                                 {
                                     // PRIMERO HAY QUE AÑADIR EL _currentAttribute.ProductOperationView SI NO ESTÁ EN LA LISTA
+                                    // (the line being added has no id yet: it counts under the empty one)
                                     Dictionary<string, ProductOperationView> productOperationToCheck = new Dictionary<string, ProductOperationView>();
                                     // The current operation must be in the dictionary before the
                                     // loop, because the loop skips any operation whose Id is
                                     // already present.
-                                    productOperationToCheck.Add(_currentAttribute.ProductOperationView.Id, _currentAttribute.ProductOperationView);
+                                    productOperationToCheck.Add(_currentAttribute.ProductOperationView.Id ?? string.Empty, _currentAttribute.ProductOperationView);
 
                                     for (int i = _currentLineIndex; _attributesArray != null && i < _attributesArray.GetLength(0); i++)
                                     {
@@ -810,10 +811,10 @@ namespace Torvozo.CashDeskApplication
                                             // not sent again, and a duplicate Id never reaches
                                             // Add.
                                             if (_attributesArray[i, j] != null && _attributesArray[i, j].AttributeTypeView != null &&
-                                                !productOperationToCheck.ContainsKey(_attributesArray[i, j].ProductOperationView.Id) &&
+                                                !productOperationToCheck.ContainsKey(_attributesArray[i, j].ProductOperationView.Id ?? string.Empty) &&
                                                 _attributesArray[i, j].AttributeTypeView.Id == _currentAttribute.AttributeTypeView.Id)
                                             {
-                                                productOperationToCheck.Add(_attributesArray[i, j].ProductOperationView.Id, _attributesArray[i, j].ProductOperationView);
+                                                productOperationToCheck.Add(_attributesArray[i, j].ProductOperationView.Id ?? string.Empty, _attributesArray[i, j].ProductOperationView);
 
                                                 int modifiedAttributeViewIndexAdditionalProduct = Math.Abs(_attributesArray[i, j].AdditionalProductQuantity) * _attributesArray[i, j].IndexQuantity + _attributesArray[i, j].IndexAdditionalProductQuantity + 1;
 

@@ -340,12 +340,21 @@ namespace CashDesk.Tests
                     }
                     if (!next.Enabled)
                     {
-                        return Ui.Click(form, "Finish all") || Ui.Click(form, "Finish");
+                        return Finish(form);
                     }
                     next.PerformClick();
                 }
                 return next != null;
             };
+        }
+
+        /// <summary>Ends the wizard: Finish all or Finish where enabled, else Cancel (a refused step can't leave it open).</summary>
+        private static bool Finish(Form wizard)
+        {
+            Button end = Ui.All(wizard).OfType<Button>().FirstOrDefault(b => b.Visible && b.Enabled && (b.Text == "Finish all" || b.Text == "Finish"))
+                ?? Ui.All(wizard).OfType<Button>().First(b => b.Visible && b.Text == "Cancel");
+            end.PerformClick();
+            return true;
         }
 
         private static string Title(Form form)
@@ -376,7 +385,7 @@ namespace CashDesk.Tests
                         return false;
                     }
                     media.SelectedIndex = media.Items.Cast<object>().ToList().FindIndex(i => i.ToString() == "Ticket");
-                    return Ui.Click(form, "Finish all");
+                    return Finish(form);
                 }));
                 Assert.Contains("Day pass", rows[0]);
                 Assert.DoesNotContain(rows, r => r.Contains("Keycard deposit"));
@@ -404,16 +413,16 @@ namespace CashDesk.Tests
                     {
                         Answer(form, "4");
                         wizards++;
-                        return Ui.Click(form, "Finish all");
+                        return Finish(form);
                     }
                     else if (wizards == 1)
                     {
                         wizards++;
-                        return Ui.Click(form, "Finish all");
+                        return Finish(form);
                     }
                     return false;
                 }));
-                string file = System.IO.File.ReadAllText(System.IO.Path.Combine(data.Folder, "data.xml"));
+                string file = Stored(data);
                 Assert.Equal(2, wizards);
                 Assert.Contains("<Attribute TypeId=\"6\" Index=\"0\" Value=\"REF-A1\" />", file);
                 Assert.Contains("<Attribute TypeId=\"7\" Index=\"0\" Value=\"4\" />", file);
@@ -452,7 +461,7 @@ namespace CashDesk.Tests
                         {
                             Answer(wizard, "4");
                         }
-                        return Ui.Click(wizard, "Finish all");
+                        return Finish(wizard);
                     })(form);
                 });
                 Assert.True(stayed);
@@ -539,7 +548,7 @@ namespace CashDesk.Tests
                         System.Drawing.Rectangle area = c.RectangleToScreen(c.ClientRectangle);
                         return !c.Parent.RectangleToScreen(c.Parent.ClientRectangle).Contains(area) || area.IntersectsWith(okArea);
                     }).Select(c => c.Text).ToList();
-                    return Ui.Click(form, "Finish all");
+                    return Finish(form);
                 });
                 Assert.Empty(hidden);
             }
@@ -559,6 +568,206 @@ namespace CashDesk.Tests
                     rows = Rows(form);
                 });
                 Assert.EndsWith("| 62.00 CHF | 124.00 CHF", rows[3]);
+            }
+        }
+
+        /// <summary>Presses the pad's buttons of these texts one after the other (a panel switch among them).</summary>
+        private static void Press(Form form, params string[] texts)
+        {
+            foreach (string text in texts)
+            {
+                PadButton(form, text).PerformClick();
+            }
+        }
+
+        private static string Stored(TestData data)
+        {
+            return System.IO.File.ReadAllText(System.IO.Path.Combine(data.Folder, "data.xml"));
+        }
+
+        [Fact]
+        public void ConsumerCategoryButtonsPriceTheLineForChildAndSenior()
+        {
+            using (new TestData())
+            {
+                string child = null, senior = null;
+                Desk(form =>
+                {
+                    Press(form, "Sale line", "Child");
+                    child = Shown(form);
+                    Press(form, "Senior");
+                    senior = Shown(form);
+                });
+                Assert.Contains("Child / Day / " + Day(0) + " - " + Day(0) + " / 31.00 CHF", child);
+                Assert.Contains("Senior / Day / " + Day(0) + " - " + Day(0) + " / 52.00 CHF", senior);
+            }
+        }
+
+        [Fact]
+        public void GroupsPriceCategoryButtonPricesTheLineAtTheGroupsPrice()
+        {
+            using (new TestData())
+            {
+                string shown = null;
+                Desk(form =>
+                {
+                    Press(form, "Sale line", "Groups");
+                    shown = Shown(form);
+                });
+                Assert.Contains("Adult / Day / " + Day(0) + " - " + Day(0) + " / 55.00 CHF", shown);
+            }
+        }
+
+        [Fact]
+        public void ProductButtonPutsAnotherProductIntoTheLine()
+        {
+            using (new TestData())
+            {
+                string shown = null;
+                Desk(form =>
+                {
+                    Press(form, "Sale line", "Afternoon pass");
+                    shown = Shown(form);
+                });
+                Assert.Contains("Adult / PM / ", shown);
+                Assert.Contains("45.00 CHF", shown);
+            }
+        }
+
+        [Fact]
+        public void ProductCategoryButtonPutsAProductOfThatCategoryIntoTheLine()
+        {
+            using (new TestData())
+            {
+                string shown = null;
+                Desk(form =>
+                {
+                    Press(form, "Sale line", "Season passes");
+                    shown = Shown(form);
+                });
+                Assert.Contains("Adult / Season / ", shown);
+                Assert.Contains("980.00 CHF", shown);
+            }
+        }
+
+        [Fact]
+        public void ValidityCategoryButtonPutsTheProductOfThatValidityIntoTheLine()
+        {
+            using (new TestData())
+            {
+                string shown = null;
+                Desk(form =>
+                {
+                    Press(form, "Sale line", "4 hours");
+                    shown = Shown(form);
+                });
+                Assert.Contains("Adult / PM / ", shown);
+                Assert.Contains("45.00 CHF", shown);
+            }
+        }
+
+        [Fact]
+        public void SeasonPassOnDepositIsSoldWithItsHoldersData()
+        {
+            using (TestData data = new TestData())
+            {
+                List<string> rows = null;
+                bool pressed = false;
+                Desk(form =>
+                {
+                    Press(form, "Sale line", "Season pass", "Child", "Main", "More jobs", "Deposit");
+                    pressed = ((TorvoZo.Windows.Forms.ActionButton)PadButton(form, "Deposit")).Pressed;
+                    Ui.Click(form, "Add");
+                    rows = Rows(form);
+                }, Wizard(form =>
+                {
+                    string title = Title(form);
+                    if (title.Contains("Holder name"))
+                    {
+                        Answer(form, "Lena Muster");
+                    }
+                    else if (title.Contains("Birth date"))
+                    {
+                        Ui.All(form).OfType<DateTimePicker>().First().Value = new DateTime(2015, 3, 1);
+                    }
+                    else if (Ui.All(form).OfType<CheckBox>().Any(c => c.Text == "Photo on card"))
+                    {
+                        Ui.All(form).OfType<CheckBox>().First(c => c.Text == "Photo on card").Checked = true;
+                        return Finish(form);
+                    }
+                    return false;
+                }));
+                string file = Stored(data);
+                Assert.True(pressed);
+                Assert.Contains("Season pass, Child", rows[0]);
+                Assert.EndsWith("| 490.00 CHF | 490.00 CHF", rows[0]);
+                Assert.Contains("Value=\"Lena Muster\"", file);
+                Assert.Contains("Value=\"2015-03-01", file);
+                Assert.Contains("Deposit=\"True\"", file);
+            }
+        }
+
+        [Fact]
+        public void FamilyDayIsPricedThroughItsPackageWindow()
+        {
+            using (new TestData())
+            {
+                string before = null, after = null;
+                List<string> rows = null;
+                Desk(form =>
+                {
+                    Press(form, "Sale line", "Family day");
+                    Ui.Click(form, "Add");
+                    rows = Rows(form);
+                }, form =>
+                {
+                    NumericUpDown perMain = Ui.All(form).OfType<NumericUpDown>().Skip(1).FirstOrDefault();
+                    if (perMain != null)
+                    {
+                        perMain.Value = 3;
+                        return Ui.Click(form, "OK");
+                    }
+                    return Wizard(wizard =>
+                    {
+                        DataGridView package = Ui.All(wizard).OfType<DataGridView>().FirstOrDefault(g => g.Visible);
+                        if (package == null)
+                        {
+                            return false;
+                        }
+                        before = Title(wizard);
+                        package.CurrentCell = package.Rows[3].Cells[1];
+                        Ui.Click(package.Parent, "Edit");
+                        after = Title(wizard);
+                        Ui.Click(wizard, "Next >");
+                        return Finish(wizard);
+                    })(form);
+                });
+                Assert.Contains("210.00 CHF", before);
+                Assert.Contains("247.00 CHF", after);
+                Assert.Contains(rows, r => r.StartsWith("0/3 | Day pass, Child") && r.EndsWith("| 31.00 CHF | 93.00 CHF"));
+                Assert.Contains(rows, r => r.StartsWith("3 | Locker, Child") && r.EndsWith("| 18.00 CHF"));
+            }
+        }
+
+        [Fact]
+        public void BarcodeMediumAndFrontalFeedingButtonsGoIntoTheLine()
+        {
+            using (TestData data = new TestData())
+            {
+                List<string> rows = null;
+                bool pressed = false;
+                Desk(form =>
+                {
+                    Press(form, "More jobs", "Barcode", "Frontal feeding");
+                    pressed = ((TorvoZo.Windows.Forms.ActionButton)PadButton(form, "Barcode")).Pressed && ((TorvoZo.Windows.Forms.ActionButton)PadButton(form, "Frontal feeding")).Pressed;
+                    Ui.Click(form, "Add");
+                    rows = Rows(form);
+                }, form => Ui.All(form).Any(c => c.Text == "Finish all") && Finish(form));
+                Assert.True(pressed);
+                Assert.Contains("Day pass", rows[0]);
+                Assert.DoesNotContain(rows, r => r.Contains("Keycard deposit"));
+                Assert.Contains("PreferredIssuingMediaType=\"Ticket\"", Stored(data));
+                Assert.Contains("ForceManualFeed=\"True\"", Stored(data));
             }
         }
 

@@ -175,11 +175,6 @@ namespace Torvozo.Services
         ForceProduct,
         FreeOfChargeReceipt,
         GoQuantity,
-        GoSetDeposit,
-        GoSetFrontalFeeding,
-        GoSetMediaTypeBarcode,
-        GoSetMediaTypeKeycard,
-        GoSetMediaTypeSwatchPass,
         GoSwitchData,
         HelpAction,
         ImportPreferences,
@@ -492,7 +487,13 @@ namespace Torvozo.Services
         // the carrier window's computed buttons carry ObjectPad (HelperClass.ComputesActionPad); its handler reads Action
         Action = ObjectPad,
         // The sale line's product: the gate's label = the select handler's (SelectObject) and its computed pads' label.
-        SelectProducts = SelectProduct
+        SelectProducts = SelectProduct,
+        // The line's modes: the action handler's label = the label that shows the mode pressed or blocked on the pad.
+        GoSetDeposit = SetDepositMode,
+        GoSetMediaTypeKeycard = SetMediumNone,
+        GoSetMediaTypeBarcode = SetMediumBarcode,
+        GoSetMediaTypeSwatchPass = SetMediumSwatch,
+        GoSetFrontalFeeding = SetMediumFrontalFeeding
     }
 
     /// <summary>A stored pad: its layout document (XmlMedium String: the document itself; File: its path).</summary>

@@ -82,7 +82,8 @@ namespace Torvozo.CashDeskServices
                 line.Deposit = main.Deposit;
                 line.ValidityStartDate = main.ValidityStartDate;
                 line.QuantityPerMainProduct = SalesStore.Int(relation, "Quantity", 1);
-                line.Quantity = (main.Quantity == int.MinValue ? 1 : main.Quantity) * line.QuantityPerMainProduct;
+                // counted in main lines, as the program counts it (it multiplies by QuantityPerMainProduct when it adds the line)
+                line.Quantity = main.Quantity == int.MinValue ? 1 : main.Quantity;
                 line.MainProductOperationId = main.Id;
                 line.SourceId = element + ":" + SalesStore.Str(product, "Id");
                 line.PreferredIssuingMediaType = (SalesStore.Str(related, "Media") == null) ? IssuingMediaTypeEnum.NoMedium : main.PreferredIssuingMediaType;
@@ -135,9 +136,11 @@ namespace Torvozo.CashDeskServices
             {
                 return ValidationView.Fail("Choose a product first.");
             }
-            foreach (ProductOperationView line in (chosen ?? new ProductOperationView[0]).Where(l => l != null))
+            // the extras of a package's parts (their own Additional lines) are not this product's relations
+            foreach (ProductOperationView line in (chosen ?? new ProductOperationView[0]).Where(l => l != null && (l.SourceId ?? element).StartsWith(element, StringComparison.Ordinal)))
             {
-                XElement relation = product.Elements(element).FirstOrDefault(r => SalesStore.Str(r, "ProductId") == line.ProductId);
+                XElement relation = product.Elements(element).FirstOrDefault(r => SalesStore.Str(r, "ProductId") == line.ProductId
+                    && (SalesStore.Str(r, "ConsumerCategoryId") == null || SalesStore.Str(r, "ConsumerCategoryId") == line.ConsumerCategoryId));
                 if (relation == null)
                 {
                     return ValidationView.Fail("This product can't be sold with " + SalesStore.Name(product) + ".");
@@ -181,9 +184,10 @@ namespace Torvozo.CashDeskServices
                 return null;
             }
             ListItemView[] list = media.Split(' ').Select(m => new ListItemView(m, m)).ToArray();
-            string preferred = productOperation.PreferredIssuingMediaType == IssuingMediaTypeEnum.Undefined || productOperation.PreferredIssuingMediaType == IssuingMediaTypeEnum.NoMedium
-                ? list[0].Id : productOperation.PreferredIssuingMediaType.ToString();
-            return new ListAttributeTypeView("Medium", "Medium", list.Any(i => i.Id == preferred) ? preferred : list[0].Id,
+            // compared by value: the line's medium may carry another name of the same medium (BarcodeVoucher = Ticket)
+            IssuingMediaTypeEnum listed;
+            ListItemView preferred = list.FirstOrDefault(i => Enum.TryParse(i.Id, out listed) && listed == productOperation.PreferredIssuingMediaType) ?? list[0];
+            return new ListAttributeTypeView("Medium", "Medium", preferred.Id,
                 AttributeValueRestrictionsEnum.ListOnly | AttributeValueRestrictionsEnum.Mandatory, list, false, false, null);
         }
 

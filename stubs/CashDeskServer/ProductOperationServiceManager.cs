@@ -557,7 +557,10 @@ namespace Torvozo.CashDeskServices
                 case ProductFunctionEnum.FirstQuantityMaintenance:
                     return Check(product == null || SalesStore.Int(product, "MaxQuantity", 2) > 1, "The quantity of this product is fixed.");
                 case ProductFunctionEnum.SecondQuantityMaintenance:
-                    return Check(product != null && !string.IsNullOrEmpty(productOperation.MainProductOperationId), "Only an additional product has a quantity per main product.");
+                    // a line of a main line not added yet has no main id: its source tells it is a package or additional product
+                    return Check(product != null && (!string.IsNullOrEmpty(productOperation.MainProductOperationId)
+                        || new[] { "Package:", "Additional:" }.Any(p => (productOperation.SourceId ?? string.Empty).StartsWith(p, StringComparison.Ordinal))),
+                        "Only an additional product has a quantity per main product.");
                 default:
                     return Check(product == null || !SalesStore.Bool(product, "Locked"), "This product's data is fixed.");
             }
