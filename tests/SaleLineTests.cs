@@ -326,6 +326,451 @@ namespace CashDesk.Tests
             }
         }
 
+        /// <summary>The wizard's answer: step runs on each step shown (true: it has finished the window), else Next.</summary>
+        private static Func<Form, bool> Wizard(Func<Form, bool> step)
+        {
+            return form =>
+            {
+                Button next = Ui.All(form).OfType<Button>().FirstOrDefault(b => b.Text == "Next >");
+                for (int i = 0; next != null && i < 20 && !form.IsDisposed && form.Visible; i++)
+                {
+                    if (step(form))
+                    {
+                        return true;
+                    }
+                    if (!next.Enabled)
+                    {
+                        return Finish(form);
+                    }
+                    next.PerformClick();
+                }
+                return next != null;
+            };
+        }
+
+        /// <summary>Ends the wizard: Finish all or Finish where enabled, else Cancel (a refused step can't leave it open).</summary>
+        private static bool Finish(Form wizard)
+        {
+            Button end = Ui.All(wizard).OfType<Button>().FirstOrDefault(b => b.Visible && b.Enabled && (b.Text == "Finish all" || b.Text == "Finish"))
+                ?? Ui.All(wizard).OfType<Button>().First(b => b.Visible && b.Text == "Cancel");
+            end.PerformClick();
+            return true;
+        }
+
+        private static string Title(Form form)
+        {
+            return string.Join(" ", Ui.All(form).OfType<Label>().Select(l => l.Text).ToArray());
+        }
+
+        private static void Answer(Form form, string text)
+        {
+            Ui.TextBoxes(form).First().Text = text;
+        }
+
+        [Fact]
+        public void ChoosingTicketAsMediumInTheWizardTakesTheKeycardDepositOffTheLine()
+        {
+            using (new TestData())
+            {
+                List<string> rows = null;
+                Desk(form =>
+                {
+                    Ui.Click(form, "Add");
+                    rows = Rows(form);
+                }, Wizard(form =>
+                {
+                    ListBox media = Ui.All(form).OfType<ListBox>().FirstOrDefault(l => l.Visible && l.Items.Cast<object>().Any(i => i.ToString() == "Ticket"));
+                    if (media == null)
+                    {
+                        return false;
+                    }
+                    media.SelectedIndex = media.Items.Cast<object>().ToList().FindIndex(i => i.ToString() == "Ticket");
+                    return Finish(form);
+                }));
+                Assert.Contains("Day pass", rows[0]);
+                Assert.DoesNotContain(rows, r => r.Contains("Keycard deposit"));
+            }
+        }
+
+        [Fact]
+        public void TransactionDataTypedForTheFirstLineIsKeptWhenTheNextLineIsAdded()
+        {
+            using (TestData data = new TestData())
+            {
+                int wizards = 0;
+                Desk(form =>
+                {
+                    Ui.Click(form, "Add");
+                    Ui.Click(form, "Add");
+                }, Wizard(form =>
+                {
+                    string title = Title(form);
+                    if (wizards == 0 && title.Contains("Customer reference"))
+                    {
+                        Answer(form, "REF-A1");
+                    }
+                    else if (wizards == 0 && title.Contains("Number of persons"))
+                    {
+                        Answer(form, "4");
+                        wizards++;
+                        return Finish(form);
+                    }
+                    else if (wizards == 1)
+                    {
+                        wizards++;
+                        return Finish(form);
+                    }
+                    return false;
+                }));
+                string file = Stored(data);
+                Assert.Equal(2, wizards);
+                Assert.Contains("<Attribute TypeId=\"6\" Index=\"0\" Value=\"REF-A1\" />", file);
+                Assert.Contains("<Attribute TypeId=\"7\" Index=\"0\" Value=\"4\" />", file);
+            }
+        }
+
+        [Fact]
+        public void NumberOfPersonsOutOfRangeIsRefusedAtNextAndTheLineIsAddedOnceMended()
+        {
+            using (new TestData())
+            {
+                string refused = null;
+                bool stayed = false;
+                List<string> rows = null;
+                Desk(form =>
+                {
+                    Ui.Click(form, "Add");
+                    rows = Rows(form);
+                }, form =>
+                {
+                    if (form is TorvoZo.Windows.Forms.StandardMessageBox)
+                    {
+                        refused = refused ?? Title(form);
+                        return Ui.Click(form, "OK");
+                    }
+                    return Wizard(wizard =>
+                    {
+                        if (!Title(wizard).Contains("Number of persons"))
+                        {
+                            return false;
+                        }
+                        Answer(wizard, "99");
+                        Ui.Click(wizard, "Next >");
+                        stayed = Title(wizard).Contains("Number of persons");
+                        if (stayed)
+                        {
+                            Answer(wizard, "4");
+                        }
+                        return Finish(wizard);
+                    })(form);
+                });
+                Assert.True(stayed);
+                Assert.Contains("between 1.00 and 50.00", refused);
+                Assert.Equal(3, rows.Count);
+                Assert.Contains("Day pass", rows[0]);
+            }
+        }
+
+        [Fact]
+        public void DeleteAfterALineWasEditedAndAddedAgainRemovesOnlyTheHighlightedLine()
+        {
+            using (new TestData())
+            {
+                List<string> rows = null;
+                bool agree = false;
+                Desk(form =>
+                {
+                    Ui.Click(form, "Add");
+                    PadButton(form, "Tomorrow").PerformClick();
+                    Ui.Click(form, "Add");
+                    Select(form, 3);
+                    Ui.Click(form, "Edit");
+                    Ui.Click(form, "Add");
+                    DataGridView grid = Ui.All(form).OfType<DataGridView>().First();
+                    Operation highlighted = grid.SelectedRows.Count > 0 ? (Operation)grid.SelectedRows[0].Tag : null;
+                    agree = highlighted == form.Manager.SelectedOperation;
+                    Select(form, 0);
+                    Ui.Click(form, "Delete");
+                    rows = Rows(form);
+                });
+                Assert.True(agree);
+                Assert.Equal(3, rows.Count);
+                Assert.Contains(Day(1), rows[0]);
+            }
+        }
+
+        [Fact]
+        public void ReturnLineCanBeEditedAndDeleted()
+        {
+            using (new TestData())
+            {
+                bool editable = false;
+                List<string> rows = null;
+                Desk(form =>
+                {
+                    Ui.All(form).OfType<CheckBox>().First(c => c.Text.StartsWith("Sale")).Checked = false;
+                    Ui.Click(form, "Add");
+                    Select(form, 0);
+                    editable = Ui.All(form).OfType<Button>().First(b => b.Text == "Edit").Enabled;
+                    Ui.Click(form, "Delete");
+                    rows = Rows(form);
+                }, Wizard(form =>
+                {
+                    ListBox list = Ui.All(form).OfType<ListBox>().FirstOrDefault(l => l.Visible);
+                    if (list != null && list.SelectedIndex < 0 && list.Items.Count > 0)
+                    {
+                        list.SelectedIndex = 0;
+                    }
+                    return false;
+                }));
+                Assert.True(editable);
+                Assert.Empty(rows);
+            }
+        }
+
+        [Fact]
+        public void WizardShowsItsWholeButtonStripWithApplyToAllClearOfTheWindowsOk()
+        {
+            using (new TestData())
+            {
+                List<string> hidden = null;
+                Desk(form => Ui.Click(form, "Add"), form =>
+                {
+                    Button ok = Ui.All(form).OfType<Button>().FirstOrDefault(b => b.Name == "OkButton");
+                    CheckBox applyToAll = Ui.All(form).OfType<CheckBox>().FirstOrDefault();
+                    if (ok == null || applyToAll == null)
+                    {
+                        return false;
+                    }
+                    System.Drawing.Rectangle okArea = ok.RectangleToScreen(ok.ClientRectangle);
+                    hidden = applyToAll.Parent.Controls.Cast<Control>().Where(c =>
+                    {
+                        System.Drawing.Rectangle area = c.RectangleToScreen(c.ClientRectangle);
+                        return !c.Parent.RectangleToScreen(c.Parent.ClientRectangle).Contains(area) || area.IntersectsWith(okArea);
+                    }).Select(c => c.Text).ToList();
+                    return Finish(form);
+                });
+                Assert.Empty(hidden);
+            }
+        }
+
+        [Fact]
+        public void DigitsTypedAfterTheWizardHasClosedSetTheNextLinesQuantity()
+        {
+            using (new TestData())
+            {
+                List<string> rows = null;
+                Desk(form =>
+                {
+                    Ui.Click(form, "Add");
+                    form.Manager.ProcessKeyPress(new KeyPressEventArgs('2'));
+                    Ui.Click(form, "Add");
+                    rows = Rows(form);
+                });
+                Assert.EndsWith("| 62.00 CHF | 124.00 CHF", rows[3]);
+            }
+        }
+
+        /// <summary>Presses the pad's buttons of these texts one after the other (a panel switch among them).</summary>
+        private static void Press(Form form, params string[] texts)
+        {
+            foreach (string text in texts)
+            {
+                PadButton(form, text).PerformClick();
+            }
+        }
+
+        private static string Stored(TestData data)
+        {
+            return System.IO.File.ReadAllText(System.IO.Path.Combine(data.Folder, "data.xml"));
+        }
+
+        [Fact]
+        public void ConsumerCategoryButtonsPriceTheLineForChildAndSenior()
+        {
+            using (new TestData())
+            {
+                string child = null, senior = null;
+                Desk(form =>
+                {
+                    Press(form, "Sale line", "Child");
+                    child = Shown(form);
+                    Press(form, "Senior");
+                    senior = Shown(form);
+                });
+                Assert.Contains("Child / Day / " + Day(0) + " - " + Day(0) + " / 31.00 CHF", child);
+                Assert.Contains("Senior / Day / " + Day(0) + " - " + Day(0) + " / 52.00 CHF", senior);
+            }
+        }
+
+        [Fact]
+        public void GroupsPriceCategoryButtonPricesTheLineAtTheGroupsPrice()
+        {
+            using (new TestData())
+            {
+                string shown = null;
+                Desk(form =>
+                {
+                    Press(form, "Sale line", "Groups");
+                    shown = Shown(form);
+                });
+                Assert.Contains("Adult / Day / " + Day(0) + " - " + Day(0) + " / 55.00 CHF", shown);
+            }
+        }
+
+        [Fact]
+        public void ProductButtonPutsAnotherProductIntoTheLine()
+        {
+            using (new TestData())
+            {
+                string shown = null;
+                Desk(form =>
+                {
+                    Press(form, "Sale line", "Afternoon pass");
+                    shown = Shown(form);
+                });
+                Assert.Contains("Adult / PM / ", shown);
+                Assert.Contains("45.00 CHF", shown);
+            }
+        }
+
+        [Fact]
+        public void ProductCategoryButtonPutsAProductOfThatCategoryIntoTheLine()
+        {
+            using (new TestData())
+            {
+                string shown = null;
+                Desk(form =>
+                {
+                    Press(form, "Sale line", "Season passes");
+                    shown = Shown(form);
+                });
+                Assert.Contains("Adult / Season / ", shown);
+                Assert.Contains("980.00 CHF", shown);
+            }
+        }
+
+        [Fact]
+        public void ValidityCategoryButtonPutsTheProductOfThatValidityIntoTheLine()
+        {
+            using (new TestData())
+            {
+                string shown = null;
+                Desk(form =>
+                {
+                    Press(form, "Sale line", "4 hours");
+                    shown = Shown(form);
+                });
+                Assert.Contains("Adult / PM / ", shown);
+                Assert.Contains("45.00 CHF", shown);
+            }
+        }
+
+        [Fact]
+        public void SeasonPassOnDepositIsSoldWithItsHoldersData()
+        {
+            using (TestData data = new TestData())
+            {
+                List<string> rows = null;
+                bool pressed = false;
+                Desk(form =>
+                {
+                    Press(form, "Sale line", "Season pass", "Child", "Main", "More jobs", "Deposit");
+                    pressed = ((TorvoZo.Windows.Forms.ActionButton)PadButton(form, "Deposit")).Pressed;
+                    Ui.Click(form, "Add");
+                    rows = Rows(form);
+                }, Wizard(form =>
+                {
+                    string title = Title(form);
+                    if (title.Contains("Holder name"))
+                    {
+                        Answer(form, "Lena Muster");
+                    }
+                    else if (title.Contains("Birth date"))
+                    {
+                        Ui.All(form).OfType<DateTimePicker>().First().Value = new DateTime(2015, 3, 1);
+                    }
+                    else if (Ui.All(form).OfType<CheckBox>().Any(c => c.Text == "Photo on card"))
+                    {
+                        Ui.All(form).OfType<CheckBox>().First(c => c.Text == "Photo on card").Checked = true;
+                        return Finish(form);
+                    }
+                    return false;
+                }));
+                string file = Stored(data);
+                Assert.True(pressed);
+                Assert.Contains("Season pass, Child", rows[0]);
+                Assert.EndsWith("| 490.00 CHF | 490.00 CHF", rows[0]);
+                Assert.Contains("Value=\"Lena Muster\"", file);
+                Assert.Contains("Value=\"2015-03-01", file);
+                Assert.Contains("Deposit=\"True\"", file);
+            }
+        }
+
+        [Fact]
+        public void FamilyDayIsPricedThroughItsPackageWindow()
+        {
+            using (new TestData())
+            {
+                string before = null, after = null;
+                List<string> rows = null;
+                Desk(form =>
+                {
+                    Press(form, "Sale line", "Family day");
+                    Ui.Click(form, "Add");
+                    rows = Rows(form);
+                }, form =>
+                {
+                    NumericUpDown perMain = Ui.All(form).OfType<NumericUpDown>().Skip(1).FirstOrDefault();
+                    if (perMain != null)
+                    {
+                        perMain.Value = 3;
+                        return Ui.Click(form, "OK");
+                    }
+                    return Wizard(wizard =>
+                    {
+                        DataGridView package = Ui.All(wizard).OfType<DataGridView>().FirstOrDefault(g => g.Visible);
+                        if (package == null)
+                        {
+                            return false;
+                        }
+                        before = Title(wizard);
+                        package.CurrentCell = package.Rows[3].Cells[1];
+                        Ui.Click(package.Parent, "Edit");
+                        after = Title(wizard);
+                        Ui.Click(wizard, "Next >");
+                        return Finish(wizard);
+                    })(form);
+                });
+                Assert.Contains("210.00 CHF", before);
+                Assert.Contains("247.00 CHF", after);
+                Assert.Contains(rows, r => r.StartsWith("0/3 | Day pass, Child") && r.EndsWith("| 31.00 CHF | 93.00 CHF"));
+                Assert.Contains(rows, r => r.StartsWith("3 | Locker, Child") && r.EndsWith("| 18.00 CHF"));
+            }
+        }
+
+        [Fact]
+        public void BarcodeMediumAndFrontalFeedingButtonsGoIntoTheLine()
+        {
+            using (TestData data = new TestData())
+            {
+                List<string> rows = null;
+                bool pressed = false;
+                Desk(form =>
+                {
+                    Press(form, "More jobs", "Barcode", "Frontal feeding");
+                    pressed = ((TorvoZo.Windows.Forms.ActionButton)PadButton(form, "Barcode")).Pressed && ((TorvoZo.Windows.Forms.ActionButton)PadButton(form, "Frontal feeding")).Pressed;
+                    Ui.Click(form, "Add");
+                    rows = Rows(form);
+                }, form => Ui.All(form).Any(c => c.Text == "Finish all") && Finish(form));
+                Assert.True(pressed);
+                Assert.Contains("Day pass", rows[0]);
+                Assert.DoesNotContain(rows, r => r.Contains("Keycard deposit"));
+                Assert.Contains("PreferredIssuingMediaType=\"Ticket\"", Stored(data));
+                Assert.Contains("ForceManualFeed=\"True\"", Stored(data));
+            }
+        }
+
         [Fact]
         public void PadGateLetsTheStopIssuingButtonThroughOnlyWhileIssuingRuns()
         {

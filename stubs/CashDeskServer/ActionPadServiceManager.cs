@@ -175,11 +175,6 @@ namespace Torvozo.Services
         ForceProduct,
         FreeOfChargeReceipt,
         GoQuantity,
-        GoSetDeposit,
-        GoSetFrontalFeeding,
-        GoSetMediaTypeBarcode,
-        GoSetMediaTypeKeycard,
-        GoSetMediaTypeSwatchPass,
         GoSwitchData,
         HelpAction,
         ImportPreferences,
@@ -345,7 +340,6 @@ namespace Torvozo.Services
         SelectProductOtherCategories,
         SelectProductRightMode,
         SelectProductVoucher,
-        SelectProducts,
         SelectSingleTicket,
         SelectSingleTicketSet,
         SelectValidityCategory,
@@ -491,7 +485,15 @@ namespace Torvozo.Services
         RercodingInSeriesRecycle = ChangeItemLabel,
         PrintVariableTextOnTicket = EditCustomerCardNumber,
         // the carrier window's computed buttons carry ObjectPad (HelperClass.ComputesActionPad); its handler reads Action
-        Action = ObjectPad
+        Action = ObjectPad,
+        // The sale line's product: the gate's label = the select handler's (SelectObject) and its computed pads' label.
+        SelectProducts = SelectProduct,
+        // The line's modes: the action handler's label = the label that shows the mode pressed or blocked on the pad.
+        GoSetDeposit = SetDepositMode,
+        GoSetMediaTypeKeycard = SetMediumNone,
+        GoSetMediaTypeBarcode = SetMediumBarcode,
+        GoSetMediaTypeSwatchPass = SetMediumSwatch,
+        GoSetFrontalFeeding = SetMediumFrontalFeeding
     }
 
     /// <summary>A stored pad: its layout document (XmlMedium String: the document itself; File: its path).</summary>
