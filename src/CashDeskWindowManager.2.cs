@@ -326,6 +326,14 @@ namespace Torvozo.CashDeskApplication
 
 
                     // this group of actions select an object from the selection dialog list
+                    // --> the sale line's catalog, categories and product (SelectObject)
+                    case ActionPadActionEnum.SelectCatalog:
+                    case ActionPadActionEnum.SelectPriceCategory:
+                    case ActionPadActionEnum.SelectProductCategory:
+                    case ActionPadActionEnum.SelectValidityCategory:
+                    case ActionPadActionEnum.SelectConsumerCategory:
+                    case ActionPadActionEnum.SelectProduct:
+                    // --> the desk's fixed objects and the B2B customers (SelectObject)
                     case ActionPadActionEnum.ExecuteB2BCustomer:
                     case ActionPadActionEnum.CashDeskSelection:
                     case ActionPadActionEnum.StaffTypeSelection:
