@@ -241,6 +241,42 @@ namespace CashDesk.Tests
         }
 
         [Fact]
+        public void AttributesOfALineOfAClosedSaleAreChangedFromTheHistory()
+        {
+            using (new TestData())
+            {
+                LoginView login = Login();
+                ShiftView shift = OpenShift(login);
+                Sale(login, shift, "2", 1, "1", 45m);
+                string messages = "";
+                RunDesk("cashier", "1234", form =>
+                {
+                    if (form.Text == "Shift history")
+                    {
+                        Select(Grid(form), "Afternoon pass");
+                        Ui.Click(form, "Attributes");
+                        return Ui.Click(form, "OK");
+                    }
+                    if (form is StandardMessageBox)
+                    {
+                        messages += string.Join(" ", Ui.All(form).OfType<Label>().Select(l => l.Text));
+                    }
+                    else if (form.Text == "Medium type for writing")
+                    {
+                        ListBox media = Ui.All(form).OfType<ListBox>().First();
+                        media.SelectedIndex = media.Items.Cast<object>().Select(i => i.ToString()).ToList().IndexOf("Ticket");
+                        return Ui.Click(form, "Finish all");
+                    }
+                    return Ui.Click(form, "OK");
+                }, desk => { });
+
+                Assert.Equal("", messages);
+                XElement line = DataStore.Items("ProductOperations").Single();
+                Assert.Equal("Ticket", (string)line.Attribute("PreferredIssuingMediaType"));
+            }
+        }
+
+        [Fact]
         public void SaveExitClosesTheShift()
         {
             using (new TestData())

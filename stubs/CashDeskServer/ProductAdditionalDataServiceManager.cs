@@ -60,8 +60,10 @@ namespace Torvozo.CashDeskServices
             }
             List<ProductOperationView> lines = new List<ProductOperationView>();
             int position = 0;
+            // A recorded main line (its data changed, e.g. from the shift history) has its related lines already.
             foreach (XElement relation in product.Elements(element).Where(r => (kind == null || SalesStore.Str(r, "Kind") == kind)
-                && (medium == null ? SalesStore.Str(r, "Medium") == null : SalesStore.Str(r, "Medium") == medium)))
+                && (medium == null ? SalesStore.Str(r, "Medium") == null : SalesStore.Str(r, "Medium") == medium)
+                && !(main.Id != null && DataStore.Items("ProductOperations").Any(l => SalesStore.Str(l, "MainProductOperationId") == main.Id && SalesStore.Str(l, "ProductId") == SalesStore.Str(r, "ProductId")))))
             {
                 XElement related = SalesStore.Item("Products", SalesStore.Str(relation, "ProductId"));
                 if (related == null)

@@ -260,14 +260,21 @@ namespace Torvozo.CashDeskServices
             }
         }
 
-        private static ValidationView OpenTransaction(TransactionView transaction, out XElement element)
+        /// <summary>A line recorded in the transaction already: saving it again changes its data.</summary>
+        private static bool Recorded(string section, string id, TransactionView transaction)
+        {
+            return transaction != null && id != null && SalesStore.Str(SalesStore.Item(section, id), "TransactionId") == transaction.Id;
+        }
+
+        /// <summary>closedToo: the data of a closed transaction is changed (from the shift history), not its sale.</summary>
+        private static ValidationView OpenTransaction(TransactionView transaction, out XElement element, bool closedToo = false)
         {
             element = Find(transaction);
             if (element == null)
             {
                 return ValidationView.Fail("The transaction is unknown.");
             }
-            if (SalesStore.Str(element, "Status") != "Open")
+            if (!closedToo && SalesStore.Str(element, "Status") != "Open")
             {
                 return ValidationView.Fail("The transaction is already closed.");
             }
@@ -420,7 +427,7 @@ namespace Torvozo.CashDeskServices
         public ValidationView BeginPersistence(LoginView login, ShiftView shift, TransactionView transaction)
         {
             XElement element;
-            ValidationView validation = OpenTransaction(transaction, out element);
+            ValidationView validation = OpenTransaction(transaction, out element, true);
             return validation.Value ? SalesStore.Begin() : validation;
         }
 
@@ -436,7 +443,7 @@ namespace Torvozo.CashDeskServices
         public ValidationView ValidateProductOperation(LoginView login, ShiftView shift, TransactionView transaction, ProductOperationView productOperation)
         {
             XElement element;
-            ValidationView validation = OpenTransaction(transaction, out element);
+            ValidationView validation = OpenTransaction(transaction, out element, Recorded("ProductOperations", productOperation == null ? null : productOperation.Id, transaction));
             if (!validation.Value)
             {
                 return validation;
@@ -692,7 +699,7 @@ namespace Torvozo.CashDeskServices
         public ValidationView AddPaymentOperation(LoginView login, ShiftView shift, TransactionView transaction, PaymentOperationView paymentOperation)
         {
             XElement element;
-            ValidationView validation = OpenTransaction(transaction, out element);
+            ValidationView validation = OpenTransaction(transaction, out element, Recorded("PaymentOperations", paymentOperation == null ? null : paymentOperation.Id, transaction));
             if (!validation.Value)
             {
                 return validation;
