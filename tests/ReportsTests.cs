@@ -30,6 +30,12 @@ namespace CashDesk.Tests
             return true;
         }
 
+        /// <summary>The control lies inside the client area of its window.</summary>
+        private static bool Inside(Control control, Form window)
+        {
+            return window.ClientRectangle.Contains(window.RectangleToClient(control.RectangleToScreen(control.ClientRectangle)));
+        }
+
         private static string ViewerText(Control window)
         {
             return string.Join("\n", Ui.All(window).OfType<TextBox>().Select(t => t.Text));
@@ -43,6 +49,7 @@ namespace CashDesk.Tests
                 ShiftView closed = ClosedShiftWithASale();
                 int shiftChoices = 0;
                 string report = null;
+                bool backInside = false;
                 using (Ui.Answer(form =>
                 {
                     if (form is FormLogin)
@@ -56,6 +63,7 @@ namespace CashDesk.Tests
                     }
                     if (form is FormReports)
                     {
+                        backInside = Inside(Ui.All(form).OfType<Button>().Single(b => b.Text == "Back"), form);
                         Ui.Click(form, "Transactions");
                         report = ViewerText(form);
                         form.Close();
@@ -67,6 +75,7 @@ namespace CashDesk.Tests
                     CashDeskLoader.MyInstance.RunApplication();
                 }
 
+                Assert.True(backInside);
                 Assert.Equal(2, shiftChoices);
                 Assert.True(report.Contains("124.00"), report);
                 Assert.Equal(ShiftStatusEnum.Closed, ShiftServiceManager.MyInstance.GetShift(null, closed.Id).Status);
@@ -133,6 +142,37 @@ namespace CashDesk.Tests
                     string printed = string.Join("\n", Directory.GetFiles(data.Folder).Where(f => !f.EndsWith(".xml") && !f.EndsWith(".log")).Select(File.ReadAllText));
                     Assert.Contains("Afternoon pass", printed);
                     Assert.Contains("135.00", printed);
+                }
+            }
+        }
+
+        [Fact]
+        public void PaymentsReportIsShownWholeAndPrintedFromItsPrintButton()
+        {
+            using (TestData data = new TestData())
+            {
+                LoginView login = HistoryTests.Login();
+                ShiftView shift = HistoryTests.OpenShift(login);
+                HistoryTests.Sale(login, shift, "1", 2, "1", 124m);
+                using (ReportsWindowManager manager = new ReportsWindowManager(new Context(login, shift, null, null), Torvozo.Services.ReportTypeEnum.All))
+                {
+                    bool printInside = false;
+                    string[] cut = null;
+                    HistoryTests.Show(manager, form =>
+                    {
+                        Ui.Click(form, "Payments");
+                        TextBox page = Ui.All(form).OfType<TextBox>().Single(t => t.Text.Contains("124.00"));
+                        cut = page.Lines.Where(l => TextRenderer.MeasureText(l, page.Font).Width > page.ClientSize.Width).ToArray();
+                        Button print = Ui.All(form).OfType<Button>().Single(b => b.Text == "Print");
+                        printInside = Inside(print, form);
+                        print.PerformClick();
+                        return Ui.Click(form, "OK");
+                    });
+
+                    Assert.Empty(cut);
+                    Assert.True(printInside);
+                    string printed = string.Join("\n", Directory.GetFiles(data.Folder).Where(f => !f.EndsWith(".xml") && !f.EndsWith(".log")).Select(File.ReadAllText));
+                    Assert.Contains("Cash                     1 x          124.00", printed);
                 }
             }
         }

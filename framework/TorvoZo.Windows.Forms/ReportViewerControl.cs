@@ -44,8 +44,7 @@ namespace TorvoZo.Windows.Forms
         {
             FlowLayoutPanel bar = new FlowLayoutPanel();
             bar.Dock = DockStyle.Top;
-            bar.Height = 32;
-            bar.WrapContents = false;
+            bar.AutoSize = true;
             bar.Controls.Add(MakeButton("FirstPageButton", "|<", delegate { _viewer.ShowFirstPage(); ShowPageState(); }));
             bar.Controls.Add(MakeButton("PreviousPageButton", "<", delegate { _viewer.ShowPreviousPage(); ShowPageState(); }));
             _page.AutoSize = false;

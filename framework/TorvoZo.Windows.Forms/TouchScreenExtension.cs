@@ -74,7 +74,7 @@ namespace TorvoZo.Windows.Forms
             {
                 control.Height = _cMinimumHeight;
             }
-            else if (control is TextBox && control.Font.Size < 14)
+            else if (control is TextBox && !((TextBox)control).ReadOnly && control.Font.Size < 14)
             {
                 control.Font = new Font(control.Font.FontFamily, 14f);
             }
