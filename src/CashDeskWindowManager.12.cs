@@ -328,7 +328,8 @@ namespace Torvozo.CashDeskApplication
 			{
 				// A failed add leaves the product operation in an unknown state, so it is reset to
 				// card mode.
-				if (!AddProductOperations(operationsToAdd, true))
+				// The lines are encoded when the issuing preference says: at once per operation, else after payment.
+				if (!AddProductOperations(operationsToAdd, IssuingManager.IsAutomaticEndOfOperation(_currentContext)))
 				{
 					// Reset ProductOperation.
 					UpdateContextWithPreferredData(PreferredDataEnum.DataCarrierMode);
@@ -375,7 +376,7 @@ namespace Torvozo.CashDeskApplication
 					dataCarrierViewWindowManager.OperationsToAdd != null &&
 					dataCarrierViewWindowManager.OperationsToAdd.Length > 0)
 				{
-					AddProductOperations(dataCarrierViewWindowManager.OperationsToAdd, true);
+					AddProductOperations(dataCarrierViewWindowManager.OperationsToAdd, IssuingManager.IsAutomaticEndOfOperation(_currentContext));
 				}
 			}
 

@@ -13,9 +13,10 @@ namespace CashDesk.Tests
 {
     public class DataCarrierTests
     {
-        // Logs in, presses the main pad's button and lets answer act on every window that opens
-        // (true: handled); returns the texts of the message boxes seen.
-        private static List<string> Run(string button, Func<Form, bool> answer)
+        // Logs in, presses the main pad's button (then the next one, e.g. Pay, when given; the sale is paid
+        // in cash) and lets answer act on every window that opens (true: handled); returns the texts of the
+        // message boxes seen.
+        private static List<string> Run(string button, Func<Form, bool> answer, string next = null)
         {
             List<string> messages = new List<string>();
             bool pressed = false;
@@ -44,6 +45,12 @@ namespace CashDesk.Tests
                     {
                         return false;
                     }
+                    if (next != null)
+                    {
+                        Press(form, next);
+                        next = null;
+                        return false;
+                    }
                     _saleLines = Ui.All(form).OfType<DataGridView>().SelectMany(g => g.Rows.Cast<DataGridViewRow>())
                         .Select(r => string.Join(",", r.Cells.Cast<DataGridViewCell>().Select(c => "" + c.Value))).ToList();
                     // A sale still being issued or left open keeps the window: it is tried again, then dropped.
@@ -67,7 +74,7 @@ namespace CashDesk.Tests
                     }
                     messages.Add(text);
                 }
-                return answer(form) || Press(form, "OK");
+                return answer(form) || (form.Text == "Payments" && Press(form, "Add payment") && Press(form, "OK")) || Press(form, "OK");
             }))
             {
                 CashDeskLoader.MyInstance.RunApplication();
@@ -78,15 +85,17 @@ namespace CashDesk.Tests
         private static List<string> _saleLines;
 
         [Fact]
-        public void ReadingTheCarrierOnTheReaderPutsItsOrderedPermissionIntoTheSaleAndEncodesIt()
+        public void ReadingTheCarrierOnTheReaderPutsItsOrderedPermissionIntoTheSaleAndEncodesItAfterPayment()
         {
             using (TestData data = new TestData())
             {
-                Run("Read carrier", form => false);
+                Run("Read carrier", form => false, "Pay");
 
-                Assert.Contains(_saleLines, l => l.Contains("Day pass, Adult, 12/20/2026"));
-                Assert.Contains("read carrier 01-0000-1001", data.DeviceLog);
-                Assert.Contains("encode 01-0000-1001: Day pass, 12/20/2026 - 12/20/2026 #1003", data.DeviceLog);
+                Assert.Contains(Data(data).Element("ProductOperations").Elements(), l => ((string)l.Attribute("StringRepresentation")).StartsWith("Day pass, Adult, 12/20/2026"));
+                string log = data.DeviceLog;
+                Assert.Contains("read carrier 01-0000-1001", log);
+                Assert.Contains("encode 01-0000-1001: Day pass, 12/20/2026 - 12/20/2026 #1003", log);
+                Assert.Matches("CashDrawer: open[\\s\\S]*encode 01-0000-1001", log);
             }
         }
 
@@ -220,7 +229,7 @@ namespace CashDesk.Tests
         }
 
         [Fact]
-        public void ReloadingAPermissionInTheCarrierWindowEncodesANewPermissionAndKeepsTheOrderedOne()
+        public void ReloadingAPermissionInTheCarrierWindowEncodesANewPermissionAfterPaymentAndKeepsTheOrderedOne()
         {
             using (TestData data = new TestData())
             {
@@ -235,10 +244,11 @@ namespace CashDesk.Tests
                     System.Windows.Forms.Application.DoEvents();
                     Press(form, "Reload");
                     return Press(form, "OK");
-                });
+                }, "Pay");
 
                 List<XElement> permissions = Carrier(data, "01-0000-1001").Descendants("Permission").ToList();
-                Assert.Contains(_saleLines, l => l.Contains("Day pass, Adult, 01/01/2028"));
+                Assert.Contains(Data(data).Element("ProductOperations").Elements(), l => ((string)l.Attribute("StringRepresentation")).StartsWith("Day pass, Adult, 01/01/2028"));
+                Assert.Matches("CashDrawer: open[\\s\\S]*encode 01-0000-1001", data.DeviceLog);
                 Assert.Equal("Ordered", (string)permissions.Single(p => (string)p.Attribute("Number") == "1003").Attribute("State"));
                 Assert.Contains(permissions, p => (string)p.Attribute("State") == "Valid" && ((string)p.Attribute("ValidFrom")).StartsWith("2028-01-01"));
             }
