@@ -164,6 +164,61 @@ namespace CashDesk.Tests
         }
 
         [Fact]
+        public void RefundOfAScannedTicketBooksWhatItsWindowComputedOnceTheReasonThatFinishAllAsksForIsGiven()
+        {
+            using (TestData data = new TestData())
+            {
+                // This desk reads carriers with its scanner (the reading medium chosen first is kept for the whole run).
+                foreach (XElement medium in CashDeskStandIns.DataStore.Items("ReadingMedia"))
+                {
+                    medium.SetAttributeValue("Device", "Scanner");
+                }
+                CashDeskStandIns.DataStore.Save();
+                string computed = null;
+                bool reasonAsked = false;
+                List<string> messages = Run("Carrier", form =>
+                {
+                    if (Titled(form, "Data carrier view") && TreeTexts(form).Count > 0 && computed == null)
+                    {
+                        TreeView tree = Ui.All(form).OfType<TreeView>().First();
+                        tree.SelectedNode = Nodes(tree.Nodes).First(n => n.Text.StartsWith("Afternoon pass"));
+                        System.Windows.Forms.Application.DoEvents();
+                        Press(form, "Refund");
+                        return Press(form, "OK");
+                    }
+                    if (Titled(form, "Permission"))
+                    {
+                        Ui.All(form).OfType<NumericUpDown>().First(n => n.Visible).Value = 3m;
+                        computed = string.Join(" ", Ui.All(form).OfType<Label>().Select(l => l.Text));
+                        return Press(form, "OK");
+                    }
+                    if (Titled(form, "Attribute transaction"))
+                    {
+                        Press(form, "Finish all");
+                        reasonAsked = Titled(form, "Manual cancellation attribute");
+                        if (!reasonAsked)
+                        {
+                            return true;
+                        }
+                        ListBox reasons = Ui.All(form).OfType<ListBox>().First();
+                        reasons.SelectedIndex = reasons.Items.Cast<object>().Select(i => i.ToString()).ToList().IndexOf("Injury");
+                        return Press(form, "Finish all");
+                    }
+                    return false;
+                });
+
+                Assert.Contains("scanned 20000001", data.DeviceLog);
+                Assert.True(computed.Contains("x 27.00  =  27.00"), computed);
+                Assert.Contains("Cancellation reason: a value is required.", messages);
+                Assert.True(reasonAsked);
+                XElement refund = Data(data).Element("ProductOperations").Elements().Single(l => (string)l.Attribute("Type") == "Refund");
+                Assert.Equal("27.00", (string)refund.Attribute("Amount"));
+                Assert.Equal("20000001", (string)refund.Attribute("DataCarrierId"));
+                Assert.Contains(refund.Elements("Attribute"), a => (string)a.Attribute("TypeId") == "4" && (string)a.Attribute("Value") == "2");
+            }
+        }
+
+        [Fact]
         public void AssigningTheCarrierToAnotherCustomerEncodesAndStoresIt()
         {
             using (TestData data = new TestData())

@@ -223,13 +223,31 @@ namespace Torvozo.PresentationLayer
                     }
                 });
                 _finish = AddButton(Properties.Resources.Finish, delegate { _manager.Finish(false); });
-                _finishAll = AddButton(Properties.Resources.FinishAll, delegate { _manager.Finish(false); });
+                _finishAll = AddButton(Properties.Resources.FinishAll, delegate { FinishAll(); });
                 _cancel = AddButton(Properties.Resources.Cancel, delegate { _manager.Cancel(); });
                 _buttons.Controls.Add(_applyToAll);
                 Controls.Add(_controlPanel);
                 Controls.Add(_buttons);
                 RefreshFromManager();
                 _manager.PropertyChanged += ManagerPropertyChanged;
+            }
+
+            /// <summary>
+            /// Finish all: takes the remaining steps as they stand, as Next does, and finishes; a step that
+            /// is refused (e.g. a mandatory answer missing) stays shown for the user to answer.
+            /// </summary>
+            private void FinishAll()
+            {
+                while ((_manager.EnabledActions & EnabledActions4AdditionalDataWindowEnum.GoToNextEnabled) != 0)
+                {
+                    Control step = _manager.AdditionalDataControl;
+                    _manager.GoToNext(false);
+                    if (ReferenceEquals(step, _manager.AdditionalDataControl))
+                    {
+                        return;
+                    }
+                }
+                _manager.Finish(false);
             }
 
             private Button AddButton(string text, EventHandler click)

@@ -754,6 +754,12 @@ namespace Torvozo.CashDeskServices
                 return ValidationView.Ok();
             }
             productOperation.NoUnitPrice = false;
+            // The refund of a carrier's permission keeps the price its refund window computed (credit x price - fee).
+            if (productOperation.Type == ProductOperationTypeEnum.Refund && (productOperation.SourceId ?? string.Empty).StartsWith("Permission:"))
+            {
+                productOperation.Amount = LineAmount(productOperation);
+                return ValidationView.Ok();
+            }
             decimal unitPrice;
             if (SalesStore.Str(product, "Percent") != null)
             {
