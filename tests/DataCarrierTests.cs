@@ -119,6 +119,7 @@ namespace CashDesk.Tests
             using (TestData data = new TestData())
             {
                 List<string> tree = null;
+                bool printShown = false;
                 Run("Carrier", form =>
                 {
                     if (!Titled(form, "Data carrier view") || TreeTexts(form).Count == 0)
@@ -126,9 +127,14 @@ namespace CashDesk.Tests
                         return false;
                     }
                     tree = TreeTexts(form);
+                    ReportViewerControl viewer = Ui.All(form).OfType<ReportViewerControl>().Single();
+                    printShown = ReportsTests.Inside(Ui.All(viewer).OfType<Button>().Single(b => b.Text == "Print"), viewer);
+                    Press(form, "Print");
                     return Press(form, "OK");
                 });
 
+                Assert.True(printShown);
+                Assert.Contains("#1001 Day pass, 01/01/2026 - 12/31/2027", ReportsTests.Printed(data));
                 Assert.Equal(new[] { "Keycard 01-0000-1001", "Access" }, tree.Take(2));
                 Assert.Contains("Day pass, 12/20/2026 - 12/31/2027 (ordered)", tree);
                 Assert.Contains("Afternoon pass, 01/01/2026 - 01/02/2026 (expired)", tree);
@@ -160,6 +166,37 @@ namespace CashDesk.Tests
                 Assert.True(nextAsked);
                 Assert.Contains("eject carrier 01-0000-1001", data.DeviceLog);
                 Assert.Null(Data(data).Element("CodingDevice").Attribute("ReaderCarrier"));
+            }
+        }
+
+        [Fact]
+        public void EjectGivesBackTheCarrierThatTheReaderSettingPutsOnTheReader()
+        {
+            using (TestData data = new TestData())
+            {
+                Environment.SetEnvironmentVariable("CASHDESK_READER_CARRIER", "01-0000-1002");
+                try
+                {
+                    List<string> tree = null;
+                    Run("Carrier", form =>
+                    {
+                        if (!Titled(form, "Data carrier view") || TreeTexts(form).Count == 0)
+                        {
+                            return false;
+                        }
+                        tree = TreeTexts(form);
+                        Press(form, "Eject");
+                        return Press(form, "OK");
+                    });
+
+                    Assert.Equal("Keycard 01-0000-1002", tree[0]);
+                    Assert.Contains("eject carrier 01-0000-1002", data.DeviceLog);
+                    Assert.DoesNotContain("eject carrier 01-0000-1001", data.DeviceLog);
+                }
+                finally
+                {
+                    Environment.SetEnvironmentVariable("CASHDESK_READER_CARRIER", null);
+                }
             }
         }
 
@@ -265,6 +302,10 @@ namespace CashDesk.Tests
                         tree.SelectedNode = Nodes(tree.Nodes).First(n => n.Text == "Access");
                         System.Windows.Forms.Application.DoEvents();
                         blocked = Press(form, "Block");
+                        // the tree is read again: the application, chosen anew, offers Unblock
+                        tree = Ui.All(form).OfType<TreeView>().First();
+                        tree.SelectedNode = Nodes(tree.Nodes).First(n => n.Text.StartsWith("Access"));
+                        System.Windows.Forms.Application.DoEvents();
                         pad = string.Join(",", Ui.All(form).OfType<ActionButton>().Select(b => b.Text + (b.Enabled ? "" : "(off)") + (b.Visible ? "" : "(hidden)")));
                         return Press(form, "OK");
                     }
@@ -278,6 +319,8 @@ namespace CashDesk.Tests
 
                 XElement application = Carrier(data, "01-0000-1001").Element("Application");
                 Assert.True(blocked, pad);
+                Assert.Contains("Unblock", pad.Split(','));
+                Assert.DoesNotContain("Block", pad.Split(','));
                 Assert.Equal("true", ((string)application.Attribute("Blocked") ?? "").ToLowerInvariant());
                 Assert.Equal("Reported lost at the desk", (string)application.Attribute("BlockingMessage"));
             }

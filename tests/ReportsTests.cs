@@ -30,10 +30,16 @@ namespace CashDesk.Tests
             return true;
         }
 
-        /// <summary>The control lies inside the client area of its window.</summary>
-        private static bool Inside(Control control, Form window)
+        /// <summary>The control lies inside the client area of the window (or of the control holding it).</summary>
+        internal static bool Inside(Control control, Control window)
         {
             return window.ClientRectangle.Contains(window.RectangleToClient(control.RectangleToScreen(control.ClientRectangle)));
+        }
+
+        /// <summary>What was printed into the test's print folder.</summary>
+        internal static string Printed(TestData data)
+        {
+            return string.Join("\n", Directory.GetFiles(data.Folder).Where(f => !f.EndsWith(".xml") && !f.EndsWith(".log")).Select(File.ReadAllText));
         }
 
         private static string ViewerText(Control window)
@@ -139,7 +145,7 @@ namespace CashDesk.Tests
                     });
 
                     Assert.Contains("Period", filters);
-                    string printed = string.Join("\n", Directory.GetFiles(data.Folder).Where(f => !f.EndsWith(".xml") && !f.EndsWith(".log")).Select(File.ReadAllText));
+                    string printed = Printed(data);
                     Assert.Contains("Afternoon pass", printed);
                     Assert.Contains("135.00", printed);
                 }
@@ -171,7 +177,7 @@ namespace CashDesk.Tests
 
                     Assert.Empty(cut);
                     Assert.True(printInside);
-                    string printed = string.Join("\n", Directory.GetFiles(data.Folder).Where(f => !f.EndsWith(".xml") && !f.EndsWith(".log")).Select(File.ReadAllText));
+                    string printed = Printed(data);
                     Assert.Contains("Cash                     1 x          124.00", printed);
                 }
             }

@@ -48,13 +48,18 @@ namespace CashDeskStandIns
         /// <summary>The id of the carrier lying on the reader, or null when the reader is empty.</summary>
         public static string ReadCarrier()
         {
-            string id = Environment.GetEnvironmentVariable("CASHDESK_READER_CARRIER");
-            if (string.IsNullOrEmpty(id))
-            {
-                id = Setting("ReaderCarrier", null);
-            }
+            string id = ReaderCarrier;
             DeviceLog.Write(_cDevice, id == null ? "read: no carrier on the reader" : "read carrier " + id);
             return id;
+        }
+
+        private static string ReaderCarrier
+        {
+            get
+            {
+                string id = Environment.GetEnvironmentVariable("CASHDESK_READER_CARRIER");
+                return string.IsNullOrEmpty(id) ? Setting("ReaderCarrier", null) : id;
+            }
         }
 
         /// <summary>The code the scanner last read, or null.</summary>
@@ -85,7 +90,7 @@ namespace CashDeskStandIns
         /// <summary>Ejects the carrier on the reader (if any); the reader is empty afterwards unless the environment says otherwise.</summary>
         public static void Eject()
         {
-            Eject(Setting("ReaderCarrier", null));
+            Eject(ReaderCarrier);
         }
 
         /// <summary>Ejects a carrier just encoded (from the stock or from the reader).</summary>
