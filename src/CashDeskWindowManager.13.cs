@@ -63,6 +63,7 @@ namespace Torvozo.CashDeskApplication
             {
                 //Supervisor Mode no transaction are opened 
                 IssuingManager.StartTransactionTicketsIssuing(_currentContext, false);
+                IssuingManager.StartReceiptIssuing(_currentContext.Login, _currentContext.Shift, _currentContext.Transaction);
                 // In supervisor mode no new transaction is made here; the follow-up timer creates
                 // it once issuing reports done.
                 _waitIssuingDoneNewTransaction = true;

@@ -312,6 +312,7 @@ namespace Torvozo.CashDeskApplication
 					case ActionPadActionEnum.AddItem:
 					case ActionPadActionEnum.AddText:
 					case ActionPadActionEnum.EjectContainer:
+					case ActionPadActionEnum.Close:
 						// nothing to be done, always enabled
 						return true;
 					default:
@@ -338,10 +339,11 @@ namespace Torvozo.CashDeskApplication
 			{
 				return false;
 			}
-			// The Add actions are left to the caller and report false. Every other path below
+			// The Add actions and Close (the generic handler closes the window) report false. Every other path below
 			// returns doBreak, which is always true.
 			if ((actionInfo.Action == ActionPadActionEnum.AddGroup) || (actionInfo.Action == ActionPadActionEnum.AddItem)
-                || (actionInfo.Action == ActionPadActionEnum.AddText) || (actionInfo.Action == ActionPadActionEnum.AddFlow))
+                || (actionInfo.Action == ActionPadActionEnum.AddText) || (actionInfo.Action == ActionPadActionEnum.AddFlow)
+                || (actionInfo.Action == ActionPadActionEnum.Close))
 			{
 				// nothing to be done, usually is internally overridden.
 				return false;

@@ -138,6 +138,7 @@ namespace Torvozo.CashDeskApplication
             {
                 base.SelectedPayment = value;
                 UpdateEnabledActions();
+                HelperClass.UpdateActionPadButtonsGeneric(_currentContext.Login, this, PaymentsPad);
             }
         }
         public override CustomText RemainingAmountValue
@@ -1098,10 +1099,9 @@ namespace Torvozo.CashDeskApplication
 
             // These actions return false so that the generic handler deals with them itself.
             // Accept still sets the dialog result above.
-            if (actionInfo.Action == ActionPadActionEnum.EditPayment
-                || actionInfo.Action == ActionPadActionEnum.DeletePayment
-                || actionInfo.Action == ActionPadActionEnum.Accept
-                || actionInfo.Action == ActionPadActionEnum.ProcessKeyPress)
+            if (actionInfo.Action == ActionPadActionEnum.Accept
+                || actionInfo.Action == ActionPadActionEnum.ProcessKeyPress
+                || actionInfo.Action == ActionPadActionEnum.Close)
             {
                 return false;
             }
@@ -1154,6 +1154,19 @@ namespace Torvozo.CashDeskApplication
                     break;
                 case ActionPadActionEnum.AddCurrentPayment:
                     AddCurrentPayment();
+                    break;
+                // The payment named by the button, else the one selected in the list.
+                case ActionPadActionEnum.EditPayment:
+                case ActionPadActionEnum.DeletePayment:
+                    String paymentId = actionInfo.ReferenceIds != null && actionInfo.ReferenceIds.Length > 0 ? actionInfo.ReferenceIds[0] : (SelectedPayment != null ? SelectedPayment.Identifier : null);
+                    if (actionInfo.Action == ActionPadActionEnum.EditPayment)
+                    {
+                        EditPayment(paymentId);
+                    }
+                    else
+                    {
+                        DeletePayment(paymentId);
+                    }
                     break;
             }
 
@@ -1266,7 +1279,8 @@ namespace Torvozo.CashDeskApplication
                         // Digit keys and the decimal key are enabled; any other character is not.
                         return HelperClass.IsOKForNumbers(digitChar) || digitChar == HelperClass.CharDecimal;
                     case ActionPadActionEnum.EditPayment:
-                        return actionInfo.ReferenceIds != null && actionInfo.ReferenceIds.Length > 0 && !String.IsNullOrEmpty(actionInfo.ReferenceIds[0]);
+                        return actionInfo.ReferenceIds != null && actionInfo.ReferenceIds.Length > 0 && !String.IsNullOrEmpty(actionInfo.ReferenceIds[0])
+                            || (EnabledActions & EnabledActions4PaymentsWindowEnum.EditPayment) == EnabledActions4PaymentsWindowEnum.EditPayment;
                     case ActionPadActionEnum.SetPaymentType:
                         if (actionInfo.ReferenceIds == null || actionInfo.ReferenceIds.Length == 0 || String.IsNullOrEmpty(actionInfo.ReferenceIds[0]))
                         {
@@ -1292,6 +1306,7 @@ namespace Torvozo.CashDeskApplication
                     case ActionPadActionEnum.ShowActionPad:
                     case ActionPadActionEnum.Object:
                     case ActionPadActionEnum.CurrentPaymentType:
+                    case ActionPadActionEnum.Close:
                         return true;
                     default:
                         return false;

@@ -715,7 +715,7 @@ namespace Torvozo.CashDeskApplication {
       }
 
       /// <summary>
-      /// Quantity and list-item actions are handled elsewhere and return false here. Every other
+      /// Quantity, list-item and close actions are handled elsewhere and return false here. Every other
       /// action counts as done, including ones this switch does not handle. The cursor is restored
       /// and tracing is closed in the finally block on every path, the early return included.
       /// </summary>
@@ -724,7 +724,7 @@ namespace Torvozo.CashDeskApplication {
          if (actionInfo == null)
             return false;
 
-         if ((actionInfo.Action == ActionPadActionEnum.ListItem) || (actionInfo.Action == ActionPadActionEnum.IncreaseQuantity) || (actionInfo.Action == ActionPadActionEnum.DecreaseQuantity) || (actionInfo.Action == ActionPadActionEnum.UpdateQuantity))
+         if ((actionInfo.Action == ActionPadActionEnum.ListItem) || (actionInfo.Action == ActionPadActionEnum.IncreaseQuantity) || (actionInfo.Action == ActionPadActionEnum.DecreaseQuantity) || (actionInfo.Action == ActionPadActionEnum.UpdateQuantity) || (actionInfo.Action == ActionPadActionEnum.Close))
             return false;
 
          Cursor oldCursor = Cursor;
@@ -1176,6 +1176,7 @@ namespace Torvozo.CashDeskApplication {
 
                case ActionPadActionEnum.IncreaseQuantity:
                case ActionPadActionEnum.DecreaseQuantity:
+               case ActionPadActionEnum.Close:
                   return true;
 
                default:

@@ -128,6 +128,26 @@ namespace CashDesk.Tests
         }
 
         [Fact]
+        public void CloseOnTheCarrierWindowPadClosesIt()
+        {
+            using (new TestData())
+            {
+                bool closed = false;
+                Run("Carrier", form =>
+                {
+                    if (!Titled(form, "Data carrier view") || TreeTexts(form).Count == 0)
+                    {
+                        return false;
+                    }
+                    closed = Press(form, "Close");
+                    return closed;
+                });
+
+                Assert.True(closed);
+            }
+        }
+
+        [Fact]
         public void EjectInTheCarrierWindowGivesTheCarrierBackAndAsksForTheNextOne()
         {
             using (TestData data = new TestData())

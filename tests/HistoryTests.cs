@@ -1,6 +1,7 @@
 using System;
 using System.Data;
 using System.Globalization;
+using System.IO;
 using System.Linq;
 using System.Windows.Forms;
 using System.Xml.Linq;
@@ -151,10 +152,10 @@ namespace CashDesk.Tests
         }
 
         /// <summary>
-        /// Runs the program: logs in, opens the shift history from the main window's pad and hands every other window
-        /// to act; once the history is closed, desk sees the main window, and the program ends.
+        /// Runs the program: logs in, opens the shift history (or the window of the button press) from the main window's
+        /// pad and hands every other window to act; once it is closed, desk sees the main window, and the program ends.
         /// </summary>
-        internal static void RunDesk(string user, string password, Func<Form, bool> act, Action<FormCashDesk> desk)
+        internal static void RunDesk(string user, string password, Func<Form, bool> act, Action<FormCashDesk> desk, string press = "Shift history")
         {
             using (Ui.Answer(form =>
             {
@@ -165,7 +166,7 @@ namespace CashDesk.Tests
                 }
                 if (form is FormCashDesk)
                 {
-                    Ui.Click(form, "Shift history");
+                    Ui.Click(form, press);
                     desk((FormCashDesk)form);
                     System.Windows.Forms.Application.Exit();
                     return true;
@@ -297,6 +298,48 @@ namespace CashDesk.Tests
 
                 Assert.False(cancelEnabled);
                 Assert.True(detailsEnabled);
+            }
+        }
+
+        [Fact]
+        public void CloseOnTheHistoryPadClosesTheWindow()
+        {
+            using (new TestData())
+            {
+                int visits = 0;
+                // A second visit means that Close left the window open: OK ends it then.
+                RunDesk("cashier", "1234", form => form.Text == "Shift history" && visits++ == 0 ? !Ui.Click(form, "Close") : Ui.Click(form, "OK"), desk => { });
+
+                Assert.Equal(1, visits);
+            }
+        }
+
+        [Fact]
+        public void InvoiceOfASaleIsPrintedFromTheHistory()
+        {
+            using (TestData data = new TestData())
+            {
+                LoginView login = Login();
+                ShiftView shift = OpenShift(login);
+                Sale(login, shift, "1", 2, "1", 124m);
+                RunDesk("cashier", "1234", form =>
+                {
+                    if (form.Text == "Shift history")
+                    {
+                        Select(Grid(form), "Day pass");
+                        Ui.Click(form, "Invoice");
+                    }
+                    else if (!(form is StandardMessageBox) && !Ui.Click(form, "Print"))
+                    {
+                        // the addressee of the invoice
+                        Ui.TextBoxes(form)[0].Text = "Maria Muster";
+                    }
+                    return Ui.Click(form, "OK");
+                }, desk => { });
+
+                string printed = File.ReadAllText(Directory.GetFiles(data.Folder, "print-*.txt").Single());
+                Assert.Contains("To: Maria Muster", printed);
+                Assert.Contains("Invoice total 124.00", printed);
             }
         }
     }

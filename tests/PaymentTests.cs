@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
@@ -47,18 +48,23 @@ namespace CashDesk.Tests
                     {
                         _shownAtEnd = string.Join("\n", Ui.All(form).OfType<Label>().Where(l => l.Visible).Select(l => l.Text).ToArray());
                         form.Close();
+                        // An open sale keeps the window: then it is cleared away.
+                        if (form.Visible)
+                        {
+                            form.Dispose();
+                        }
                         return true;
                     }
                     return false;
-                }
-                if (form.Text == "Payments")
-                {
-                    return payments(form);
                 }
                 if (form is StandardMessageBox)
                 {
                     _messages.Add(form.Text + " " + string.Join(" ", Ui.All(form).OfType<Label>().Select(l => l.Text)));
                     return Ui.Click(form, "OK");
+                }
+                if (form.Text == "Payments")
+                {
+                    return payments(form);
                 }
                 if (form.Text.StartsWith("Attribute") && wizard != null && step > 1)
                 {
@@ -77,8 +83,14 @@ namespace CashDesk.Tests
 
         private static string ToPay(Form payments)
         {
+            return Row(payments, "To pay");
+        }
+
+        // The value the payments window shows in the row of that name.
+        private static string Row(Form payments, string name)
+        {
             List<Label> labels = Ui.All(payments).OfType<Label>().ToList();
-            return labels[labels.FindIndex(l => l.Text == "To pay") + 1].Text;
+            return labels[labels.FindIndex(l => l.Text == name) + 1].Text;
         }
 
         private static XElement Data(TestData data)
@@ -106,8 +118,24 @@ namespace CashDesk.Tests
             };
         }
 
+        // The additional-data steps of a payment: Next up to the last step, the card's last digits where asked, Finish.
+        private static bool CardDigits(Form form)
+        {
+            if (!Ui.All(form).OfType<Button>().Any(b => b.Text == "Finish" && b.Enabled))
+            {
+                Ui.Click(form, "Next >");
+                return false;
+            }
+            if (Ui.All(form).OfType<Label>().Any(l => l.Text == "Card's last digits"))
+            {
+                Ui.TextBoxes(form)[0].Text = "4242";
+            }
+            Ui.Click(form, "Finish");
+            return false;
+        }
+
         [Fact]
-        public void CashPaymentOpensTheDrawerClosesTheSaleAndIssuesItsKeycard()
+        public void CashPaymentOpensTheDrawerClosesTheSaleAndIssuesItsKeycardAndReceipt()
         {
             using (TestData data = new TestData())
             {
@@ -122,6 +150,8 @@ namespace CashDesk.Tests
                 Assert.Contains("CodingDevice: encode 01-0000-2001: Day pass", data.DeviceLog);
                 Assert.Equal("1", (string)Data(data).Element("Tickets").Elements().Single().Attribute("TransactionId"));
                 Assert.Contains("Transaction 1-1 (Closed): 73.00 CHF --", _shownAtEnd);
+                // The receipt configuration prints the sales receipt automatically.
+                Assert.Contains("CodingDevice: print ticket : receipt of transaction 1", data.DeviceLog);
             }
         }
 
@@ -130,18 +160,7 @@ namespace CashDesk.Tests
         {
             using (TestData data = new TestData())
             {
-                Sale(Clicks("Credit card", "Add payment"), form =>
-                {
-                    if (!Ui.All(form).OfType<Button>().Any(b => b.Text == "Finish" && b.Enabled))
-                    {
-                        Ui.Click(form, "Next >");
-                        return false;
-                    }
-                    // The last step asks for the card's last digits.
-                    Ui.TextBoxes(form)[0].Text = "4242";
-                    Ui.Click(form, "Finish");
-                    return false;
-                });
+                Sale(Clicks("Credit card", "Add payment"), CardDigits);
 
                 Assert.Equal("Closed", (string)FirstSale(data).Attribute("Status"));
                 XElement payment = Data(data).Element("PaymentOperations").Elements().Single();
@@ -212,6 +231,92 @@ namespace CashDesk.Tests
                 Assert.Single(Data(data).Element("PaymentOperations").Elements());
                 Assert.Equal(2, data.DeviceLog.Split('\n').Count(l => l.Contains("CashDrawer: open")));
                 Assert.Equal("Closed", (string)FirstSale(data).Attribute("Status"));
+            }
+        }
+
+        [Fact]
+        public void SaleIsPaidInCashByCardAndInEurosAndTheChangeIsGivenInCash()
+        {
+            using (TestData data = new TestData())
+            {
+                int visit = 0;
+                Sale(form =>
+                {
+                    switch (visit++)
+                    {
+                        case 0:
+                            Ui.Type(form, "50");
+                            break;
+                        case 1:
+                            Ui.Click(form, "Credit card");
+                            Ui.Type(form, "13");
+                            break;
+                        case 2:
+                            Ui.Click(form, "Cash EUR");
+                            Ui.Type(form, "15");
+                            break;
+                        default:
+                            return ToPay(form) == "0.00 CHF" && Ui.Click(form, "OK");
+                    }
+                    Ui.Click(form, "Add payment");
+                    return false;
+                }, CardDigits);
+
+                Assert.Empty(_messages);
+                List<XElement> payments = Data(data).Element("PaymentOperations").Elements().ToList();
+                Assert.Equal(new[] { "1", "2", "4", "1" }, payments.Select(p => (string)p.Attribute("PaymentTypeId")));
+                Assert.Equal(new[] { "50.00", "13.00", "15.00", "-4.10" }, payments.Select(p => decimal.Parse((string)p.Attribute("Amount"), CultureInfo.InvariantCulture).ToString("0.00", CultureInfo.InvariantCulture)));
+                // 15.00 EUR at the seed's rate of 0.94
+                Assert.Equal(14.10m, decimal.Parse((string)payments[2].Attribute("AmountInMainCurrency"), CultureInfo.InvariantCulture));
+                Assert.Contains("PaymentTerminal: start " + (string)payments[1].Attribute("TerminalReference") + " amount=13.00", data.DeviceLog);
+                Assert.Equal("Closed", (string)FirstSale(data).Attribute("Status"));
+            }
+        }
+
+        [Fact]
+        public void PaymentsAreEditedAndDeletedFromThePadAndItsCloseLeavesTheSaleOpen()
+        {
+            using (TestData data = new TestData())
+            {
+                List<string> shown = new List<string>();
+                int visit = 0;
+                Sale(form =>
+                {
+                    ListBox list = Ui.All(form).OfType<ListBox>().Single();
+                    switch (visit++)
+                    {
+                        case 0:
+                            Ui.Type(form, "50");
+                            Ui.Click(form, "Add payment");
+                            return false;
+                        case 1:
+                            Ui.Type(form, "20");
+                            Ui.Click(form, "Add payment");
+                            return false;
+                        case 2:
+                            // Editing the 50.00 takes it back into the payment being entered.
+                            list.SelectedIndex = 0;
+                            Ui.Click(form, "Edit payment");
+                            shown.Add(ToPay(form) + " " + Row(form, "Amount"));
+                            return false;
+                        case 3:
+                            list.SelectedIndex = 0;
+                            Ui.Click(form, "Delete payment");
+                            shown.Add(ToPay(form) + " " + list.Items.Count);
+                            return false;
+                        case 4:
+                            Ui.Click(form, "Close");
+                            return false;
+                        default:
+                            // Close left the window open: the sale is paid, so that the test ends.
+                            Ui.Click(form, "Add payment");
+                            return Ui.Click(form, "OK");
+                    }
+                });
+
+                Assert.Equal(new[] { "53.00 CHF 50.00 CHF", "73.00 CHF 0" }, shown);
+                Assert.Empty(Data(data).Elements("PaymentOperations").Elements());
+                Assert.Equal("Open", (string)FirstSale(data).Attribute("Status"));
             }
         }
     }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
 
 namespace CashDesk.Tests
@@ -111,6 +112,18 @@ namespace CashDesk.Tests
             }
             button.PerformClick();
             return true;
+        }
+
+        /// <summary>
+        /// Types text into a window as the keyboard does: a key press of the window for each character.
+        /// </summary>
+        public static void Type(Form window, string text)
+        {
+            MethodInfo keyPress = typeof(Control).GetMethod("OnKeyPress", BindingFlags.NonPublic | BindingFlags.Instance);
+            foreach (char key in text)
+            {
+                keyPress.Invoke(window, new object[] { new KeyPressEventArgs(key) });
+            }
         }
 
         /// <summary>

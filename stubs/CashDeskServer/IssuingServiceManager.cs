@@ -455,11 +455,13 @@ namespace Torvozo.CashDeskServices
             return views.ToArray();
         }
 
+        /// <summary>Queues the receipt of a sale when the receipt configuration prints receipts automatically.</summary>
         public IssuingView StartReceiptIssuing(LoginView login, ShiftView shift, TransactionView transaction)
         {
             lock (_lock)
             {
-                if (transaction == null)
+                ListItemView[] automatic = ReceiptConfigurationServiceManager.MyInstance.GetReceiptConfiguration().AutomaticReceipts;
+                if (transaction == null || automatic == null || automatic.Length == 0)
                 {
                     return null;
                 }

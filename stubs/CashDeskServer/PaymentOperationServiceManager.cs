@@ -132,7 +132,8 @@ namespace Torvozo.CashDeskServices
 
         /// <summary>
         /// A payment type is usable when known; an invoice needs a B2B customer; money is given back only with refundable
-        /// types; card and invoice payments can't exceed the amount due.
+        /// types (a type the sale already holds a payment of stays usable, so that its payments are listed while money is
+        /// due back); card and invoice payments can't exceed the amount due.
         /// </summary>
         public ValidationView ValidatePaymentType(LoginView login, ShiftView shift, TransactionView transaction, PaymentTypeView paymentType)
         {
@@ -145,7 +146,8 @@ namespace Torvozo.CashDeskServices
             {
                 return ValidationView.Fail(SalesStore.Name(type) + " needs a B2B customer on the transaction.");
             }
-            if (Remaining(transaction) < 0m && !SalesStore.Bool(type, "Refund"))
+            if (Remaining(transaction) < 0m && !SalesStore.Bool(type, "Refund")
+                && !TransactionServiceManager.Payments(transaction.Id).Any(p => SalesStore.Str(p, "PaymentTypeId") == paymentType.Id))
             {
                 return ValidationView.Fail("Money can't be given back by " + SalesStore.Name(type) + ".");
             }
