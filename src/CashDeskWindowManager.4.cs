@@ -368,12 +368,14 @@ namespace Torvozo.CashDeskApplication {
                         Torvozo.Services.ValidationView dataCarrierRight = CashDeskServices.DataCarrierServiceManager.MyInstance.GetDataCarrierRight(_currentContext.Login, _currentContext.Shift, _currentContext.Transaction, DataCarrierFunctionEnum.AssignProducts);
                         return ((dataCarrierRight == null) || dataCarrierRight.Value);
                     case Torvozo.Services.ActionPadActionEnum.DeleteTransaction:
-                    case Torvozo.Services.ActionPadActionEnum.Checkout:
                     case Torvozo.Services.ActionPadActionEnum.PrintLetter:
                     case Torvozo.Services.ActionPadActionEnum.PrintReceipt:
                         // These actions act on finished sales only: they need a login mode other
                         // than Load1, no open order and finished issuing.
                         return ((_currentContext.Login.LoginMode != LoginModeEnum.Load1) && !currentTransactionExist && IssuingManager.IsIssuingDone());
+                    case Torvozo.Services.ActionPadActionEnum.Checkout:
+                        // Pay also ends the capture of a loaded order (DoAction's issuing case).
+                        return ((_currentContext.Login.LoginMode != LoginModeEnum.Load1) && IssuingManager.IsIssuingDone());
                     case Torvozo.Services.ActionPadActionEnum.ReprintLast:
                         // Reprint needs a selected operation in addition to a login mode other
                         // than Load1. Unlike Abort, it does not wait for issuing to finish.

@@ -127,6 +127,23 @@ namespace CashDesk.Tests
         }
 
         [Fact]
+        public void PayOnACapturedOrderStoresItsLinesInTheOrderAndReturnsToTheOrderList()
+        {
+            using (new TestData())
+            {
+                // Pay ends the capture and shows the order list again (no pick left: Cancel).
+                List<string> shown = Session("supervisor", new[] { "Orders", "Pay" }, "Muster week");
+
+                Assert.DoesNotContain("Muster week", shown);
+                Assert.DoesNotContain("217.00 CHF", shown);
+                System.Xml.Linq.XElement order = CashDeskStandIns.DataStore.Items("Orders").First();
+                Assert.Equal("Open", (string)order.Attribute("Status"));
+                Assert.Equal(2, order.Elements("Line").Count());
+                Assert.Empty(CashDeskStandIns.DataStore.Items("ProductOperations"));
+            }
+        }
+
+        [Fact]
         public void BusinessCustomerChosenFromTheListGoesWithTheSale()
         {
             using (new TestData())
