@@ -342,5 +342,44 @@ namespace CashDesk.Tests
                 Assert.Contains("Invoice total 124.00", printed);
             }
         }
+
+        [Fact]
+        public void LineCancelledFromTheSaleSheetIsRefundedInTheCurrentSale()
+        {
+            using (new TestData())
+            {
+                LoginView login = Login("2", "9876");
+                ShiftView shift = OpenShift(login);
+                TransactionView sale = Sale(login, shift, "1", 2, "1", 124m);
+                string heading = null;
+                RunDesk("supervisor", "9876", form =>
+                {
+                    ListView list = Ui.All(form).OfType<ListView>().FirstOrDefault();
+                    if (list != null)
+                    {
+                        list.Items[0].Selected = true;
+                        Ui.Click(form, "Details");
+                        // A cancelled line closes the sheet and the list.
+                        return !form.Visible || Ui.Click(form, "Cancel");
+                    }
+                    DataGridView grid = Ui.All(form).OfType<DataGridView>().FirstOrDefault();
+                    if (grid != null)
+                    {
+                        heading = Convert.ToString(grid.Rows[0].Cells[0].Value);
+                        // the sheet: the sale line is chosen and cancelled from the pad under the grid
+                        grid.CurrentCell = grid.Rows.Cast<DataGridViewRow>().First(r => r.Cells.Cast<DataGridViewCell>().Any(c => Convert.ToString(c.Value).StartsWith("Day pass"))).Cells[0];
+                        return Ui.Click(form, "Cancel the line");
+                    }
+                    return Ui.Click(form, "OK");
+                }, desk => { }, "Sales");
+
+                // The grid's heading is the sale's group row.
+                Assert.StartsWith("Transaction " + sale.TransactionNumber + "  ", heading);
+                XElement current = DataStore.Items("Transactions").Single(t => (string)t.Attribute("Status") == "Open");
+                XElement counter = DataStore.Items("ProductOperations").Single(l => (string)l.Attribute("TransactionId") == (string)current.Attribute("Id"));
+                Assert.Equal(-124m, decimal.Parse((string)counter.Attribute("Amount"), CultureInfo.InvariantCulture));
+                Assert.Equal("Closed", (string)DataStore.Find("Transactions", int.Parse(sale.Id)).Attribute("Status"));
+            }
+        }
     }
 }

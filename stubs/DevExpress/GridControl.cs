@@ -588,7 +588,6 @@ namespace DevExpress.XtraGrid.Views.Grid
             _table = table;
             _table.CellValueNeeded += Table_CellValueNeeded;
             _table.CellPainting += Table_CellPainting;
-            _table.RowPostPaint += Table_RowPostPaint;
             _table.CurrentCellChanged += Table_CurrentCellChanged;
             Rebuild();
         }
@@ -709,7 +708,8 @@ namespace DevExpress.XtraGrid.Views.Grid
             foreach (GridSummaryItem item in _groupSummary)
             {
                 string field = string.IsNullOrEmpty(item.FieldName) ? _groupColumn.FieldName : item.FieldName;
-                summaries.Add(item.GetText(rows.Select(h => GetRowCellValue(h, field))));
+                // The summary is shown as its field's display text (the field's column may be hidden: null).
+                summaries.Add(GetDisplayText(_columns.FirstOrDefault(c => c.FieldName == field), item.GetText(rows.Select(h => GetRowCellValue(h, field)))));
             }
             return string.Format(GroupFormat ?? string.Empty, _groupColumn.Caption, GetDisplayText(_groupColumn, value), string.Join(" ", summaries.ToArray()));
         }
@@ -801,8 +801,25 @@ namespace DevExpress.XtraGrid.Views.Grid
             bool selected = (e.State & DataGridViewElementStates.Selected) != 0;
             e.PaintBackground(e.ClipBounds, selected);
             e.Handled = true;
+            if (selected)
+            {
+                // Mono's PaintBackground leaves the selection colour out (selected text would be white on white).
+                using (SolidBrush brush = new SolidBrush(e.CellStyle.SelectionBackColor))
+                {
+                    e.Graphics.FillRectangle(brush, e.CellBounds);
+                }
+            }
             if (IsGroupRow(rowHandle))
             {
+                // The caption runs over the whole row; each cell draws its part of it (Mono paints cells after the row).
+                e.Graphics.SetClip(e.CellBounds);
+                using (Font font = new Font(_appearance.Row.Font, FontStyle.Bold))
+                {
+                    TextRenderer.DrawText(e.Graphics, _groupCaptions[rowHandle], font, _table.GetRowDisplayRectangle(e.RowIndex, false),
+                        selected ? e.CellStyle.SelectionForeColor : e.CellStyle.ForeColor,
+                        TextFormatFlags.Left | TextFormatFlags.VerticalCenter | TextFormatFlags.EndEllipsis | TextFormatFlags.SingleLine);
+                }
+                e.Graphics.ResetClip();
                 return;
             }
             GridColumn column = (GridColumn)_table.Columns[e.ColumnIndex].Tag;
@@ -830,20 +847,6 @@ namespace DevExpress.XtraGrid.Views.Grid
             flags |= args.Appearance.TextOptions.VAlignment == VertAlignment.Top ? TextFormatFlags.Top
                 : (args.Appearance.TextOptions.VAlignment == VertAlignment.Bottom ? TextFormatFlags.Bottom : TextFormatFlags.VerticalCenter);
             TextRenderer.DrawText(e.Graphics, args.DisplayText, args.Appearance.Font, e.CellBounds, color, flags);
-        }
-
-        private void Table_RowPostPaint(object sender, DataGridViewRowPostPaintEventArgs e)
-        {
-            if (e.RowIndex < _display.Count && IsGroupRow(_display[e.RowIndex]))
-            {
-                bool selected = (e.State & DataGridViewElementStates.Selected) != 0;
-                Color color = selected ? e.InheritedRowStyle.SelectionForeColor : e.InheritedRowStyle.ForeColor;
-                using (Font font = new Font(_appearance.Row.Font, FontStyle.Bold))
-                {
-                    TextRenderer.DrawText(e.Graphics, _groupCaptions[_display[e.RowIndex]], font, e.RowBounds, color,
-                        TextFormatFlags.Left | TextFormatFlags.VerticalCenter | TextFormatFlags.EndEllipsis | TextFormatFlags.SingleLine);
-                }
-            }
         }
 
         private class NullFirstComparer : IComparer<object>
