@@ -109,6 +109,9 @@ namespace Torvozo.CRMApplication
 
         #region Letters
 
+        /// <summary>The orders of the production under way whose letter was mailed after they were produced.</summary>
+        private static readonly System.Collections.Generic.HashSet<string> _lettersMailed = new System.Collections.Generic.HashSet<string>();
+
         /// <summary>
         /// Letters are mailed on demand: the e-mail configuration must allow sending.
         /// </summary>
@@ -136,11 +139,17 @@ namespace Torvozo.CRMApplication
                 AppHelperClass.ShowValidationViewMessage(windowManager, validation);
                 return;
             }
-            AppHelperClass.ShowValidationViewMessage(windowManager, SendLetter(AppHelperClass.ToCashDeskLogin(login), orderId));
+            ValidationView sent = SendLetter(AppHelperClass.ToCashDeskLogin(login), orderId);
+            if (sent.Value)
+            {
+                _lettersMailed.Add(orderId);
+            }
+            AppHelperClass.ShowValidationViewMessage(windowManager, sent);
         }
 
         /// <summary>
-        /// Mails the letters of the orders produced (each once), then reports what failed.
+        /// Mails the letters of the orders produced that were not mailed after their production (each once),
+        /// then reports what failed.
         /// </summary>
         public static void ProduceLettersAtOrdersProductionEnd(IWindowManager windowManager, ServicesLoginView login, string[] orderIds)
         {
@@ -155,7 +164,10 @@ namespace Torvozo.CRMApplication
                 return;
             }
             CashDeskLoginView cashDeskLogin = AppHelperClass.ToCashDeskLogin(login);
-            foreach (string orderId in new System.Collections.Generic.HashSet<string>(orderIds))
+            System.Collections.Generic.HashSet<string> toMail = new System.Collections.Generic.HashSet<string>(orderIds);
+            toMail.ExceptWith(_lettersMailed);
+            _lettersMailed.Clear();
+            foreach (string orderId in toMail)
             {
                 ValidationView sent = SendLetter(cashDeskLogin, orderId);
                 if (sent != null && !sent.Value)
@@ -184,6 +196,36 @@ namespace Torvozo.CRMApplication
                 return new ValidationView(false, exception.Message);
             }
             return new ValidationView(true, string.Format(Texts.LetterSent, order.StringRepresentation, letter.Email));
+        }
+
+        /// <summary>
+        /// Mails the letters through the configured server and says to whom they went; false (the window
+        /// stays open) when there is nobody to write to or the server refuses.
+        /// </summary>
+        public static bool MailLetters(WindowManager windowManager, Torvozo.Services.EMailView[] letters)
+        {
+            ValidationView result = new ValidationView(false, Texts.NoAddressToWriteTo);
+            if (letters.Length > 0)
+            {
+                try
+                {
+                    foreach (Torvozo.Services.EMailView letter in letters)
+                    {
+                        EMailServiceManager.MyInstance.SendEMail(EMailServiceManager.MyInstance.GetEMailConfiguration(), letter);
+                    }
+                    result = new ValidationView(true, string.Format(Texts.LetterMailed, string.Join(", ", Array.ConvertAll(letters, l => l.AddressTo))));
+                }
+                catch (Exception exception)
+                {
+                    result = new ValidationView(false, exception.Message);
+                }
+            }
+            AppHelperClass.ShowValidationViewMessage(windowManager, result);
+            if (!result.Value)
+            {
+                windowManager.DialogResult = DialogResult.None;
+            }
+            return result.Value;
         }
 
         /// <summary>
