@@ -1,6 +1,7 @@
 using System;
 using System.Data;
 using System.Globalization;
+using System.IO;
 using System.Linq;
 using System.Windows.Forms;
 using System.Xml.Linq;
@@ -151,10 +152,10 @@ namespace CashDesk.Tests
         }
 
         /// <summary>
-        /// Runs the program: logs in, opens the shift history from the main window's pad and hands every other window
-        /// to act; once the history is closed, desk sees the main window, and the program ends.
+        /// Runs the program: logs in, opens the shift history (or the window of the button press) from the main window's
+        /// pad and hands every other window to act; once it is closed, desk sees the main window, and the program ends.
         /// </summary>
-        internal static void RunDesk(string user, string password, Func<Form, bool> act, Action<FormCashDesk> desk)
+        internal static void RunDesk(string user, string password, Func<Form, bool> act, Action<FormCashDesk> desk, string press = "Shift history")
         {
             using (Ui.Answer(form =>
             {
@@ -165,7 +166,7 @@ namespace CashDesk.Tests
                 }
                 if (form is FormCashDesk)
                 {
-                    Ui.Click(form, "Shift history");
+                    Ui.Click(form, press);
                     desk((FormCashDesk)form);
                     System.Windows.Forms.Application.Exit();
                     return true;
@@ -333,6 +334,87 @@ namespace CashDesk.Tests
 
                 Assert.False(cancelEnabled);
                 Assert.True(detailsEnabled);
+            }
+        }
+
+        [Fact]
+        public void CloseOnTheHistoryPadClosesTheWindow()
+        {
+            using (new TestData())
+            {
+                int visits = 0;
+                // A second visit means that Close left the window open: OK ends it then.
+                RunDesk("cashier", "1234", form => form.Text == "Shift history" && visits++ == 0 ? !Ui.Click(form, "Close") : Ui.Click(form, "OK"), desk => { });
+
+                Assert.Equal(1, visits);
+            }
+        }
+
+        [Fact]
+        public void InvoiceOfASaleIsPrintedFromTheHistory()
+        {
+            using (TestData data = new TestData())
+            {
+                LoginView login = Login();
+                ShiftView shift = OpenShift(login);
+                Sale(login, shift, "1", 2, "1", 124m);
+                RunDesk("cashier", "1234", form =>
+                {
+                    if (form.Text == "Shift history")
+                    {
+                        Select(Grid(form), "Day pass");
+                        Ui.Click(form, "Invoice");
+                    }
+                    else if (!(form is StandardMessageBox) && !Ui.Click(form, "Print"))
+                    {
+                        // the addressee of the invoice
+                        Ui.TextBoxes(form)[0].Text = "Maria Muster";
+                    }
+                    return Ui.Click(form, "OK");
+                }, desk => { });
+
+                string printed = File.ReadAllText(Directory.GetFiles(data.Folder, "print-*.txt").Single());
+                Assert.Contains("To: Maria Muster", printed);
+                Assert.Contains("Invoice total 124.00", printed);
+            }
+        }
+
+        [Fact]
+        public void LineCancelledFromTheSaleSheetIsRefundedInTheCurrentSale()
+        {
+            using (new TestData())
+            {
+                LoginView login = Login("2", "9876");
+                ShiftView shift = OpenShift(login);
+                TransactionView sale = Sale(login, shift, "1", 2, "1", 124m);
+                string heading = null;
+                RunDesk("supervisor", "9876", form =>
+                {
+                    ListView list = Ui.All(form).OfType<ListView>().FirstOrDefault();
+                    if (list != null)
+                    {
+                        list.Items[0].Selected = true;
+                        Ui.Click(form, "Details");
+                        // A cancelled line closes the sheet and the list.
+                        return !form.Visible || Ui.Click(form, "Cancel");
+                    }
+                    DataGridView grid = Ui.All(form).OfType<DataGridView>().FirstOrDefault();
+                    if (grid != null)
+                    {
+                        heading = Convert.ToString(grid.Rows[0].Cells[0].Value);
+                        // the sheet: the sale line is chosen and cancelled from the pad under the grid
+                        grid.CurrentCell = grid.Rows.Cast<DataGridViewRow>().First(r => r.Cells.Cast<DataGridViewCell>().Any(c => Convert.ToString(c.Value).StartsWith("Day pass"))).Cells[0];
+                        return Ui.Click(form, "Cancel the line");
+                    }
+                    return Ui.Click(form, "OK");
+                }, desk => { }, "Sales");
+
+                // The grid's heading is the sale's group row.
+                Assert.StartsWith("Transaction " + sale.TransactionNumber + "  ", heading);
+                XElement current = DataStore.Items("Transactions").Single(t => (string)t.Attribute("Status") == "Open");
+                XElement counter = DataStore.Items("ProductOperations").Single(l => (string)l.Attribute("TransactionId") == (string)current.Attribute("Id"));
+                Assert.Equal(-124m, decimal.Parse((string)counter.Attribute("Amount"), CultureInfo.InvariantCulture));
+                Assert.Equal("Closed", (string)DataStore.Find("Transactions", int.Parse(sale.Id)).Attribute("Status"));
             }
         }
     }
