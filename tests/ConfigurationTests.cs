@@ -427,15 +427,11 @@ namespace CashDesk.Tests
             {
                 string opener = Path.Combine(data.Folder, "xdg-open");
                 string opened = Path.Combine(data.Folder, "opened");
-                File.WriteAllText(opener, "#!/bin/sh\necho \"$@\" > " + opened + "\n");
-                System.Diagnostics.Process.Start("chmod", "+x " + opener).WaitForExit();
+                WriteScript(opener, "echo \"$@\" > " + opened);
 
                 PressHelp(data, data.Folder + ":" + Environment.GetEnvironmentVariable("PATH"));
 
-                for (int i = 0; i < 50 && !File.Exists(opened); i++)
-                {
-                    Thread.Sleep(100);
-                }
+                Assert.True(Appears(opened));
                 Assert.Equal(Path.Combine(data.Folder, "CashDeskHelp.html"), File.ReadAllText(opened).Trim());
             }
         }
@@ -604,20 +600,32 @@ namespace CashDesk.Tests
             {
                 string script = Path.Combine(data.Folder, "launched.sh");
                 string mark = Path.Combine(data.Folder, "launched");
-                File.WriteAllText(script, "#!/bin/sh\ntouch '" + mark + "'\n");
-                System.Diagnostics.Process.Start("chmod", "+x " + script).WaitForExit();
+                WriteScript(script, "touch '" + mark + "'");
                 XElement tag = CashDeskStandIns.DataStore.Root.Descendants().Single(e => e.Name.LocalName == "Tag" && ((string)e.Attribute("Key")).StartsWith("actionid;startapplicationwithpath;"));
                 tag.SetAttributeValue("Value", script);
                 CashDeskStandIns.DataStore.Save();
 
                 SupervisorDesk.Run(form => SupervisorDesk.Press(form, "More jobs", "Launch"));
 
-                for (int i = 0; i < 50 && !File.Exists(mark); i++)
-                {
-                    Thread.Sleep(100);
-                }
-                Assert.True(File.Exists(mark));
+                Assert.True(Appears(mark));
             }
+        }
+
+        /// <summary>An executable shell script at path running body.</summary>
+        private static void WriteScript(string path, string body)
+        {
+            File.WriteAllText(path, "#!/bin/sh\n" + body + "\n");
+            System.Diagnostics.Process.Start("chmod", "+x " + path).WaitForExit();
+        }
+
+        /// <summary>Whether the file a started program leaves appears within five seconds.</summary>
+        private static bool Appears(string path)
+        {
+            for (int i = 0; i < 50 && !File.Exists(path); i++)
+            {
+                Thread.Sleep(100);
+            }
+            return File.Exists(path);
         }
     }
 }
