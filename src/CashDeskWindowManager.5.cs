@@ -362,6 +362,8 @@ namespace Torvozo.CashDeskApplication
                 if (oldId != newId)
                 {
                     this.UpdateEnabledActions(true);
+                    // The pad's jobs on the selected line (reprint, duplicate) follow the selection.
+                    this.UpdateActionPad();
                 }
             }
         }

@@ -1,7 +1,7 @@
 namespace Torvozo.CashDeskPresentationLayer
 {
     /// <summary>
-    /// Kind of a line of the sale list. The first commit names some kinds twice (Sale/Sales,
+    /// Kind of a line of the sale list. The first commit names some kinds twice (Sale/Sales/IssuingStart,
     /// Refund/ProductOperationRefund); both names carry the same value.
     /// </summary>
     public enum OperationTypeEnum
@@ -13,7 +13,7 @@ namespace Torvozo.CashDeskPresentationLayer
         ProductOperationRefund = Refund,
         Payment = 3,
         Cancellation = 4,
-        IssuingStart = 5,
+        IssuingStart = Sales,
         BottomRightSummaries = 6
     }
 }
