@@ -13,9 +13,10 @@ namespace CashDesk.Tests
 {
     public class DataCarrierTests
     {
-        // Logs in, presses the main pad's button and lets answer act on every window that opens
-        // (true: handled); returns the texts of the message boxes seen.
-        private static List<string> Run(string button, Func<Form, bool> answer)
+        // Logs in, presses the main pad's button (then the next one, e.g. Pay, when given; the sale is paid
+        // in cash) and lets answer act on every window that opens (true: handled); returns the texts of the
+        // message boxes seen.
+        private static List<string> Run(string button, Func<Form, bool> answer, string next = null)
         {
             List<string> messages = new List<string>();
             bool pressed = false;
@@ -44,6 +45,12 @@ namespace CashDesk.Tests
                     {
                         return false;
                     }
+                    if (next != null)
+                    {
+                        Press(form, next);
+                        next = null;
+                        return false;
+                    }
                     _saleLines = Ui.All(form).OfType<DataGridView>().SelectMany(g => g.Rows.Cast<DataGridViewRow>())
                         .Select(r => string.Join(",", r.Cells.Cast<DataGridViewCell>().Select(c => "" + c.Value))).ToList();
                     // A sale still being issued or left open keeps the window: it is tried again, then dropped.
@@ -67,7 +74,7 @@ namespace CashDesk.Tests
                     }
                     messages.Add(text);
                 }
-                return answer(form) || Press(form, "OK");
+                return answer(form) || (form.Text == "Payments" && Press(form, "Add payment") && Press(form, "OK")) || Press(form, "OK");
             }))
             {
                 CashDeskLoader.MyInstance.RunApplication();
@@ -78,15 +85,17 @@ namespace CashDesk.Tests
         private static List<string> _saleLines;
 
         [Fact]
-        public void ReadingTheCarrierOnTheReaderPutsItsOrderedPermissionIntoTheSaleAndEncodesIt()
+        public void ReadingTheCarrierOnTheReaderPutsItsOrderedPermissionIntoTheSaleAndEncodesItAfterPayment()
         {
             using (TestData data = new TestData())
             {
-                Run("Read carrier", form => false);
+                Run("Read carrier", form => false, "Pay");
 
-                Assert.Contains(_saleLines, l => l.Contains("Day pass, Adult, 12/20/2026"));
-                Assert.Contains("read carrier 01-0000-1001", data.DeviceLog);
-                Assert.Contains("encode 01-0000-1001: Day pass, 12/20/2026 - 12/20/2026 #1003", data.DeviceLog);
+                Assert.Contains(Data(data).Element("ProductOperations").Elements(), l => ((string)l.Attribute("StringRepresentation")).StartsWith("Day pass, Adult, 12/20/2026"));
+                string log = data.DeviceLog;
+                Assert.Contains("read carrier 01-0000-1001", log);
+                Assert.Contains("encode 01-0000-1001: Day pass, 12/20/2026 - 12/20/2026 #1003", log);
+                Assert.Matches("CashDrawer: open[\\s\\S]*encode 01-0000-1001", log);
             }
         }
 
@@ -110,6 +119,7 @@ namespace CashDesk.Tests
             using (TestData data = new TestData())
             {
                 List<string> tree = null;
+                bool printShown = false;
                 Run("Carrier", form =>
                 {
                     if (!Titled(form, "Data carrier view") || TreeTexts(form).Count == 0)
@@ -117,9 +127,14 @@ namespace CashDesk.Tests
                         return false;
                     }
                     tree = TreeTexts(form);
+                    ReportViewerControl viewer = Ui.All(form).OfType<ReportViewerControl>().Single();
+                    printShown = ReportsTests.Inside(Ui.All(viewer).OfType<Button>().Single(b => b.Text == "Print"), viewer);
+                    Press(form, "Print");
                     return Press(form, "OK");
                 });
 
+                Assert.True(printShown);
+                Assert.Contains("#1001 Day pass, 01/01/2026 - 12/31/2027", ReportsTests.Printed(data));
                 Assert.Equal(new[] { "Keycard 01-0000-1001", "Access" }, tree.Take(2));
                 Assert.Contains("Day pass, 12/20/2026 - 12/31/2027 (ordered)", tree);
                 Assert.Contains("Afternoon pass, 01/01/2026 - 01/02/2026 (expired)", tree);
@@ -175,6 +190,92 @@ namespace CashDesk.Tests
         }
 
         [Fact]
+        public void EjectGivesBackTheCarrierThatTheReaderSettingPutsOnTheReader()
+        {
+            using (TestData data = new TestData())
+            {
+                Environment.SetEnvironmentVariable("CASHDESK_READER_CARRIER", "01-0000-1002");
+                try
+                {
+                    List<string> tree = null;
+                    Run("Carrier", form =>
+                    {
+                        if (!Titled(form, "Data carrier view") || TreeTexts(form).Count == 0)
+                        {
+                            return false;
+                        }
+                        tree = TreeTexts(form);
+                        Press(form, "Eject");
+                        return Press(form, "OK");
+                    });
+
+                    Assert.Equal("Keycard 01-0000-1002", tree[0]);
+                    Assert.Contains("eject carrier 01-0000-1002", data.DeviceLog);
+                    Assert.DoesNotContain("eject carrier 01-0000-1001", data.DeviceLog);
+                }
+                finally
+                {
+                    Environment.SetEnvironmentVariable("CASHDESK_READER_CARRIER", null);
+                }
+            }
+        }
+
+        [Fact]
+        public void RefundOfAScannedTicketBooksWhatItsWindowComputedOnceTheReasonThatFinishAllAsksForIsGiven()
+        {
+            using (TestData data = new TestData())
+            {
+                // This desk reads carriers with its scanner (the reading medium chosen first is kept for the whole run).
+                foreach (XElement medium in CashDeskStandIns.DataStore.Items("ReadingMedia"))
+                {
+                    medium.SetAttributeValue("Device", "Scanner");
+                }
+                CashDeskStandIns.DataStore.Save();
+                string computed = null;
+                bool reasonAsked = false;
+                List<string> messages = Run("Carrier", form =>
+                {
+                    if (Titled(form, "Data carrier view") && TreeTexts(form).Count > 0 && computed == null)
+                    {
+                        TreeView tree = Ui.All(form).OfType<TreeView>().First();
+                        tree.SelectedNode = Nodes(tree.Nodes).First(n => n.Text.StartsWith("Afternoon pass"));
+                        System.Windows.Forms.Application.DoEvents();
+                        Press(form, "Refund");
+                        return Press(form, "OK");
+                    }
+                    if (Titled(form, "Permission"))
+                    {
+                        Ui.All(form).OfType<NumericUpDown>().First(n => n.Visible).Value = 3m;
+                        computed = string.Join(" ", Ui.All(form).OfType<Label>().Select(l => l.Text));
+                        return Press(form, "OK");
+                    }
+                    if (Titled(form, "Attribute transaction"))
+                    {
+                        Press(form, "Finish all");
+                        reasonAsked = Titled(form, "Manual cancellation attribute");
+                        if (!reasonAsked)
+                        {
+                            return true;
+                        }
+                        ListBox reasons = Ui.All(form).OfType<ListBox>().First();
+                        reasons.SelectedIndex = reasons.Items.Cast<object>().Select(i => i.ToString()).ToList().IndexOf("Injury");
+                        return Press(form, "Finish all");
+                    }
+                    return false;
+                });
+
+                Assert.Contains("scanned 20000001", data.DeviceLog);
+                Assert.True(computed.Contains("x 27.00  =  27.00"), computed);
+                Assert.Contains("Cancellation reason: a value is required.", messages);
+                Assert.True(reasonAsked);
+                XElement refund = Data(data).Element("ProductOperations").Elements().Single(l => (string)l.Attribute("Type") == "Refund");
+                Assert.Equal("27.00", (string)refund.Attribute("Amount"));
+                Assert.Equal("20000001", (string)refund.Attribute("DataCarrierId"));
+                Assert.Contains(refund.Elements("Attribute"), a => (string)a.Attribute("TypeId") == "4" && (string)a.Attribute("Value") == "2");
+            }
+        }
+
+        [Fact]
         public void AssigningTheCarrierToAnotherCustomerEncodesAndStoresIt()
         {
             using (TestData data = new TestData())
@@ -221,6 +322,10 @@ namespace CashDesk.Tests
                         tree.SelectedNode = Nodes(tree.Nodes).First(n => n.Text == "Access");
                         System.Windows.Forms.Application.DoEvents();
                         blocked = Press(form, "Block");
+                        // the tree is read again: the application, chosen anew, offers Unblock
+                        tree = Ui.All(form).OfType<TreeView>().First();
+                        tree.SelectedNode = Nodes(tree.Nodes).First(n => n.Text.StartsWith("Access"));
+                        System.Windows.Forms.Application.DoEvents();
                         pad = string.Join(",", Ui.All(form).OfType<ActionButton>().Select(b => b.Text + (b.Enabled ? "" : "(off)") + (b.Visible ? "" : "(hidden)")));
                         return Press(form, "OK");
                     }
@@ -234,13 +339,15 @@ namespace CashDesk.Tests
 
                 XElement application = Carrier(data, "01-0000-1001").Element("Application");
                 Assert.True(blocked, pad);
+                Assert.Contains("Unblock", pad.Split(','));
+                Assert.DoesNotContain("Block", pad.Split(','));
                 Assert.Equal("true", ((string)application.Attribute("Blocked") ?? "").ToLowerInvariant());
                 Assert.Equal("Reported lost at the desk", (string)application.Attribute("BlockingMessage"));
             }
         }
 
         [Fact]
-        public void ReloadingAPermissionInTheCarrierWindowEncodesANewPermissionAndKeepsTheOrderedOne()
+        public void ReloadingAPermissionInTheCarrierWindowEncodesANewPermissionAfterPaymentAndKeepsTheOrderedOne()
         {
             using (TestData data = new TestData())
             {
@@ -255,10 +362,11 @@ namespace CashDesk.Tests
                     System.Windows.Forms.Application.DoEvents();
                     Press(form, "Reload");
                     return Press(form, "OK");
-                });
+                }, "Pay");
 
                 List<XElement> permissions = Carrier(data, "01-0000-1001").Descendants("Permission").ToList();
-                Assert.Contains(_saleLines, l => l.Contains("Day pass, Adult, 01/01/2028"));
+                Assert.Contains(Data(data).Element("ProductOperations").Elements(), l => ((string)l.Attribute("StringRepresentation")).StartsWith("Day pass, Adult, 01/01/2028"));
+                Assert.Matches("CashDrawer: open[\\s\\S]*encode 01-0000-1001", data.DeviceLog);
                 Assert.Equal("Ordered", (string)permissions.Single(p => (string)p.Attribute("Number") == "1003").Attribute("State"));
                 Assert.Contains(permissions, p => (string)p.Attribute("State") == "Valid" && ((string)p.Attribute("ValidFrom")).StartsWith("2028-01-01"));
             }
