@@ -54,13 +54,15 @@ namespace CashDesk.Tests
             return Ui.All(form).OfType<Button>().Any(b => b.Visible && b.Enabled && b.Text == button);
         }
 
-        // On the "More jobs" panel: a sale of the current line, paid through the panel's Reprint ticket.
-        private static void SellFromThePanel(FormCashDesk desk)
+        // On the "More jobs" panel: a sale of the current line, paid through one of the panel's issuing buttons
+        // (Reprint ticket, Recreate ticket and Stop issuing start the payment and the issuing alike).
+        private static void SellFromThePanel(FormCashDesk desk, string button)
         {
             // as in a fresh start of the program: no operation of an earlier run counts as issued
             IssuingManager.BeforeNewTransaction();
             Ui.Click(desk, "Add");
-            Ui.Click(desk, "Reprint ticket");
+            Assert.True(Enabled(desk, button));
+            Ui.Click(desk, button);
         }
 
         [Fact]
@@ -73,7 +75,7 @@ namespace CashDesk.Tests
                 {
                     Ui.Click(desk, "Barcode");
                     desk.Manager.ProcessKeyPress(new KeyPressEventArgs('5'));
-                    SellFromThePanel(desk);
+                    SellFromThePanel(desk, "Reprint ticket");
                     WaitFor(() => Enabled(desk, "Pause issuing"));
                     Ui.Click(desk, "Pause issuing");
                     // The tickets not issued are taken back in the next sale.
@@ -98,7 +100,7 @@ namespace CashDesk.Tests
             {
                 HistoryTests.RunDesk("supervisor", "9876", Answer, desk =>
                 {
-                    SellFromThePanel(desk);
+                    SellFromThePanel(desk, "Recreate ticket");
                     WaitFor(() => data.DeviceLog.Contains("receipt of transaction 1"));
                     // The sold line is chosen, as a click on it does (again, once the list is shown anew after issuing).
                     WaitFor(() => (desk.Manager.SelectedOperation = desk.Manager.Operations[0]) != null && Enabled(desk, "Duplicate line"));
@@ -119,7 +121,7 @@ namespace CashDesk.Tests
             {
                 HistoryTests.RunDesk("supervisor", "9876", Answer, desk =>
                 {
-                    SellFromThePanel(desk);
+                    SellFromThePanel(desk, "Stop issuing");
                     WaitFor(() => Enabled(desk, "Free receipt"));
                     Ui.Click(desk, "Free receipt");
                 }, "More jobs");
