@@ -189,7 +189,9 @@ namespace TorvoZo.Windows.Forms
                 {
                     Aborted = true;
                     _done = true;
-                    Close();
+                    // Ended through its result, as WindowHost ends a modal window (Mono's Close leaves it open while
+                    // another modal window counts as the active one).
+                    DialogResult = DialogResult.Cancel;
                 }
             }
 
@@ -230,7 +232,7 @@ namespace TorvoZo.Windows.Forms
                         if (!_done)
                         {
                             _done = true;
-                            Close();
+                            DialogResult = DialogResult.OK;
                         }
                     }));
                 }

@@ -183,7 +183,9 @@ namespace TorvoZo.Windows.Forms
                 button.Name = value.ToString();
                 button.AutoSize = true;
                 button.MinimumSize = new Size(80, 28);
-                button.Click += delegate { _result = value; Close(); };
+                // Ended through its result, as WindowHost ends a modal window (Mono's Close leaves it open while
+                // another modal window counts as the active one).
+                button.Click += delegate { _result = value; DialogResult = DialogResult.OK; };
                 buttons.Controls.Add(button);
                 if (!noDefault && value == defaultButton)
                 {

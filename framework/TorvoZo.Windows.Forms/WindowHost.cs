@@ -93,6 +93,12 @@ namespace TorvoZo.Windows.Forms
             }
             _requested = true;
             _form.Close();
+            if (_requested && _form.Modal && _form.Visible)
+            {
+                // Mono ignores Close (no FormClosing) while another modal window counts as the active
+                // one, as where no window manager hands the activation on: the result ends the window.
+                _form.DialogResult = _manager.DialogResult == DialogResult.OK ? DialogResult.OK : DialogResult.Cancel;
+            }
         }
 
         private void RequestCloseLater()

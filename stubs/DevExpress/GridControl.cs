@@ -681,6 +681,8 @@ namespace DevExpress.XtraGrid.Views.Grid
                     tableColumn.AutoSizeMode = column.OptionsColumn.FixedWidth ? DataGridViewAutoSizeColumnMode.None : DataGridViewAutoSizeColumnMode.Fill;
                     tableColumn.MinimumWidth = 2;
                     tableColumn.Width = Math.Max(2, column.Width);
+                    // Columns that fill the rest of the grid share it in proportion to their widths.
+                    tableColumn.FillWeight = Math.Max(1, column.Width);
                     _table.Columns.Add(tableColumn);
                 }
                 _table.ColumnHeadersVisible = _optionsView.ShowColumnHeaders;
