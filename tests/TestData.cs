@@ -36,6 +36,14 @@ namespace CashDesk.Tests
 
         public void Dispose()
         {
+            // As the program's end does: the issuing follow-up of the test's main window polls no more (it would ask
+            // the next test's data about this test's sale).
+            object desk = typeof(Torvozo.CashDeskApplication.IssuingManager).GetField("_cashDeskWindowManager", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            Timer followUp = desk == null ? null : (Timer)desk.GetType().GetField("tmrFollowUp", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(desk);
+            if (followUp != null)
+            {
+                followUp.Stop();
+            }
             try
             {
                 Directory.Delete(Folder, true);
