@@ -798,11 +798,10 @@ namespace Torvozo.CashDeskApplication
 									if (mail)
 									{
 										// Choosing mail changes the production mode in the fetched
-										// invoice array, and DoInvoiceOfTransaction then runs with
-										// true.
+										// invoice array, and DoInvoiceOfTransaction then mails.
 										_invoiceReports[i].ProductionMode = InvoiceProductionModeEnum.ManualMailing;
 									}
-									DoInvoiceOfTransaction(_currentContext.Transaction, true);
+									DoInvoiceOfTransaction(_currentContext.Transaction, mail);
 								}
 							}
 							else

@@ -1,5 +1,5 @@
 // Stand-in for the back-office server: orders and quotes (section Orders: <Order Id Kind="Order|Quote" Name
-// ShortName B2CCustomerId B2BCustomerId PriceCategoryId Status="Open|Captured|Closed" TransactionId> with
+// ShortName B2CCustomerId B2BCustomerId PriceCategoryId Status="Open|Captured|Closed" TransactionId InvoiceProductionMode> with
 // <Line ProductId Quantity UnitPrice/> children) and the payments due on them (section OrderPayments:
 // <OrderPayment Id OrderId Name ShortName Amount ProductId Status="Open|Paid" TransactionId/>). A quote's
 // view id is "Quote<Id>" and an order payment's "OrderPayment<Id>", so that the ids of a pad never clash.
@@ -107,11 +107,11 @@ namespace Torvozo.CashDeskServices
             return order == null ? null : new ShortView(ViewId(order), CustomerData.Attr(order, "Name"), CustomerData.Attr(order, "ShortName") ?? CustomerData.Attr(order, "Name"));
         }
 
-        /// <summary>The orders (not quotes) of a status (Open, Captured, Closed; null: all), of one private customer when given.</summary>
+        /// <summary>The orders and quotes of a status (Open, Captured, Closed; null: all), of one private customer when given.</summary>
         public ShortView[] GetOrderShortViews(LoginView login, string status, string b2cCustomerId)
         {
             return DataStore.Items("Orders")
-                .Where(o => !IsQuote(o) && (status == null || Status(o) == status))
+                .Where(o => status == null || Status(o) == status)
                 .Where(o => string.IsNullOrEmpty(b2cCustomerId) || CustomerData.Attr(o, "B2CCustomerId") == b2cCustomerId)
                 .Select(o => new ShortView(ViewId(o), CustomerData.Attr(o, "Name"), CustomerData.Attr(o, "ShortName") ?? CustomerData.Attr(o, "Name")))
                 .ToArray();

@@ -934,9 +934,17 @@ namespace Torvozo.CashDeskServices
             return Payments(transactionId).Any(p => SalesStore.Bool(SalesStore.Item("PaymentTypes", SalesStore.Str(p, "PaymentTypeId")), "Invoice"));
         }
 
-        /// <summary>An invoice is produced at the end of a transaction paid (in part) by invoice.</summary>
+        /// <summary>
+        /// An invoice is produced at the end of a transaction paid (in part) by invoice, and at the end of the capture of
+        /// an order or quote in the production mode its data gives (InvoiceProductionMode).
+        /// </summary>
         public InvoiceReportView[] GetInvoiceReportsForEndTransaction(LoginView login, ShiftView shift, TransactionView transaction)
         {
+            string orderMode = transaction == null ? null : CustomerData.Attr(OrderServiceManager.OrderElement(transaction.OrderId), "InvoiceProductionMode");
+            if (orderMode != null)
+            {
+                return new[] { Invoice("Invoice", "Invoice", (InvoiceProductionModeEnum)Enum.Parse(typeof(InvoiceProductionModeEnum), orderMode), false, string.IsNullOrEmpty(transaction.B2BCustomerId)) };
+            }
             return transaction != null && PaidByInvoice(transaction.Id)
                 ? new[] { Invoice("Invoice", "Invoice", InvoiceProductionModeEnum.Print, false, string.IsNullOrEmpty(transaction.B2BCustomerId)) }
                 : new InvoiceReportView[0];
