@@ -92,7 +92,7 @@ namespace CashDesk.Tests
             return shown;
         }
 
-        private static void SetSmtpPort(int port)
+        internal static void SetSmtpPort(int port)
         {
             EMailConfigurationView configuration = EMailServiceManager.MyInstance.GetEMailConfiguration();
             configuration.SMTPServerAddress = "127.0.0.1";
