@@ -113,8 +113,8 @@ namespace Torvozo.CashDeskApplication
 
       _context = context;
 
-      // Each action picks its own icon, texts, movement type and enabled actions; an unlisted
-      // action keeps the base defaults and no texts.
+      // Each action picks its own icon, texts, movement type and enabled actions; the float and
+      // stock variants take the money-in and money-out cases.
       switch (moneyAction)
       {
         case MoneyActionEnum.All:
@@ -131,6 +131,8 @@ namespace Torvozo.CashDeskApplication
               | CashDeskPresentationLayer.EnabledActions4MoneyWindowEnum.PredefinedPaymentAmounts;
             break;
           }
+        case MoneyActionEnum.FloatInput:
+        case MoneyActionEnum.StockInput:
         case MoneyActionEnum.InPayment:
           {
             this.TitleIcon = _defaultInPaymentIcon;
@@ -141,6 +143,8 @@ namespace Torvozo.CashDeskApplication
             this.EnabledActions = CashDeskPresentationLayer.EnabledActions4MoneyWindowEnum.ArbitraryPaymentAmount;
             break;
           }
+        case MoneyActionEnum.FloatOutput:
+        case MoneyActionEnum.StockOutput:
         case MoneyActionEnum.OutPayment:
           {
             this.TitleIcon = _defaultOutPaymentIcon;

@@ -134,8 +134,8 @@ namespace Torvozo.CashDeskPresentationLayer
             {
                 _manager = manager;
                 _paymentTypes.DropDownStyle = ComboBoxStyle.DropDownList;
-                _overage.Text = "Overage";
-                _shortage.Text = "Shortage";
+                _overage.Text = "Overage correction";
+                _shortage.Text = "Shortage correction";
                 FlowLayoutPanel corrections = new FlowLayoutPanel();
                 corrections.AutoSize = true;
                 corrections.Controls.Add(_overage);
@@ -144,12 +144,15 @@ namespace Torvozo.CashDeskPresentationLayer
                 foreach (decimal amount in _predefinedAmounts)
                 {
                     decimal value = amount;
-                    _predefined.Controls.Add(NewButton(value.ToString("N0", CultureInfo.CurrentCulture), delegate { _manager.Amount = value; }));
+                    Button button = NewButton(value.ToString("N0", CultureInfo.CurrentCulture), delegate { _manager.Amount = value; });
+                    // narrow: the amounts take one row, and the comment below shows without scrolling
+                    button.Width = 50;
+                    _predefined.Controls.Add(button);
                 }
                 _comment.Multiline = true;
                 _comment.Height = 60;
                 AddRow("Payment type", _paymentTypes);
-                AddRow("Correction", corrections);
+                AddRow(null, corrections);
                 AddRow("Amount", _amount);
                 AddRow(null, _predefined);
                 AddRow("Comment", _comment);
