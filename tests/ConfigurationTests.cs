@@ -260,6 +260,19 @@ namespace CashDesk.Tests
         }
 
         [Fact]
+        public void LetterConfigurationIsSaved()
+        {
+            using (TestData data = new TestData())
+            {
+                List<string> messages = SupervisorDesk.Run(form => SupervisorDesk.Press(form, "Letter configuration"), Edit("Letter configuration", form =>
+                    Ui.TextBoxes(form).First(t => t.Text == "cashdesk@localhost").Text = "letters@localhost"));
+
+                Assert.Contains("ShipperAddress=\"letters@localhost\"", SupervisorDesk.Data(data));
+                Assert.Contains(messages, m => m.Contains("The letter configuration is saved."));
+            }
+        }
+
+        [Fact]
         public void FiscalPrinterIsInitialisedWithTheNewDeviceIdAndSaved()
         {
             using (TestData data = new TestData())

@@ -23,12 +23,20 @@ namespace CashDesk.Tests
                 {
                     return false;
                 }
-                List<TextBox> boxes = Ui.TextBoxes(form);
-                boxes[0].Text = amount;
-                boxes[1].Text = "counted";
-                Ui.Click(form, "OK");
-                return true;
+                return Enter(form, amount);
             });
+        }
+
+        /// <summary>Clicks the amount's button where the window offers it (else types it), adds a comment and confirms.</summary>
+        private static bool Enter(Form form, string amount)
+        {
+            List<TextBox> boxes = Ui.TextBoxes(form);
+            if (!Ui.Click(form, amount))
+            {
+                boxes[0].Text = amount;
+            }
+            boxes[1].Text = "counted";
+            return Ui.Click(form, "OK");
         }
 
         private static List<XElement> Movements(TestData data)
@@ -70,6 +78,42 @@ namespace CashDesk.Tests
                 XElement movement = Movements(data).Last();
                 Assert.Equal("Out", Type(movement));
                 Assert.Equal(30m, Amount(movement));
+            }
+        }
+
+        [Fact]
+        public void FloatAndStockMoneyGoInAndOutAsTheirButtonsSay()
+        {
+            using (TestData data = new TestData())
+            {
+                Queue<string> amounts = new Queue<string>(new[] { "300", "70", "100", "50" });
+                SupervisorDesk.Run(form => SupervisorDesk.Press(form, "More jobs", "Float in", "Stock in", "Float out", "Stock out"),
+                    form => form is SecondaryWindowForm && Enter(form, amounts.Dequeue()));
+
+                Assert.Equal(new[] { "In", "In", "Out", "Out" }, Movements(data).Select(Type));
+                Assert.Equal(new[] { 300m, 70m, 100m, 50m }, Movements(data).Select(Amount));
+                Assert.Contains("CashDrawer: open (Out 100.00)", data.DeviceLog);
+            }
+        }
+
+        [Fact]
+        public void MoneyOutShowsItsCommentWithoutScrolling()
+        {
+            using (new TestData())
+            {
+                bool shown = false;
+                SupervisorDesk.Run(form => SupervisorDesk.Press(form, "Money out"), form =>
+                {
+                    if (!(form is SecondaryWindowForm))
+                    {
+                        return false;
+                    }
+                    TextBox comment = Ui.TextBoxes(form).Last();
+                    shown = comment.Parent.RectangleToScreen(comment.Parent.ClientRectangle).Contains(comment.RectangleToScreen(comment.ClientRectangle));
+                    return Ui.Click(form, "Cancel");
+                });
+
+                Assert.True(shown);
             }
         }
 
