@@ -249,6 +249,16 @@ namespace Torvozo.CashDeskServices
             return start < DateTime.Today ? DateTime.Today : start;
         }
 
+        /// <summary>A refund sale is closed: the refunded units leave the permission, one refunded whole is no longer valid.</summary>
+        internal static void Refunded(string carrierNumber, string permissionNumber, int units)
+        {
+            foreach (XElement permission in Permissions(FindCarrier(carrierNumber)).Where(p => IssuingData.Get(p, "Number") == permissionNumber))
+            {
+                int left = IssuingData.Int(permission, "Units") - units;
+                IssuingData.Set(permission, left > 0 ? "Units" : "State", left > 0 ? (object)left : "Refunded");
+            }
+        }
+
         /// <summary>Writes a permission for a sale line onto the carrier and records the ticket; returns the ticket.</summary>
         internal static XElement Encode(XElement carrier, XElement issuing, ProductOperationView productOperation, XElement original, int units)
         {

@@ -1,7 +1,7 @@
 // Stand-in for the back-office server's database: the replacement server keeps all its data in one plain
 // XML file. The seed (CashDeskSeed.xml) ships beside the assembly; the working copy's path comes from the
 // environment variable CASHDESK_DATA (default: CashDeskData.xml beside the assembly), made from the seed
-// when it does not exist, so that each test or run can use its own copy.
+// when it does not exist (with the shipped help file beside it), so that each test or run can use its own copy.
 using System;
 using System.IO;
 using System.Linq;
@@ -44,6 +44,12 @@ namespace CashDeskStandIns
                         if (!File.Exists(path))
                         {
                             File.Copy(SeedPath, path);
+                            // the help file the seed names is looked up beside the working copy
+                            string help = Path.Combine(Path.GetDirectoryName(Path.GetFullPath(path)), "CashDeskHelp.html");
+                            if (!File.Exists(help))
+                            {
+                                File.Copy(Path.Combine(Path.GetDirectoryName(SeedPath), "CashDeskHelp.html"), help);
+                            }
                         }
                         _document = XDocument.Load(path);
                         _loadedPath = path;

@@ -54,7 +54,8 @@ namespace Torvozo.CashDeskServices
             string element, string kind, string medium, bool withPrices)
         {
             XElement product = ProductOf(main);
-            if (product == null)
+            // the refund of a carrier's permission gives back what its window computed, nothing more
+            if (product == null || (main.Type == ProductOperationTypeEnum.Refund && (main.SourceId ?? string.Empty).StartsWith("Permission:", StringComparison.Ordinal)))
             {
                 return new ProductOperationView[0];
             }

@@ -506,7 +506,7 @@ namespace Torvozo.CashDeskServices
             }
             foreach (XElement payment in TransactionServiceManager.Payments(id))
             {
-                double amount = (double)CustomerData.Amount(payment, "Amount");
+                double amount = (double)CustomerData.Amount(payment, "AmountInMainCurrency");
                 table.Rows.Add(0, (short)1, b2bCustomer, id, label, number, reference++, CustomerData.Attr(payment, "Id"), string.Empty, string.Empty, string.Empty,
                     (short)ProductOperationSaleStatuses.Sold, "1", (byte)(amount < 0 ? ProductOperationType.Refund : ProductOperationType.Payment),
                     CustomerData.Attr(payment, "StringRepresentation") ?? string.Empty, amount < 0 ? "Refunded" : "Paid", string.Empty, false, amount, amount, amount);

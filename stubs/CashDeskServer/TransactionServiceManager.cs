@@ -285,7 +285,7 @@ namespace Torvozo.CashDeskServices
 
         #region Creation, reads and rights
 
-        /// <summary>A new open transaction of a shift that is not closed (an open one without lines and payments is reused).</summary>
+        /// <summary>A new open transaction of a shift that is not closed (an open one without lines and payments is reused for this user).</summary>
         public TransactionView CreateTransaction(LoginView login, ShiftView shift)
         {
             XElement shiftElement = shift == null ? null : SalesStore.Item("Shifts", shift.Id);
@@ -298,6 +298,8 @@ namespace Torvozo.CashDeskServices
             if (empty != null)
             {
                 SalesStore.Set(empty, "Date", DateTime.Now);
+                SalesStore.Set(empty, "UserId", login == null ? null : login.UserId);
+                SalesStore.Set(empty, "SaleProfileId", login == null ? null : login.SaleProfileId);
                 SalesStore.Set(empty, "B2BCustomerId", null);
                 SalesStore.Set(empty, "OrderId", null);
                 SalesStore.Changed();
@@ -491,18 +493,19 @@ namespace Torvozo.CashDeskServices
                 line = new XElement("ProductOperation");
                 productOperation.Id = SalesStore.NextOperationId();
                 SalesStore.Set(line, "Id", productOperation.Id);
+                SalesStore.Set(line, "Date", DateTime.Now);
                 DataStore.Section("ProductOperations").Add(line);
             }
             string[] source = (productOperation.SourceId ?? string.Empty).Split(':');
             if (source.Length == 2 && (source[0] == "Package" || source[0] == "Additional")
                 && SalesStore.Str(SalesStore.Item("ProductOperations", productOperation.MainProductOperationId), "TransactionId") != transaction.Id)
             {
-                XElement main = Lines(transaction.Id).LastOrDefault(l => SalesStore.Str(l, "ProductId") == source[1] && SalesStore.Str(l, "MainProductOperationId") == null);
+                // the main line is the last one of its product, a package's part too (the extras of a part follow it)
+                XElement main = Lines(transaction.Id).LastOrDefault(l => SalesStore.Str(l, "ProductId") == source[1]);
                 productOperation.MainProductOperationId = SalesStore.Str(main, "Id");
             }
             productOperation.TransactionId = transaction.Id;
             SalesStore.Set(line, "TransactionId", transaction.Id);
-            SalesStore.Set(line, "Date", DateTime.Now);
             WriteLine(line, productOperation);
             XElement pending = ProductAdditionalDataServiceManager.Pending(productOperation);
             if (pending != null)
@@ -589,6 +592,14 @@ namespace Torvozo.CashDeskServices
             return ValidationView.Ok();
         }
 
+        /// <summary>A line and the lines that depend on it, their own dependants too (a package's parts with their extras).</summary>
+        private static List<XElement> WithDependants(IEnumerable<XElement> lines, string id)
+        {
+            HashSet<string> ids = new HashSet<string> { id };
+            // a dependant line is recorded after its main line
+            return lines.Where(l => ids.Contains(SalesStore.Str(l, "Id")) || (ids.Contains(SalesStore.Str(l, "MainProductOperationId")) && ids.Add(SalesStore.Str(l, "Id")))).ToList();
+        }
+
         /// <summary>Removes a line of the open transaction together with its additional products.</summary>
         public ValidationView RemoveProductOperation(LoginView login, ShiftView shift, TransactionView transaction, ProductOperationView productOperation)
         {
@@ -597,7 +608,7 @@ namespace Torvozo.CashDeskServices
             {
                 return validation;
             }
-            foreach (XElement line in Lines(transaction.Id).Where(l => SalesStore.Str(l, "Id") == productOperation.Id || SalesStore.Str(l, "MainProductOperationId") == productOperation.Id).ToList())
+            foreach (XElement line in WithDependants(Lines(transaction.Id), productOperation.Id))
             {
                 line.Remove();
             }
@@ -638,12 +649,11 @@ namespace Torvozo.CashDeskServices
             return CancelLines(SalesStore.Item("ProductOperations", productOperation.Id), transaction);
         }
 
-        /// <summary>Adds cancelling counter lines of a line and its dependants to the transaction, marks the originals.</summary>
+        /// <summary>Adds cancelling counter lines of a line and its dependants to the transaction, marks the originals and cancels their tickets.</summary>
         internal static ProductOperationView[] CancelLines(XElement original, TransactionView transaction)
         {
             string originalId = SalesStore.Str(original, "Id");
-            List<XElement> originals = DataStore.Items("ProductOperations")
-                .Where(l => SalesStore.Str(l, "Id") == originalId || SalesStore.Str(l, "MainProductOperationId") == originalId).ToList();
+            List<XElement> originals = WithDependants(DataStore.Items("ProductOperations"), originalId);
             List<ProductOperationView> counterLines = new List<ProductOperationView>();
             string mainCounterId = null;
             foreach (XElement line in originals.Where(l => !SalesStore.Bool(l, "Cancelled")))
@@ -662,6 +672,10 @@ namespace Torvozo.CashDeskServices
                 DataStore.Section("ProductOperations").Add(element);
                 SalesStore.Set(line, "Cancelled", true);
                 SalesStore.Set(line, "CancelledBy", counter.Id);
+                foreach (XElement ticket in IssuingServiceManager.TicketsOf(SalesStore.Str(line, "Id")))
+                {
+                    SalesStore.Set(ticket, "Status", "Cancelled");
+                }
                 if (SalesStore.Str(line, "Id") == originalId)
                 {
                     mainCounterId = counter.Id;
@@ -783,7 +797,7 @@ namespace Torvozo.CashDeskServices
 
         /// <summary>
         /// Closes the transaction when the payments (in the main currency) cover the amount; a cash overpayment becomes the
-        /// change given back. An empty transaction stays open for the next sale.
+        /// change given back; the carriers' permissions it refunds lose the refunded units. An empty transaction stays open for the next sale.
         /// </summary>
         public ValidationView CloseTransaction(LoginView login, ShiftView shift, TransactionView transaction)
         {
@@ -813,6 +827,10 @@ namespace Torvozo.CashDeskServices
             int number = DataStore.Items("Transactions").Where(t => SalesStore.Str(t, "ShiftId") == SalesStore.Str(element, "ShiftId") && SalesStore.Str(t, "Number") != null).Count() + 1;
             SalesStore.Set(element, "Number", SalesStore.Str(element, "ShiftId") + "-" + number.ToString(CultureInfo.InvariantCulture));
             transaction.TransactionNumber = SalesStore.Str(element, "Number");
+            foreach (XElement line in Lines(transaction.Id).Where(l => SalesStore.Str(l, "Type") == "Refund" && (SalesStore.Str(l, "SourceId") ?? string.Empty).StartsWith("Permission:", StringComparison.Ordinal)))
+            {
+                DataCarrierServiceManager.Refunded(SalesStore.Str(line, "DataCarrierId"), SalesStore.Str(line, "SourceId").Substring("Permission:".Length), SalesStore.Int(line, "Quantity", 1));
+            }
             SalesStore.Changed();
             return ValidationView.Ok();
         }
