@@ -276,6 +276,70 @@ namespace CashDesk.Tests
         }
 
         [Fact]
+        public void RefundOfAPermissionBooksWhatItsWindowShowedAndLeavesThePermissionRefundedAndNoLongerRefundable()
+        {
+            using (TestData data = new TestData())
+            {
+                string computed = null;
+                Run("Carrier", form =>
+                {
+                    if (Titled(form, "Data carrier view") && TreeTexts(form).Count > 0 && computed == null)
+                    {
+                        TreeView tree = Ui.All(form).OfType<TreeView>().First();
+                        tree.SelectedNode = Nodes(tree.Nodes).First(n => n.Text == "Day pass, 01/01/2026 - 12/31/2027");
+                        System.Windows.Forms.Application.DoEvents();
+                        Press(form, "Refund");
+                        return Press(form, "OK");
+                    }
+                    if (Titled(form, "Permission"))
+                    {
+                        Ui.All(form).OfType<NumericUpDown>().First(n => n.Visible).Value = 7m;
+                        computed = string.Join(" ", Ui.All(form).OfType<Label>().Select(l => l.Text));
+                        return Press(form, "OK");
+                    }
+                    if (Titled(form, "Attribute transaction"))
+                    {
+                        Press(form, "Finish all");
+                        if (!Titled(form, "Manual cancellation attribute"))
+                        {
+                            return true;
+                        }
+                        ListBox reasons = Ui.All(form).OfType<ListBox>().First();
+                        reasons.SelectedIndex = 0;
+                        return Press(form, "Finish all");
+                    }
+                    return false;
+                }, "Pay");
+                List<string> after = null;
+                bool refundOffered = true;
+                // the carrier is read again
+                CashDeskStandIns.CodingDevice.PlaceCarrier("01-0000-1001");
+                Run("Carrier", form =>
+                {
+                    if (!Titled(form, "Data carrier view") || TreeTexts(form).Count == 0)
+                    {
+                        return false;
+                    }
+                    TreeView tree = Ui.All(form).OfType<TreeView>().First();
+                    tree.SelectedNode = Nodes(tree.Nodes).First(n => n.Text.StartsWith("Day pass, 01/01/2026 - 12/31/2027"));
+                    System.Windows.Forms.Application.DoEvents();
+                    refundOffered = Ui.All(form).OfType<Button>().Any(b => b.Visible && b.Enabled && b.Text == "Refund");
+                    after = TreeTexts(form);
+                    return Press(form, "OK");
+                });
+
+                Assert.True(computed.Contains("x 38.00  =  38.00"), computed);
+                XElement line = Data(data).Element("ProductOperations").Elements().Single();
+                Assert.Equal("Refund", (string)line.Attribute("Type"));
+                Assert.Equal("38.00", (string)line.Attribute("Amount"));
+                Assert.Equal("-38.00", (string)Data(data).Element("Transactions").Elements().First().Attribute("Paid"));
+                Assert.Equal("Refunded", (string)Carrier(data, "01-0000-1001").Descendants("Permission").Single(p => (string)p.Attribute("Number") == "1001").Attribute("State"));
+                Assert.Contains("Day pass, 01/01/2026 - 12/31/2027 (refunded)", after);
+                Assert.False(refundOffered);
+            }
+        }
+
+        [Fact]
         public void AssigningTheCarrierToAnotherCustomerEncodesAndStoresIt()
         {
             using (TestData data = new TestData())

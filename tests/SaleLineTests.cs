@@ -202,6 +202,31 @@ namespace CashDesk.Tests
         }
 
         [Fact]
+        public void DeletingAPackageTakesItsPartsAndTheirExtrasOffTheSaleAndLeavesTheOtherLines()
+        {
+            using (new TestData())
+            {
+                List<string> before = null, after = null;
+                Desk(form =>
+                {
+                    Press(form, "Sale line", "Family day");
+                    Ui.Click(form, "Add");
+                    Press(form, "Locker");
+                    Ui.Click(form, "Add");
+                    before = Rows(form);
+                    Select(form, 0);
+                    Ui.Click(form, "Delete");
+                    after = Rows(form);
+                });
+                // Family day with its day passes, each with its locker, then a locker of its own
+                Assert.Equal(6, before.Count);
+                Assert.StartsWith("2 | Locker, Child", before[4]);
+                Assert.Single(after);
+                Assert.StartsWith("0/1 | Locker, Adult", after[0]);
+            }
+        }
+
+        [Fact]
         public void DetailsInTheSalesPadShowTheOpenSaleOnceWithItsLines()
         {
             using (new TestData())
