@@ -404,10 +404,9 @@ namespace CashDesk.Tests
             }
         }
 
-        /// <summary>Presses Help with the shipped help file beside the data file, as the seed says, and path as PATH.</summary>
-        private static void PressHelp(TestData data, string path)
+        /// <summary>Presses Help with path as PATH (the data file in a folder of its own, as the settings allow).</summary>
+        private static void PressHelp(string path)
         {
-            File.Copy(Path.Combine(Path.GetDirectoryName(CashDeskStandIns.DataStore.SeedPath), "CashDeskHelp.html"), Path.Combine(data.Folder, "CashDeskHelp.html"));
             string previous = Environment.GetEnvironmentVariable("PATH");
             Environment.SetEnvironmentVariable("PATH", path);
             try
@@ -429,7 +428,7 @@ namespace CashDesk.Tests
                 string opened = Path.Combine(data.Folder, "opened");
                 WriteScript(opener, "echo \"$@\" > " + opened);
 
-                PressHelp(data, data.Folder + ":" + Environment.GetEnvironmentVariable("PATH"));
+                PressHelp(data.Folder + ":" + Environment.GetEnvironmentVariable("PATH"));
 
                 Assert.True(Appears(opened));
                 Assert.Equal(Path.Combine(data.Folder, "CashDeskHelp.html"), File.ReadAllText(opened).Trim());
@@ -451,7 +450,7 @@ namespace CashDesk.Tests
                     string trace = Path.Combine(data.Folder, "trace.log");
 
                     // Help without an opener on the PATH: the failure to start it is traced.
-                    PressHelp(data, data.Folder);
+                    PressHelp(data.Folder);
 
                     traces[level] = File.Exists(trace) ? File.ReadAllText(trace) : string.Empty;
                 }

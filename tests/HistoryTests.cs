@@ -219,10 +219,12 @@ namespace CashDesk.Tests
         {
             using (new TestData())
             {
-                LoginView login = Login("2", "9876");
+                // the cashier sells and logs off, leaving the desk's next (empty) sale open
+                LoginView login = Login();
                 ShiftView shift = OpenShift(login);
                 TransactionView sale = Sale(login, shift, "1", 2, "1", 124m);
                 Sale(login, shift, "2", 1, "1", 45m);
+                TransactionServiceManager.MyInstance.CreateTransaction(login, shift);
                 RunDesk("supervisor", "9876", form =>
                 {
                     if (form.Text == "Shift history")
@@ -238,6 +240,7 @@ namespace CashDesk.Tests
                 Assert.Equal("1", (string)counter.Attribute("ProductId"));
                 Assert.Equal(-124m, decimal.Parse((string)counter.Attribute("Amount"), CultureInfo.InvariantCulture));
                 Assert.Equal("Closed", (string)DataStore.Find("Transactions", int.Parse(sale.Id)).Attribute("Status"));
+                Assert.Equal("2", (string)current.Attribute("UserId"));
             }
         }
 
@@ -249,6 +252,7 @@ namespace CashDesk.Tests
                 LoginView login = Login();
                 ShiftView shift = OpenShift(login);
                 Sale(login, shift, "2", 1, "1", 45m);
+                string sold = (string)DataStore.Items("ProductOperations").Single().Attribute("Date");
                 string messages = "";
                 RunDesk("cashier", "1234", form =>
                 {
@@ -274,6 +278,7 @@ namespace CashDesk.Tests
                 Assert.Equal("", messages);
                 XElement line = DataStore.Items("ProductOperations").Single();
                 Assert.Equal("Ticket", (string)line.Attribute("PreferredIssuingMediaType"));
+                Assert.Equal(sold, (string)line.Attribute("Date"));
             }
         }
 
@@ -384,10 +389,25 @@ namespace CashDesk.Tests
         {
             using (new TestData())
             {
+                // two day passes on paper tickets, paid with 30.00 EUR and the rest in cash, issued by a warm coding unit
+                DataStore.Root.Element("CodingDevice").SetAttributeValue("WarmUpSeconds", "0");
                 LoginView login = Login("2", "9876");
                 ShiftView shift = OpenShift(login);
-                TransactionView sale = Sale(login, shift, "1", 2, "1", 124m);
+                TransactionServiceManager service = TransactionServiceManager.MyInstance;
+                TransactionView sale = service.CreateTransaction(login, shift);
+                ProductOperationView line = new ProductOperationView { ProductId = "1", Quantity = 2, PriceCategoryId = "1", ConsumerCategoryId = "1", ValidityStartDate = DateTime.Today, PreferredIssuingMediaType = IssuingMediaTypeEnum.Ticket };
+                service.AddProductOperation(login, shift, sale, line);
+                service.AddPaymentOperation(login, shift, sale, new PaymentOperationView { PaymentTypeId = "4", Amount = 30m });
+                service.AddPaymentOperation(login, shift, sale, new PaymentOperationView { PaymentTypeId = "1", Amount = 95.80m });
+                Assert.True(service.CloseTransaction(login, shift, sale).Value);
+                IssuingView issuing = IssuingServiceManager.MyInstance.StartTicketsIssuing(login, shift, sale, line);
+                for (int i = 0; i < 10 && issuing.Status != IssuingStatusEnum.Done; i++)
+                {
+                    IssuingServiceManager.MyInstance.UpdateIssuing(login, shift, sale, issuing);
+                }
+                sale = service.GetTransaction(login, sale.Id);
                 string heading = null;
+                string[] euros = null;
                 RunDesk("supervisor", "9876", form =>
                 {
                     ListView list = Ui.All(form).OfType<ListView>().FirstOrDefault();
@@ -402,6 +422,8 @@ namespace CashDesk.Tests
                     if (grid != null)
                     {
                         heading = Convert.ToString(grid.Rows[0].Cells[0].Value);
+                        euros = grid.Rows.Cast<DataGridViewRow>().Single(r => r.Cells.Cast<DataGridViewCell>().Any(c => Convert.ToString(c.Value) == "Cash EUR"))
+                            .Cells.Cast<DataGridViewCell>().Select(c => Convert.ToString(c.Value)).ToArray();
                         // the sheet: the sale line is chosen and cancelled from the pad under the grid
                         grid.CurrentCell = grid.Rows.Cast<DataGridViewRow>().First(r => r.Cells.Cast<DataGridViewCell>().Any(c => Convert.ToString(c.Value).StartsWith("Day pass"))).Cells[0];
                         return Ui.Click(form, "Cancel the line");
@@ -411,6 +433,9 @@ namespace CashDesk.Tests
 
                 // The grid's heading is the sale's group row.
                 Assert.StartsWith("Transaction " + sale.TransactionNumber + "  ", heading);
+                // the payment in euros counts in francs (at the seed's rate of 0.94)
+                Assert.EndsWith("Cash EUR|Paid||28.2|28.2", string.Join("|", euros));
+                Assert.Equal(2, DataStore.Items("Tickets").Count(t => (string)t.Attribute("Status") == "Cancelled"));
                 XElement current = DataStore.Items("Transactions").Single(t => (string)t.Attribute("Status") == "Open");
                 XElement counter = DataStore.Items("ProductOperations").Single(l => (string)l.Attribute("TransactionId") == (string)current.Attribute("Id"));
                 Assert.Equal(-124m, decimal.Parse((string)counter.Attribute("Amount"), CultureInfo.InvariantCulture));
