@@ -163,7 +163,18 @@ namespace Torvozo.CashDeskApplication
             else if (type is DateAttributeTypeView)
             {
                 DateTimePicker picker = new DateTimePicker();
-                picker.ValueChanged += delegate { SetFromControl(picker.Value); };
+                picker.CustomFormat = " ";
+                picker.Value = DateTime.Today;
+                picker.ValueChanged += delegate { SetFromControl(picker.Value); picker.Format = DateTimePickerFormat.Long; };
+                // The calendar of an empty box opens on the day the picker holds: opening it takes that day.
+                picker.DropDown += delegate
+                {
+                    if (!(_value is DateTime))
+                    {
+                        SetFromControl(picker.Value);
+                        picker.Format = DateTimePickerFormat.Long;
+                    }
+                };
                 _control = picker;
             }
             else
@@ -294,6 +305,8 @@ namespace Torvozo.CashDeskApplication
                 }
                 else if (_control is DateTimePicker)
                 {
+                    // A date not given yet shows an empty box (its custom format is a blank).
+                    ((DateTimePicker)_control).Format = _value is DateTime ? DateTimePickerFormat.Long : DateTimePickerFormat.Custom;
                     if (_value is DateTime)
                     {
                         ((DateTimePicker)_control).Value = (DateTime)_value;

@@ -387,17 +387,27 @@ namespace CashDesk.Tests
             using (TestData data = new TestData())
             {
                 DateTime yesterday = DateTime.Today.AddDays(-1);
-                string shown = null;
+                string up = null, shown = null;
+                int days = 0;
                 List<string> messages = SupervisorDesk.Run(form => { }, form =>
                     Ui.Click(form, "Save exit") || Ui.Click(form, "Shift closing button yes") || Edit("Accounting date", window =>
                     {
+                        // Up asks for tomorrow, after the latest day allowed (today): the date stays today.
                         DateTimePicker date = Ui.All(window).OfType<DateTimePicker>().Single();
-                        date.Value = yesterday;
+                        Ui.Key(date, Keys.Right);
+                        Ui.Key(date, Keys.Up);
+                        up = date.Text;
+                        Ui.Key(date, Keys.Down);
                         shown = date.Text;
+                        MonthCalendar calendar = Ui.Calendar(date);
+                        days = Ui.DayInk(calendar);
+                        Ui.Click(calendar, MonthCalendar.HitArea.Date, yesterday);
                     })(form));
 
                 Assert.Contains(messages, m => m.Contains("Shift exit message?"));
+                Assert.Equal(DateTime.Today.ToString("D"), up);
                 Assert.Equal(yesterday.ToString("D"), shown);
+                Assert.True(days > 100, "the calendar shows no days");
                 XElement shift = XDocument.Load(Path.Combine(data.Folder, "data.xml")).Descendants("Shift").Single();
                 Assert.Equal("Closed", (string)shift.Attribute("Status"));
                 Assert.Equal(yesterday, (DateTime)shift.Attribute("AccountingDate"));

@@ -308,12 +308,15 @@ namespace CashDesk.Tests
         }
 
         [Fact]
-        public void BlockingTheApplicationInTheCarrierWindowStoresTheBlockingMessage()
+        public void BlockingTheApplicationInTheCarrierWindowStoresTheDaysChosenInTheCalendarsAndTheMessage()
         {
             using (TestData data = new TestData())
             {
                 bool blocked = false;
-                string pad = null;
+                string pad = null, from = null, back = null, until = null;
+                DateTime start = DateTime.Today.AddMonths(1), end = DateTime.Today.AddDays(7).AddMonths(2);
+                start = new DateTime(start.Year, start.Month, 5);
+                end = new DateTime(end.Year, end.Month, 10);
                 Run("Carrier", form =>
                 {
                     if (Titled(form, "Data carrier view") && TreeTexts(form).Count > 0)
@@ -331,6 +334,20 @@ namespace CashDesk.Tests
                     }
                     if (form is SecondaryWindowForm && Ui.TextBoxes(form).Count > 0)
                     {
+                        // The earliest day is today: the month before is refused, the months after are allowed.
+                        List<DateTimePicker> dates = Ui.All(form).OfType<DateTimePicker>().ToList();
+                        from = dates[0].Text;
+                        until = dates[1].Text;
+                        MonthCalendar calendar = Ui.Calendar(dates[0]);
+                        Ui.Click(calendar, MonthCalendar.HitArea.PrevMonthButton);
+                        back = dates[0].Text;
+                        Ui.Click(calendar, MonthCalendar.HitArea.NextMonthButton);
+                        Ui.Click(calendar, MonthCalendar.HitArea.NextMonthButton);
+                        Ui.Click(calendar, MonthCalendar.HitArea.Date, start);
+                        calendar = Ui.Calendar(dates[1]);
+                        Ui.Click(calendar, MonthCalendar.HitArea.NextMonthButton);
+                        Ui.Click(calendar, MonthCalendar.HitArea.NextMonthButton);
+                        Ui.Click(calendar, MonthCalendar.HitArea.Date, end);
                         Ui.TextBoxes(form).Last().Text = "Reported lost at the desk";
                         return Press(form, "OK");
                     }
@@ -338,6 +355,11 @@ namespace CashDesk.Tests
                 });
 
                 XElement application = Carrier(data, "01-0000-1001").Element("Application");
+                Assert.Equal(DateTime.Today.ToShortDateString(), from);
+                Assert.Equal(DateTime.Today.AddDays(7).ToShortDateString(), until);
+                Assert.Equal(from, back);
+                Assert.Equal(start, (DateTime)application.Attribute("BlockingStartDate"));
+                Assert.Equal(end, (DateTime)application.Attribute("BlockingEndDate"));
                 Assert.True(blocked, pad);
                 Assert.Contains("Unblock", pad.Split(','));
                 Assert.DoesNotContain("Block", pad.Split(','));
@@ -351,8 +373,13 @@ namespace CashDesk.Tests
         {
             using (TestData data = new TestData())
             {
+                string validFrom = null;
                 Run("Carrier", form =>
                 {
+                    if (Titled(form, "Permission"))
+                    {
+                        validFrom = Ui.All(form).OfType<DateTimePicker>().Single(p => p.Visible).Text;
+                    }
                     if (!Titled(form, "Data carrier view") || TreeTexts(form).Count == 0)
                     {
                         return false;
@@ -365,6 +392,7 @@ namespace CashDesk.Tests
                 }, "Pay");
 
                 List<XElement> permissions = Carrier(data, "01-0000-1001").Descendants("Permission").ToList();
+                Assert.Equal(new DateTime(2028, 1, 1).ToString("g"), validFrom);
                 Assert.Contains(Data(data).Element("ProductOperations").Elements(), l => ((string)l.Attribute("StringRepresentation")).StartsWith("Day pass, Adult, 01/01/2028"));
                 Assert.Matches("CashDrawer: open[\\s\\S]*encode 01-0000-1001", data.DeviceLog);
                 Assert.Equal("Ordered", (string)permissions.Single(p => (string)p.Attribute("Number") == "1003").Attribute("State"));

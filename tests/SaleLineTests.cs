@@ -708,6 +708,60 @@ namespace CashDesk.Tests
         }
 
         [Fact]
+        public void BirthDateNotGivenShowsEmptyAndIsAskedForThenTheDayChosenInItsCalendarIsStored()
+        {
+            using (TestData data = new TestData())
+            {
+                string empty = null, opened = null;
+                DateTime day = DateTime.Today.AddMonths(-1);
+                day = new DateTime(day.Year, day.Month, 3);
+                List<string> messages = new List<string>();
+                Func<Form, bool> wizard = Wizard(form =>
+                {
+                    string title = Title(form);
+                    DateTimePicker birth = Ui.All(form).OfType<DateTimePicker>().FirstOrDefault(p => p.Visible);
+                    if (title.Contains("Holder name"))
+                    {
+                        Answer(form, "Lena Muster");
+                    }
+                    else if (title.Contains("Birth date") && empty == null)
+                    {
+                        empty = birth.Text;
+                    }
+                    else if (title.Contains("Birth date"))
+                    {
+                        MonthCalendar calendar = Ui.Calendar(birth);
+                        opened = birth.Text;
+                        Ui.Click(calendar, MonthCalendar.HitArea.PrevMonthButton);
+                        Ui.Click(calendar, MonthCalendar.HitArea.Date, day);
+                    }
+                    else if (Ui.All(form).OfType<CheckBox>().Any(c => c.Text == "Photo on card"))
+                    {
+                        return Finish(form);
+                    }
+                    return false;
+                });
+                Desk(form =>
+                {
+                    Press(form, "Sale line", "Season pass");
+                    Ui.Click(form, "Add");
+                }, form =>
+                {
+                    if (!(form is TorvoZo.Windows.Forms.SecondaryWindowForm))
+                    {
+                        messages.Add(Title(form));
+                    }
+                    return wizard(form);
+                });
+
+                Assert.Equal(string.Empty, empty.Trim());
+                Assert.Contains(messages, m => m.Contains("Birth date: a value is required."));
+                Assert.Equal(DateTime.Today.ToString("D"), opened);
+                Assert.Contains("TypeId=\"2\" Index=\"1\" Value=\"" + day.ToString("yyyy-MM-dd") + "T00:00:00\"", Stored(data));
+            }
+        }
+
+        [Fact]
         public void FamilyDayIsPricedThroughItsPackageWindow()
         {
             using (new TestData())

@@ -143,6 +143,76 @@ namespace CashDesk.Tests
                 .OrderBy(t => t.PointToScreen(System.Drawing.Point.Empty).Y).ToList();
         }
 
+        /// <summary>
+        /// Presses a key in a control as the keyboard does: the control's key-down.
+        /// </summary>
+        public static void Key(Control control, Keys key)
+        {
+            typeof(Control).GetMethod("OnKeyDown", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(control, new object[] { new KeyEventArgs(key) });
+        }
+
+        /// <summary>
+        /// Clicks a control at a point of its own as the mouse does: button down, then up.
+        /// </summary>
+        public static void Mouse(Control control, System.Drawing.Point point)
+        {
+            foreach (string name in new[] { "OnMouseDown", "OnMouseUp" })
+            {
+                typeof(Control).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance)
+                    .Invoke(control, new object[] { new MouseEventArgs(MouseButtons.Left, 1, point.X, point.Y, 0) });
+            }
+        }
+
+        /// <summary>
+        /// Opens a date box's drop-down calendar with a click on its arrow; returns the calendar (Mono's own).
+        /// </summary>
+        public static MonthCalendar Calendar(DateTimePicker box)
+        {
+            Mouse(box, new System.Drawing.Point(box.Width - 6, box.Height / 2));
+            return (MonthCalendar)typeof(DateTimePicker).GetField("month_calendar", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(box);
+        }
+
+        /// <summary>
+        /// Clicks the first place of a calendar that is of area (and shows day, when given).
+        /// </summary>
+        public static void Click(MonthCalendar calendar, MonthCalendar.HitArea area, DateTime day = default(DateTime))
+        {
+            for (int y = 0; y < calendar.Height; y++)
+            {
+                for (int x = 0; x < calendar.Width; x++)
+                {
+                    MonthCalendar.HitTestInfo hit = calendar.HitTest(x, y);
+                    if (hit.HitArea == area && (day == default(DateTime) || hit.Time.Date == day))
+                    {
+                        Mouse(calendar, new System.Drawing.Point(x, y));
+                        return;
+                    }
+                }
+            }
+            throw new InvalidOperationException("The calendar shows no " + area + " " + day.ToShortDateString());
+        }
+
+        /// <summary>
+        /// The black dots that a calendar draws on its days (their numbers).
+        /// </summary>
+        public static int DayInk(MonthCalendar calendar)
+        {
+            int ink = 0;
+            using (System.Drawing.Bitmap image = new System.Drawing.Bitmap(calendar.Width, calendar.Height))
+            {
+                calendar.DrawToBitmap(image, new System.Drawing.Rectangle(0, 0, calendar.Width, calendar.Height));
+                for (int y = 0; y < calendar.Height; y++)
+                {
+                    for (int x = 0; x < calendar.Width; x++)
+                    {
+                        System.Drawing.Color dot = image.GetPixel(x, y);
+                        ink += calendar.HitTest(x, y).HitArea == MonthCalendar.HitArea.Date && Math.Max(dot.R, Math.Max(dot.G, dot.B)) < 100 ? 1 : 0;
+                    }
+                }
+            }
+            return ink;
+        }
+
         public static IEnumerable<Control> All(Control control)
         {
             foreach (Control child in control.Controls)

@@ -260,6 +260,7 @@ namespace Torvozo.CashDeskPresentationLayer
                 if (date != null)
                 {
                     DateTimePicker picker = new DateTimePicker();
+                    DateBoxCalendar.ShowDays(picker);
                     if (date.MinValue > DateTimePicker.MinimumDateTime && date.MinValue < date.MaxValue)
                     {
                         picker.MinDate = date.MinValue;

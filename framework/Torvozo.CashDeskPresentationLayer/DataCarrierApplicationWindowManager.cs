@@ -140,8 +140,8 @@ namespace Torvozo.CashDeskPresentationLayer
         public override Control CreateView()
         {
             PropertyRowsView view = new PropertyRowsView(this);
-            ((DateTimePicker)view.Add("Blocked from", "StartDate")).CustomFormat = "d";
-            ((DateTimePicker)view.Add("Blocked until", "EndDate")).CustomFormat = "d";
+            ((DateTimePicker)view.Add("Blocked from", "StartDate")).Format = DateTimePickerFormat.Short;
+            ((DateTimePicker)view.Add("Blocked until", "EndDate")).Format = DateTimePickerFormat.Short;
             view.Add("Message", "SelectedMessage", "Messages", null, delegate { return Messages != null && Messages.Length > 0; });
             view.Add(string.Empty, "Message", null, delegate { return ValueOutSideListAllowed || Messages == null || Messages.Length == 0; });
             return view;

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.Globalization;
 using System.Reflection;
 using System.Windows.Forms;
 using TorvoZo.Windows.Forms;
@@ -161,22 +162,29 @@ namespace Torvozo.CashDeskPresentationLayer
             {
                 DateTimePicker picker = new DateTimePicker();
                 picker.Format = DateTimePickerFormat.Custom;
-                picker.CustomFormat = "g";
+                picker.CustomFormat = DateTimeFormatInfo.CurrentInfo.ShortDatePattern + " " + DateTimeFormatInfo.CurrentInfo.ShortTimePattern;
+                DateBoxCalendar.ShowDays(picker);
                 PropertyInfo min = source.GetType().GetProperty("Min" + property, _cAny);
                 PropertyInfo max = source.GetType().GetProperty("Max" + property, _cAny);
-                row.Refresh = delegate
+                // Mono's picker throws where a key or its calendar's arrow leaves its MinDate..MaxDate, so the limits
+                // are kept here: a date outside them becomes the nearest limit.
+                Func<DateTime, DateTime> inside = delegate(DateTime value)
                 {
                     DateTime low = min != null ? (DateTime)min.GetValue(source, null) : DateTimePicker.MinimumDateTime;
                     DateTime high = max != null ? (DateTime)max.GetValue(source, null) : DateTimePicker.MaximumDateTime;
                     low = low < DateTimePicker.MinimumDateTime ? DateTimePicker.MinimumDateTime : low;
                     high = high > DateTimePicker.MaximumDateTime || high < low ? DateTimePicker.MaximumDateTime : high;
-                    picker.MinDate = DateTimePicker.MinimumDateTime;
-                    picker.MaxDate = high;
-                    picker.MinDate = low;
-                    DateTime value = (DateTime)info.GetValue(source, null);
-                    picker.Value = value < low ? low : (value > high ? high : value);
+                    return value < low ? low : (value > high ? high : value);
                 };
-                picker.ValueChanged += delegate { Write(source, info, picker.Value, row); };
+                row.Refresh = delegate { picker.Value = inside((DateTime)info.GetValue(source, null)); };
+                picker.ValueChanged += delegate
+                {
+                    Write(source, info, inside(picker.Value), row);
+                    if (!_refreshing)
+                    {
+                        RefreshRow(row);
+                    }
+                };
                 row.Editor = picker;
             }
             else if (type == typeof(string) && writable)

@@ -84,6 +84,7 @@ namespace Torvozo.CashDeskPresentationLayer
                 : base(manager)
             {
                 _manager = manager;
+                DateBoxCalendar.ShowDays(_picker);
                 _picker.MinDate = manager._minValue;
                 _picker.MaxDate = manager._maxValue;
                 AddRow("Valid from", _picker);

@@ -284,6 +284,8 @@ namespace Torvozo.PresentationLayer
                     _periodEnds[i] = new DateTimePicker();
                     _periodStarts[i].Format = DateTimePickerFormat.Short;
                     _periodEnds[i].Format = DateTimePickerFormat.Short;
+                    DateBoxCalendar.ShowDays(_periodStarts[i]);
+                    DateBoxCalendar.ShowDays(_periodEnds[i]);
                     _periodStarts[i].Width = 110;
                     _periodEnds[i].Width = 110;
                     EventHandler changed = delegate
