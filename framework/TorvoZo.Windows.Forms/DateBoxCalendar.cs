@@ -27,7 +27,12 @@ namespace TorvoZo.Windows.Forms
                 Font fitting = font;
                 while (fitting.Size > 1f && graphics.MeasureString("30", fitting).Height > fitting.Height)
                 {
-                    fitting = new Font(font.FontFamily, fitting.Size - 0.25f, font.Style, font.Unit);
+                    Font smaller = new Font(font.FontFamily, fitting.Size - 0.25f, font.Style, font.Unit);
+                    if (fitting != font)
+                    {
+                        fitting.Dispose();
+                    }
+                    fitting = smaller;
                 }
                 return fitting;
             }
