@@ -301,7 +301,7 @@ namespace CashDesk.Tests
         {
             using (new TestData())
             {
-                string shown = null;
+                string shown = null, down = null;
                 Desk(form =>
                 {
                     PadButton(form, "Start date").PerformClick();
@@ -313,9 +313,14 @@ namespace CashDesk.Tests
                     {
                         return false;
                     }
+                    // Down on the day asks for yesterday, before the earliest start (today): the date stays today.
+                    Ui.Key(picker, Keys.Right);
+                    Ui.Key(picker, Keys.Down);
+                    down = picker.Text;
                     picker.Value = DateTime.Today.AddDays(3);
                     return Ui.Click(form, "OK");
                 });
+                Assert.Equal(DateTime.Today.ToString("D"), down);
                 Assert.Contains(Day(3) + " - " + Day(3), shown);
             }
         }

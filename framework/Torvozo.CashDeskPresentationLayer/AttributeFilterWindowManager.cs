@@ -261,14 +261,18 @@ namespace Torvozo.CashDeskPresentationLayer
                 {
                     DateTimePicker picker = new DateTimePicker();
                     DateBoxCalendar.ShowDays(picker);
-                    if (date.MinValue > DateTimePicker.MinimumDateTime && date.MinValue < date.MaxValue)
-                    {
-                        picker.MinDate = date.MinValue;
-                        picker.MaxDate = date.MaxValue < DateTimePicker.MaximumDateTime ? date.MaxValue : DateTimePicker.MaximumDateTime;
-                    }
+                    // the limits are kept here, not as MinDate/MaxDate: Mono's picker throws where a key or its calendar's arrow leaves them
+                    bool limited = date.MinValue > DateTimePicker.MinimumDateTime && date.MinValue < date.MaxValue;
+                    DateTime low = limited ? date.MinValue : DateTimePicker.MinimumDateTime;
+                    DateTime high = limited && date.MaxValue < DateTimePicker.MaximumDateTime ? date.MaxValue : DateTimePicker.MaximumDateTime;
                     DateTime current = value is DateTime ? (DateTime)value : DateTime.Today;
-                    picker.Value = current < picker.MinDate ? picker.MinDate : (current > picker.MaxDate ? picker.MaxDate : current);
-                    picker.ValueChanged += delegate { Set(type.Id, picker.Value); };
+                    picker.Value = current < low ? low : (current > high ? high : current);
+                    picker.ValueChanged += delegate
+                    {
+                        DateTime chosen = picker.Value < low ? low : (picker.Value > high ? high : picker.Value);
+                        Set(type.Id, chosen);
+                        picker.Value = chosen;
+                    };
                     return picker;
                 }
                 TextBox text = new TextBox();

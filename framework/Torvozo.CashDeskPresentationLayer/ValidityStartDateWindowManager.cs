@@ -85,8 +85,8 @@ namespace Torvozo.CashDeskPresentationLayer
             {
                 _manager = manager;
                 DateBoxCalendar.ShowDays(_picker);
-                _picker.MinDate = manager._minValue;
-                _picker.MaxDate = manager._maxValue;
+                // no MinDate/MaxDate: Mono's picker throws where a key or its calendar's arrow leaves them; the
+                // manager keeps the date within the limits and the picker shows what it kept
                 AddRow("Valid from", _picker);
                 _picker.ValueChanged += delegate { if (!Refreshing) { _manager.SelectedDateTime = _picker.Value; } };
                 RefreshView(null);
