@@ -100,7 +100,8 @@ namespace Torvozo.CashDeskApplication
                   // Keyed by product operation id so each product is taken once. Seeding it with
                   // the current attribute's product keeps that product out of the scan. The
                   // ContainsKey test below also keeps Add from throwing on a duplicate id.
-                  productOperationViewsList.Add(this._currentAttribute.ProductOperationView.Id, this._currentAttribute.ProductOperationView);
+                  // The line being added has no id yet: it counts under the empty one.
+                  productOperationViewsList.Add(this._currentAttribute.ProductOperationView.Id ?? string.Empty, this._currentAttribute.ProductOperationView);
 
                   for (int i = _currentLineIndex; _attributesArray != null && i < _attributesArray.GetLength(0); i++)
                   {
@@ -133,9 +134,9 @@ namespace Torvozo.CashDeskApplication
 
                       // Only cells of the same attribute type as the current attribute are
                       // collected, one per product operation.
-                      if (_attributesArray[i, j] != null && _attributesArray[i, j].AttributeTypeView != null && !productOperationViewsList.ContainsKey(_attributesArray[i, j].ProductOperationView.Id) && _attributesArray[i, j].AttributeTypeView.Id == _currentAttribute.AttributeTypeView.Id)
+                      if (_attributesArray[i, j] != null && _attributesArray[i, j].AttributeTypeView != null && !productOperationViewsList.ContainsKey(_attributesArray[i, j].ProductOperationView.Id ?? string.Empty) && _attributesArray[i, j].AttributeTypeView.Id == _currentAttribute.AttributeTypeView.Id)
                       {
-                        productOperationViewsList.Add(_attributesArray[i, j].ProductOperationView.Id, _attributesArray[i, j].ProductOperationView);
+                        productOperationViewsList.Add(_attributesArray[i, j].ProductOperationView.Id ?? string.Empty, _attributesArray[i, j].ProductOperationView);
 
                         int quantityAux;
 
