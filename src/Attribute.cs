@@ -328,7 +328,17 @@ namespace Torvozo.CashDeskApplication
                 label.Height = 24;
                 Controls.Add(input);
                 Controls.Add(label);
-                input.KeyPress += delegate(object sender, KeyPressEventArgs e) { OnKeyPress(e); };
+                // A key counts once the input has taken it (a text box takes the typed character after its KeyPress).
+                KeyPressEventArgs typed = null;
+                input.KeyPress += delegate(object sender, KeyPressEventArgs e) { typed = e; };
+                input.KeyUp += delegate
+                {
+                    if (typed != null)
+                    {
+                        OnKeyPress(typed);
+                        typed = null;
+                    }
+                };
                 input.Click += delegate { OnClick(EventArgs.Empty); };
                 // A choice in a list counts as a click once it is the answer (Mono clicks before it selects).
                 if (input is ListBox)
