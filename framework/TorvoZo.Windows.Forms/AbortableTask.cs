@@ -102,7 +102,7 @@ namespace TorvoZo.Windows.Forms
                 }
                 form.ShowState(_waitingFormMessage, _percent);
                 form.Shown += delegate { thread.Start(); };
-                form.ShowDialog(Form.ActiveForm);
+                WindowHost.ShowDialog(form, Form.ActiveForm);
                 lock (_lock)
                 {
                     _form = null;

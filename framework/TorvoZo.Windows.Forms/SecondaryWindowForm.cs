@@ -110,7 +110,7 @@ namespace TorvoZo.Windows.Forms
             {
                 try
                 {
-                    form.ShowDialog(owner);
+                    WindowHost.ShowDialog(form, owner);
                 }
                 finally
                 {

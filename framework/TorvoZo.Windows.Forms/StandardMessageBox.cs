@@ -275,7 +275,7 @@ namespace TorvoZo.Windows.Forms
                     box.StartPosition = FormStartPosition.CenterScreen;
                     box.TopMost = true;
                 }
-                box.ShowDialog(owner);
+                WindowHost.ShowDialog(box, owner);
                 return box._result == StandardMessageBoxButtons.None ? box._closeResult : box._result;
             }
         }

@@ -64,6 +64,33 @@ namespace TorvoZo.Windows.Forms
         }
 
         /// <summary>
+        /// Shows window modally over owner. When it has closed, the window that had the keyboard takes it back, as on a
+        /// desktop: where no window manager hands the activation back, Mono leaves the keys with no window.
+        /// </summary>
+        public static DialogResult ShowDialog(Form window, IWin32Window owner)
+        {
+            Form opener = null;
+            foreach (Form form in Application.OpenForms)
+            {
+                if (form.ContainsFocus)
+                {
+                    opener = form;
+                }
+            }
+            try
+            {
+                return window.ShowDialog(owner);
+            }
+            finally
+            {
+                if (opener != null && opener.Visible && !opener.ContainsFocus)
+                {
+                    (opener.ActiveControl ?? opener).Focus();
+                }
+            }
+        }
+
+        /// <summary>
         /// Sets the manager's DialogResult and closes the form (FinishProcess may refuse).
         /// </summary>
         public void Close(DialogResult result)

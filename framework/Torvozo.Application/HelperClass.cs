@@ -251,7 +251,7 @@ namespace Torvozo.Application
                 {
                     using (ChoiceMessageBox box = new ChoiceMessageBox(text, caption, icon, buttons, defaultButton))
                     {
-                        box.ShowDialog(Form.ActiveForm);
+                        WindowHost.ShowDialog(box, Form.ActiveForm);
                         return box._result;
                     }
                 }
