@@ -555,19 +555,104 @@ namespace CashDesk.Tests
         }
 
         [Fact]
-        public void DigitsTypedAfterTheWizardHasClosedSetTheNextLinesQuantity()
+        public void DigitsTypedAfterEachWizardHasClosedSetTheNextLinesQuantity()
         {
             using (new TestData())
             {
                 List<string> rows = null;
                 Desk(form =>
                 {
-                    Ui.Click(form, "Add");
-                    form.Manager.ProcessKeyPress(new KeyPressEventArgs('2'));
-                    Ui.Click(form, "Add");
+                    Ui.Keys(form, "3");
+                    Ui.Click(form, "Add line");
+                    Ui.Keys(form, "2");
+                    Ui.Click(form, "Add line");
+                    Ui.Keys(form, "4");
+                    Ui.Click(form, "Add line");
                     rows = Rows(form);
                 });
+                Assert.EndsWith("| 62.00 CHF | 186.00 CHF", rows[0]);
                 Assert.EndsWith("| 62.00 CHF | 124.00 CHF", rows[3]);
+                Assert.EndsWith("| 62.00 CHF | 248.00 CHF", rows[6]);
+            }
+        }
+
+        [Fact]
+        public void BackInTheSeasonPassWizardReturnsToTheStepsOfTheLineNotYetSaved()
+        {
+            using (TestData data = new TestData())
+            {
+                List<string> rows = null;
+                List<string> backTo = new List<string>();
+                Desk(form =>
+                {
+                    Press(form, "Sale line", "Season pass", "Main");
+                    Ui.Click(form, "Add line");
+                    rows = Rows(form);
+                }, Wizard(form =>
+                {
+                    string title = Title(form);
+                    if (title.Contains("Holder name") && Ui.TextBoxes(form).First().Text.Length == 0)
+                    {
+                        Answer(form, "Lena Muster");
+                    }
+                    else if (title.Contains("Birth date"))
+                    {
+                        Ui.All(form).OfType<DateTimePicker>().First().Value = new DateTime(2015, 3, 1);
+                    }
+                    else if (Ui.All(form).OfType<CheckBox>().Any(c => c.Text == "Photo on card"))
+                    {
+                        if (backTo.Count == 4)
+                        {
+                            return Finish(form);
+                        }
+                        for (int i = 0; i < 2; i++)
+                        {
+                            Ui.Click(form, "< Back");
+                            backTo.Add(Title(form).Contains("Birth date") ? "Birth date" : Title(form).Contains("Holder name") ? "Holder name" : Title(form));
+                        }
+                    }
+                    return false;
+                }));
+                Assert.Equal(new[] { "Birth date", "Holder name", "Birth date", "Holder name" }, backTo);
+                Assert.Contains("Season pass, Adult", rows[0]);
+                Assert.Contains("Value=\"Lena Muster\"", Stored(data));
+            }
+        }
+
+        [Fact]
+        public void HolderNameTypedOnTheFirstPassIsOfferedWholeOnTheSecond()
+        {
+            using (new TestData())
+            {
+                string offered = null;
+                Desk(form =>
+                {
+                    Ui.Keys(form, "2");
+                    Press(form, "Sale line", "Season pass", "Main");
+                    Ui.Click(form, "Add line");
+                }, Wizard(form =>
+                {
+                    string title = Title(form);
+                    if (title.Contains("Holder name") && title.Contains("1/2"))
+                    {
+                        if (Ui.TextBoxes(form).First().Text.Length == 0)
+                        {
+                            Ui.Keys(form, "Anna Holder");
+                            Ui.All(form).OfType<CheckBox>().First(c => c.Text == "Apply to all").Checked = false;
+                        }
+                    }
+                    else if (title.Contains("Holder name"))
+                    {
+                        offered = Ui.TextBoxes(form).First().Text;
+                        return Ui.Click(form, "Cancel");
+                    }
+                    else if (title.Contains("Birth date"))
+                    {
+                        Ui.All(form).OfType<DateTimePicker>().First().Value = new DateTime(2015, 3, 1);
+                    }
+                    return false;
+                }));
+                Assert.Equal("Anna Holder", offered);
             }
         }
 

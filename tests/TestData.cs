@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Windows.Forms;
 
 namespace CashDesk.Tests
@@ -133,6 +134,66 @@ namespace CashDesk.Tests
                 keyPress.Invoke(window, new object[] { new KeyPressEventArgs(key) });
             }
         }
+
+        /// <summary>
+        /// Types text on the keyboard: the X server hands each key press and release to the window, as to the window
+        /// under the pointer, and the program passes them on to the control that has its keyboard. Returns once the
+        /// program has taken them.
+        /// </summary>
+        public static void Keys(Form window, string text)
+        {
+            IntPtr display = XOpenDisplay(IntPtr.Zero);
+            try
+            {
+                foreach (char key in text)
+                {
+                    // A capital is typed with the shift key held.
+                    int[] keysyms = char.IsUpper(key) ? new[] { 0xffe1, char.ToLowerInvariant(key), char.ToLowerInvariant(key), 0xffe1 } : new int[] { key, key };
+                    for (int i = 0; i < keysyms.Length; i++)
+                    {
+                        XKeyEvent e = new XKeyEvent { display = display, window = window.Handle, root = XDefaultRootWindow(display), same_screen = 1 };
+                        e.keycode = XKeysymToKeycode(display, (IntPtr)keysyms[i]);
+                        e.type = i < keysyms.Length / 2 ? 2 : 3;
+                        e.state = keysyms.Length > 2 && i > 0 && i < 3 ? 1 : 0;
+                        XSendEvent(display, window.Handle, false, IntPtr.Zero, ref e);
+                    }
+                }
+            }
+            finally
+            {
+                XCloseDisplay(display);
+            }
+            for (int i = 0; i < 20; i++)
+            {
+                System.Windows.Forms.Application.DoEvents();
+                System.Threading.Thread.Sleep(25);
+            }
+        }
+
+        [StructLayout(LayoutKind.Sequential, Size = 192)]
+        private struct XKeyEvent
+        {
+            public int type;
+            public IntPtr serial;
+            public int send_event;
+            public IntPtr display, window, root, subwindow, time;
+            public int x, y, x_root, y_root, state, keycode, same_screen;
+        }
+
+        [DllImport("libX11")]
+        private static extern IntPtr XOpenDisplay(IntPtr name);
+
+        [DllImport("libX11")]
+        private static extern int XCloseDisplay(IntPtr display);
+
+        [DllImport("libX11")]
+        private static extern IntPtr XDefaultRootWindow(IntPtr display);
+
+        [DllImport("libX11")]
+        private static extern byte XKeysymToKeycode(IntPtr display, IntPtr keysym);
+
+        [DllImport("libX11")]
+        private static extern int XSendEvent(IntPtr display, IntPtr window, bool propagate, IntPtr eventMask, ref XKeyEvent e);
 
         /// <summary>
         /// The visible text boxes of a control, from top to bottom.
