@@ -591,7 +591,7 @@ namespace CashDesk.Tests
                 }, Wizard(form =>
                 {
                     string title = Title(form);
-                    if (title.Contains("Holder name") && Ui.TextBoxes(form).First().Text.Length == 0)
+                    if (title.Contains("Holder name"))
                     {
                         Answer(form, "Lena Muster");
                     }
@@ -625,6 +625,7 @@ namespace CashDesk.Tests
             using (new TestData())
             {
                 string offered = null;
+                bool typed = false;
                 Desk(form =>
                 {
                     Ui.Keys(form, "2");
@@ -635,9 +636,12 @@ namespace CashDesk.Tests
                     string title = Title(form);
                     if (title.Contains("Holder name") && title.Contains("1/2"))
                     {
-                        if (Ui.TextBoxes(form).First().Text.Length == 0)
+                        if (!typed)
                         {
+                            // The box may offer a name remembered from an earlier sale.
+                            Ui.TextBoxes(form).First().Text = string.Empty;
                             Ui.Keys(form, "Anna Holder");
+                            typed = true;
                             Ui.All(form).OfType<CheckBox>().First(c => c.Text == "Apply to all").Checked = false;
                         }
                     }
