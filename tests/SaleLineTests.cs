@@ -397,6 +397,21 @@ namespace CashDesk.Tests
             Ui.TextBoxes(form).First().Text = text;
         }
 
+        /// <summary>Answers a season pass's holder name or birth date step; false on another step.</summary>
+        private static bool HolderData(Form form)
+        {
+            string title = Title(form);
+            if (title.Contains("Holder name"))
+            {
+                Answer(form, "Lena Muster");
+            }
+            else if (title.Contains("Birth date"))
+            {
+                Ui.All(form).OfType<DateTimePicker>().First().Value = new DateTime(2015, 3, 1);
+            }
+            return title.Contains("Holder name") || title.Contains("Birth date");
+        }
+
         [Fact]
         public void ChoosingTicketAsMediumInTheWizardTakesTheKeycardDepositOffTheLine()
         {
@@ -620,16 +635,7 @@ namespace CashDesk.Tests
                     rows = Rows(form);
                 }, Wizard(form =>
                 {
-                    string title = Title(form);
-                    if (title.Contains("Holder name"))
-                    {
-                        Answer(form, "Lena Muster");
-                    }
-                    else if (title.Contains("Birth date"))
-                    {
-                        Ui.All(form).OfType<DateTimePicker>().First().Value = new DateTime(2015, 3, 1);
-                    }
-                    else if (Ui.All(form).OfType<CheckBox>().Any(c => c.Text == "Photo on card"))
+                    if (!HolderData(form) && Ui.All(form).OfType<CheckBox>().Any(c => c.Text == "Photo on card"))
                     {
                         if (backTo.Count == 4)
                         {
@@ -800,16 +806,7 @@ namespace CashDesk.Tests
                     rows = Rows(form);
                 }, Wizard(form =>
                 {
-                    string title = Title(form);
-                    if (title.Contains("Holder name"))
-                    {
-                        Answer(form, "Lena Muster");
-                    }
-                    else if (title.Contains("Birth date"))
-                    {
-                        Ui.All(form).OfType<DateTimePicker>().First().Value = new DateTime(2015, 3, 1);
-                    }
-                    else if (Ui.All(form).OfType<CheckBox>().Any(c => c.Text == "Photo on card"))
+                    if (!HolderData(form) && Ui.All(form).OfType<CheckBox>().Any(c => c.Text == "Photo on card"))
                     {
                         Ui.All(form).OfType<CheckBox>().First(c => c.Text == "Photo on card").Checked = true;
                         return Finish(form);
