@@ -273,6 +273,22 @@ namespace CashDesk.Tests
         }
 
         [Fact]
+        public void LetterConfigurationWithoutAShipperAddressSaysWhyItIsRefused()
+        {
+            using (new TestData())
+            {
+                List<string> messages = SupervisorDesk.Run(form => SupervisorDesk.Press(form, "Letter configuration"), Edit("Letter configuration", form =>
+                {
+                    Ui.TextBoxes(form).First(t => t.Text == "cashdesk@localhost").Text = "";
+                    Ui.Click(form, "OK");
+                    Ui.Click(form, "Cancel");
+                }, false));
+
+                Assert.Contains(messages, m => m.Contains("The shipper address is not a valid e-mail address."));
+            }
+        }
+
+        [Fact]
         public void FiscalPrinterIsInitialisedWithTheNewDeviceIdAndSaved()
         {
             using (TestData data = new TestData())

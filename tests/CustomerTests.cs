@@ -127,6 +127,17 @@ namespace CashDesk.Tests
         }
 
         [Fact]
+        public void ShiftTurnoverLeavesOutACapturedOrderNotYetPaid()
+        {
+            using (new TestData())
+            {
+                List<string> shown = Session("supervisor", new[] { "Orders" }, "Muster week");
+                Assert.Contains("217.00 CHF", shown);
+                Assert.Contains(shown, s => s.StartsWith("Shift turnover") && s.EndsWith(" 0.00 CHF"));
+            }
+        }
+
+        [Fact]
         public void PayOnACapturedOrderStoresItsLinesInTheOrderAndReturnsToTheOrderList()
         {
             using (new TestData())

@@ -52,12 +52,14 @@ namespace CashDesk.Tests
                 LoginView login = Login();
                 ShiftView shift = OpenShift(login);
                 Sale(login, shift, "1", 2, "1", 124m);
-                Sale(login, shift, "2", 1, "1", 45m);
+                Sale(login, shift, "2", 1, "4", 50m);
                 using (ShiftHistoryWindowManager manager = new ShiftHistoryWindowManager(new Context(login, shift, null, null)))
                 {
                     string[] texts = manager.ObjectTable.Rows.Cast<DataRow>().Select(r => r["Text"] + "|" + r["Amount"]).ToArray();
                     Assert.Contains(texts, t => t.StartsWith("Day pass") && t.EndsWith("|124.00"));
                     Assert.Contains(texts, t => t.StartsWith("Afternoon pass"));
+                    // the payment of 50.00 EUR in francs, at the seed's rate of 0.94
+                    Assert.Contains("Cash EUR|47.00", texts);
                     Assert.EndsWith(" 2", manager.ControlHeader);
                 }
             }
@@ -211,6 +213,50 @@ namespace CashDesk.Tests
                 XElement current = DataStore.Find("Transactions", (int)cancelled.Attribute("CancelledByTransactionId"));
                 Assert.Equal("Open", (string)current.Attribute("Status"));
                 Assert.Equal(-124m, decimal.Parse((string)current.Attribute("Amount"), CultureInfo.InvariantCulture));
+            }
+        }
+
+        [Fact]
+        public void CancellingASaleWithoutItsPaymentsClosesTheCancellingSaleWithoutCounterPayments()
+        {
+            using (new TestData())
+            {
+                LoginView login = Login("2", "9876");
+                ShiftView shift = OpenShift(login);
+                TransactionView sale = Sale(login, shift, "1", 2, "1", 124m);
+                string messages = "";
+                XElement cancelled = DataStore.Find("Transactions", int.Parse(sale.Id));
+                RunDesk("supervisor", "9876", form =>
+                {
+                    if (form.Text == "Shift history")
+                    {
+                        Select(Grid(form), "Day pass");
+                        Ui.Click(form, "Cancel sale");
+                        return Ui.Click(form, "OK");
+                    }
+                    if (form is StandardMessageBox)
+                    {
+                        string text = string.Join(" ", Ui.All(form).OfType<Label>().Select(l => l.Text));
+                        messages += text + "\n";
+                        return Ui.Click(form, text.Contains("with payments") ? "&No" : "&Yes") || Ui.Click(form, "OK");
+                    }
+                    return Ui.Click(form, "OK") || Ui.Click(form, "Finish all");
+                }, desk =>
+                {
+                    // The main window's follow-up closes the cancelling sale once its issuing is done.
+                    for (DateTime end = DateTime.Now.AddSeconds(30); DateTime.Now < end && !DataStore.Items("Transactions").Any(t => (string)t.Attribute("CancelledTransactionId") == sale.Id && (string)t.Attribute("Status") == "Closed");)
+                    {
+                        System.Windows.Forms.Application.DoEvents();
+                        System.Threading.Thread.Sleep(50);
+                    }
+                });
+
+                Assert.Contains("with payments", messages);
+                Assert.DoesNotContain("not paid", messages);
+                XElement current = DataStore.Find("Transactions", (int)cancelled.Attribute("CancelledByTransactionId"));
+                Assert.Equal("Closed", (string)current.Attribute("Status"));
+                Assert.Equal(-124m, decimal.Parse((string)current.Attribute("Amount"), CultureInfo.InvariantCulture));
+                Assert.DoesNotContain(DataStore.Items("PaymentOperations"), p => (string)p.Attribute("TransactionId") == (string)current.Attribute("Id"));
             }
         }
 

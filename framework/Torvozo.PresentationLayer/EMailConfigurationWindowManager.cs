@@ -81,23 +81,33 @@ namespace Torvozo.PresentationLayer
         }
 
         /// <summary>
-        /// Checks the entries: a server, a port from 1 to 65535 and well-formed addresses.
+        /// Checks the entries: a server, a port from 1 to 65535 and well-formed addresses; a refused entry says why.
         /// </summary>
         public virtual EMailConfigurationValidityEnum IsEMailConfigurationValid()
         {
             if (string.IsNullOrEmpty(_smtpServerAddress.Trim()))
             {
-                return EMailConfigurationValidityEnum.InvalidInput;
+                return Refused(EMailConfigurationValidityEnum.InvalidInput, Properties.Resources.SMTPServerAddressMissing);
             }
             if (_smtpPortNumber < 1 || _smtpPortNumber > 65535)
             {
-                return EMailConfigurationValidityEnum.PortNumberInvalid;
+                return Refused(EMailConfigurationValidityEnum.PortNumberInvalid, Properties.Resources.SMTPPortNumberInvalid);
             }
-            if (!IsMailAddress(_shipperAddress, false) || !IsMailAddress(_feedbackEMailAddress, true))
+            if (!IsMailAddress(_shipperAddress, false))
             {
-                return EMailConfigurationValidityEnum.MailAddressFormatInvalid;
+                return Refused(EMailConfigurationValidityEnum.MailAddressFormatInvalid, Properties.Resources.ShipperAddressInvalid);
+            }
+            if (!IsMailAddress(_feedbackEMailAddress, true))
+            {
+                return Refused(EMailConfigurationValidityEnum.MailAddressFormatInvalid, Properties.Resources.FeedbackEMailAddressInvalid);
             }
             return EMailConfigurationValidityEnum.Valid;
+        }
+
+        private EMailConfigurationValidityEnum Refused(EMailConfigurationValidityEnum validity, string reason)
+        {
+            OnStandardMessageBoxRequired(new StandardMessageBoxEventArgs(reason, TitleText, StandardMessageBoxButtons.Ok, StandardMessageBoxIcon.Error));
+            return validity;
         }
 
         private static bool IsMailAddress(string address, bool emptyAllowed)
@@ -170,6 +180,9 @@ namespace Torvozo.PresentationLayer
                 AddRow(table, Properties.Resources.Password, _password);
                 AddRow(table, Properties.Resources.UseSSLEncryption, _ssl);
                 AddRow(table, Properties.Resources.FeedbackEMailAddress, _feedback);
+                // The space left over goes to an empty last row, so that each label stays beside its box.
+                table.RowStyles.Add(new RowStyle(SizeType.Percent, 100f));
+                table.RowCount++;
                 Controls.Add(table);
                 RefreshFromManager();
                 _shipper.TextChanged += delegate { if (!_refreshing) _manager.ShipperAddress = _shipper.Text; };

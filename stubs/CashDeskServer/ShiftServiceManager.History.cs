@@ -138,7 +138,7 @@ namespace Torvozo.CashDeskServices
                 }
                 foreach (XElement payment in TransactionServiceManager.Payments(id))
                 {
-                    decimal amount = CustomerData.Amount(payment, "Amount");
+                    decimal amount = CustomerData.Amount(payment, "AmountInMainCurrency");
                     table.Rows.Add(id, number, date, CustomerData.Attr(payment, "Id"), false, CustomerData.Attr(payment, "StringRepresentation") ?? string.Empty,
                         1, amount, amount, amount < 0m ? "Refunded" : "Paid", b2bCustomer);
                 }
@@ -385,7 +385,7 @@ namespace Torvozo.CashDeskServices
         /// <summary>
         /// Cancels every line of the sale by counter lines in the current sale (negative sales in the NegativeSales modes)
         /// and, in the modes MixedWithTickets and NegativeSalesWithTickets, its payments by counter payments. Returns the
-        /// counter lines.
+        /// counter lines. The mode is kept on the current sale: in WithTickets and NegativeSalesOnly it closes without payments.
         /// </summary>
         public ProductOperationView[] CancelTransaction(LoginView login, ShiftView shift, TransactionView currentTransaction, TransactionView transactionToCancel, TransactionCancellationModeEnum mode)
         {
@@ -429,6 +429,7 @@ namespace Torvozo.CashDeskServices
             target.SetAttributeValue("CancelledByTransactionId", currentTransaction.Id);
             XElement current = TransactionServiceManager.Find(currentTransaction);
             current.SetAttributeValue("CancelledTransactionId", transactionToCancel.Id);
+            current.SetAttributeValue("CancellationMode", mode.ToString());
             current.SetAttributeValue("B2BCustomerId", CustomerData.Attr(target, "B2BCustomerId"));
             SalesStore.Changed();
             return counterLines.ToArray();

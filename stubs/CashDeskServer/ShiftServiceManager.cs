@@ -237,7 +237,7 @@ namespace Torvozo.CashDeskServices
                 return 0m;
             }
             return DataStore.Items("Transactions")
-                .Where(t => BackOfficeData.Attr(t, "ShiftId") == shiftView.Id && !BackOfficeData.Flag(t, "Cancelled"))
+                .Where(t => BackOfficeData.Attr(t, "ShiftId") == shiftView.Id && BackOfficeData.Attr(t, "Status") == "Closed" && !BackOfficeData.Flag(t, "Cancelled"))
                 .Sum(t => BackOfficeData.Attr(t, "AmountInMainCurrency") != null
                     ? BackOfficeData.Amount(t, "AmountInMainCurrency") : BackOfficeData.Amount(t, "Amount"));
         }

@@ -796,8 +796,8 @@ namespace Torvozo.CashDeskServices
         #region Closing
 
         /// <summary>
-        /// Closes the transaction when the payments (in the main currency) cover the amount; a cash overpayment becomes the
-        /// change given back; the carriers' permissions it refunds lose the refunded units. An empty transaction stays open for the next sale.
+        /// Closes the transaction when the payments (in the main currency) cover the amount, or when it cancels a sale in a
+        /// mode without payments; a cash overpayment becomes the change given back; the carriers' permissions it refunds lose the refunded units. An empty transaction stays open for the next sale.
         /// </summary>
         public ValidationView CloseTransaction(LoginView login, ShiftView shift, TransactionView transaction)
         {
@@ -817,11 +817,12 @@ namespace Torvozo.CashDeskServices
             decimal rounding = Payments(transaction.Id).Sum(p => SalesStore.Dec(p, "AmountDifferenceInMainCurrency"));
             decimal open = amount + PaymentOperationServiceManager.Tips(transaction.Id) - paid - rounding;
             bool basketFiller = IsBasketFiller(login, shift, transaction).Value;
-            if (!basketFiller && (amount >= 0m ? open > 0m : open < 0m))
+            bool withoutPayments = new[] { "WithTickets", "NegativeSalesOnly" }.Contains(SalesStore.Str(element, "CancellationMode"));
+            if (!basketFiller && !withoutPayments && (amount >= 0m ? open > 0m : open < 0m))
             {
                 return ValidationView.Fail("The transaction is not paid: " + SalesStore.Money(open) + " remain open.");
             }
-            SalesStore.Set(element, "Change", -open);
+            SalesStore.Set(element, "Change", withoutPayments ? 0m : -open);
             SalesStore.Set(element, "Status", "Closed");
             SalesStore.Set(element, "ClosedDate", DateTime.Now);
             int number = DataStore.Items("Transactions").Where(t => SalesStore.Str(t, "ShiftId") == SalesStore.Str(element, "ShiftId") && SalesStore.Str(t, "Number") != null).Count() + 1;

@@ -20,6 +20,10 @@ namespace Torvozo.PresentationLayer.Properties
         public const string Password = "Password";
         public const string UseSSLEncryption = "Use SSL encryption";
         public const string FeedbackEMailAddress = "Feedback address";
+        public const string SMTPServerAddressMissing = "The SMTP server is missing.";
+        public const string SMTPPortNumberInvalid = "The SMTP port must be from 1 to 65535.";
+        public const string ShipperAddressInvalid = "The shipper address is not a valid e-mail address.";
+        public const string FeedbackEMailAddressInvalid = "The feedback address is not a valid e-mail address.";
         public const string Filter = "Filter";
         public const string Details = "Details";
         public const string Previous = "< Previous";
