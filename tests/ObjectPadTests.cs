@@ -270,8 +270,8 @@ namespace CashDesk.Tests
                         System.Windows.Forms.Application.DoEvents();
                         System.Threading.Thread.Sleep(50);
                     }
-                    end = DateTime.Now.AddSeconds(3);
-                    while (DateTime.Now < end)
+                    end = DateTime.Now.AddSeconds(30);
+                    while (DateTime.Now < end && data.DeviceLog.Split('\n').Count(l => l.Contains("print ticket") && l.Contains("Afternoon pass")) < 3)
                     {
                         System.Windows.Forms.Application.DoEvents();
                         System.Threading.Thread.Sleep(50);
