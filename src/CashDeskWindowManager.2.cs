@@ -367,6 +367,7 @@ namespace Torvozo.CashDeskApplication
                                 validationView = CRMApplicationHelper.StopOrderCapture(loginView, _capturingOrder.Id);
                                 Torvozo.Application.HelperClass.ShowValidationViewMessage(this, validationView);
                             }
+                            _capturingOrder = null;
                         }
                         // show list of available orders to sell
                         else

@@ -261,6 +261,37 @@ namespace CashDesk.Tests
         }
 
         [Fact]
+        public void ASaleThatCancelsAnotherIsRefusedForCancelling()
+        {
+            using (new TestData())
+            {
+                LoginView login = Login("2", "9876");
+                ShiftView shift = OpenShift(login);
+                TransactionView sale = Sale(login, shift, "1", 2, "1", 124m);
+                TransactionView cancelling = TransactionServiceManager.MyInstance.CreateTransaction(login, shift);
+                ShiftServiceManager.MyInstance.CancelTransaction(login, shift, cancelling, sale, TransactionCancellationModeEnum.WithTickets);
+                Assert.True(TransactionServiceManager.MyInstance.CloseTransaction(login, shift, cancelling).Value);
+                string messages = "";
+                RunDesk("supervisor", "9876", form =>
+                {
+                    if (form is StandardMessageBox)
+                    {
+                        messages += string.Join(" ", Ui.All(form).OfType<Label>().Select(l => l.Text)).Trim() + "\n";
+                    }
+                    else if (form.Text == "Shift history")
+                    {
+                        Select(Grid(form), "Cancellation");
+                        Ui.Click(form, "Cancel sale");
+                    }
+                    return Ui.Click(form, "OK");
+                }, desk => { });
+
+                Assert.Equal("The transaction cancels another transaction.\n", messages);
+                Assert.DoesNotContain(DataStore.Items("Transactions"), t => (string)t.Attribute("CancelledTransactionId") == cancelling.Id);
+            }
+        }
+
+        [Fact]
         public void CancellingASaleLineRefundsItInTheCurrentSale()
         {
             using (new TestData())

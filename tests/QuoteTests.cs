@@ -17,10 +17,11 @@ namespace CashDesk.Tests
         /// The supervisor captures the quote from the Orders pad and ends its capture with Pay. Each window met is written
         /// down ("title: texts | rows", the chosen row starred) and answered: the quote's row of the pad chosen (the pad
         /// shown again: Cancel), the choice's row of the mail-or-print window (null: Cancel), the e-mail window sent, the
-        /// invoice printed, a question answered Yes. Returns those windows, the message boxes and the main window's
-        /// texts while capturing ("Main: ...").
+        /// invoice printed, a question answered Yes (the closing of orders: Cancel). Then the buttons afterwards are
+        /// pressed. Returns those windows, the message boxes and the main window's texts while capturing ("Main: ...")
+        /// and after those buttons ("After: ...").
         /// </summary>
-        private static List<string> CaptureAndPay(string quote, string choice)
+        private static List<string> CaptureAndPay(string quote, string choice, params string[] afterwards)
         {
             List<string> shown = new List<string>();
             bool captured = false;
@@ -29,11 +30,13 @@ namespace CashDesk.Tests
                 SupervisorDesk.Press(form, "Orders");
                 shown.Add("Main: " + SupervisorDesk.Texts(form));
                 SupervisorDesk.Press(form, "Pay");
+                SupervisorDesk.Press(form, afterwards);
+                shown.Add("After: " + SupervisorDesk.Texts(form));
             }, form =>
             {
                 if (!(form is SecondaryWindowForm))
                 {
-                    return Ui.Click(form, "&Yes");
+                    return Ui.Click(form, SupervisorDesk.Texts(form).Contains("Orders close") ? "Cancel" : "&Yes");
                 }
                 ListView pad = Ui.All(form).OfType<ListView>().FirstOrDefault();
                 ListBox box = Ui.All(form).OfType<ListBox>().FirstOrDefault();
@@ -94,6 +97,19 @@ namespace CashDesk.Tests
                 Assert.Equal("Open", (string)quote.Attribute("Status"));
                 Assert.Equal(new[] { "910.00", "490.00" }, quote.Elements("Line").Select(l => (string)l.Attribute("UnitPrice")));
                 Assert.Equal(string.Empty, Printout(data));
+            }
+        }
+
+        [Fact]
+        public void CloseOrdersAfterACaptureOffersTheOpenOrdersInsteadOfCapturingAgain()
+        {
+            using (TestData data = new TestData())
+            {
+                List<string> shown = CaptureAndPay("Tim day passes", null, "More jobs", "Close orders");
+
+                Assert.Contains(shown, s => s.StartsWith("Main: ") && s.Contains("Quote capture | Tim day passes"));
+                Assert.Contains(shown, s => s.Contains("Orders close"));
+                Assert.Contains(shown, s => s.StartsWith("After: ") && !s.Contains("Quote capture"));
             }
         }
 

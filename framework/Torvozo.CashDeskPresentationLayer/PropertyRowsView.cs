@@ -40,6 +40,9 @@ namespace Torvozo.CashDeskPresentationLayer
             _table.AutoScroll = true;
             _table.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
             _table.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100f));
+            // The space left over goes to an empty last row, so that each label stays beside its box.
+            _table.RowCount = 1;
+            _table.RowStyles.Add(new RowStyle(SizeType.Percent, 100f));
             Controls.Add(_table);
             INotifyPropertyChanged notifier = source as INotifyPropertyChanged;
             if (notifier != null)
@@ -262,15 +265,16 @@ namespace Torvozo.CashDeskPresentationLayer
                 // The filling row takes the height left by the others, so the table doesn't scroll.
                 control.Dock = DockStyle.Fill;
                 _table.AutoScroll = false;
-                _table.RowStyles[_table.RowStyles.Count - 1] = new RowStyle(SizeType.Percent, 100f);
+                _table.RowStyles[_table.RowStyles.Count - 2] = new RowStyle(SizeType.Percent, 100f);
+                _table.RowStyles[_table.RowStyles.Count - 1] = new RowStyle(SizeType.AutoSize);
             }
             return control;
         }
 
         private void AddRow(string label, Row row)
         {
-            int index = _table.RowCount++;
-            _table.RowStyles.Add(new RowStyle(SizeType.AutoSize));
+            int index = _table.RowCount++ - 1;
+            _table.RowStyles.Insert(index, new RowStyle(SizeType.AutoSize));
             row.Editor.Dock = row.Editor is Button || row.Editor is CheckBox ? DockStyle.None : DockStyle.Fill;
             row.Editor.Anchor = AnchorStyles.Left | AnchorStyles.Right | AnchorStyles.Top;
             if (label != null)

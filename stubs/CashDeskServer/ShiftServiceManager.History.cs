@@ -352,7 +352,7 @@ namespace Torvozo.CashDeskServices
         #region Cancellation of a sale
 
         /// <summary>
-        /// A closed sale of this shift that is not cancelled yet can be cancelled into the current sale, which must be open
+        /// A closed sale of this shift that is not cancelled yet and cancels no other can be cancelled into the current sale, which must be open
         /// and empty, by a user with the right TransactionCancel.
         /// </summary>
         public ValidationView ValidateCancelTransaction(LoginView login, ShiftView shift, TransactionView currentTransaction, TransactionView transactionToCancel)
@@ -365,6 +365,10 @@ namespace Torvozo.CashDeskServices
             if (!string.IsNullOrEmpty(CustomerData.Attr(target, "CancelledByTransactionId")))
             {
                 return new ValidationView(false, "The transaction is cancelled already.");
+            }
+            if (!string.IsNullOrEmpty(CustomerData.Attr(target, "CancelledTransactionId")))
+            {
+                return new ValidationView(false, "The transaction cancels another transaction.");
             }
             if (shift != null && CustomerData.Attr(target, "ShiftId") != shift.Id)
             {
