@@ -276,7 +276,7 @@ namespace CashDesk.Tests
                 {
                     if (form is StandardMessageBox)
                     {
-                        messages += string.Join(" ", Ui.All(form).OfType<Label>().Select(l => l.Text)).Trim() + "\n";
+                        messages += SupervisorDesk.Texts(form) + "\n";
                     }
                     else if (form.Text == "Shift history")
                     {
