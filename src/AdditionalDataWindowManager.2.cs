@@ -396,13 +396,13 @@ namespace Torvozo.CashDeskApplication
                                 header += " : " + (_currentAttribute.IndexQuantity + 1).ToString() + "/" + Math.Abs(_currentAttribute.Quantity).ToString();
                             }
                         }
-                        else if (_currentAttribute.PaymentOperationView != null && _paymentTypeView != null)
+                        else if (_currentAttribute != null && _currentAttribute.PaymentOperationView != null && _paymentTypeView != null)
                         {
                             // Payment and B2B customer attributes always display a fixed " : 1/1"
                             // counter because each is a single item.
                             header = _paymentTypeView.StringRepresentation + " : 1/1";
                         }
-                        else if (_currentAttribute.B2BCustomerView != null)
+                        else if (_currentAttribute != null && _currentAttribute.B2BCustomerView != null)
                         {
                             header = _currentAttribute.B2BCustomerView.StringRepresentation + " : 1/1";
                         }
