@@ -119,7 +119,7 @@ namespace Torvozo.CashDeskApplication
                                     // method decides which ones are shown.
                                     this._attributesArray[i, j] = new Attribute(this._context, this, this._productOperation, atv, Math.Abs(this._productOperation.Quantity), i, maxStepI, 0);
                                     this._attributesArray[i, j].ControlMustBeShow = false;
-                                    if (resetValueFlag != null)
+                                    if (resetValueFlag != null && r < resetValueFlag.Length)
                                     {
                                         this._attributesArray[i, j].ValueSkipped = resetValueFlag[r];
                                     }
@@ -201,7 +201,7 @@ namespace Torvozo.CashDeskApplication
                                         {
                                             this._attributesArray[i, j] = new Attribute(this._context, this, po, atv, Math.Abs(po.Quantity), i, Math.Abs(po.QuantityPerMainProduct), k);
                                             this._attributesArray[i, j].ControlMustBeShow = false;
-                                            if (resetValueFlag != null)
+                                            if (resetValueFlag != null && r < resetValueFlag.Length)
                                             {
                                                 this._attributesArray[i, j].ValueSkipped = resetValueFlag[r];
                                             }
@@ -278,7 +278,7 @@ namespace Torvozo.CashDeskApplication
                                         {
                                             this._attributesArray[i, j] = new Attribute(this._context, this, po, atv, Math.Abs(po.Quantity), i, Math.Abs(po.QuantityPerMainProduct), k);
                                             this._attributesArray[i, j].ControlMustBeShow = false;
-                                            if (resetValueFlag != null)
+                                            if (resetValueFlag != null && r < resetValueFlag.Length)
                                             {
                                                 this._attributesArray[i, j].ValueSkipped = resetValueFlag[r];
                                             }
@@ -351,7 +351,7 @@ namespace Torvozo.CashDeskApplication
                                         {
                                             this._attributesArray[i, j] = new Attribute(this._context, this, po, atv, Math.Abs(po.Quantity), i, Math.Abs(po.QuantityPerMainProduct), k);
                                             this._attributesArray[i, j].ControlMustBeShow = false;
-                                            if (resetValueFlag != null)
+                                            if (resetValueFlag != null && r < resetValueFlag.Length)
                                             {
                                                 this._attributesArray[i, j].ValueSkipped = resetValueFlag[r];
                                             }
@@ -423,7 +423,7 @@ namespace Torvozo.CashDeskApplication
                             {
                                 this._attributesArray[0, indexJ] = new Attribute(this._context, this, this._paymentOperation, atv);
                                 this._attributesArray[0, indexJ].ControlMustBeShow = false;
-                                if (resetValueFlag != null)
+                                if (resetValueFlag != null && r < resetValueFlag.Length)
                                 {
                                     this._attributesArray[0, indexJ].ValueSkipped = resetValueFlag[r];
                                 }
@@ -485,7 +485,7 @@ namespace Torvozo.CashDeskApplication
                             {
                                 this._attributesArray[0, indexJ] = new Attribute(this._context, this, this._b2bCustomer, atv);
                                 this._attributesArray[0, indexJ].ControlMustBeShow = false;
-                                if (resetValueFlag != null)
+                                if (resetValueFlag != null && r < resetValueFlag.Length)
                                 {
                                     this._attributesArray[0, indexJ].ValueSkipped = resetValueFlag[r];
                                 }
@@ -558,7 +558,7 @@ namespace Torvozo.CashDeskApplication
                         {
                             this._attributesArray[0, indexJ] = new Attribute(this._context, this, atv);
                             this._attributesArray[0, indexJ].ControlMustBeShow = false;
-                            if (resetValueFlag != null)
+                            if (resetValueFlag != null && r < resetValueFlag.Length)
                             {
                                 this._attributesArray[0, indexJ].ValueSkipped = resetValueFlag[r];
                             }
