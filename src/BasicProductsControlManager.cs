@@ -154,8 +154,8 @@ namespace Torvozo.CashDeskApplication
 		/// <summary>
 		/// mandatoryFL, recommendedFL and optionalFL hold first-level extras. The SL maps give, for
 		/// each first-level view, its second-level extras, and are looked up by the original view
-		/// instance, not by Id. Nothing is loaded when mainProductOperation is null, but
-		/// UpdateDisplayedData still runs and dereferences it.
+		/// instance, not by Id. Nothing is loaded when mainProductOperation is null, and no
+		/// amounts are displayed.
 		/// </summary>
 		protected BasicProductsControlManager(WindowManager windowManagerOwner, Context context, ProductOperationView mainProductOperation,
 			bool useExtendedProductOperationAdding, Dictionary<string, ProductOperationView> mandatoryFL, Dictionary<string, ProductOperationView> recommendedFL,
@@ -537,7 +537,8 @@ namespace Torvozo.CashDeskApplication
 					}
 					else if (this._displayedOperations.ContainsKey(id))
 					{
-						AdditionalProduct additionalProduct = this.CreateAdditionalProduct(epo.ProductOperation, this._initialProductTypes[id] == ProductTypeEnum.Mandatory);
+						bool isMandatory = !this._initialProductTypes.ContainsKey(id) || this._initialProductTypes[id] == ProductTypeEnum.Mandatory;
+						AdditionalProduct additionalProduct = this.CreateAdditionalProduct(epo.ProductOperation, isMandatory);
 						if (additionalProduct != null)
 						{
 							this._displayedOperations[additionalProduct.Identifier] = additionalProduct;
@@ -552,7 +553,7 @@ namespace Torvozo.CashDeskApplication
 									newAmt *= this._productOperations[this._linkedIdToMainId[id]].Quantity;
 								}
 
-								if (this._initialProductTypes[id] == ProductTypeEnum.Mandatory)
+								if (isMandatory)
 								{
 									newMndAmt += newAmt;
 								}
@@ -1129,10 +1130,15 @@ namespace Torvozo.CashDeskApplication
 		}
 
 		/// <summary>
-		/// Needs _mainProductOperation to be set.
+		/// Does nothing when _mainProductOperation is not set.
 		/// </summary>
 		private void UpdateAmounts()
 		{
+			if (this._mainProductOperation == null)
+			{
+				return;
+			}
+
 			// Get Currency
 			if (!string.IsNullOrEmpty(this._mainProductOperation.CurrencyId) && !this._currencies.ContainsKey(this._mainProductOperation.CurrencyId))
 			{
@@ -1247,6 +1253,11 @@ namespace Torvozo.CashDeskApplication
 			bool quantityPerMainProductChanged = (this._productOperations[id].QuantityPerMainProduct != newSecondQuantity);
 			firstLevelProductOperation.Quantity = newFirstQuantity;
 			firstLevelProductOperation.QuantityPerMainProduct = newSecondQuantity;
+
+			if (this.IsProductRestrictionsInitializationNeeded(id))
+			{
+				this.InitializeProductRestrictions(id);
+			}
 
 			// With two levels and no price right, a changed per-main quantity can ask the service
 			// for a new price on the working clone, unless extended adding is in use.
