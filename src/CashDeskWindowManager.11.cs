@@ -123,7 +123,7 @@ namespace Torvozo.CashDeskApplication
 						{
 							_currentContext.ProductOperation.Quantity = Decimal.ToInt32((Decimal)numericAttributeType.DefaultValue);
 						}
-						else if (Decimal.TryParse(numericAttributeType.DefaultValue.ToString(), out preferredQuantity))
+						else if (numericAttributeType.DefaultValue != null && Decimal.TryParse(numericAttributeType.DefaultValue.ToString(), out preferredQuantity))
 						{
 							_currentContext.ProductOperation.Quantity = Decimal.ToInt32(preferredQuantity);
 						}
@@ -220,7 +220,7 @@ namespace Torvozo.CashDeskApplication
 									// With TomorrowHour 16:00, a tomorrow default gives
 									// TomorrowAndBlocked at 17:30 and Tomorrow at 15:00. A
 									// TomorrowHour of 00:00 never blocks.
-									_dateMode = ((validityStartDatePreference.TomorrowHour.TimeOfDay > TimeSpan.Zero) && (DateTime.Now.TimeOfDay >= validityStartDatePreference.TomorrowHour.TimeOfDay)) ? DateMode.TomorrowAndBlocked : DateMode.Tomorrow;
+									_dateMode = ((validityStartDatePreference != null) && (validityStartDatePreference.TomorrowHour.TimeOfDay > TimeSpan.Zero) && (DateTime.Now.TimeOfDay >= validityStartDatePreference.TomorrowHour.TimeOfDay)) ? DateMode.TomorrowAndBlocked : DateMode.Tomorrow;
 								}
 								else
 								{
@@ -554,7 +554,6 @@ namespace Torvozo.CashDeskApplication
 				productOperation.SourceId = _currentContext.ProductOperation.SourceId;
 				productOperation.SourceParameterIds = _currentContext.ProductOperation.SourceParameterIds;
 				productOperation.StringRepresentation = _currentContext.ProductOperation.StringRepresentation;
-				productOperation.Type = _currentContext.ProductOperation.Type;
 				productOperation.UnitPrice = _currentContext.ProductOperation.UnitPrice;
 				productOperation.ValidityCategoryId = _currentContext.ProductOperation.ValidityCategoryId;
 				productOperation.ValidityEndDate = _currentContext.ProductOperation.ValidityEndDate;
