@@ -725,7 +725,8 @@ namespace Torvozo.CashDeskApplication
 					break;
 				}
 				else if (_validateRecycleDataCarrierResult != null &&
-					_recycleDataCarrierResult == null)
+					_recycleDataCarrierResult == null &&
+					_ejectRecycledDataCarrierResult == null)
 				{
 					switch (_validateRecycleDataCarrierResult.Value)
 					{
@@ -849,7 +850,8 @@ namespace Torvozo.CashDeskApplication
 					// number.
 					if (_validateRecycleDataCarrierResult != null &&
 						_validateRecycleDataCarrierResult.Value == RecycleDataCarrierValidationValueEnum.Needed &&
-						_validateRecycleDataCarrierAnswer == StandardMessageBoxButtons.No)
+						_validateRecycleDataCarrierAnswer == StandardMessageBoxButtons.No &&
+						_ejectRecycledDataCarrierResult == null)
 					{
 						_totalDataCarriersNumber++;
 					}
