@@ -624,7 +624,8 @@ namespace Torvozo.CashDeskApplication
 
                 this.Cursor = Cursors.WaitCursor;
                 // The shift is reopened with the supervisor login before the context switches; on
-                // failure the cashier login is restored through DisconnectSupervisor.
+                // failure the cashier login, kept here, is restored through DisconnectSupervisor.
+                _cashierLogin = _currentContext.Login;
                 ValidationView validationView = ShiftServiceManager.MyInstance.OpenShift(login, _currentContext.Shift);
                 if (validationView != null && !validationView.Value)
                 {
@@ -639,8 +640,6 @@ namespace Torvozo.CashDeskApplication
                     return;
                 }
 
-                // The cashier login is kept so DisconnectSupervisor can restore it.
-                _cashierLogin = _currentContext.Login;
                 _currentContext.Login = login;
 
                 UpdateContextWithPreferredData(PreferredDataEnum.All);
