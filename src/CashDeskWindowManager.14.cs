@@ -156,7 +156,7 @@ namespace Torvozo.CashDeskApplication
 									}
 									else
 									{
-										fileName = new Guid().ToString();
+										fileName = Guid.NewGuid().ToString();
 									}
 									fileName += ".pdf";
 									// The PDF is written to the common application data folder
