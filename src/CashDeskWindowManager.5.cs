@@ -323,6 +323,8 @@ namespace Torvozo.CashDeskApplication
                                                              base.Connection2ndLine.Color);
                 }
 
+                this._connection2ndLine.Text = base.Connection2ndLine.Text;
+
                 if (!String.IsNullOrEmpty(this._userName))
                 {
                     if (!String.IsNullOrEmpty(base.Connection2ndLine.Text))
