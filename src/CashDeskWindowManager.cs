@@ -150,6 +150,8 @@ namespace Torvozo .CashDeskApplication
 				// The first product that validation does not reject wins, so list order decides.
 				foreach (ProductView product in products)
 				{
+					_currentContext.ProductOperation.ProductId = product != null && !string.IsNullOrEmpty(product.Id) ? product.Id : string.Empty;
+
 					result = ProductOperationServiceManager.MyInstance.ValidateProduct(_currentContext.Login, _currentContext.Shift, _currentContext.Transaction, _currentContext.ProductOperation, product);
 					if (result == null || result.Value)
 					{
@@ -164,6 +166,7 @@ namespace Torvozo .CashDeskApplication
 			// is refreshed here directly instead.
 			if (productToSet == null && _product == null || (productToSet != null && !string.IsNullOrEmpty(productToSet.Id) && _product != null && productToSet.Id == _product.Id))
 			{
+				_currentContext.ProductOperation.ProductId = _product != null && !string.IsNullOrEmpty(_product.Id) ? _product.Id : string.Empty;
 				UpdateCurrentOperation();
 			}
 			else
