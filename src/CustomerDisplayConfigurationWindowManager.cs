@@ -105,12 +105,21 @@ namespace Torvozo.CashDeskApplication
 
                 this.CustomerDisplayEnabled = this._customerDisplayConfiguration.CustomerDisplayEnabled;
 
-                // The first available type is always preselected, not the stored DisplayType. Its
-                // setter refills the channel list, which has to happen before the stored channel
-                // is searched for below.
+                // The stored DisplayType is preselected when available, otherwise the first
+                // available type. Its setter refills the channel list, which has to happen before
+                // the stored channel is searched for below.
                 if (this.AvailableDisplayTypes.Length > 0)
                 {
-                    this.DisplayType = this.AvailableDisplayTypes[0];
+                    OneToOneRelationStruct selectedDisplayType = this.AvailableDisplayTypes[0];
+                    foreach (OneToOneRelationStruct availableDisplayType in this.AvailableDisplayTypes)
+                    {
+                        if (this._customerDisplayConfiguration.DisplayType.Equals(availableDisplayType.RelatedObject))
+                        {
+                            selectedDisplayType = availableDisplayType;
+                            break;
+                        }
+                    }
+                    this.DisplayType = selectedDisplayType;
                 }
 
                 foreach (OneToOneRelationStruct availableCommunicationChannel in this.AvailableCommunicationChannels)
