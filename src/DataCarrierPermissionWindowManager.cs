@@ -570,7 +570,7 @@ namespace Torvozo.CashDeskApplication
                         // UnitPrice and Price are not editable controls; they only rewrite
                         // RefundCreditLabel and are registered in the dictionary only when they
                         // carry a non-empty value, so Attributes never sends them back.
-                        string unitPriceValue = ((StringAttributeTypeView)attributeType).DefaultValue.ToString();
+                        string unitPriceValue = Convert.ToString(((StringAttributeTypeView)attributeType).DefaultValue);
 
                         string refundCreditLabel = this.RefundCreditLabel;
                         if (refundCreditLabel.StartsWith("x "))
@@ -609,7 +609,7 @@ namespace Torvozo.CashDeskApplication
                     }
                     else if (attributeType is StringAttributeTypeView && attributeType.Id == _cPriceId)
                     {
-                        string priceValue = ((StringAttributeTypeView)attributeType).DefaultValue.ToString();
+                        string priceValue = Convert.ToString(((StringAttributeTypeView)attributeType).DefaultValue);
 
                         string refundCreditLabel = this.RefundCreditLabel;
                         if (refundCreditLabel.IndexOf("  =  ") >= 0)
