@@ -987,7 +987,9 @@ namespace Torvozo.CashDeskApplication
 				// RootNode is announced before the new selection is set, so listeners already hold
 				// the new tree when SelectedNode changes.
 				this.OnPropertyChanged(new PropertyChangedEventArgs("RootNode"));
-				if (permissionNodeToUse != null)
+				if ((permissionNodeToUse != null) && ((permissionNodeToUse.Parent == selectedNodeToUse) ||
+					((formerSelectedNode != null) && (formerSelectedNode.Tag is DataCarrierPermissionView) &&
+					(((DataCarrierPermissionView)formerSelectedNode.Tag).Id == ((DataCarrierPermissionView)permissionNodeToUse.Tag).Id))))
 				{
 					this.SelectedNode = permissionNodeToUse;
 				}
@@ -999,11 +1001,9 @@ namespace Torvozo.CashDeskApplication
 				{
 					this.SelectedNode = this.RootNode;
 				}
-				// The selection is kept only if its parent's text equals the text of the
-				// application node chosen above. Any other case, including a node with no parent,
-				// falls back to the root node.
-				if ((this.SelectedNode == null) || (this.SelectedNode.Parent == null) ||
-					(this.SelectedNode.Parent.Text != selectedNodeToUse.Text))
+				// A permission is selected only if it lies under the application node chosen above
+				// or matches the former selection. Without any selection, the root node is used.
+				if (this.SelectedNode == null)
 				{
 					this.SelectedNode = this.RootNode;
 				}
