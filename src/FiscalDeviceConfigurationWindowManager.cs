@@ -241,8 +241,9 @@ namespace Torvozo.CashDeskApplication
       Torvozo.Application.HelperClass.ShowValidationViewMessage(this, resultView);
 
       // Initialize the fiscal device with the stored values again if they differ from the entered ones
-      if (config.CommunicationChannel != _fiscalDeviceConfiguration.CommunicationChannel ||
-        config.DeviceId != _fiscalDeviceConfiguration.DeviceId)
+      if (_fiscalDeviceConfiguration != null &&
+        (config.CommunicationChannel != _fiscalDeviceConfiguration.CommunicationChannel ||
+        config.DeviceId != _fiscalDeviceConfiguration.DeviceId))
       {
         FiscalDeviceConfigurationServiceManager.MyInstance.InitializeFiscalDevice(
           _login, _fiscalDeviceConfiguration);
