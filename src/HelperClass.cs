@@ -283,11 +283,11 @@ namespace Torvozo.CashDeskApplication
           return;
         }  
         // For later panels, the slot count of the "Middle" layout is checked first. When start
-        // plus that count is below the total, the role becomes the matching "End" layout.
+        // plus that count reaches the total, the role becomes the matching "End" layout.
         if (panelIndex > 0)
         {
           GetXmlDocument(login, actionPadRole, out buttonsWithoutActions);
-          if ((objectsStartIndex + buttonsWithoutActions) < baseViews.Length)
+          if ((objectsStartIndex + buttonsWithoutActions) >= baseViews.Length)
           {
             actionPadRole = 0;
             switch (actionPadTypeToCompute)
