@@ -350,6 +350,7 @@ namespace Torvozo.CashDeskApplication
                         // When the current port is not offered, the first port is taken as a
                         // fallback. The loop then stops at the port stored in the configuration,
                         // if that port is listed.
+                        PrinterPort = new OneToOneRelationStruct();
                         foreach (var v in AvailablePrinterPorts)
                         {
                             if (PrinterPort.RelatedObject == null)
