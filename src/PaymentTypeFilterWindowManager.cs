@@ -167,7 +167,7 @@ namespace Torvozo.CashDeskApplication
 					// from the main one. For example, 10 in a foreign currency shows as "-> "
 					// followed by its main-currency equivalent. The filter value itself stays
 					// unconverted.
-					if(_selectedPaymentType?.CurrencyId != null && _selectedPaymentType.CurrencyId.CompareTo(_mainCurrency.Id) != 0)
+					if(_mainCurrency != null && _selectedPaymentType?.CurrencyId != null && _selectedPaymentType.CurrencyId.CompareTo(_mainCurrency.Id) != 0)
 					{
 						currency = CurrencyServiceManager.MyInstance.GetCurrency(_context?.Login, _selectedPaymentType.CurrencyId);
 						if(currency != null)
@@ -306,10 +306,10 @@ namespace Torvozo.CashDeskApplication
 								// Does definition of value restriction type exist?
 							EnabledControls = booleanAttribute.AttributeValueRestrictions != AttributeValueRestrictionsEnum.IllegalValue ? EnabledControls | Controls4PaymentTypeFilterWindowEnum.SecondBooleanControl : EnabledControls & ~ Controls4PaymentTypeFilterWindowEnum.SecondBooleanControl;
 
-							// This turns on the amount control while the indifference flag is true
-							// and off while it is false. A later PaymentAmount entry in the same
+							// This turns on the amount control while the indifference flag is false
+							// and off while it is true. A later PaymentAmount entry in the same
 							// reply can override it.
-							EnabledControls = IndifferentAmount ? EnabledControls | Controls4PaymentTypeFilterWindowEnum.SecondNumericUpDownControl : EnabledControls & ~ Controls4PaymentTypeFilterWindowEnum.SecondNumericUpDownControl;
+							EnabledControls = !IndifferentAmount ? EnabledControls | Controls4PaymentTypeFilterWindowEnum.SecondNumericUpDownControl : EnabledControls & ~ Controls4PaymentTypeFilterWindowEnum.SecondNumericUpDownControl;
 							
 							// store the attribute type to be able to return a data struct at the request of the calling class
 							_attributeTypesDictionary[attributeType.Id] = attributeType;
