@@ -259,11 +259,12 @@ namespace Torvozo.CashDeskApplication
 
             try
             {
-                // The totals and the payment list are reset first, because this manager can be
-                // initialised again for a new context.
+                // The totals, the payment list and the current type are reset first, because this
+                // manager can be initialised again for a new context.
                 _initialAmountInMainCurrency = 0;
                 _remainingAmountInMainCurrency = 0;
                 _payments.Clear();
+                _currentPaymentTypeView = null;
 
                 _currentContext = context;
                 _currentPaymentOperation = new PaymentOperationView();
