@@ -726,8 +726,14 @@ namespace Torvozo.CashDeskApplication
 									TicketView ticket = TicketServiceManager.MyInstance.GetTicket(_currentContext.Login, val.Id);
 									if (ticket != null)
 									{
-										_cancelProductOperations = ProductOperationServiceManager.MyInstance.CancelTicket(_currentContext.Login,
-											_currentContext.Shift, _currentContext.Transaction, ticket);
+										ValidationView validationView = ProductOperationServiceManager.MyInstance.ValidateCancelTicket(_currentContext.Login,
+											_currentContext.Shift, _selectedTransaction, ticket);
+										Torvozo.Application.HelperClass.ShowValidationViewMessage(_windowManagerOwner, validationView);
+										if ((validationView != null) && validationView.Value)
+										{
+											_cancelProductOperations = ProductOperationServiceManager.MyInstance.CancelTicket(_currentContext.Login,
+												_currentContext.Shift, _currentContext.Transaction, ticket);
+										}
 									}
 								}
 							}
@@ -739,9 +745,8 @@ namespace Torvozo.CashDeskApplication
 									_currentContext.Shift, _selectedTransaction, ticket);
 								Torvozo.Application.HelperClass.ShowValidationViewMessage(_windowManagerOwner, validationView);
 								// The validation message is shown, and the ticket is then
-								// cancelled whenever it exists, whatever the validation result
-								// was.
-								if (ticket != null)
+								// cancelled only when it exists and the validation passed.
+								if ((ticket != null) && (validationView != null) && validationView.Value)
 								{
 									_cancelProductOperations = ProductOperationServiceManager.MyInstance.CancelTicket(_currentContext.Login,
 										_currentContext.Shift, _currentContext.Transaction, ticket);
@@ -1382,7 +1387,7 @@ namespace Torvozo.CashDeskApplication
 					_levelType = LevelTypeEnum.Transaction;
 					_selectedId = _selectedTransaction.Id;
 				}
-				else if (!String.IsNullOrEmpty((string)gridView.GetFocusedRowCellValue(_cTicketIdentifierColumn)))
+				else if (!String.IsNullOrEmpty(gridView.GetFocusedRowCellValue(_cTicketIdentifierColumn) as string))
 				{
 					_levelType = LevelTypeEnum.Ticket;
 					_selectedId = (string)gridView.GetFocusedRowCellValue(_cTicketIdentifierColumn);
