@@ -47,7 +47,7 @@ namespace Torvozo.CashDeskApplication
 									{
 										if (list.List.Length == 1)
 										{
-											attributes = new AttributeView[] { new AttributeView(string.Empty, string.Empty, list.List[0].Id, list.List[0], 0) };
+											attributes = new AttributeView[] { new AttributeView(string.Empty, string.Empty, list.Id, list.List[0], 0) };
 											addressee = list.List[0].Id;
 										}
 										else

@@ -475,7 +475,7 @@ namespace Torvozo.CashDeskApplication
 							// the staff picks one in a list dialog.
 							if (addresseeListAtt.List.Length == 1)
 							{
-								attrs = new AttributeView[] { new AttributeView(string.Empty, string.Empty, addresseeListAtt.List[0].Id, addresseeListAtt.List[0], 0) };
+								attrs = new AttributeView[] { new AttributeView(string.Empty, string.Empty, addresseeListAtt.Id, addresseeListAtt.List[0], 0) };
 								addresseeId = addresseeListAtt.List[0].Id;
 							}
 							else

@@ -686,6 +686,8 @@ namespace Torvozo.CashDeskApplication {
             if (_initialObjectTable != null)
                _initialObjectTable.Dispose();
 
+            CashDeskWindowManager = null;
+
             if (_shiftHistoryPad != null)
             {
                _shiftHistoryPad.ButtonClicked -= ShiftHistoryPad_ButtonClicked;
@@ -985,7 +987,7 @@ namespace Torvozo.CashDeskApplication {
                   {
                      if (b2cCustomer.List.Length == 1)
                      {
-                        attributes = new AttributeView[] { new AttributeView(string.Empty, string.Empty, b2cCustomer.List[0].Id, b2cCustomer.List[0], 0) };
+                        attributes = new AttributeView[] { new AttributeView(string.Empty, string.Empty, b2cCustomer.Id, b2cCustomer.List[0], 0) };
                         invoiceAddressId = b2cCustomer.List[0].Id;
                      }
                      else
@@ -1010,9 +1012,9 @@ namespace Torvozo.CashDeskApplication {
                                  listItemView = new ListItemView(listItem.Id, listItem.Name);
                               }
                               attributes = new AttributeView[] { new AttributeView(string.Empty, string.Empty, b2cCustomer.Id, listItemView, 0) };
-                              // When no item was chosen, listItemView stays null and reading its
-                              // Id throws.
-                              invoiceAddressId = listItemView.Id;
+                              // When no item was chosen, listItemView stays null and the addressee
+                              // id is left empty.
+                              invoiceAddressId = (listItemView != null) ? listItemView.Id : string.Empty;
                            }
                            else
                            {
