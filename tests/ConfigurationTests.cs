@@ -316,6 +316,23 @@ namespace CashDesk.Tests
         }
 
         [Fact]
+        public void CustomerDisplayTypeSavedIsTheOneTheWindowShowsNextTime()
+        {
+            using (TestData data = new TestData())
+            {
+                SupervisorDesk.Run(form => SupervisorDesk.Press(form, "Customer display"), Edit("Customer display configuration", form =>
+                    Ui.All(form).OfType<ComboBox>().First().SelectedIndex = 1));
+                Assert.Contains("DisplayType=\"UsbTwoLines\"", SupervisorDesk.Data(data));
+
+                string shown = null;
+                SupervisorDesk.Run(form => SupervisorDesk.Press(form, "Customer display"), Edit("Customer display configuration", form =>
+                    shown = Ui.All(form).OfType<ComboBox>().First().Text));
+                Assert.Equal("Two-line display (USB)", shown);
+                Assert.Contains("DisplayType=\"UsbTwoLines\"", SupervisorDesk.Data(data));
+            }
+        }
+
+        [Fact]
         public void PaymentTerminalDeviceIdIsSaved()
         {
             using (TestData data = new TestData())

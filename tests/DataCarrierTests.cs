@@ -597,6 +597,30 @@ namespace CashDesk.Tests
         }
 
         [Fact]
+        public void PrinterTypeWithoutTheStoredPortOffersItsFirstPort()
+        {
+            using (new TestData())
+            {
+                // the coding unit was stored on COM2, which the ticket printer lacks
+                CashDeskStandIns.DataStore.Root.Element("IssuingConfigurations").Element("Configuration").SetAttributeValue("PrinterPortId", "COM2");
+                string shownPort = null;
+                Run("Issuing", form =>
+                {
+                    if (!Titled(form, "Issuing configuration"))
+                    {
+                        return false;
+                    }
+                    ComboBox type = Ui.All(form).OfType<ComboBox>().First(c => c.Text.StartsWith("Coding unit CU 400"));
+                    type.SelectedIndex = type.Items.Cast<object>().ToList().FindIndex(i => i.ToString() == "Ticket printer TP 80");
+                    shownPort = Ui.All(form).OfType<ComboBox>().First(c => c.Items.Cast<object>().Any(i => i.ToString() == "COM1")).Text;
+                    return Press(form, "Cancel");
+                });
+
+                Assert.Equal("USB", shownPort);
+            }
+        }
+
+        [Fact]
         public void VariableTicketTextIsStored()
         {
             using (TestData data = new TestData())
