@@ -1,7 +1,7 @@
 namespace TorvoZo.Windows.Forms.LocalEntryDevice
 {
     /// <summary>
-    /// The first commit imports this namespace (CashDeskWindowManager.11.cs) but uses none of its types; this marker
+    /// The first commit imports this namespace (CashDeskWindowManager.PreferredData.cs) but uses none of its types; this marker
     /// keeps the using directive valid.
     /// </summary>
     public static class LocalEntryDeviceNamespace

@@ -23,7 +23,7 @@ namespace Torvozo.CashDeskServices
         Sales = Sale,
         REFUND = Refund,
         SaleCancellation = Cancellation,
-        // the sale/return switch sets Return (CashDeskWindowManager.5.cs) where the next line gets Refund (.11.cs)
+        // the sale/return switch sets Return (CashDeskWindowManager.ConstructorAndProperties.cs) where the next line gets Refund (CashDeskWindowManager.PreferredData.cs)
         Return = Refund,
         Credit = Return,
         // HelperClass shows an Invoice line as a sale (positive amount, Sales row) where
@@ -786,7 +786,7 @@ namespace Torvozo.CashDeskServices
         {
             int quantity = productOperation.Quantity == int.MinValue ? 0 : productOperation.Quantity;
             decimal amount = quantity * productOperation.UnitPrice;
-            // A refund keeps a positive amount: the cash desk subtracts it by its type (HelperClass, CashDeskWindowManager.11.cs).
+            // A refund keeps a positive amount: the cash desk subtracts it by its type (HelperClass, CashDeskWindowManager.PreferredData.cs).
             return productOperation.Type == ProductOperationTypeEnum.Cancellation ? -Math.Abs(amount) : amount;
         }
 
