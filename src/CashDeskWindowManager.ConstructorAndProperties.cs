@@ -532,7 +532,7 @@ namespace Torvozo.CashDeskApplication
             }
         }
 
-        public override Image TransactionImage // RQ-0027921
+        public override Image TransactionImage
         {
             get { return TransactionServiceManager.MyInstance.GetTransactionLogo(this._currentContext.Login, _currentContext.Shift, _currentContext.Transaction); }
         }
@@ -956,7 +956,7 @@ namespace Torvozo.CashDeskApplication
 
             // A new current item is created only when the add succeeds. On failure the entered
             // item stays on screen so it can be corrected.
-            if (this.AddProductOperation(this._currentContext.ProductOperation, false, false)) //RQ-0015150
+            if (this.AddProductOperation(this._currentContext.ProductOperation, false, false))
             {
                 this.CreateNewCurrentProductOperation();
             }

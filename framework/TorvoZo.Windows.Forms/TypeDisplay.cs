@@ -5,7 +5,7 @@ namespace TorvoZo.Windows.Forms
 {
     /// <summary>
     /// How a type of object is shown to the user: its texts (one, several, glossary), icon and image.
-    /// Written with the presentation layer (issue 9); the callers name it in this namespace.
+    /// Written with the presentation layer; the callers name it in this namespace.
     /// </summary>
     public class TypeDisplay
     {

@@ -9,7 +9,7 @@ using TorvoZo.Windows.Forms;
 namespace Torvozo.CashDeskPresentationLayer
 {
     /// <summary>
-    /// The plain view of a window manager's properties (issue 12): one labelled row per property, its editor
+    /// The plain view of a window manager's properties: one labelled row per property, its editor
     /// chosen by the property's type (check box, text box, number, date, choice list from a
     /// OneToOneRelationStruct[] property, enum list), written back on each change and refreshed from the
     /// manager's PropertyChanged. Min/Max properties named after a property (MinStartDate, MaxStartDate) bound it.

@@ -4,7 +4,7 @@ using System.Windows.Forms;
 namespace Torvozo.CashDeskPresentationLayer
 {
     /// <summary>
-    /// Base of the plain views of the sale's windows (issue 11): labelled rows in a table, refreshed from the
+    /// Base of the plain views of the sale's windows: labelled rows in a table, refreshed from the
     /// manager's PropertyChanged (on the UI thread) until the view is disposed.
     /// </summary>
     internal abstract class SaleViewBase : UserControl
