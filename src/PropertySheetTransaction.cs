@@ -497,7 +497,7 @@ namespace Torvozo.CashDeskApplication
 											this.Cursor = Cursors.WaitCursor;
 											if (wm.DialogResult == DialogResult.OK)
 											{
-												ListItem val = (ListItem)(object)((IDataControlManager)controlManager).Value;
+												ListItem val = (ListItem)((IDataControlManager)controlManager).Value;
 												ListItemView addressee = null;
 												if (val != null)
 													addressee = new ListItemView(val.Id, val.Name);
@@ -720,7 +720,7 @@ namespace Torvozo.CashDeskApplication
 							// item, so both shapes are handled.
 							if (((IDataControlManager)controlManager).Value is ListItem[])
 							{
-								ListItem[] vals = (ListItem[])(object)((IDataControlManager)controlManager).Value;
+								ListItem[] vals = (ListItem[])((IDataControlManager)controlManager).Value;
 								foreach (ListItem val in vals)
 								{
 									TicketView ticket = TicketServiceManager.MyInstance.GetTicket(_currentContext.Login, val.Id);
@@ -739,7 +739,7 @@ namespace Torvozo.CashDeskApplication
 							}
 							else if (((IDataControlManager)controlManager).Value is ListItem)
 							{
-								ListItem val = (ListItem)(object)((IDataControlManager)controlManager).Value;
+								ListItem val = (ListItem)((IDataControlManager)controlManager).Value;
 								TicketView ticket = TicketServiceManager.MyInstance.GetTicket(_currentContext.Login, val.Id);
 								ValidationView validationView = ProductOperationServiceManager.MyInstance.ValidateCancelTicket(_currentContext.Login,
 									_currentContext.Shift, _selectedTransaction, ticket);
