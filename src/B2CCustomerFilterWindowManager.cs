@@ -90,7 +90,7 @@ namespace Torvozo.CashDeskApplication
 				ValidationView touchScreenRight = TouchScreenServiceManager.MyInstance.GetTouchScreenRight();
 				// Touch screen mode is the default. It is switched off only when a right is
 				// returned and its value is false.
-				this.UseTouchScreenExtension = (bool) (touchScreenRight == null || touchScreenRight.Value);
+				this.UseTouchScreenExtension = (touchScreenRight == null || touchScreenRight.Value);
 				
 				// The service decides which filter attributes apply to this login, shift and
 				// filter. A null or empty answer leaves the control hidden, because the dictionary

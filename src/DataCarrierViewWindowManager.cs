@@ -553,8 +553,7 @@ namespace Torvozo.CashDeskApplication
 									secondaryWindowManager.ControlHeader = secondaryWindowLabel;
 									secondaryWindowManager.Size = PresentationLayerHelper.cSecondaryWindowSmallSize;
 
-									SecondaryWindowEventArgs args = new SecondaryWindowEventArgs(secondaryWindowManager, preferredControlForInput);
-									OnSecondaryWindowRequired(args);
+									OnSecondaryWindowRequired(new SecondaryWindowEventArgs(secondaryWindowManager, preferredControlForInput));
 									if (secondaryWindowManager.DialogResult != DialogResult.OK)
 									{
 										return doBreak;
@@ -612,7 +611,7 @@ namespace Torvozo.CashDeskApplication
 									// text, a dash, and this index, so attribute types that share
 									// an Id still get distinct attribute Ids.
 									String indexFormatString =
-										new String('0', (int)Math.Truncate(((decimal)attributeTypesAsArray.Length / 10)) + 1);
+										new String('0', (attributeTypesAsArray.Length / 10) + 1);
 									for (int i = 0; i < attributeTypesAsArray.Length; i++)
 									{
 										attributeViewList.Add(new AttributeView(attributeTypesAsArray[i].Id + "-" + i.ToString(indexFormatString),

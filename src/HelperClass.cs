@@ -585,8 +585,7 @@ namespace Torvozo.CashDeskApplication
     {
         ValidationView validation = TransactionServiceManager.MyInstance.ValidateProductOperation(login, shift, transaction, productOperation);
         // A null validation result counts as valid.
-        bool isOK = (validation == null || validation.Value);
-        return isOK;
+        return validation == null || validation.Value;
     }
 
     /// <summary>

@@ -221,8 +221,7 @@ namespace Torvozo.CashDeskApplication
             warningMessageBoxParameter.HeaderMessage = issuing.MessageSource;
             warningMessageBoxParameter.StandardMessageBoxButtons = StandardMessageBoxButtons.OK;
             warningMessageBoxParameter.StandardMessageBoxIcon = StandardMessageBoxIcon.Information;
-            StandardMessageBoxEventArgs e = new StandardMessageBoxEventArgs(warningMessageBoxParameter);
-            PresentationLayerHelper.ShowStandardMessageBox(_cashDeskWindowManager, e);
+            PresentationLayerHelper.ShowStandardMessageBox(_cashDeskWindowManager, new StandardMessageBoxEventArgs(warningMessageBoxParameter));
         }
 
         // Show a Request from Coding

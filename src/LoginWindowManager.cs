@@ -323,13 +323,11 @@ namespace Torvozo.CashDeskApplication
         /// </summary>
         private bool IsItFullAutoLogon(LoginView autoLogon)
         {
-            Boolean result = autoLogon != null
+            return autoLogon != null
                 && autoLogon.LoginMode == LoginModeEnum.Sale
                 && !String.IsNullOrEmpty(autoLogon.SaleProfileId)
                 && !String.IsNullOrEmpty(autoLogon.UserId)
                 && !String.IsNullOrEmpty(autoLogon.UserPassword);
-
-            return result;
         }
 
         #endregion
@@ -520,9 +518,7 @@ namespace Torvozo.CashDeskApplication
                 
                 // The attribute types are refreshed after a failure so that the fields follow the
                 // rebuilt login.
-                AttributeTypeView[] initialLogingAttributeType = LoginServiceManager.MyInstance.GetLoginAttributeTypes(validatedContextLogin);
-
-                UpdateLoginAttributeTypes(initialLogingAttributeType);
+                UpdateLoginAttributeTypes(LoginServiceManager.MyInstance.GetLoginAttributeTypes(validatedContextLogin));
 
                 if (DialogResult == DialogResult.Cancel)
                 {

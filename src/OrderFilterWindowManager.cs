@@ -88,7 +88,7 @@ namespace Torvozo.CashDeskApplication
 				
 				ValidationView touchScreenRight = TouchScreenServiceManager.MyInstance.GetTouchScreenRight();
 				// Touch screen support is on unless a returned right explicitly says false.
-				this.UseTouchScreenExtension = (bool) (touchScreenRight == null || touchScreenRight.Value);
+				this.UseTouchScreenExtension = (touchScreenRight == null || touchScreenRight.Value);
 				
 				// The attribute types come from the shift service. A null or empty result leaves
 				// the order control hidden, because nothing is stored.

@@ -50,7 +50,7 @@ namespace Torvozo.CashDeskApplication
 				_mainCurrency = CurrencyServiceManager.MyInstance.GetMainCurrency(_context?.Login);
 				
 				ValidationView touchScreenRight = TouchScreenServiceManager.MyInstance.GetTouchScreenRight();
-				this.UseTouchScreenExtension = (bool) (touchScreenRight == null || touchScreenRight.Value);
+				this.UseTouchScreenExtension = (touchScreenRight == null || touchScreenRight.Value);
 				
 				AttributeTypeView[] attributesTypes = ShiftServiceManager.MyInstance.GetShiftFilterAttributeTypes(_context.Login, _context.Shift, _filter);
 				if(attributesTypes != null && attributesTypes.Length > 0)

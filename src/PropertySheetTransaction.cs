@@ -696,13 +696,12 @@ namespace Torvozo.CashDeskApplication
 						using (SecondaryWindowManager wm = new SecondaryWindowManager())
 						{
 							wm.TitleIcon = TorvoZo.Resources.ResourceAccessorNew.MyInstance.GetIcon("TorvoZo.Resources.Actions.Ticket-Delete");
-							wm.DefinitionImage = (Image)TorvoZo.Resources.ResourceAccessorNew.MyInstance.GetBitmap("TorvoZo.Resources.Actions.Ticket-Delete", 32, 32);
+							wm.DefinitionImage = TorvoZo.Resources.ResourceAccessorNew.MyInstance.GetBitmap("TorvoZo.Resources.Actions.Ticket-Delete", 32, 32);
 							wm.DefinitionText = PropertySheetTransaction.FindMessage(LocalizationEnum.GlossaryDefinitionForTicketsMassiveCancellation);
 							wm.TitleText = PropertySheetTransaction.FindMessage(LocalizationEnum.SingularTextForTicketsMassiveCancellation);
 							wm.Size = PresentationLayerHelper.cSecondaryWindowSmallSize;
 
-							SecondaryWindowEventArgs e = new SecondaryWindowEventArgs(wm, control);
-							PresentationLayerHelper.OnSecondaryWindowRequired(this.FindForm(), e);
+							PresentationLayerHelper.OnSecondaryWindowRequired(this.FindForm(), new SecondaryWindowEventArgs(wm, control));
 							// The dialog's icon and image were created only for this window and
 							// are released once it closes.
 							wm.TitleIcon.Dispose();
@@ -1068,7 +1067,7 @@ namespace Torvozo.CashDeskApplication
 				if (this.boundObjects.Count == 1)
 				{
 					this.WorkingObject = (IStorableObject)boundObjects[0];
-					_selectedTransaction = Torvozo.CashDeskApplication.Transaction.TransactionToTransactionView((Transaction)(object)this.WorkingObject);
+					_selectedTransaction = Torvozo.CashDeskApplication.Transaction.TransactionToTransactionView((Transaction)this.WorkingObject);
 				}
 				else
 				{
@@ -1077,7 +1076,7 @@ namespace Torvozo.CashDeskApplication
 				}
 				// Setting Transaction also sets Tag and reloads the grid, so the data exists
 				// before the pad is computed for the selection.
-				this.Transaction = (Transaction)(object)this.WorkingObject;
+				this.Transaction = (Transaction)this.WorkingObject;
 
 				UpdateTransactionViewPad();
 				panelActionPad.Controls.Clear();

@@ -242,8 +242,7 @@ namespace Torvozo.CashDeskApplication
 		/// <returns>A string containing the string representation of this object.</returns>
 		public override string ToString()
 		{
-			var result = _transactionView.StringRepresentation;
-			return result;
+			return _transactionView.StringRepresentation;
 		}
 
 		#endregion
