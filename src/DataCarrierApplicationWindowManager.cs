@@ -49,9 +49,9 @@ namespace Torvozo.CashDeskApplication
 		public DataCarrierApplicationWindowManager(AttributeTypeView[] attributeTypes)
 		{
 			//Setting the right for the touch screen
-			var filterValidationView = TouchScreenServiceManager.MyInstance.GetTouchScreenRight();
+			var touchScreenRight = TouchScreenServiceManager.MyInstance.GetTouchScreenRight();
 			// The touch screen extension is on when no right is returned or the right is granted.
-			UseTouchScreenExtension = filterValidationView == null || filterValidationView.Value;
+			UseTouchScreenExtension = touchScreenRight == null || touchScreenRight.Value;
 						
 			// Without attribute types, the dates, message and limits keep the base defaults.
 			if (attributeTypes != null && attributeTypes.Length > 0)

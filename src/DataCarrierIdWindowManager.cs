@@ -72,9 +72,9 @@ namespace Torvozo.CashDeskApplication
 			FirstTextBoxLabel = FindMessage(LocalizationEnum.SerialNumber);
 
 			//Setting the right for the touch screen
-			ValidationView filterValidationView = TouchScreenServiceManager.MyInstance.GetTouchScreenRight();
+			ValidationView touchScreenRight = TouchScreenServiceManager.MyInstance.GetTouchScreenRight();
 			// The touch screen extension is on when no right is returned or the right is granted.
-			UseTouchScreenExtension = filterValidationView == null || filterValidationView.Value;
+			UseTouchScreenExtension = touchScreenRight == null || touchScreenRight.Value;
 
 			// Only the first text box, used for the serial number, is shown and editable.
 			VisibleControls = Controls4GenericWindowEnum.FirstTextBox;

@@ -385,30 +385,30 @@ namespace Torvozo.CashDeskApplication
 					{
 						// A null entry in the dictionary does nothing, and the method still
 						// returns true.
-						DataCarrierActionView _dataCarrierActionView = this._actions[actionInfo.ReferenceIds[0]];
-						if (_dataCarrierActionView != null)
+						DataCarrierActionView dataCarrierActionView = this._actions[actionInfo.ReferenceIds[0]];
+						if (dataCarrierActionView != null)
 						{
 							// Fetchs the selected data carrier view, application view and permission view if needed.
-							DataCarrierView _dataCarrierView = null;
-							DataCarrierApplicationView _dataCarrierApplicationView = null;
-							DataCarrierPermissionView _dataCarrierPermissionView = null;
+							DataCarrierView dataCarrierView = null;
+							DataCarrierApplicationView dataCarrierApplicationView = null;
+							DataCarrierPermissionView dataCarrierPermissionView = null;
 							// These casts assume the tree shape built in
 							// LoadDataCarrierInformation, with the carrier at the root,
 							// applications below it and permissions below them.
 							if (this.SelectedNode.Tag is DataCarrierView)
 							{
-								_dataCarrierView = (DataCarrierView)this.SelectedNode.Tag;
+								dataCarrierView = (DataCarrierView)this.SelectedNode.Tag;
 							}
 							else if (this.SelectedNode.Tag is DataCarrierApplicationView)
 							{
-								_dataCarrierView = (DataCarrierView)this.SelectedNode.Parent.Tag;
-								_dataCarrierApplicationView = (DataCarrierApplicationView)this.SelectedNode.Tag;
+								dataCarrierView = (DataCarrierView)this.SelectedNode.Parent.Tag;
+								dataCarrierApplicationView = (DataCarrierApplicationView)this.SelectedNode.Tag;
 							}
 							else if (this.SelectedNode.Tag is DataCarrierPermissionView)
 							{
-								_dataCarrierView = (DataCarrierView)this.SelectedNode.Parent.Parent.Tag;
-								_dataCarrierApplicationView = (DataCarrierApplicationView)this.SelectedNode.Parent.Tag;
-								_dataCarrierPermissionView = (DataCarrierPermissionView)this.SelectedNode.Tag;
+								dataCarrierView = (DataCarrierView)this.SelectedNode.Parent.Parent.Tag;
+								dataCarrierApplicationView = (DataCarrierApplicationView)this.SelectedNode.Parent.Tag;
+								dataCarrierPermissionView = (DataCarrierPermissionView)this.SelectedNode.Tag;
 							}
 
 							// validate the action
@@ -417,19 +417,19 @@ namespace Torvozo.CashDeskApplication
 							{
 								validationView = DataCarrierServiceManager.MyInstance.ValidateDataCarrierAction(_context.Login, _context.Shift,
 									_context.Transaction, _context.ProductOperation,
-									_dataCarrierView, _dataCarrierActionView);
+									dataCarrierView, dataCarrierActionView);
 							}
 							else if (this.SelectedNode.Tag is DataCarrierApplicationView)
 							{
 								validationView = DataCarrierServiceManager.MyInstance.ValidateApplicationAction(_context.Login, _context.Shift,
 									_context.Transaction, _context.ProductOperation,
-									_dataCarrierView, _dataCarrierApplicationView, _dataCarrierActionView);
+									dataCarrierView, dataCarrierApplicationView, dataCarrierActionView);
 							}
 							else if (this.SelectedNode.Tag is DataCarrierPermissionView)
 							{
 								validationView = DataCarrierServiceManager.MyInstance.ValidatePermissionAction(_context.Login, _context.Shift,
 									_context.Transaction, _context.ProductOperation,
-									_dataCarrierView, _dataCarrierApplicationView, _dataCarrierPermissionView, _dataCarrierActionView);
+									dataCarrierView, dataCarrierApplicationView, dataCarrierPermissionView, dataCarrierActionView);
 							}
 							// The cursor is reset before the failure message is shown, so the
 							// message box does not appear under a wait cursor.
@@ -448,14 +448,14 @@ namespace Torvozo.CashDeskApplication
 							AttributeView[] passedAttributes = null;
 							Control preferredControlForInput = null;
 							IListDataControlManager preferredControlForInputManager = null;
-							String secondaryWindowLabel = _dataCarrierActionView.StringRepresentation + LocalizedText.Colon;
+							String secondaryWindowLabel = dataCarrierActionView.StringRepresentation + LocalizedText.Colon;
 							String actionWindowForListValues = null;
 							if (this.SelectedNode.Tag is DataCarrierView)
 							{
-								secondaryWindowLabel = secondaryWindowLabel + " " + _dataCarrierView.StringRepresentation;
+								secondaryWindowLabel = secondaryWindowLabel + " " + dataCarrierView.StringRepresentation;
 								attributeTypesAsArray = DataCarrierServiceManager.MyInstance.GetDataCarrierActionAttributeTypes(_context.Login, _context.Shift,
 									_context.Transaction, _context.ProductOperation,
-									_dataCarrierView, _dataCarrierActionView);
+									dataCarrierView, dataCarrierActionView);
 								if ((attributeTypesAsArray != null) && (attributeTypesAsArray.Length > 0))
 								{
 									// Only data carrier actions take the first list type found
@@ -476,10 +476,10 @@ namespace Torvozo.CashDeskApplication
 							}
 							else if (this.SelectedNode.Tag is DataCarrierApplicationView)
 							{
-								secondaryWindowLabel = secondaryWindowLabel + " " + _dataCarrierApplicationView.StringRepresentation;
+								secondaryWindowLabel = secondaryWindowLabel + " " + dataCarrierApplicationView.StringRepresentation;
 								attributeTypesAsArray = DataCarrierServiceManager.MyInstance.GetApplicationActionAttributeTypes(_context.Login, _context.Shift,
 									_context.Transaction, _context.ProductOperation,
-									_dataCarrierView, _dataCarrierApplicationView, _dataCarrierActionView);
+									dataCarrierView, dataCarrierApplicationView, dataCarrierActionView);
 								if ((attributeTypesAsArray != null) && (attributeTypesAsArray.Length > 0))
 								{
 									// The count of attribute types picks the input window. Exactly
@@ -501,17 +501,17 @@ namespace Torvozo.CashDeskApplication
 									else if (attributeTypesAsArray.Length > 3)
 									{
 										dataCarrierPermissionWindowManager = new DataCarrierPermissionWindowManager(
-                                            _context, _dataCarrierView, _dataCarrierApplicationView,
-                                            _dataCarrierPermissionView, _dataCarrierActionView, attributeTypesAsArray);
+                                            _context, dataCarrierView, dataCarrierApplicationView,
+                                            dataCarrierPermissionView, dataCarrierActionView, attributeTypesAsArray);
 									}
 								}
 							}
 							else if (this.SelectedNode.Tag is DataCarrierPermissionView)
 							{
-								secondaryWindowLabel = secondaryWindowLabel + " " + _dataCarrierPermissionView.StringRepresentation;
+								secondaryWindowLabel = secondaryWindowLabel + " " + dataCarrierPermissionView.StringRepresentation;
 								attributeTypesAsArray = DataCarrierServiceManager.MyInstance.GetPermissionActionAttributeTypes(_context.Login, _context.Shift,
 									_context.Transaction, _context.ProductOperation,
-									_dataCarrierView, _dataCarrierApplicationView, _dataCarrierPermissionView, _dataCarrierActionView);
+									dataCarrierView, dataCarrierApplicationView, dataCarrierPermissionView, dataCarrierActionView);
 								if ((attributeTypesAsArray != null) && (attributeTypesAsArray.Length > 0))
 								{
 									if (attributeTypesAsArray.Length == 1 && attributeTypesAsArray[0] is ListAttributeTypeView)
@@ -528,8 +528,8 @@ namespace Torvozo.CashDeskApplication
 									else if (attributeTypesAsArray.Length > 3)
 									{
 										dataCarrierPermissionWindowManager = new DataCarrierPermissionWindowManager(
-                                            _context, _dataCarrierView, _dataCarrierApplicationView,
-                                            _dataCarrierPermissionView, _dataCarrierActionView, attributeTypesAsArray);
+                                            _context, dataCarrierView, dataCarrierApplicationView,
+                                            dataCarrierPermissionView, dataCarrierActionView, attributeTypesAsArray);
 									}
 								}
 							}
@@ -622,8 +622,8 @@ namespace Torvozo.CashDeskApplication
 								}
 
 								// depending on action type perform data carrier action, application action or permission action or show the to be processed product operaitons
-								if (_dataCarrierActionView.Type == DataCarrierActionTypeEnum.EncodeAutomatically ||
-									_dataCarrierActionView.Type == DataCarrierActionTypeEnum.EncodeManually)
+								if (dataCarrierActionView.Type == DataCarrierActionTypeEnum.EncodeAutomatically ||
+									dataCarrierActionView.Type == DataCarrierActionTypeEnum.EncodeManually)
 								{
 									// Asks the operator to confirm the action message box
 									StandardMessageBoxButtons answer = StandardMessageBoxButtons.Yes;
@@ -631,27 +631,27 @@ namespace Torvozo.CashDeskApplication
 									// fewer than two attribute types. Manual encoding, and
 									// encoding where the operator has just filled in several
 									// attributes, run without it.
-									if (_dataCarrierActionView.Type != DataCarrierActionTypeEnum.EncodeManually)
+									if (dataCarrierActionView.Type != DataCarrierActionTypeEnum.EncodeManually)
 									{
 										if ((attributeTypesAsArray == null) || (attributeTypesAsArray.Length < 2))
 										{
 											String confirmationMessage = FindMessage(LocalizationEnum.ConfirmAction);
 											confirmationMessage = confirmationMessage + '\n' + FindMessage(LocalizationEnum.Action) + LocalizedText.Colon + " " +
-												_dataCarrierActionView.StringRepresentation;
+												dataCarrierActionView.StringRepresentation;
 											if (this.SelectedNode.Tag is DataCarrierView)
 											{
 												confirmationMessage = confirmationMessage + '\n' + FindMessage(LocalizationEnum.DataCarrier) +
-													LocalizedText.Colon + " " + _dataCarrierView.StringRepresentation;
+													LocalizedText.Colon + " " + dataCarrierView.StringRepresentation;
 											}
 											else if (this.SelectedNode.Tag is DataCarrierApplicationView)
 											{
 												confirmationMessage = confirmationMessage + '\n' + FindMessage(LocalizationEnum.Application) +
-													LocalizedText.Colon + " " + _dataCarrierApplicationView.StringRepresentation;
+													LocalizedText.Colon + " " + dataCarrierApplicationView.StringRepresentation;
 											}
 											else if (this.SelectedNode.Tag is DataCarrierPermissionView)
 											{
 												confirmationMessage = confirmationMessage + '\n' + FindMessage(LocalizationEnum.Permission) +
-													LocalizedText.Colon + " " + _dataCarrierPermissionView.StringRepresentation;
+													LocalizedText.Colon + " " + dataCarrierPermissionView.StringRepresentation;
 											}
 											answer = Torvozo.Application.HelperClass.ShowQuestionMessageBox(this, confirmationMessage, String.Empty);
 										}
@@ -663,27 +663,27 @@ namespace Torvozo.CashDeskApplication
 										{
 											resultValidationView = DataCarrierServiceManager.MyInstance.PerformDataCarrierAction(_context.Login, _context.Shift,
 												_context.Transaction, _context.ProductOperation,
-												_dataCarrierView, _dataCarrierActionView, passedAttributes);
+												dataCarrierView, dataCarrierActionView, passedAttributes);
 										}
 										else if (this.SelectedNode.Tag is DataCarrierApplicationView)
 										{
 											resultValidationView = DataCarrierServiceManager.MyInstance.PerformApplicationAction(_context.Login, _context.Shift,
 												_context.Transaction, _context.ProductOperation,
-												_dataCarrierView, _dataCarrierApplicationView, _dataCarrierActionView, passedAttributes);
+												dataCarrierView, dataCarrierApplicationView, dataCarrierActionView, passedAttributes);
 										}
 										else if (this.SelectedNode.Tag is DataCarrierPermissionView)
 										{
 											resultValidationView = DataCarrierServiceManager.MyInstance.PerformPermissionAction(_context.Login, _context.Shift,
 												_context.Transaction, _context.ProductOperation,
-												_dataCarrierView, _dataCarrierApplicationView, _dataCarrierPermissionView,
-												_dataCarrierActionView, passedAttributes);
+												dataCarrierView, dataCarrierApplicationView, dataCarrierPermissionView,
+												dataCarrierActionView, passedAttributes);
 										}
 
 										this.Cursor = System.Windows.Forms.Cursors.Default;
 										Torvozo.Application.HelperClass.ShowValidationViewMessage(this, resultValidationView);
 
 										// Reloads the tree by using the same medium again in case of change requests, only
-										if ((_dataCarrierActionView.Type != DataCarrierActionTypeEnum.EncodeManually) &&
+										if ((dataCarrierActionView.Type != DataCarrierActionTypeEnum.EncodeManually) &&
 											((resultValidationView == null) || resultValidationView.Value) &&
 											_lastUsedMedium != DataCarrierLoadingMediumEnum.Manual)
 										{
@@ -691,7 +691,7 @@ namespace Torvozo.CashDeskApplication
 										}
 									}
 								}
-								else if (_dataCarrierActionView.Type == DataCarrierActionTypeEnum.ShowCorrespondingProductOperations)
+								else if (dataCarrierActionView.Type == DataCarrierActionTypeEnum.ShowCorrespondingProductOperations)
 								{
 									// retrieve the to be added product operation
 									ProductOperationView[] passedProductOperationViews = null;
@@ -700,22 +700,22 @@ namespace Torvozo.CashDeskApplication
 										passedProductOperationViews =
 											DataCarrierServiceManager.MyInstance.GetProductOperationsFromDataCarrierAction(_context.Login, _context.Shift,
 											_context.Transaction, _context.ProductOperation,
-											_dataCarrierView, _dataCarrierActionView, passedAttributes);
+											dataCarrierView, dataCarrierActionView, passedAttributes);
 									}
 									else if (this.SelectedNode.Tag is DataCarrierApplicationView)
 									{
 										passedProductOperationViews =
 											DataCarrierServiceManager.MyInstance.GetProductOperationsFromApplicationAction(_context.Login, _context.Shift,
 											_context.Transaction, _context.ProductOperation,
-											_dataCarrierView, _dataCarrierApplicationView, _dataCarrierActionView, passedAttributes);
+											dataCarrierView, dataCarrierApplicationView, dataCarrierActionView, passedAttributes);
 									}
 									else if (this.SelectedNode.Tag is DataCarrierPermissionView)
 									{
 										passedProductOperationViews =
 											DataCarrierServiceManager.MyInstance.GetProductOperationsFromPermissionAction(_context.Login, _context.Shift,
 											_context.Transaction, _context.ProductOperation,
-											_dataCarrierView, _dataCarrierApplicationView, _dataCarrierPermissionView,
-											_dataCarrierActionView, passedAttributes);
+											dataCarrierView, dataCarrierApplicationView, dataCarrierPermissionView,
+											dataCarrierActionView, passedAttributes);
 									}
 
 									// validate the product operation

@@ -82,9 +82,9 @@ namespace Torvozo.CashDeskApplication
         if (availablePorts != null)
         {
           List<OneToOneRelationStruct> strList = new List<OneToOneRelationStruct>();
-          foreach (ListItemView dataRow in availablePorts)
+          foreach (ListItemView port in availablePorts)
           {
-            strList.Add(new OneToOneRelationStruct(dataRow.Id, dataRow.StringRepresentation));
+            strList.Add(new OneToOneRelationStruct(port.Id, port.StringRepresentation));
           }
           this.AvailableCommunicationChannels = strList.ToArray();
           // Only a non-null list turns on the port selection; an empty array still turns it on,

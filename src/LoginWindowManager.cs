@@ -552,8 +552,8 @@ namespace Torvozo.CashDeskApplication
             {
                 // Only the auto logon update stores the login for automatic sign-in; the service's
                 // answer is shown to the user.
-                ValidationView autoLogoutValidation = LoginServiceManager.MyInstance.SetAutoLogon(ValidatedLogin);
-                Torvozo.Application.HelperClass.ShowValidationViewMessage(this, autoLogoutValidation);
+                ValidationView autoLogonValidation = LoginServiceManager.MyInstance.SetAutoLogon(ValidatedLogin);
+                Torvozo.Application.HelperClass.ShowValidationViewMessage(this, autoLogonValidation);
             }
 
             Cursor = cursor;

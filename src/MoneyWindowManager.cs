@@ -200,9 +200,9 @@ namespace Torvozo.CashDeskApplication
       if (paymentTypes != null)
       {
         List<OneToOneRelationStruct> strList = new List<OneToOneRelationStruct>();
-        foreach (PaymentTypeView dataRow in paymentTypes)
+        foreach (PaymentTypeView paymentType in paymentTypes)
         {
-          strList.Add(new OneToOneRelationStruct(dataRow.Id, dataRow.StringRepresentation));
+          strList.Add(new OneToOneRelationStruct(paymentType.Id, paymentType.StringRepresentation));
         }
         this.AvailablePaymentTypes = strList.ToArray();
       }

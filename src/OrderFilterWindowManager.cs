@@ -196,10 +196,10 @@ namespace Torvozo.CashDeskApplication
 							// shows a mix of stale and new entries.
 							FirstOneToOneObjects=null;
 
-							ListAttributeTypeView customerAttributeObject = (ListAttributeTypeView) attributeType;
-							if(customerAttributeObject.List != null)
+							ListAttributeTypeView listAttributeType = (ListAttributeTypeView) attributeType;
+							if(listAttributeType.List != null)
 							{
-								foreach(ListItemView listItem in customerAttributeObject.List)
+								foreach(ListItemView listItem in listAttributeType.List)
 								{
 									TorvoZo.Windows.Forms.OneToOneRelationStruct attributeDefinition = new TorvoZo.Windows.Forms.OneToOneRelationStruct(listItem, listItem.StringRepresentation);
 
@@ -218,7 +218,7 @@ namespace Torvozo.CashDeskApplication
 									}
 								}
 								// Does definition of value restriction type exist?
-								EnabledControls = customerAttributeObject.AttributeValueRestrictions != AttributeValueRestrictionsEnum.IllegalValue ? EnabledControls | Controls4GenericWindowEnum.FirstOneToOneControl : EnabledControls & ~ Controls4GenericWindowEnum.FirstOneToOneControl;
+								EnabledControls = listAttributeType.AttributeValueRestrictions != AttributeValueRestrictionsEnum.IllegalValue ? EnabledControls | Controls4GenericWindowEnum.FirstOneToOneControl : EnabledControls & ~ Controls4GenericWindowEnum.FirstOneToOneControl;
 							}
 
 							FirstOneToOneObjects = _attributes.ToArray();

@@ -257,10 +257,10 @@ namespace Torvozo.CashDeskApplication
 
 							PaymentTypes=null;
 
-							ListAttributeTypeView customerAttributeObject = (ListAttributeTypeView) attributeType;
-							if(customerAttributeObject.List != null)
+							ListAttributeTypeView listAttributeType = (ListAttributeTypeView) attributeType;
+							if(listAttributeType.List != null)
 							{
-								foreach(ListItemView listItem in customerAttributeObject.List)
+								foreach(ListItemView listItem in listAttributeType.List)
 								{
 									TorvoZo.Windows.Forms.OneToOneRelationStruct attributeDefinition = new TorvoZo.Windows.Forms.OneToOneRelationStruct(listItem, listItem.StringRepresentation);
 
@@ -276,7 +276,7 @@ namespace Torvozo.CashDeskApplication
 									}
 								}
 								// Does definition of value restriction type exist?
-								EnabledControls = customerAttributeObject.AttributeValueRestrictions != AttributeValueRestrictionsEnum.IllegalValue ? EnabledControls | Controls4PaymentTypeFilterWindowEnum.FirstOneToOneControl : EnabledControls & ~ Controls4PaymentTypeFilterWindowEnum.FirstOneToOneControl;
+								EnabledControls = listAttributeType.AttributeValueRestrictions != AttributeValueRestrictionsEnum.IllegalValue ? EnabledControls | Controls4PaymentTypeFilterWindowEnum.FirstOneToOneControl : EnabledControls & ~ Controls4PaymentTypeFilterWindowEnum.FirstOneToOneControl;
 							}
 
 							PaymentTypes = _paymentTypes.ToArray();
@@ -352,10 +352,10 @@ namespace Torvozo.CashDeskApplication
 
 							Attributes = null;
 
-							ListAttributeTypeView customerAttributeObject = (ListAttributeTypeView) attributeType;
-							if(customerAttributeObject.List != null)
+							ListAttributeTypeView listAttributeType = (ListAttributeTypeView) attributeType;
+							if(listAttributeType.List != null)
 							{
-								foreach(ListItemView listItem in customerAttributeObject.List)
+								foreach(ListItemView listItem in listAttributeType.List)
 								{
 									TorvoZo.Windows.Forms.OneToOneRelationStruct attributeDefinition = new TorvoZo.Windows.Forms.OneToOneRelationStruct(listItem, listItem.StringRepresentation);
 
@@ -373,7 +373,7 @@ namespace Torvozo.CashDeskApplication
 									}
 								}
 								// Does definition of value restriction type exist?
-								EnabledControls = customerAttributeObject.AttributeValueRestrictions != AttributeValueRestrictionsEnum.IllegalValue ? EnabledControls | Controls4PaymentTypeFilterWindowEnum.SecondOneToOneControl : EnabledControls & ~ Controls4PaymentTypeFilterWindowEnum.SecondOneToOneControl;
+								EnabledControls = listAttributeType.AttributeValueRestrictions != AttributeValueRestrictionsEnum.IllegalValue ? EnabledControls | Controls4PaymentTypeFilterWindowEnum.SecondOneToOneControl : EnabledControls & ~ Controls4PaymentTypeFilterWindowEnum.SecondOneToOneControl;
 							}
 
 							Attributes = _attributes.ToArray();
@@ -395,10 +395,10 @@ namespace Torvozo.CashDeskApplication
 
 							AttributeValues = null;
 
-							ListAttributeTypeView customerAttributeObject = (ListAttributeTypeView) attributeType;
-							if(customerAttributeObject.List != null)
+							ListAttributeTypeView listAttributeType = (ListAttributeTypeView) attributeType;
+							if(listAttributeType.List != null)
 							{
-								foreach(ListItemView listItem in customerAttributeObject.List)
+								foreach(ListItemView listItem in listAttributeType.List)
 								{
 									TorvoZo.Windows.Forms.OneToOneRelationStruct attributeDefinition = new TorvoZo.Windows.Forms.OneToOneRelationStruct(listItem, listItem.StringRepresentation);
 
@@ -413,7 +413,7 @@ namespace Torvozo.CashDeskApplication
 									}
 								}
 								// Does definition of value restriction type exist?
-								EnabledControls = customerAttributeObject.AttributeValueRestrictions != AttributeValueRestrictionsEnum.IllegalValue ? EnabledControls | Controls4PaymentTypeFilterWindowEnum.ThirdOneToOneControl : EnabledControls & ~ Controls4PaymentTypeFilterWindowEnum.ThirdOneToOneControl;
+								EnabledControls = listAttributeType.AttributeValueRestrictions != AttributeValueRestrictionsEnum.IllegalValue ? EnabledControls | Controls4PaymentTypeFilterWindowEnum.ThirdOneToOneControl : EnabledControls & ~ Controls4PaymentTypeFilterWindowEnum.ThirdOneToOneControl;
 							}
 
 							AttributeValues = _attributeValues.ToArray();

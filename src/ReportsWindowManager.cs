@@ -356,11 +356,11 @@ namespace Torvozo.CashDeskApplication
                         {
                             TorvoZo.Windows.Forms.OneToOneRelationStruct firstListSelectedObject = new TorvoZo.Windows.Forms.OneToOneRelationStruct();
                             List<TorvoZo.Windows.Forms.OneToOneRelationStruct> firstListObjects = new List<TorvoZo.Windows.Forms.OneToOneRelationStruct>(firstList.List.Length);
-                            foreach (ListItemView userStatus in firstList.List)
+                            foreach (ListItemView listItem in firstList.List)
                             {
-                                TorvoZo.Windows.Forms.OneToOneRelationStruct tmpListItem = new TorvoZo.Windows.Forms.OneToOneRelationStruct(userStatus, userStatus.StringRepresentation);
+                                TorvoZo.Windows.Forms.OneToOneRelationStruct tmpListItem = new TorvoZo.Windows.Forms.OneToOneRelationStruct(listItem, listItem.StringRepresentation);
                                 firstListObjects.Add(tmpListItem);
-                                if (firstList.DefaultValue == userStatus)
+                                if (firstList.DefaultValue == listItem)
                                 {
                                     firstListSelectedObject = tmpListItem;
                                 }
@@ -382,11 +382,11 @@ namespace Torvozo.CashDeskApplication
                         {
                             TorvoZo.Windows.Forms.OneToOneRelationStruct secondListSelectedObject = new TorvoZo.Windows.Forms.OneToOneRelationStruct();
                             List<TorvoZo.Windows.Forms.OneToOneRelationStruct> secondListObjects = new List<TorvoZo.Windows.Forms.OneToOneRelationStruct>(secondList.List.Length);
-                            foreach (ListItemView userStatus in secondList.List)
+                            foreach (ListItemView listItem in secondList.List)
                             {
-                                TorvoZo.Windows.Forms.OneToOneRelationStruct tmpListItem = new TorvoZo.Windows.Forms.OneToOneRelationStruct(userStatus, userStatus.StringRepresentation);
+                                TorvoZo.Windows.Forms.OneToOneRelationStruct tmpListItem = new TorvoZo.Windows.Forms.OneToOneRelationStruct(listItem, listItem.StringRepresentation);
                                 secondListObjects.Add(tmpListItem);
-                                if (secondList.DefaultValue == userStatus)
+                                if (secondList.DefaultValue == listItem)
                                 {
                                     secondListSelectedObject = tmpListItem;
                                 }
@@ -408,11 +408,11 @@ namespace Torvozo.CashDeskApplication
                         {
                             TorvoZo.Windows.Forms.OneToOneRelationStruct thirdListSelectedObject = new TorvoZo.Windows.Forms.OneToOneRelationStruct();
                             List<TorvoZo.Windows.Forms.OneToOneRelationStruct> thirdListObjects = new List<TorvoZo.Windows.Forms.OneToOneRelationStruct>(thirdList.List.Length);
-                            foreach (ListItemView userStatus in thirdList.List)
+                            foreach (ListItemView listItem in thirdList.List)
                             {
-                                TorvoZo.Windows.Forms.OneToOneRelationStruct tmpListItem = new TorvoZo.Windows.Forms.OneToOneRelationStruct(userStatus, userStatus.StringRepresentation);
+                                TorvoZo.Windows.Forms.OneToOneRelationStruct tmpListItem = new TorvoZo.Windows.Forms.OneToOneRelationStruct(listItem, listItem.StringRepresentation);
                                 thirdListObjects.Add(tmpListItem);
-                                if (thirdList.DefaultValue == userStatus)
+                                if (thirdList.DefaultValue == listItem)
                                 {
                                     thirdListSelectedObject = tmpListItem;
                                 }

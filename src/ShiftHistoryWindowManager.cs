@@ -868,13 +868,13 @@ namespace Torvozo.CashDeskApplication {
                         {
                            // No window, or a window with nothing to show, gives an information
                            // message; when nothing is selected, the message text stays null.
-                           string missingId = null;
+                           string missingAttributeMessage = null;
                            if (_selectedOperationId != null)
-                              missingId = FindMessage(LocalizationEnum.NoOperationAttribute);
+                              missingAttributeMessage = FindMessage(LocalizationEnum.NoOperationAttribute);
                            else if (_selectedTransaction != null)
-                              missingId = FindMessage(LocalizationEnum.NoTransactionAttribute);
+                              missingAttributeMessage = FindMessage(LocalizationEnum.NoTransactionAttribute);
 
-                           Torvozo.Application.HelperClass.ShowInformationMessageBox(this, missingId, String.Empty);
+                           Torvozo.Application.HelperClass.ShowInformationMessageBox(this, missingAttributeMessage, String.Empty);
                         }
 
                         // Only sale-level data changes the grid, so only an OK on the sale window

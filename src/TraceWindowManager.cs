@@ -70,9 +70,9 @@ namespace Torvozo.CashDeskApplication
             _login = login;
 			
 			//Setting the right for the touch screen
-			ValidationView filterValidationView = TouchScreenServiceManager.MyInstance.GetTouchScreenRight();
+			ValidationView touchScreenRight = TouchScreenServiceManager.MyInstance.GetTouchScreenRight();
 			// The touch screen extension is on when no right is returned or the right is granted.
-			UseTouchScreenExtension = filterValidationView == null || filterValidationView.Value;
+			UseTouchScreenExtension = touchScreenRight == null || touchScreenRight.Value;
 
 			TitleIcon = _defaultIcon;
 			TitleText = FindMessage(LocalizationEnum.TitleText);
