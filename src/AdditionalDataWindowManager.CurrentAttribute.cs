@@ -755,8 +755,7 @@ namespace Torvozo.CashDeskApplication
 
                         #region MANEJO DE LA COMPATIBILIDAD HACIA ATRAS DEL SERVICIO (SE "ENMASCARA" UN AttributeView)
 
-                        Guid modifiedAttributeViewId = Guid.NewGuid();
-                        AttributeView attributeView = new AttributeView(modifiedAttributeViewId.ToString(), _currentAttribute.AttributeTypeView.StringRepresentation,
+                        AttributeView attributeView = new AttributeView(Guid.NewGuid().ToString(), _currentAttribute.AttributeTypeView.StringRepresentation,
                             _currentAttribute.AttributeTypeView.Id, _currentAttribute.Value, indexAdditionalProduct);
                         // A skipped answer is sent as a null value, whatever the control holds.
                         if (_currentAttribute.ValueSkipped) attributeView.Value = null;

@@ -321,8 +321,7 @@ namespace Torvozo.CashDeskApplication
                         attributeTemp.Value = null;
                     }
 
-                    ProductOperationView[] productOperationArray = this.GetProductOperations();
-                    ValidationView validationView = ProductAdditionalDataServiceManager.MyInstance.SetSaleAttribute(_context.Login, _context.Shift, _context.Transaction, productOperationArray, attributeTemp);
+                    ValidationView validationView = ProductAdditionalDataServiceManager.MyInstance.SetSaleAttribute(_context.Login, _context.Shift, _context.Transaction, this.GetProductOperations(), attributeTemp);
 
                     Torvozo.Application.HelperClass.ShowValidationViewMessage(this, validationView);
 
@@ -875,14 +874,14 @@ namespace Torvozo.CashDeskApplication
                                 // |AdditionalProductQuantity| 3, IndexQuantity 1 and
                                 // IndexAdditionalProductQuantity 2 give 3 × 1 + 2 + 1 = 6.
                                 // Math.Abs keeps the result positive for negative quantities.
-                                int my_index_addit_prod_quant = Math.Abs(attribute.AdditionalProductQuantity) * attribute.IndexQuantity + attribute.IndexAdditionalProductQuantity + 1;
+                                int indexAdditionalProduct = Math.Abs(attribute.AdditionalProductQuantity) * attribute.IndexQuantity + attribute.IndexAdditionalProductQuantity + 1;
 
                                 if (attribute.AttributeTypeView != null)
                                 {
                                     AttributeView attributeTemp = new AttributeView(Guid.NewGuid().ToString(),
                                         attribute.AttributeTypeView.StringRepresentation,
                                         attribute.AttributeTypeView.Id,
-                                        attribute.Value, my_index_addit_prod_quant);
+                                        attribute.Value, indexAdditionalProduct);
 
                                     if (attribute.ValueSkipped)
                                     {
@@ -914,7 +913,7 @@ namespace Torvozo.CashDeskApplication
                                         }
                                         else
                                         {
-                                            isPersistenceStarted = ProductAdditionalDataServiceManager.MyInstance.AddProductAttribute(_context.Login, _context.Shift, _context.Transaction, attribute.ProductOperationView, my_index_addit_prod_quant, attributeTemp);
+                                            isPersistenceStarted = ProductAdditionalDataServiceManager.MyInstance.AddProductAttribute(_context.Login, _context.Shift, _context.Transaction, attribute.ProductOperationView, indexAdditionalProduct, attributeTemp);
                                         }
                                     }
                                     else if (_paymentOperation != null)

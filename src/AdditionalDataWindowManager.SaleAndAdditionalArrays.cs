@@ -964,8 +964,7 @@ namespace Torvozo.CashDeskApplication
 			// The column is the index of the first medium entry whose ProductOperationView Id
 			// equals productOp.Id; an entry for a later product with the same Id is never saved
 			// through here.
-			bool _existColumn = GetNumColumn(productOp, out _column);
-			if (_existColumn && _additionalMediumArray[_column] != null)
+			if (GetNumColumn(productOp, out _column) && _additionalMediumArray[_column] != null)
 			{
 				Attribute _attribute = _additionalMediumArray[_column];
 				if (_attribute.AttributeTypeView != null)
@@ -1013,7 +1012,7 @@ namespace Torvozo.CashDeskApplication
 								// Amount is (Quantity * QuantityPerMainProduct) * UnitPrice; with
 								// Quantity 6, QuantityPerMainProduct 1 and UnitPrice 2.50 it is
 								// 15.00.
-								_mandatoryAdditionalProduct.Amount = (decimal)(_mandatoryAdditionalProduct.Quantity * _mandatoryAdditionalProduct.QuantityPerMainProduct) * _mandatoryAdditionalProduct.UnitPrice;
+								_mandatoryAdditionalProduct.Amount = (_mandatoryAdditionalProduct.Quantity * _mandatoryAdditionalProduct.QuantityPerMainProduct) * _mandatoryAdditionalProduct.UnitPrice;
 								#endregion
 								// Products are added one at a time, and the first failure returns
 								// at once, so products added before it stay in the transaction.

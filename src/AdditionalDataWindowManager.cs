@@ -320,9 +320,8 @@ namespace Torvozo.CashDeskApplication
                 {
                     // The validation receives the dictionary values, so each Id appears only once.
                     // Dictionary value order is not guaranteed to match insertion order.
-                    List<ProductOperationView> tempMandatoryProductArray = new List<ProductOperationView>(_mandatoryProducts.Values);
                     _mandatoryProductsValidation = ProductAdditionalDataServiceManager.MyInstance.ValidateAdditionalProducts(_context.Login, _context.Shift,
-                                                                              _context.Transaction, _productOperation, tempMandatoryProductArray.ToArray());
+                                                                              _context.Transaction, _productOperation, new List<ProductOperationView>(_mandatoryProducts.Values).ToArray());
                 }
                 #endregion
 

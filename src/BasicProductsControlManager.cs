@@ -441,7 +441,7 @@ namespace Torvozo.CashDeskApplication
 		{
 			// Call this after the main line's price or quantity changes outside this class, so the
 			// totals are refreshed.
-			this._mainProductOperation.Amount = this._mainProductOperation.UnitPrice * (decimal)this._mainProductOperation.Quantity;
+			this._mainProductOperation.Amount = this._mainProductOperation.UnitPrice * this._mainProductOperation.Quantity;
 			this.UpdateAmounts();
 		}
 
@@ -896,8 +896,7 @@ namespace Torvozo.CashDeskApplication
 				// empty value.
 				if (string.IsNullOrEmpty(newValueString))
 				{
-					int minValue = this.GetMinimumDirectQuantityValue(id);
-					newValueString = minValue.ToString();
+					newValueString = this.GetMinimumDirectQuantityValue(id).ToString();
 					this._withConcat = false;
 				}
 
@@ -922,9 +921,7 @@ namespace Torvozo.CashDeskApplication
 						{
 							newValueString = this.GetMinimumDirectQuantityValue(id).ToString();
 						}
-						int recomputedValue = int.Parse(newValueString);
-
-						this.UpdateDirectQuantity(id, recomputedValue);
+						this.UpdateDirectQuantity(id, int.Parse(newValueString));
 					}
 				}
 			}
@@ -1248,7 +1245,6 @@ namespace Torvozo.CashDeskApplication
 			this._additionalAmount -= (firstLevelProductOperation.Quantity * firstLevelProductOperation.QuantityPerMainProduct) * firstLevelProductOperation.UnitPrice;
 
 			int oldFirstQuantity = firstLevelProductOperation.Quantity;
-			int newOldFirstQuantity = newFirstQuantity;
 
 			bool quantityPerMainProductChanged = (this._productOperations[id].QuantityPerMainProduct != newSecondQuantity);
 			firstLevelProductOperation.Quantity = newFirstQuantity;
@@ -1301,7 +1297,7 @@ namespace Torvozo.CashDeskApplication
 					ProductOperationView secondLevelProductOperation = this._productOperations[secondLevelId];
 					this._additionalAmount -= (oldFirstQuantity * secondLevelProductOperation.Quantity * secondLevelProductOperation.QuantityPerMainProduct) * secondLevelProductOperation.UnitPrice;
 					secondLevelProductOperation.Quantity = this._initialProductTypes[secondLevelId] == ProductTypeEnum.Optional ? 0 : firstLevelProductOperation.QuantityPerMainProduct;
-					this._additionalAmount += (newOldFirstQuantity * secondLevelProductOperation.Quantity * secondLevelProductOperation.QuantityPerMainProduct) * secondLevelProductOperation.UnitPrice;
+					this._additionalAmount += (newFirstQuantity * secondLevelProductOperation.Quantity * secondLevelProductOperation.QuantityPerMainProduct) * secondLevelProductOperation.UnitPrice;
 
 					AdditionalProduct additionalSecondProduct = this.CreateAdditionalProduct(secondLevelProductOperation, this._initialProductTypes[secondLevelId] == ProductTypeEnum.Mandatory);
 					if (additionalSecondProduct != null)

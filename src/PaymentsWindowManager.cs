@@ -401,16 +401,14 @@ namespace Torvozo.CashDeskApplication
 
         public override void AddCurrentPayment()
         {
-            Cursor _propertiesCursor = Cursor;
+            Cursor savedCursor = Cursor;
             Cursor = Cursors.WaitCursor;
             _withPriceConcat = false;
-
-            PaymentOperationView tempPaymentOperationView = _currentPaymentOperation;
 
             // The additional-data step runs before anything is stored. When its window is not
             // needed, the same validation runs without UI, and its message requests are forwarded
             // only for that call.
-            using (AdditionalDataWindowManager additionalDataWindowManager = new AdditionalDataWindowManager(_currentContext, tempPaymentOperationView, false))
+            using (AdditionalDataWindowManager additionalDataWindowManager = new AdditionalDataWindowManager(_currentContext, _currentPaymentOperation, false))
             {
                 if (additionalDataWindowManager.ShowTheWindow())
                 {
@@ -438,7 +436,7 @@ namespace Torvozo.CashDeskApplication
                     {
                         this.DialogResult = DialogResult.Cancel;
                     }
-                    Cursor = _propertiesCursor;
+                    Cursor = savedCursor;
                     return;
                 }
             }
@@ -468,7 +466,7 @@ namespace Torvozo.CashDeskApplication
                 RefreshAddCurrentPayment(false);
             }
 
-            Cursor = _propertiesCursor;
+            Cursor = savedCursor;
         }
 
 
@@ -476,10 +474,10 @@ namespace Torvozo.CashDeskApplication
 
         private void AdditionalDataWindowManager_StandardMessageBoxRequired(object sender, StandardMessageBoxEventArgs e)
         {
-            Cursor _propertiesCursor = Cursor;
+            Cursor savedCursor = Cursor;
             Cursor = Cursors.Default;
             OnStandardMessageBoxRequired(e);
-            Cursor = _propertiesCursor;
+            Cursor = savedCursor;
         }
 
 
@@ -839,18 +837,18 @@ namespace Torvozo.CashDeskApplication
                     checkPaymentType = PaymentOperationServiceManager.MyInstance.ValidatePaymentType(_currentContext.Login, _currentContext.Shift, _currentContext.Transaction, paymentType);
                 }
 
-                ValidationView checkRefundAndRecharge = null;
+                ValidationView checkPreferredPaymentType = null;
                 // A missing or rejected type falls back to the preferred payment type. That type
                 // is then validated on its own.
                 if (paymentType == null || checkPaymentType != null && !checkPaymentType.Value)
                 {
                     paymentType = PaymentOperationServiceManager.MyInstance.GetPreferredPaymentType(_currentContext.Login, _currentContext.Shift, _currentContext.Transaction, null);
-                    checkRefundAndRecharge = PaymentOperationServiceManager.MyInstance.ValidatePaymentType(_currentContext.Login, _currentContext.Shift, _currentContext.Transaction, paymentType);
+                    checkPreferredPaymentType = PaymentOperationServiceManager.MyInstance.ValidatePaymentType(_currentContext.Login, _currentContext.Shift, _currentContext.Transaction, paymentType);
                 }
 
                 // The type is kept if either the requested type or the fallback passed validation.
                 // When neither passed, the first available failure message is shown.
-                if (paymentType != null && (checkPaymentType == null || checkPaymentType.Value || checkRefundAndRecharge == null || checkRefundAndRecharge.Value))
+                if (paymentType != null && (checkPaymentType == null || checkPaymentType.Value || checkPreferredPaymentType == null || checkPreferredPaymentType.Value))
                 {
                     _currentPaymentTypeView = paymentType;
                 }
@@ -862,9 +860,9 @@ namespace Torvozo.CashDeskApplication
                     {
                         Torvozo.Application.HelperClass.ShowValidationViewMessage(this, checkPaymentType);
                     }
-                    else if (checkRefundAndRecharge != null)
+                    else if (checkPreferredPaymentType != null)
                     {
-                        Torvozo.Application.HelperClass.ShowValidationViewMessage(this, checkRefundAndRecharge);
+                        Torvozo.Application.HelperClass.ShowValidationViewMessage(this, checkPreferredPaymentType);
                     }
                 }
 
@@ -1181,12 +1179,11 @@ namespace Torvozo.CashDeskApplication
         private void ShowActionPad(ActionInfoView actionInfo)
         {
             PaymentTypeView[] paymentTypes = PaymentOperationServiceManager.MyInstance.GetPaymentTypes(_currentContext.Login, _currentContext.Shift, _currentContext.Transaction);
-            ActionPadActionEnum action = ActionPadActionEnum.SetPaymentType;
 
             ValidationView applicationRight = ApplicationServiceManager.MyInstance.GetApplicationRight(ApplicationFunctionEnum.eTickets);
             HelperClass.ComputesActionPad(_currentContext != null && _currentContext.Login != null ? _currentContext.Login.GetServicesLogin() : null,
                 applicationRight != null && applicationRight.Value ? HelperClass.ActionPadTypeToComputeEnum.MediumSizeActionPad : HelperClass.ActionPadTypeToComputeEnum.BigSizeActionPad, 
-                paymentTypes, action, PaymentsPad, true
+                paymentTypes, ActionPadActionEnum.SetPaymentType, PaymentsPad, true
             );
         }
 
