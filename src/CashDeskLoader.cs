@@ -41,11 +41,7 @@ namespace Torvozo.CashDeskApplication
         /// </summary>
         internal static string FindMessage(LocalizationEnum localizationNumber)
         {
-            string result = null;
-
-            result = LocalizedText.MyInstance.GetLocalizedText(MyLocalization.MdbFileName, _cLocalizationDomain, (int)localizationNumber);
-
-            return result;
+            return LocalizedText.MyInstance.GetLocalizedText(MyLocalization.MdbFileName, _cLocalizationDomain, (int)localizationNumber);
         }
 
         #endregion

@@ -78,8 +78,7 @@ namespace Torvozo.CashDeskApplication {
                     case Torvozo.Services.ActionPadActionEnum.ManageCustomer:
                         return (CRMApplicationHelper.IsB2CCustomerObjectPadAllowed(_currentContext.Login.GetServicesLogin()));
                     case Torvozo.Services.ActionPadActionEnum.ManageCustomerLinks:
-                        bool isB2CCustomerObjectPadAllowed2 = CRMApplicationHelper.IsB2CCustomerObjectPadAllowed(_currentContext.Login.GetServicesLogin());
-                        return (isB2CCustomerObjectPadAllowed2 && (_b2cCustomer != null) && (!string.IsNullOrEmpty(_b2cCustomer.FamilyId)));
+                        return (CRMApplicationHelper.IsB2CCustomerObjectPadAllowed(_currentContext.Login.GetServicesLogin()) && (_b2cCustomer != null) && (!string.IsNullOrEmpty(_b2cCustomer.FamilyId)));
                     case Torvozo.Services.ActionPadActionEnum.ManageCustomerGroup:
                         return (CRMApplicationHelper.IsGroupWizardAllowed(_currentContext.Login.GetServicesLogin()));
                     case Torvozo.Services.ActionPadActionEnum.SelectB2CC:

@@ -17,8 +17,6 @@ namespace Torvozo.CashDeskApplication
 
     internal partial class CashDeskWindowManager : Torvozo.CashDeskPresentationLayer.CashDeskWindowManager
     {
-        //changed for DE24968
-
         private DateTime _lastSelectedValidityStartDate = DateTime.Today;
 
         /// <summary>
@@ -227,7 +225,7 @@ namespace Torvozo.CashDeskApplication
                 // the text is empty.
                 if (this._displayShiftTurnover)
                 {
-                    decimal turnover = ShiftServiceManager.MyInstance.GetShiftTurnoverInMainCurrency( // RQ0062076
+                    decimal turnover = ShiftServiceManager.MyInstance.GetShiftTurnoverInMainCurrency(
                         this._currentContext.Login, this._currentContext.Shift);
                     return FindMessage(LocalizationEnum.ShiftTurnover) + LocalizedText.Colon + @" " +
                            CurrencyServiceManager.MyInstance.Format(turnover,
@@ -717,8 +715,7 @@ namespace Torvozo.CashDeskApplication
                 {
                     // Only the time of day of TomorrowHour is used, and its date part is ignored.
                     // For example, 04:30:00 becomes a day change at 04:30.
-                    DateTime tomorrowHour = validityStartDatePreference.TomorrowHour;
-                    return new TimeSpan(tomorrowHour.Hour, validityStartDatePreference.TomorrowHour.Minute, validityStartDatePreference.TomorrowHour.Second);
+                    return new TimeSpan(validityStartDatePreference.TomorrowHour.Hour, validityStartDatePreference.TomorrowHour.Minute, validityStartDatePreference.TomorrowHour.Second);
                 }
                 else
                 {
@@ -765,7 +762,7 @@ namespace Torvozo.CashDeskApplication
         {
             // Messages come from table 0 of the localization file, keyed by the enum's numeric
             // value.
-            return LocalizedText.MyInstance.GetLocalizedText(MyLocalization.MdbFileName, 0, (int)localizationNumber);
+            return LocalizedText.MyInstance.GetLocalizedText(MyLocalization.MdbFileName, _cLocalizationDomain, (int)localizationNumber);
         }
 
         public override List<Information> GetServersStatus()
@@ -947,8 +944,8 @@ namespace Torvozo.CashDeskApplication
             // Only the outermost user action owns the deferred enabled-actions refresh. A nested
             // call sees the wait flag already set and leaves clearing and replaying to its caller,
             // so the refresh runs once, at the end.
-            bool myMaster = !this._waitEnabledActionsRefreshFromUserAction;
-            if (myMaster)
+            bool manageEnableActionsRefresh = !this._waitEnabledActionsRefreshFromUserAction;
+            if (manageEnableActionsRefresh)
             {
                 this._refreshEnabledActionsNeeded = false;
                 this._waitEnabledActionsRefreshFromUserAction = true;
@@ -961,7 +958,7 @@ namespace Torvozo.CashDeskApplication
                 this.CreateNewCurrentProductOperation();
             }
 
-            if (myMaster)
+            if (manageEnableActionsRefresh)
             {
                 this._waitEnabledActionsRefreshFromUserAction = false;
                 if (this._refreshEnabledActionsNeeded)
@@ -979,11 +976,10 @@ namespace Torvozo.CashDeskApplication
             // Clicks from anything other than an ActionButton are ignored.
             if (sender is ActionButton)
             {
-                //DE024462
-                bool myMaster = !this._waitEnabledActionsRefreshFromUserAction;
+                bool manageEnableActionsRefresh = !this._waitEnabledActionsRefreshFromUserAction;
                 // Same outer-owner rule as in AddCurrentOperation. Only the first handler in a
                 // nested chain replays the enabled-actions refresh.
-                if (myMaster)
+                if (manageEnableActionsRefresh)
                 {
                     this._refreshEnabledActionsNeeded = false;
                     this._waitEnabledActionsRefreshFromUserAction = true;
@@ -996,7 +992,7 @@ namespace Torvozo.CashDeskApplication
                 HelperClass.DoActionGeneric(this._currentContext.Login, this, this.CashDeskPad, actionButton);
                 this._waitActionPadRefreshFromActionButtonClick = false;
                 this.UpdateActionPad();
-                if (myMaster)
+                if (manageEnableActionsRefresh)
                 {
                     this._waitEnabledActionsRefreshFromUserAction = false;
                     if (this._refreshEnabledActionsNeeded)

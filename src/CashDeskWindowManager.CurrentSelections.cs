@@ -144,15 +144,15 @@ namespace Torvozo.CashDeskApplication
           // A null right, or a false one, lets the payment continue with no B2B customer.
           if (b2bCustomer == null)
           {
-            ValidationView tmpvw1 = B2BCustomerServiceManager.MyInstance.GetB2BCustomerRight(_currentContext.Login, _currentContext.Shift, _currentContext.Transaction, B2BCustomerFunctionEnum.Choice);
+            ValidationView b2bCustomerChoiceRight = B2BCustomerServiceManager.MyInstance.GetB2BCustomerRight(_currentContext.Login, _currentContext.Shift, _currentContext.Transaction, B2BCustomerFunctionEnum.Choice);
             // Value == true compares a nullable-style flag, so both null and false count as not
             // mandatory.
-            if (tmpvw1 != null && tmpvw1.Value == true)// Mandatory
+            if (b2bCustomerChoiceRight != null && b2bCustomerChoiceRight.Value == true)// Mandatory
             {
               // The service's view is replaced with a localized message that explains why the
               // payment stops.
-              tmpvw1 = new ValidationView(false, FindMessage(LocalizationEnum.B2BCustomerIsMandatory));
-              Torvozo.Application.HelperClass.ShowValidationViewMessage(this, tmpvw1);
+              b2bCustomerChoiceRight = new ValidationView(false, FindMessage(LocalizationEnum.B2BCustomerIsMandatory));
+              Torvozo.Application.HelperClass.ShowValidationViewMessage(this, b2bCustomerChoiceRight);
               this.Cursor = oldCursor;
               return false;
             }
@@ -161,9 +161,9 @@ namespace Torvozo.CashDeskApplication
           // Only an explicit false aborts.
           if (b2bCustomer != null) // Control
           {
-            ValidationView tmpvw = B2BCustomerServiceManager.MyInstance.ValidateB2BCustomer(_currentContext.Login, _currentContext.Shift, _currentContext.Transaction, _currentContext.ProductOperation, b2bCustomer);
-            Torvozo.Application.HelperClass.ShowValidationViewMessage(this, tmpvw);
-            if (tmpvw != null && tmpvw.Value == false)
+            ValidationView b2bCustomerValidation = B2BCustomerServiceManager.MyInstance.ValidateB2BCustomer(_currentContext.Login, _currentContext.Shift, _currentContext.Transaction, _currentContext.ProductOperation, b2bCustomer);
+            Torvozo.Application.HelperClass.ShowValidationViewMessage(this, b2bCustomerValidation);
+            if (b2bCustomerValidation != null && b2bCustomerValidation.Value == false)
             {
               this.Cursor = oldCursor;
               return false;
@@ -181,18 +181,18 @@ namespace Torvozo.CashDeskApplication
         this.SetCurrent(B2CCustomerServiceManager.MyInstance.GetB2CCustomer(_currentContext.Login, orderPayment.B2CCustomerId));
 
         // Issuing
-        ValidationView tmpvw2 = TransactionServiceManager.MyInstance.BeginPersistence(_currentContext.Login, _currentContext.Shift, _currentContext.Transaction);
+        ValidationView persistenceValidation = TransactionServiceManager.MyInstance.BeginPersistence(_currentContext.Login, _currentContext.Shift, _currentContext.Transaction);
         // A null view means success, here and in every check below.
-        Torvozo.Application.HelperClass.ShowValidationViewMessage(this, tmpvw2);
+        Torvozo.Application.HelperClass.ShowValidationViewMessage(this, persistenceValidation);
         // BeginPersistence must come before UpdateShiftFromOrderPayment, and EndPersistence must
         // always follow it, because EndPersistence commits or rolls back according to the flag
         // passed in.
-        Boolean persistenceOk = (tmpvw2 == null || tmpvw2.Value);
+        Boolean persistenceOk = (persistenceValidation == null || persistenceValidation.Value);
 
         if (persistenceOk)
         {
           // The shift is updated from the payment only inside an open persistence.
-          ValidationView tmpvw = OrderServiceManager.MyInstance.UpdateShiftFromOrderPayment(_currentContext.Login,
+          ValidationView shiftUpdateValidation = OrderServiceManager.MyInstance.UpdateShiftFromOrderPayment(_currentContext.Login,
                                                                                             _currentContext.Shift,
                                                                                             _currentContext.Transaction,
                                                                                             orderPayment);
@@ -202,17 +202,17 @@ namespace Torvozo.CashDeskApplication
                             + LocalizedText.Colon
                             + " "
                             + ((orderPaymentShortView != null) ? orderPaymentShortView.ShortName : string.Empty);
-          Torvozo.Application.HelperClass.ShowValidationViewMessage(this, tmpvw, customText);
+          Torvozo.Application.HelperClass.ShowValidationViewMessage(this, shiftUpdateValidation, customText);
           // The first operand is already true here. It is kept so the flag reads as a running
           // conjunction.
-          persistenceOk = persistenceOk && (tmpvw == null || tmpvw.Value);
+          persistenceOk = persistenceOk && (shiftUpdateValidation == null || shiftUpdateValidation.Value);
         }
 
         // EndPersistence runs whether or not the earlier steps succeeded. A false argument tells
         // it the work must not be kept.
-        tmpvw2 = TransactionServiceManager.MyInstance.EndPersistence(persistenceOk);
-        Torvozo.Application.HelperClass.ShowValidationViewMessage(this, tmpvw2);
-        persistenceOk = persistenceOk && (tmpvw2 == null || tmpvw2.Value);
+        persistenceValidation = TransactionServiceManager.MyInstance.EndPersistence(persistenceOk);
+        Torvozo.Application.HelperClass.ShowValidationViewMessage(this, persistenceValidation);
+        persistenceOk = persistenceOk && (persistenceValidation == null || persistenceValidation.Value);
 
         // B2BCustomerInfo is raised on both the success and the failure path, because the B2B
         // customer may have changed before persistence.
@@ -455,10 +455,10 @@ namespace Torvozo.CashDeskApplication
       // Both calls run when _b2cCustomer is null, so the preferred family is also written, with a
       // null id, when the customer is cleared.
       FamilyView preferredFamilyView = B2CCustomerServiceManager.MyInstance.GetPreferredFamily(_currentContext.Login, _b2cCustomer);
-      ValidationView tmpvw = B2CCustomerServiceManager.MyInstance.SetPreferredFamily(_currentContext.Login,
+      ValidationView preferredFamilyValidation = B2CCustomerServiceManager.MyInstance.SetPreferredFamily(_currentContext.Login,
                                                                                      _b2cCustomer,
                                                                                      (preferredFamilyView != null) ? preferredFamilyView.Id : null);
-      Torvozo.Application.HelperClass.ShowValidationViewMessage(this, tmpvw);
+      Torvozo.Application.HelperClass.ShowValidationViewMessage(this, preferredFamilyValidation);
 
       if (_b2cCustomer != null)
       {

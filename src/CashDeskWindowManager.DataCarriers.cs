@@ -33,24 +33,24 @@ namespace Torvozo.CashDeskApplication
 			Cursor actualCursor = Cursor;
 			Cursor = Cursors.WaitCursor;
 
-			bool secondFetchError;
+			bool cancelledByUser;
 
 			// Read updated Data Carrier object,
 			ReadDataCarrierExView readDataCarrierExView =
 				DataCarrierHelperClass.ReadDataCarrier(this,
 					DataCarrierLoadingMediumEnum.Reader,
-					_currentContext, out secondFetchError);
+					_currentContext, out cancelledByUser);
 
 			// A fetch error was already reported by the reader, so only the other failures show a
 			// message.
-			if (secondFetchError ||
+			if (cancelledByUser ||
 				readDataCarrierExView == null ||
 				readDataCarrierExView.DataCarrier == null ||
 				string.IsNullOrEmpty(readDataCarrierExView.DataCarrier.Id))
 			{
 				Cursor = Cursors.Default;
 
-				if (!secondFetchError)
+				if (!cancelledByUser)
 				{
 					string message;
 
@@ -123,22 +123,22 @@ namespace Torvozo.CashDeskApplication
 			Cursor actualCursor = Cursor;
 			Cursor = Cursors.WaitCursor;
 
-			bool secondFetchError;
+			bool cancelledByUser;
 
 			// Read updated Data Carrier object,
 			ReadDataCarrierExView readDataCarrierExView =
 				DataCarrierHelperClass.ReadDataCarrier(this,
 					DataCarrierLoadingMediumEnum.Reader,
-					_currentContext, out secondFetchError);
+					_currentContext, out cancelledByUser);
 
-			if (secondFetchError ||
+			if (cancelledByUser ||
 				readDataCarrierExView == null ||
 				readDataCarrierExView.DataCarrier == null ||
 				string.IsNullOrEmpty(readDataCarrierExView.DataCarrier.Id))
 			{
 				Cursor = Cursors.Default;
 
-				if (!secondFetchError)
+				if (!cancelledByUser)
 				{
 					string message;
 
@@ -570,10 +570,7 @@ namespace Torvozo.CashDeskApplication
 						secondaryWindowManager.TitleText = MediumTypeDisplay.MyInstanceForRecycling.PluralText;
 						secondaryWindowManager.Size = PresentationLayerHelper.cSecondaryWindowBigSize;
 
-						SecondaryWindowEventArgs secondaryWindowEventArgs =
-							new SecondaryWindowEventArgs(secondaryWindowManager, controlListData);
-
-						OnSecondaryWindowRequired(secondaryWindowEventArgs);
+						OnSecondaryWindowRequired(new SecondaryWindowEventArgs(secondaryWindowManager, controlListData));
 
 						// Closing the chooser without OK aborts the whole recycle.
 						if (secondaryWindowManager.DialogResult != DialogResult.OK)
@@ -655,10 +652,7 @@ namespace Torvozo.CashDeskApplication
 						secondaryWindowManager.TitleText = MediumTypeDisplay.MyInstanceForRecycling.PluralText;
 						secondaryWindowManager.Size = PresentationLayerHelper.cSecondaryWindowBigSize;
 
-						SecondaryWindowEventArgs secondaryWindowEventArgs =
-							new SecondaryWindowEventArgs(secondaryWindowManager, controlListData);
-
-						OnSecondaryWindowRequired(secondaryWindowEventArgs);
+						OnSecondaryWindowRequired(new SecondaryWindowEventArgs(secondaryWindowManager, controlListData));
 
 						if (secondaryWindowManager.DialogResult != DialogResult.OK)
 						{

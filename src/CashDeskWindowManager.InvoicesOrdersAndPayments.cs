@@ -638,8 +638,7 @@ namespace Torvozo.CashDeskApplication
 				}
 			}
 
-			bool paymentRes = PaymentProcess(actionInfo);
-			if (paymentRes == false)
+			if (PaymentProcess(actionInfo) == false)
 			{
 				if (productOperationView != null)
 				{

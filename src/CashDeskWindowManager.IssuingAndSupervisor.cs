@@ -91,10 +91,10 @@ namespace Torvozo.CashDeskApplication
                 _transactionBatch.Add(_currentContext.Transaction);
             }
 
-            // EndTransactionHelper keeps the closed transaction after _currentContext.Transaction
+            // closedTransaction keeps the closed transaction after _currentContext.Transaction
             // is replaced; all later look-ups of its operations, customer and attributes go
             // through it.
-            TransactionView EndTransactionHelper = _currentContext.Transaction;
+            TransactionView closedTransaction = _currentContext.Transaction;
             ValidationView validationView = TransactionServiceManager.MyInstance.CloseTransaction(_currentContext.Login, _currentContext.Shift, _currentContext.Transaction);
             Torvozo.Application.HelperClass.ShowValidationViewMessage(this, validationView);
 
@@ -204,7 +204,7 @@ namespace Torvozo.CashDeskApplication
 
             //Re-inject the operations after the closing of the last transaction
             List<ProductOperationView> operationsToReturn = new List<ProductOperationView>();
-            ProductOperationView[] operations = TransactionServiceManager.MyInstance.GetProductOperations(_currentContext.Login, _currentContext.Shift, EndTransactionHelper);
+            ProductOperationView[] operations = TransactionServiceManager.MyInstance.GetProductOperations(_currentContext.Login, _currentContext.Shift, closedTransaction);
             if (operations != null && operations.Length > 0)
             {
                 // count in products in issue process
@@ -212,7 +212,7 @@ namespace Torvozo.CashDeskApplication
                 {
                     if (operation.Type == ProductOperationTypeEnum.Sales)
                     {
-                        ProductOperationIssuingStatusView issuingstatus = IssuingServiceManager.MyInstance.GetProductOperationIssuingStatus(_currentContext.Login, _currentContext.Shift, EndTransactionHelper, operation);
+                        ProductOperationIssuingStatusView issuingstatus = IssuingServiceManager.MyInstance.GetProductOperationIssuingStatus(_currentContext.Login, _currentContext.Shift, closedTransaction, operation);
                         if (issuingstatus != null)
                         {
                             // Only sales whose issuing status is Unknown and whose issued quantity
@@ -246,9 +246,9 @@ namespace Torvozo.CashDeskApplication
             {
                 // The B2B customer of the closed sale is carried over only when the closed
                 // transaction had one; otherwise the current B2B customer is cleared.
-                if (!string.IsNullOrEmpty(EndTransactionHelper.B2BCustomerId))
+                if (!string.IsNullOrEmpty(closedTransaction.B2BCustomerId))
                 {
-                    B2BCustomerView customerView = B2BCustomerServiceManager.MyInstance.GetB2BCustomer(_currentContext.Login, EndTransactionHelper.B2BCustomerId);
+                    B2BCustomerView customerView = B2BCustomerServiceManager.MyInstance.GetB2BCustomer(_currentContext.Login, closedTransaction.B2BCustomerId);
                     validationView = B2BCustomerServiceManager.MyInstance.ValidateB2BCustomer(_currentContext.Login, _currentContext.Shift, _currentContext.Transaction, _currentContext.ProductOperation, customerView);
                     Torvozo.Application.HelperClass.ShowValidationViewMessage(this, validationView);
                     if (validationView == null || validationView.Value)
@@ -278,7 +278,7 @@ namespace Torvozo.CashDeskApplication
                 }
 
                 // Transaction Attribute
-                AttributeView[] transactionAttributes = TransactionAdditionalDataServiceManager.MyInstance.GetTransactionAttributes(_currentContext.Login, _currentContext.Shift, EndTransactionHelper);
+                AttributeView[] transactionAttributes = TransactionAdditionalDataServiceManager.MyInstance.GetTransactionAttributes(_currentContext.Login, _currentContext.Shift, closedTransaction);
                 if (transactionAttributes != null && transactionAttributes.Length > 0)
                 {
                     foreach (AttributeView attributeView in transactionAttributes)
@@ -392,13 +392,13 @@ namespace Torvozo.CashDeskApplication
                 IssuingManager.BeforeNewTransaction();
                 // The finished transaction is captured before MakeNewTransaction replaces it, so
                 // the invoice is made for the right sale.
-                TransactionView transactionX = _currentContext.Transaction;
+                TransactionView finishedTransaction = _currentContext.Transaction;
                 MakeNewTransaction();
 
                 // Production of invoice (external media, no data carriers) for last transaction must occurs after the new transaction is created and before again a new transaction is created 
                 if (CheckAutomaticInvoice(true))
                 {
-                    DoInvoiceOfTransaction(transactionX, false);
+                    DoInvoiceOfTransaction(finishedTransaction, false);
                 }
                 RestoreUserInteraction(guid);
             }

@@ -722,8 +722,8 @@ namespace Torvozo.CashDeskApplication
 					{
 						transactionLabel = FindMessage(CashDeskWindowManager.LocalizationEnum.OrderCapture);
 					}
-					string b2CCustomerName = (orderView == null) ? string.Empty : orderView.ShortName;
-					UpdateInformationData(false, transactionLabel, b2CCustomerName);
+					string orderShortName = (orderView == null) ? string.Empty : orderView.ShortName;
+					UpdateInformationData(false, transactionLabel, orderShortName);
 					OnPropertyChanged(new PropertyChangedEventArgs("LightsMode"));
 					UpdateOperationsToShowWithTransactionData();
 					UpdateActionPad();

@@ -284,7 +284,7 @@ namespace Torvozo.CashDeskApplication
 					// application rather than the previous line's.
 					_currentContext.ProductOperation.ApplicationId = null;
 					ValidationView validationDataCarrierResult = DataCarrierServiceManager.MyInstance.UpdateProductOperationFromDataCarrier(_currentContext.Login, _currentContext.Shift, _currentContext.Transaction, _currentContext.ProductOperation, null);
-					Torvozo.Application.HelperClass.ShowValidationViewMessage((IWindowManager)this, validationDataCarrierResult);
+					Torvozo.Application.HelperClass.ShowValidationViewMessage(this, validationDataCarrierResult);
 				}
 
 				// B2BCustomer

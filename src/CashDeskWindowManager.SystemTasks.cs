@@ -41,13 +41,13 @@ namespace Torvozo.CashDeskApplication
             FiscalDeviceConfigurationView view = FiscalDeviceConfigurationServiceManager.MyInstance.GetFiscalDeviceConfiguration();
             // try to retrieve configuration from remote server
             SettingsLevelEnum? settingsLevel = null;
-            string objectType = null;
+            string cashDeskStringRepresentation = null;
             ValidationView yesNoView = ApplicationServiceManager.MyInstance.IsApplicationConfigurationLevelChoiceAllowed();
             // check if remote configuration can be done
             if (yesNoView != null && yesNoView.Value)
             {
                 // the user can select one of the levels
-                settingsLevel = GetSettingsLevel(view, out objectType);
+                settingsLevel = GetSettingsLevel(view, out cashDeskStringRepresentation);
                 if (settingsLevel != null)
                     view = FiscalDeviceConfigurationServiceManager.MyInstance.GetFiscalDeviceConfiguration(settingsLevel.Value);
                 else
@@ -58,11 +58,11 @@ namespace Torvozo.CashDeskApplication
             if (view != null)
             {
                 // The header reflects whether the level choice was offered. Remote headers need
-                // the objectType returned by GetSettingsLevel.
+                // the cashDeskStringRepresentation returned by GetSettingsLevel.
                 string configurationHeader = null;
                 // remote configuration
                 if (yesNoView != null && yesNoView.Value)
-                    configurationHeader = HelperClass.FormatRemoteConfigurationHeader(view, objectType);
+                    configurationHeader = HelperClass.FormatRemoteConfigurationHeader(view, cashDeskStringRepresentation);
                 // local configuration
                 else
                     configurationHeader = HelperClass.FormatLocalConfigurationHeader();
@@ -112,13 +112,13 @@ namespace Torvozo.CashDeskApplication
             CustomerDisplayConfigurationView view = CustomerDisplayConfigurationServiceManager.MyInstance.GetCustomerDisplayConfiguration();
             // try to retrieve configuration from remote server
             SettingsLevelEnum? settingsLevel = null;
-            string objectType = null;
+            string cashDeskStringRepresentation = null;
             ValidationView yesNoView = ApplicationServiceManager.MyInstance.IsApplicationConfigurationLevelChoiceAllowed();
             // check if remote configuration can be done
             if (yesNoView != null && yesNoView.Value)
             {
                 // the user can select one of the levels
-                settingsLevel = GetSettingsLevel(view, out objectType);
+                settingsLevel = GetSettingsLevel(view, out cashDeskStringRepresentation);
                 if (settingsLevel != null)
                     view = CustomerDisplayConfigurationServiceManager.MyInstance.GetCustomerDisplayConfiguration(settingsLevel.Value);
                 else
@@ -131,7 +131,7 @@ namespace Torvozo.CashDeskApplication
                 string configurationHeader = null;
                 // remote configuration
                 if (yesNoView != null && yesNoView.Value)
-                    configurationHeader = HelperClass.FormatRemoteConfigurationHeader(view, objectType);
+                    configurationHeader = HelperClass.FormatRemoteConfigurationHeader(view, cashDeskStringRepresentation);
                 // local configuration
                 else
                     configurationHeader = HelperClass.FormatLocalConfigurationHeader();
@@ -170,13 +170,13 @@ namespace Torvozo.CashDeskApplication
             PaymentTerminalConfigurationView view = PaymentTerminalConfigurationServiceManager.MyInstance.GetPaymentTerminalConfiguration();
             // try to retrieve configuration from remote server
             SettingsLevelEnum? settingsLevel = null;
-            string objectType = null;
+            string cashDeskStringRepresentation = null;
             ValidationView yesNoView = ApplicationServiceManager.MyInstance.IsApplicationConfigurationLevelChoiceAllowed();
             // check if remote configuration can be done
             if (yesNoView != null && yesNoView.Value)
             {
                 // the user can select one of the levels
-                settingsLevel = GetSettingsLevel(view, out objectType);
+                settingsLevel = GetSettingsLevel(view, out cashDeskStringRepresentation);
                 if (settingsLevel != null)
                     view = PaymentTerminalConfigurationServiceManager.MyInstance.GetPaymentTerminalConfiguration(settingsLevel.Value);
                 else
@@ -189,7 +189,7 @@ namespace Torvozo.CashDeskApplication
                 string configurationHeader = null;
                 // remote configuration
                 if (yesNoView != null && yesNoView.Value)
-                    configurationHeader = HelperClass.FormatRemoteConfigurationHeader(view, objectType);
+                    configurationHeader = HelperClass.FormatRemoteConfigurationHeader(view, cashDeskStringRepresentation);
                 // local configuration
                 else
                     configurationHeader = HelperClass.FormatLocalConfigurationHeader();
@@ -228,13 +228,13 @@ namespace Torvozo.CashDeskApplication
             ReceiptConfigurationView view = ReceiptConfigurationServiceManager.MyInstance.GetReceiptConfiguration();
             // try to retrieve configuration from remote server
             SettingsLevelEnum? settingsLevel = null;
-            string objectType = null;
+            string cashDeskStringRepresentation = null;
             ValidationView yesNoView = ApplicationServiceManager.MyInstance.IsApplicationConfigurationLevelChoiceAllowed();
             // check if remote configuration can be done
             if (yesNoView != null && yesNoView.Value)
             {
                 // the user can select one of the levels
-                settingsLevel = GetSettingsLevel(view, out objectType);
+                settingsLevel = GetSettingsLevel(view, out cashDeskStringRepresentation);
                 if (settingsLevel != null)
                     view = ReceiptConfigurationServiceManager.MyInstance.GetReceiptConfiguration(settingsLevel.Value);
                 else
@@ -247,7 +247,7 @@ namespace Torvozo.CashDeskApplication
                 string configurationHeader = null;
                 // remote configuration
                 if (yesNoView != null && yesNoView.Value)
-                    configurationHeader = HelperClass.FormatRemoteConfigurationHeader(view, objectType);
+                    configurationHeader = HelperClass.FormatRemoteConfigurationHeader(view, cashDeskStringRepresentation);
                 // local configuration
                 else
                     configurationHeader = HelperClass.FormatLocalConfigurationHeader();
@@ -290,13 +290,13 @@ namespace Torvozo.CashDeskApplication
             EMailConfigurationView view = EMailServiceManager.MyInstance.GetEMailConfiguration();
             // try to retrieve configuration from remote server
             SettingsLevelEnum? settingsLevel = null;
-            string objectType = null;
+            string cashDeskStringRepresentation = null;
             ValidationView yesNoView = ApplicationServiceManager.MyInstance.IsApplicationConfigurationLevelChoiceAllowed();
             // check if remote configuration can be done
             if (yesNoView != null && yesNoView.Value)
             {
                 // the user can select one of the levels
-                settingsLevel = GetSettingsLevel(view, out objectType);
+                settingsLevel = GetSettingsLevel(view, out cashDeskStringRepresentation);
                 if (settingsLevel != null)
                     view = EMailServiceManager.MyInstance.GetEMailConfiguration(settingsLevel.Value);
                 else
@@ -309,7 +309,7 @@ namespace Torvozo.CashDeskApplication
                 string configurationHeader = null;
                 // remote configuration
                 if (yesNoView != null && yesNoView.Value)
-                    configurationHeader = HelperClass.FormatRemoteConfigurationHeader(view, objectType);
+                    configurationHeader = HelperClass.FormatRemoteConfigurationHeader(view, cashDeskStringRepresentation);
                 // local configuration
                 else
                     configurationHeader = HelperClass.FormatLocalConfigurationHeader();

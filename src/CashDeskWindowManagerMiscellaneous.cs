@@ -340,7 +340,7 @@ namespace Torvozo.CashDeskApplication
                 {
                     // Restore the window, if it's minimized
                     if (IsIconic(ptrHandle))
-                        ShowWindowAsync(ptrHandle, 9);
+                        ShowWindowAsync(ptrHandle, SW_RESTORE);
 
                     // Make it foreground
                     SetForegroundWindow(ptrHandle);
@@ -455,8 +455,7 @@ namespace Torvozo.CashDeskApplication
 
                         SecondaryWindow.ControlHeader = HelperClass.FormatLocalConfigurationHeader();
 
-                        SecondaryWindowEventArgs e = new SecondaryWindowEventArgs(SecondaryWindow, multilineStringDataControl);
-                        OnSecondaryWindowRequired(e);
+                        OnSecondaryWindowRequired(new SecondaryWindowEventArgs(SecondaryWindow, multilineStringDataControl));
                         // The icon and bitmap are disposed here because the window only holds them
                         // for display.
                         SecondaryWindow.TitleIcon.Dispose();
@@ -637,13 +636,13 @@ namespace Torvozo.CashDeskApplication
             Cursor = Cursors.WaitCursor;
 
             IssuingConfigurationView issuingConfigurationView = IssuingServiceManager.MyInstance.GetIssuingConfiguration();
-            String customerNumber = null;
+            String cashDeskStringRepresentation = null;
             ValidationView validationView = ApplicationServiceManager.MyInstance.IsApplicationConfigurationLevelChoiceAllowed();
             if (validationView != null && validationView.Value)
             {
                 // When GetSettingsLevel returns null, the configuration is set to null and no
                 // window is shown.
-                SettingsLevelEnum? settingsLevel = GetSettingsLevel(issuingConfigurationView, out customerNumber);
+                SettingsLevelEnum? settingsLevel = GetSettingsLevel(issuingConfigurationView, out cashDeskStringRepresentation);
                 if (settingsLevel != null)
                     issuingConfigurationView = IssuingServiceManager.MyInstance.GetIssuingConfiguration(settingsLevel.Value);
                 else
@@ -657,7 +656,7 @@ namespace Torvozo.CashDeskApplication
                 String sHeader=null;
                 // A remote header is used when a level was chosen, otherwise the local header.
                 if (validationView != null && validationView.Value)
-                    sHeader = HelperClass.FormatRemoteConfigurationHeader(issuingConfigurationView, customerNumber);
+                    sHeader = HelperClass.FormatRemoteConfigurationHeader(issuingConfigurationView, cashDeskStringRepresentation);
                 else
                     sHeader = HelperClass.FormatLocalConfigurationHeader();
 
