@@ -1009,7 +1009,7 @@ namespace Torvozo.CashDeskServices
             report.SummaryInfo.ReportTitle = (invoiceReport == null ? "Invoice" : invoiceReport.StringRepresentation) + " " + string.Join(", ", transactions.Where(t => t != null).Select(t => t.TransactionNumber ?? t.Id).ToArray());
             foreach (AttributeView attribute in addressee ?? new AttributeView[0])
             {
-                XElement customer = SalesStore.Item("B2CCustomers", attribute.AttributeTypeId) ?? SalesStore.Item("B2CCustomers", SalesStore.Text(attribute.Value));
+                XElement customer = SalesStore.Item("B2CCustomers", SalesStore.Text(attribute.Value));
                 string name = customer == null ? SalesStore.Text(attribute.Value)
                     : (SalesStore.Str(customer, "Name") ?? (SalesStore.Str(customer, "FirstName") + " " + SalesStore.Str(customer, "LastName")).Trim());
                 report.Lines.Add("To: " + name);
