@@ -448,9 +448,7 @@ namespace Torvozo.CashDeskApplication
         {
             if (e != null)
             {
-                // This call has the same signature and calls this same method again, so it never
-                // reaches any other overload.
-                ShowStandardMessageBox(e);
+                PresentationLayerHelper.ShowStandardMessageBox(this, e);
             }
         }
 
