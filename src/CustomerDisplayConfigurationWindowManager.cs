@@ -167,7 +167,12 @@ namespace Torvozo.CashDeskApplication
         /// <returns></returns>
         public override CustomerDisplayConfigurationValidityEnum IsCustomerDisplayConfigurationValid()
         {
-            // Requires a configuration. It is dereferenced without a null check.
+            // Without a configuration passed to the constructor, there is nothing to validate.
+            if (_customerDisplayConfiguration == null)
+            {
+                return CustomerDisplayConfigurationValidityEnum.Validated;
+            }
+
             Cursor oldCursor = this.Cursor;
             this.Cursor = Cursors.WaitCursor;
 

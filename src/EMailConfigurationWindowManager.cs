@@ -120,11 +120,16 @@ namespace Torvozo.CashDeskApplication
     }
 
     /// <summary>
-    /// Requires a view from the constructor; with the parameterless constructor the reflection call
-    /// below throws on null.
+    /// Validates the view given to the constructor; with the parameterless constructor there is
+    /// nothing to validate.
     /// </summary>
     public override EMailConfigurationValidityEnum IsEMailConfigurationValid()
     {
+      if (_eMailConfigurationView == null)
+      {
+        return EMailConfigurationValidityEnum.Valid;
+      }
+
       Cursor cursor = this.Cursor;
       this.Cursor = System.Windows.Forms.Cursors.WaitCursor;
 

@@ -119,11 +119,16 @@ namespace Torvozo.CashDeskApplication
     }
 
     /// <summary>
-    /// Requires a fiscal configuration from the constructor; with a null one the reflection call
-    /// throws.
+    /// Validates the fiscal configuration given to the constructor; without one there is nothing
+    /// to validate.
     /// </summary>
     public override FiscalDeviceConfigurationValidityEnum IsFiscalDeviceConfigurationValid()
     {
+      if (_fiscalDeviceConfiguration == null)
+      {
+        return FiscalDeviceConfigurationValidityEnum.Valid;
+      }
+
       Cursor cursor = this.Cursor;
       this.Cursor = System.Windows.Forms.Cursors.WaitCursor;
 

@@ -422,6 +422,12 @@ namespace Torvozo.CashDeskApplication
         ///<returns>Validity value of type IssuingConfigurationValidityEnum.</returns>
         public override IssuingConfigurationValidityEnum IsIssuingConfigurationValid()
         {
+            // Without a configuration passed to the constructor, there is nothing to validate.
+            if (_issuingConfiguration == null)
+            {
+                return IssuingConfigurationValidityEnum.Ok;
+            }
+
             // The current cursor is saved so it can be put back once validation finishes.
             var currentCursor = this.Cursor;
             this.Cursor = Cursors.WaitCursor;
